@@ -1,0 +1,24 @@
+using LANBEVIA.Core.Services;
+
+namespace LANBEVIA.App.Services;
+
+internal sealed class ReplacementPcText(string language)
+{
+    /// <summary>
+    /// Matching ignores case; any other language, including an empty one, falls back to English.
+    /// </summary>
+    public string Pick(string en, string de, string hu) =>
+        language.ToLowerInvariant() switch { "de" or "german" => de, "hu" or "hungarian" => hu, _ => en };
+    public string Title => Pick("Replacement PC", "Ersatz-PC", "Csere PC");
+    public string State(ReplacementPcHubState state) => state switch
+    {
+        ReplacementPcHubState.Current => Pick("Current profile", "Aktuelles Profil", "Jelenlegi profil"),
+        ReplacementPcHubState.Prepared => Pick("Prepared; offline", "Vorbereitet; offline", "Előkészítve; offline"),
+        ReplacementPcHubState.RetirementPending => Pick("Retirement pending; offline", "Stilllegung ausstehend; offline", "Leállítás folyamatban; offline"),
+        ReplacementPcHubState.Retired => Pick("Old hub retired", "Alter PC stillgelegt", "Régi központ leállítva"),
+        ReplacementPcHubState.ImportIncomplete => Pick("Import incomplete; recovery required", "Import unvollständig; Wiederherstellung erforderlich", "Import hiányos; helyreállítás szükséges"),
+        ReplacementPcHubState.ImportedStandby => Pick("Imported; offline", "Importiert; offline", "Importálva; offline"),
+        ReplacementPcHubState.ActivatedReplacement => Pick("Replacement activated", "Ersatz-PC aktiviert", "Csere PC aktiválva"),
+        _ => throw new ArgumentOutOfRangeException(nameof(state)),
+    };
+}

@@ -1,0 +1,9 @@
+namespace LANBEVIA.App;
+
+/// <summary>
+/// Immutable bundle of every settings-page label, so the page can be relabeled by swapping one
+/// instance. Being a positional record, callers must pass all labels in declaration order, and
+/// adjacent strings can silently swap without a compile error. Only CopyPairingCode is optional,
+/// falling back to fixed English text when a caller omits it.
+/// </summary>
+public sealed record SettingsPageText(string DropboxStatus, string GoogleDriveStatus, string TabletStatus, string SettingsMode, string SettingsModeValue, string ReadyStatus, string PairingHint, string PairingEndpointLabel, string PairingCodeLabel, string StorageAndSyncTitle, string OutputFolder, string LanPairing, string ScanPairingQr, string ImportPairingPayload, string CloudSync, string Logo, string ExportSupportPackage, string OperationsTitle, string SyncDashboard, string HealthCheck, string WorkflowTest, string PdfCalibration, string DailyChecklist, string SyncRepair, string AdvancedTools, string SectorQueue, string SigningHistory, string SetupWizard, string TemplateManager, string DocumentStatus, string DemoWorkflow, string KioskMode, string LightMode, string DarkMode, string SigningOptionsTitle, string ReleaseApproval, string OperatorNames, string OverdueHour, string FieldGrid, string PageSignatureSetup, string Appearance, string Open, string On, string Off, string AdminTitle, string CloudPreset, string CloudCleanup, string CustomerMode, string CreateBackup, string RestoreBackup, string SignedAuditPage, string ExportConfig, string ImportConfig, string AdminPin, string CheckUpdates, string UpdateHistory, string CleanCustomerReset, string ApprovedTabletsTitle, string NoDevices, string Approved, string PendingApproval, string Allow, string Remove, string Close, string CopyPairingCode = "Copy pairing code");
