@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
+#if WINDOWS
 using Microsoft.UI.Xaml;
+#endif
 using LANBEVIA.Views;
 
 namespace LANBEVIA.App;
@@ -55,6 +57,7 @@ public partial class App : Microsoft.Maui.Controls.Application
         window.Resumed += async (_, _) => await ResumeAsync();
         window.Stopped += async (_, _) => await SuspendAsync(false);
         window.Destroying += async (_, _) => await SuspendAsync(true);
+#if WINDOWS
         window.Created += (_, _) =>
         {
             var icon = Path.Combine(AppContext.BaseDirectory, "garrilin.ico");
@@ -66,6 +69,7 @@ public partial class App : Microsoft.Maui.Controls.Application
                 page.AttachWindowsTrayReceiver(native);
             }
         };
+#endif
         return window;
     }
 }

@@ -26,14 +26,14 @@ public sealed record DocumentListItem(
     /// </summary>
     public string CalendarDetail => string.Join(" | ", new[]
     {
-        CalendarDocumentPresentation.Planned(Document, InterfaceLanguage, singleDate: true),
+        CalendarDocumentPresentation.Planned(Document, InterfaceLanguage, includeDate: true),
         CalendarDocumentPresentation.Signed(Document, InterfaceLanguage)
     }.Where(value => !string.IsNullOrEmpty(value)));
 
     public string PresentationDetail => CalendarDetail + "\n" + CompactDetailText + "\n" + ReadinessText;
     private string Text(string value) => CustomerUiText.Get(value, InterfaceLanguage);
     private string Format(string value, params object[] arguments) => CustomerUiText.Format(value, InterfaceLanguage, arguments);
-    private bool IsCompleted => Document.Status is DocumentStatus.FullySigned or DocumentStatus.Completed;
+    private bool IsCompleted => Document.Status is DocumentStatus.Signed or DocumentStatus.Synced;
     private string CompletedReadinessText => Text(Document.OutputDeliveryPending ? "Output pending" : "Signed");
     public string OriginalFileName => Document.OriginalFileName;
     public string Department
@@ -84,7 +84,7 @@ public sealed record DocumentListItem(
         {
             if (Document.TabletDisabled)
                 return "#F8FAFC";
-            if (Document.Status is DocumentStatus.FullySigned or DocumentStatus.Completed)
+            if (Document.Status is DocumentStatus.Signed or DocumentStatus.Synced)
                 return "#F2FFF7";
             // Only an explicit not-ready result tints the row; an unchecked document (null
             // readiness) keeps the neutral colour.
@@ -98,7 +98,7 @@ public sealed record DocumentListItem(
         {
             if (Document.TabletDisabled)
                 return "#D0D5DD";
-            if (Document.Status is DocumentStatus.FullySigned or DocumentStatus.Completed)
+            if (Document.Status is DocumentStatus.Signed or DocumentStatus.Synced)
                 return "#7CD4A3";
             return Readiness?.ReadyForTablet == false ? "#FDBA74" : "#DDE5EF";
         }
@@ -130,7 +130,7 @@ public sealed record DocumentListItem(
             if (Document.TabletDisabled)
                 badges.Add("Hidden on tablet");
 
-            if (Document.Status is DocumentStatus.FullySigned or DocumentStatus.Completed)
+            if (Document.Status is DocumentStatus.Signed or DocumentStatus.Synced)
             {
                 badges.Add("Signed");
                 if (Document.OutputDeliveryPending)
@@ -140,7 +140,7 @@ public sealed record DocumentListItem(
             if (!IsCompleted && Document.Areas.All(area => area.Kind != SignatureAreaKind.Signature))
                 badges.Add("Missing signature");
 
-            if (!IsCompleted && Document.Areas.All(area => area.Kind != SignatureAreaKind.Checkbox))
+            if (!IsCompleted && Document.Areas.All(area => area.Kind != SignatureAreaKind.Done))
                 badges.Add("Missing checkbox");
 
             if (Document.TabletDisabled)
@@ -238,7 +238,7 @@ public sealed record DocumentListItem(
             // Recurring documents show only the schedule and readiness, omitting the field count
             // and hidden-on-tablet note.
             if (Document.RecurrenceEnabled)
-                return (IsCompleted ? CalendarDocumentPresentation.Signed(Document, InterfaceLanguage) : CalendarDocumentPresentation.Planned(Document, InterfaceLanguage, singleDate: true))
+                return (IsCompleted ? CalendarDocumentPresentation.Signed(Document, InterfaceLanguage) : CalendarDocumentPresentation.Planned(Document, InterfaceLanguage, includeDate: true))
                     + " | " + readiness;
             return Document.SignedAt is { } signedAt
                 ? $"{CalendarDocumentPresentation.Signed(Document, InterfaceLanguage)} | {readiness} | {CustomerUiText.FormatLocalDateTime(signedAt, InterfaceLanguage)}"

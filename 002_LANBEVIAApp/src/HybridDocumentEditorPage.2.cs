@@ -22,8 +22,25 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
         // The after-save hook runs before the forced preview reload, so the preview reflects the
         // saved file.
         await _afterSave();
-        await LoadPreviewAsync(force: true);
+        await LoadPreviewAsync(clearCache: true);
         _statusLabel.Text = ExcelText(message);
+    }
+
+    async Task RunPdfMutationAsync(Func<Task> mutation, string message)
+    {
+        try
+        {
+            // The snapshot is taken before the change so undo returns to the pre-edit file; a new
+            // edit drops the redo history. A failure skips both and shows the error.
+            await CaptureUndoSnapshotAsync();
+            await mutation();
+            ClearSnapshots(_redoSnapshots);
+            await SavedAsync(message);
+        }
+        catch (Exception ex)
+        {
+            await ShowEditorErrorAsync("PDF editor", ex);
+        }
     }
 
     async Task CaptureUndoSnapshotAsync(LANBEVIA.Core.Storage.DocumentAssetTransaction.Ownership? participant = null)
@@ -189,13 +206,13 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
         MinimumWidthRequest = 80
     };
 
-    static Grid FormGrid(IReadOnlyList<View> children)
+    static Grid FormGrid(params View[] children)
     {
         var grid = new Grid { ColumnSpacing = 8, RowSpacing = 8 };
         for (var c = 0; c < 2; c++) grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
         // Each child i goes to row i / 2, column i % 2. A row is added on every even index, so
         // five children produce three rows with the last one half filled.
-        for (var i = 0; i < children.Count; i++)
+        for (var i = 0; i < children.Length; i++)
         {
             if (i % 2 == 0) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             grid.Children.Add(children[i]);

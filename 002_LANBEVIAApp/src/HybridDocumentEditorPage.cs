@@ -71,10 +71,10 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
 
     private View CreateLayout()
     {
-        var closeButton = Button(ExcelText("Close"));
+        var closeButton = Button("Close", false);
         closeButton.Clicked += async (_, _) => await CloseAsync();
 
-        var refreshButton = Button(ExcelText("Refresh preview"));
+        var refreshButton = Button("Refresh preview", false);
         refreshButton.Clicked += async (_, _) => await LoadPreviewAsync(true);
 
         var titleStack = new VerticalStackLayout
@@ -281,7 +281,7 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
         _editorStack.Children.Add(new Label
         {
             Text = model.Kind == HybridDocumentEditKind.Excel ? $"{ExcelText("Excel editor")} - {model.ExcelSheetName}" :
-                model.Kind == HybridDocumentEditKind.Unknown ? EditorFormat("Unsupported format {0}", Path.GetExtension(model.FileName)) : ExcelText(model.Subtitle),
+                model.Kind == HybridDocumentEditKind.Unsupported ? EditorFormat("Unsupported format {0}", Path.GetExtension(model.FileName)) : ExcelText(model.Subtitle),
             FontAttributes = FontAttributes.Bold,
             TextColor = TextColor
         });
@@ -350,14 +350,11 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
             {
                 _statusLabel.Text = ExcelText("Applying text...");
                 // Blank or unreadable numbers fall back to the same defaults the fields start
-                // with: X 12%, Y 20%, font size 11, W 24%, H 8%. The page text is passed through
-                // unparsed, unlike the page tools, which use PdfPageNumber.
-                _statusLabel.Text = await _editor.AddPdfTextAsync(_document.WorkingCopyPath, pageEntry.Text, Number(xEntry.Text, 12), Number(yEntry.Text, 20), Number(sizeEntry.Text, 11), textEditor.Text ?? "", null, Number(widthEntry.Text, 24), Number(heightEntry.Text, 8));
+                // with: page 1, X 12%, Y 20%, font size 11.
                 // After a change is applied, the callback runs first and then the preview is
                 // rebuilt with its cache cleared. Without clearing the cache, the preview could
                 // keep showing the file as it was before the change.
-                await _afterSave();
-                await LoadPreviewAsync(true);
+                await RunPdfMutationAsync(() => _editor.AddPdfTextAsync(_document.WorkingCopyPath, ParseInt(pageEntry.Text, 1), textEditor.Text ?? "", ParseDouble(xEntry.Text, 12), ParseDouble(yEntry.Text, 20), ParseDouble(sizeEntry.Text, 11)), "Text added.");
             }
             catch (Exception ex)
             {
@@ -376,35 +373,35 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
         var watermarkButton = Button("Watermark", false);
         // The watermark shares the font size field, but its fallback is 48 instead of 11. That
         // fallback only applies when the field is blank or unreadable.
-        watermarkButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.AddPdfWatermarkAsync(_document.WorkingCopyPath, specialTextEditor.Text ?? "", Number(sizeEntry.Text, 48), true));
+        watermarkButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.AddPdfWatermarkAsync(_document.WorkingCopyPath, specialTextEditor.Text ?? ""), "Watermark added.");
         var footerButton = Button("Footer", false);
-        footerButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.AddPdfFooterAsync(_document.WorkingCopyPath, specialTextEditor.Text ?? ""));
+        footerButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.AddPdfFooterAsync(_document.WorkingCopyPath, specialTextEditor.Text ?? ""), "Footer added.");
         var headerButton = Button("Page numbers", false);
-        headerButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.AddPdfHeaderFooterAsync(_document.WorkingCopyPath, header: false, pageNumbers: true, date: false));
+        headerButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.AddPdfPageNumbersAsync(_document.WorkingCopyPath), "Page numbers added.");
         var datestampButton = Button("Date stamp", false);
-        datestampButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.AddPdfHeaderFooterAsync(_document.WorkingCopyPath, header: false, pageNumbers: false, date: true));
+        datestampButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.AddPdfDateStampAsync(_document.WorkingCopyPath, ParseInt(pageEntry.Text, 1), specialTextEditor.Text ?? "", ParseDouble(xEntry.Text, 12), ParseDouble(yEntry.Text, 20)), "Date stamp added.");
 
         var rotateButton = Button("Rotate page", false);
-        rotateButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.RotatePdfPageAsync(_document.WorkingCopyPath, PdfPageNumber(pageEntry.Text)));
+        rotateButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.RotatePdfPageAsync(_document.WorkingCopyPath, ParseInt(pageEntry.Text, 1), 90), "Page rotated.");
         var rotateRightButton = Button("Rotate all right", false);
-        rotateRightButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.RotatePdfAllAsync(_document.WorkingCopyPath, 90));
+        rotateRightButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.RotateAllPdfPagesAsync(_document.WorkingCopyPath, 90), "All pages rotated.");
         var rotateLeftButton = Button("Rotate all left", false);
-        rotateLeftButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.RotatePdfAllAsync(_document.WorkingCopyPath, -90));
+        rotateLeftButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.RotateAllPdfPagesAsync(_document.WorkingCopyPath, -90), "All pages rotated.");
         var matchSizeButton = Button("Match first page", false);
-        matchSizeButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.NormalizePdfPageSizeAsync(_document.WorkingCopyPath, "A-first"));
+        matchSizeButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.MatchPdfPagesToFirstPageAsync(_document.WorkingCopyPath), "Page sizes matched.");
         var addPageButton = Button("Add blank page", false);
-        addPageButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.AddPdfPageAsync(_document.WorkingCopyPath, PdfPageNumber(pageEntry.Text), EditorText("Blank page")));
+        addPageButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.AddBlankPdfPageAsync(_document.WorkingCopyPath), "Blank page added.");
         var removePageButton = Button("Delete page", false);
-        removePageButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.DeletePdfPageAsync(_document.WorkingCopyPath, PdfPageNumber(pageEntry.Text)));
+        removePageButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.DeletePdfPageAsync(_document.WorkingCopyPath, ParseInt(pageEntry.Text, 1)), "Page deleted.");
 
         var highlightButton = Button("Highlight", false);
         // Each markup tool uses its own fallback height when the H field can't be read: 4 for
         // highlight, 8 for rectangle, 1 for line, 12 for image.
-        highlightButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.OverlayPdfObjectAsync(_document.WorkingCopyPath, PdfPageNumber(pageEntry.Text), "highlight", Number(xEntry.Text, 12), Number(yEntry.Text, 20), Number(widthEntry.Text, 24), Number(heightEntry.Text, 4), "#FFF59D", string.Empty));
+        highlightButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.AddPdfHighlightAsync(_document.WorkingCopyPath, ParseInt(pageEntry.Text, 1), ParseDouble(xEntry.Text, 12), ParseDouble(yEntry.Text, 20), ParseDouble(widthEntry.Text, 24), ParseDouble(heightEntry.Text, 4), specialTextEditor.Text ?? ""), "Highlight added.");
         var shapeButton = Button("Rectangle", false);
-        shapeButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.OverlayPdfObjectAsync(_document.WorkingCopyPath, PdfPageNumber(pageEntry.Text), "rectangle", Number(xEntry.Text, 12), Number(yEntry.Text, 20), Number(widthEntry.Text, 24), Number(heightEntry.Text, 8), "#1D4ED8", string.Empty));
+        shapeButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.AddPdfRectangleAsync(_document.WorkingCopyPath, ParseInt(pageEntry.Text, 1), ParseDouble(xEntry.Text, 12), ParseDouble(yEntry.Text, 20), ParseDouble(widthEntry.Text, 24), ParseDouble(heightEntry.Text, 8), specialTextEditor.Text ?? ""), "Rectangle added.");
         var lineButton = Button("Line", false);
-        lineButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.OverlayPdfObjectAsync(_document.WorkingCopyPath, PdfPageNumber(pageEntry.Text), "line", Number(xEntry.Text, 12), Number(yEntry.Text, 20), Number(widthEntry.Text, 24), Number(heightEntry.Text, 1), "#101828", string.Empty));
+        lineButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.AddPdfLineAsync(_document.WorkingCopyPath, ParseInt(pageEntry.Text, 1), ParseDouble(xEntry.Text, 12), ParseDouble(yEntry.Text, 20), ParseDouble(xEntry.Text, 12) + ParseDouble(widthEntry.Text, 24), ParseDouble(yEntry.Text, 20) + ParseDouble(heightEntry.Text, 1)), "Line added.");
         var imageButton = Button("Image stamp", false);
         imageButton.Clicked += async (_, _) =>
         {
@@ -416,9 +413,7 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
                 if (result is not null)
                 {
                     _statusLabel.Text = ExcelText("Applying PDF change...");
-                    _statusLabel.Text = await _editor.OverlayPdfObjectAsync(_document.WorkingCopyPath, PdfPageNumber(pageEntry.Text), "image", Number(xEntry.Text, 12), Number(yEntry.Text, 20), Number(widthEntry.Text, 24), Number(heightEntry.Text, 12), "#000000", result.FullPath);
-                    await _afterSave();
-                    await LoadPreviewAsync(true);
+                    await RunPdfMutationAsync(() => _editor.AddPdfImageStampAsync(_document.WorkingCopyPath, ParseInt(pageEntry.Text, 1), result.FullPath, ParseDouble(xEntry.Text, 12), ParseDouble(yEntry.Text, 20), ParseDouble(widthEntry.Text, 24), ParseDouble(heightEntry.Text, 12)), "Image stamp added.");
                 }
             }
             catch (Exception ex)
@@ -427,39 +422,18 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
             }
         };
         var duplicateButton = Button("Duplicate page", false);
-        duplicateButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.DuplicatePdfPageAsync(_document.WorkingCopyPath, PdfPageNumber(pageEntry.Text)));
+        duplicateButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.DuplicatePdfPageAsync(_document.WorkingCopyPath, ParseInt(pageEntry.Text, 1)), "Page duplicated.");
         var moveUpButton = Button("Move page up", false);
-        // The target page is held at 1 or more, so moving page 1 up asks to move it to page 1.
-        moveUpButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () => await _editor.MovePdfPageAsync(_document.WorkingCopyPath, PdfPageNumber(pageEntry.Text), Math.Max(1, PdfPageNumber(pageEntry.Text) - 1)));
+        // A direction of -1 moves the page one place toward the front; page 1 stays where it is.
+        moveUpButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.MovePdfPageAsync(_document.WorkingCopyPath, ParseInt(pageEntry.Text, 1), -1), "Page moved.");
         var moveDownButton = Button("Move page down", false);
-        moveDownButton.Clicked += async (_, _) =>
-        {
-            var page = PdfPageNumber(pageEntry.Text);
-            await RunPdfTextMutationAsync(async () =>
-            {
-                var info = await _editor.GetPdfEditInfoAsync(_document.WorkingCopyPath);
-                // If the page count comes back as zero, the requested page is treated as the last
-                // page. Moving down then targets the same page instead of a page past the end. For
-                // example, with a count of 5 and page 5, the target is Math.Min(5, 6) = 5.
-                var pageCount = info.PageCount > 0 ? info.PageCount : page;
-                return await _editor.MovePdfPageAsync(_document.WorkingCopyPath, page, Math.Min(Math.Max(1, pageCount), page + 1));
-            });
-        };
+        // A direction of +1 moves the page one place later; the last page stays where it is.
+        moveDownButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.MovePdfPageAsync(_document.WorkingCopyPath, ParseInt(pageEntry.Text, 1), 1), "Page moved.");
         var undoButton = Button("Undo", false);
-        undoButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () =>
-        {
-            // A backup of the current file is made before a snapshot is restored, so the state
-            // being replaced is kept in its own file. The undo and redo stacks themselves are
-            // moved by RestoreSnapshotAsync.
-            await _editor.CreatePdfBackupAsync(_document.WorkingCopyPath);
-            return await RestoreSnapshotAsync(_undoSnapshots, _redoSnapshots, ExcelText("Nothing to undo."));
-        });
+        // Undo and redo swap the working copy with the snapshots taken before each change.
+        undoButton.Clicked += async (_, _) => { try { await UndoEditorSnapshotAsync(); } catch (Exception ex) { await ShowEditorErrorAsync("Document editor", ex); } };
         var redoButton = Button("Redo", false);
-        redoButton.Clicked += async (_, _) => await RunPdfTextMutationAsync(async () =>
-        {
-            await _editor.CreatePdfBackupAsync(_document.WorkingCopyPath);
-            return await RestoreSnapshotAsync(_redoSnapshots, _undoSnapshots, ExcelText("Nothing to redo."));
-        });
+        redoButton.Clicked += async (_, _) => { try { await RedoEditorSnapshotAsync(); } catch (Exception ex) { await ShowEditorErrorAsync("Document editor", ex); } };
 
         _editorStack.Children.Add(FormGrid(pageEntry, xEntry, yEntry, sizeEntry, widthEntry, heightEntry));
         _editorStack.Children.Add(textEditor);

@@ -29,7 +29,12 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
             reloadButton.AutomationId = "WordReload";
             // Discarding the session and rebuilding the controls is the only way out of this
             // state, because the window data can no longer be trusted after the failed refresh.
-            reloadButton.Clicked += async (_, _) => { session.Discard(); BuildControls(); };
+            reloadButton.Clicked += async (_, _) => await RunWordActionAsync(async () =>
+            {
+                await session.ReloadAsync(_wordEditor);
+                RebuildWordEditor();
+                _statusLabel.Text = WordText("Ready.");
+            });
             _editorStack.Children.Add(reloadButton);
             return;
         }
@@ -94,7 +99,7 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
                 control.SetValue(ToolTipProperties.TextProperty, block.Id + ":" + run.Index.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 // Every keystroke updates the session directly; nothing is written to the file
                 // until Save.
-                control.TextChanged += (_, e) => { session.UpdateText(block.Id, run.Index, e.NewTextValue); _statusLabel.Text = WordText("Unsaved Word changes."); };
+                control.TextChanged += (_, e) => { session.Stage(new WordRunEdit(block.Id, run.Index, e.NewTextValue ?? "")); _statusLabel.Text = WordText("Unsaved Word changes."); };
                 _editorStack.Children.Add(control);
             }
         }
@@ -107,7 +112,7 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
         _add.IsEnabled = session.AppendedParagraph == null;
         // Runs through the synchronous wrapper, with the rebuild inside it, so the new paragraph's
         // editor appears together with the disabled button.
-        _add.Clicked += (_, _) => RunWordAction(() => { _wordSession!.AppendParagraph(); RebuildWordEditor(); return Task.CompletedTask; });
+        _add.Clicked += async (_, _) => await RunWordActionAsync(() => { _wordSession!.StageAppend(""); RebuildWordEditor(); return Task.CompletedTask; });
         var save = Button(WordText("Save Word document"), true);
         save.Clicked += async (_, _) => await RunWordActionAsync(SaveWordSessionAsync);
         _editorStack.Children.Add(_appendArea);
@@ -226,7 +231,7 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
                     ExcelText("Current start cell"));
                 if (response == ExcelText("Start at A1"))
                     await NavigateExcelAsync(_sheetPicker.SelectedIndex, "A1",
-                        ExcelUnsavedChoice.Cancel, keepStartCell: false);
+                        ExcelUnsavedChoice.Cancel);
                 else if (response == ExcelText("Current start cell"))
                     await NavigateExcelAsync(_sheetPicker.SelectedIndex, _startEntry.Text,
                         ExcelUnsavedChoice.Cancel);
@@ -277,7 +282,7 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
         _modePicker.SelectedIndexChanged += (_, _) => UpdateExcelCellEditor();
         _valueEntry.TextChanged += (_, _) =>
         {
-            if (!_rendering) session.SetSelectedInput(_valueEntry.Text);
+            if (!_rendering) StageExcelInput(_valueEntry.Text);
         };
         _editorStack.Children.Add(FormGrid(_cellPicker, _modePicker));
         _editorStack.Children.Add(_cellStatus);
@@ -323,11 +328,18 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
                 // The key comparison ignores case, so "a1" and "A1" find the same entry.
                 _entries[cell.Reference] = entry;
                 entry.Focused += (_, _) => SelectExcelReference(cell.Reference);
-                entry.TextChanged += (_, _) => session.UpdateCell(cell.Reference, entry.Text);
+                entry.TextChanged += (_, _) =>
+                {
+                    // Text written while rendering, or into a read-only entry, is not a user edit.
+                    if (_rendering || entry.IsReadOnly) return;
+                    session.Stage(new ExcelCellEdit(cell.Reference, entry.Text ?? "", ExcelCellEditKind.Literal));
+                    _statusLabel.Text = ExcelText(session.IsDirty ? "Unsaved changes" : "Ready.");
+                    if (SelectedExcelReference() == cell.Reference) RenderExcelCell(false);
+                };
                 grid.Add(entry, column + 1, row + 1);
             }
         }
-        RefreshExcelCursor(true);
+        RenderExcelCell(true);
         var save = Button(ExcelText("Save Excel window"), true);
         save.Clicked += async (_, _) => await RunExcelActionAsync(SaveExcelSessionAsync);
         _editorStack.Children.Add(new ScrollView
@@ -537,5 +549,149 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
             _excelEntries.Add(rowEntries);
         }
         _editorStack.Children.Add(new ScrollView { Orientation = ScrollOrientation.Horizontal, Content = grid });
+    }
+
+    private Button WordNavigationButton(string symbol, string text, int offset, string id)
+    {
+        var window = _wordSession!.Window;
+        var target = (int)Math.Clamp((long)window.Start + offset, 1L, Math.Max(1, window.TotalBlocks));
+        var button = Button(symbol, false);
+        button.AutomationId = id;
+        button.WidthRequest = 44;
+        // Next stays off when the window is empty or already reaches the last block.
+        button.IsEnabled = offset < 0 ? window.Start > 1 : window.Start + window.Blocks.Count <= window.TotalBlocks && window.Blocks.Count > 0;
+        ToolTipProperties.SetText(button, WordText(text));
+        button.Clicked += async (_, _) => await RunWordActionAsync(async () => await NavigateWordAsync(target, await WordUnsavedChoiceAsync()));
+        return button;
+    }
+
+    private void RebuildWordAppendArea()
+    {
+        var session = _wordSession!;
+        var control = WordRunEditor(session.AppendedParagraph ?? "", false);
+        control.TextChanged += (_, _) =>
+        {
+            // Text changes made while a Word action rebuilds the editor are not user edits.
+            if (_wordBusy) return;
+            session.StageAppend(control.Text ?? "");
+            _statusLabel.Text = WordText("Unsaved changes");
+        };
+        _appendArea.Children.Clear();
+        _appendArea.Children.Add(control);
+    }
+
+    private Task NavigateExcelAsync(int sheetIndex, string? start, ExcelUnsavedChoice choice) =>
+        NavigateExcelAsync(_excelSession!.Window.Sheets[sheetIndex].RelationshipId, ExcelWindowRange.At(start ?? ""), choice);
+
+    private async Task NavigateExcelAsync(string relationshipId, ExcelWindowRange range, ExcelUnsavedChoice choice)
+    {
+        var session = _excelSession!;
+        var window = session.Window;
+        // Captured before navigating, because a successful save clears the dirty state.
+        var saveFirst = session.IsDirty && choice == ExcelUnsavedChoice.Save;
+        if (await session.NavigateAsync(_editor, relationshipId, range, choice))
+        {
+            RebuildExcelEditor();
+            if (saveFirst) await SavedAsync(ExcelText("Excel window saved. Recalculation pending in Excel.")); else _statusLabel.Text = ExcelText("Ready.");
+            return;
+        }
+        // A refused move snaps the sheet picker back to the sheet the session still holds.
+        _rendering = true;
+        _sheetPicker.SelectedIndex = window.Sheets.ToList().IndexOf(window.Sheet);
+        _rendering = false;
+        _statusLabel.Text = ExcelText("Unsaved changes");
+    }
+
+    private Button ExcelNavigationButton(string symbol, string tooltip, int rows, int columns)
+    {
+        var window = _excelSession!.Window;
+        var button = Button(symbol, false);
+        button.WidthRequest = 44;
+        ToolTipProperties.SetText(button, ExcelText(tooltip));
+        button.Clicked += async (_, _) => await RunExcelActionAsync(async () =>
+            await NavigateExcelAsync(window.Sheet.RelationshipId, window.Range.Move(rows, columns), await ExcelUnsavedChoiceAsync()));
+        // A move that would not shift the range, such as past a sheet edge, is disabled.
+        button.IsEnabled = window.Range.Move(rows, columns) != window.Range;
+        return button;
+    }
+
+    private string SelectedExcelReference() => _excelSession!.Window.Cells[_cellPicker.SelectedIndex].Reference;
+
+    private void SelectExcelReference(string? reference)
+    {
+        var index = _excelSession!.Window.Cells.Select(c => c.Reference).ToList()
+            .FindIndex(r => string.Equals(r, reference, StringComparison.OrdinalIgnoreCase));
+        // The picker reports -1 while its items are replaced; a changed index comes back here
+        // through SelectedIndexChanged and renders then.
+        if (index < 0) return;
+        if (_cellPicker.SelectedIndex != index) { _cellPicker.SelectedIndex = index; return; }
+        RenderExcelCell(true);
+    }
+
+    private void RenderExcelCell(bool resetMode)
+    {
+        var session = _excelSession!;
+        // Setting the entry text below raises TextChanged; the flag keeps those programmatic
+        // changes from staging an edit.
+        _rendering = true;
+        var reference = SelectedExcelReference();
+        var cell = session.Window.Cell(reference);
+        if (resetMode) _modePicker.SelectedIndex = Array.IndexOf(_modes, session.Kind(reference));
+        var mode = _modes[_modePicker.SelectedIndex];
+        _valueEntry.Text = session.Text(reference, mode);
+        // A formula cell cannot be overwritten in Literal mode; only a formula edit or an explicit
+        // replace may change it.
+        _valueEntry.IsReadOnly = !cell.CanEdit || cell.Formula != null && mode == ExcelCellEditKind.Literal;
+        _modePicker.IsEnabled = cell.CanEdit;
+        _cellStatus.Text = !cell.CanEdit ? ExcelText("Formula group is read-only.") : reference;
+        _rendering = false;
+    }
+
+    private void RefreshExcelCell(string reference)
+    {
+        var session = _excelSession!;
+        _rendering = true;
+        var cell = session.Window.Cell(reference);
+        var edit = session.Edits.FirstOrDefault(e => e.Reference.Equals(reference, StringComparison.OrdinalIgnoreCase));
+        // A staged formula is shown with a leading "=".
+        _entries[reference].Text = edit is null ? cell.Text : edit.Kind == ExcelCellEditKind.Formula && !edit.Value.StartsWith('=') ? "=" + edit.Value : edit.Value;
+        _entries[reference].IsReadOnly = !cell.CanEdit || cell.Formula != null || edit?.Kind == ExcelCellEditKind.Formula;
+        _statusLabel.Text = ExcelText(session.IsDirty ? "Unsaved changes" : "Ready.");
+        _rendering = false;
+    }
+
+    private async void UpdateExcelCellEditor()
+    {
+        if (_rendering || _modePicker.SelectedIndex < 0 || _cellPicker.SelectedIndex < 0) return;
+        try
+        {
+            var session = _excelSession!;
+            var edited = SelectedExcelReference();
+            var mode = _modes[_modePicker.SelectedIndex];
+            // Replacing an existing formula needs confirmation and is staged at once.
+            if (mode == ExcelCellEditKind.ReplaceFormulaWithLiteral && session.Window.Cell(edited).Formula != null)
+            {
+                if (!await DisplayAlert(ExcelText("Replace formula?"), ExcelText("Replace the selected formula with a literal value?"), ExcelText("Replace"), ExcelText("Cancel")))
+                {
+                    RenderExcelCell(true);
+                    return;
+                }
+                session.Stage(new ExcelCellEdit(edited, session.Text(edited, mode), mode));
+                RefreshExcelCell(edited);
+            }
+            RenderExcelCell(false);
+        }
+        catch (Exception ex)
+        {
+            await ShowEditorErrorAsync("Excel editor", ex);
+        }
+    }
+
+    private void StageExcelInput(string? text)
+    {
+        if (_valueEntry.IsReadOnly || _cellPicker.SelectedIndex < 0) return;
+        var reference = SelectedExcelReference();
+        _excelSession!.Stage(new ExcelCellEdit(reference, text ?? "", _modes[_modePicker.SelectedIndex]));
+        RefreshExcelCell(reference);
     }
 }

@@ -71,6 +71,18 @@ public sealed partial class InfoListPage : ContentPage
         footer.Add(footerActions, 0, 1);
         Content = footer;
     }
+    /// <summary>
+    /// Hosts a ready-made view, such as the advanced settings, under the given title in the given
+    /// theme. A view has one parent, so it is first taken from the page that showed it before.
+    /// </summary>
+    public InfoListPage(string title, Microsoft.Maui.Controls.View content, bool lightTheme)
+    {
+        Title = title;
+        BackgroundColor = Color.FromArgb(lightTheme ? "#FFFFFF" : "#243141");
+        if (content.Parent is ScrollView previous) previous.Content = null;
+        Content = new ScrollView { Content = content };
+        SettingsPage.ApplyInterfaceTheme(content, lightTheme);
+    }
     private static Microsoft.Maui.Controls.View CreateHeader(string title, string subtitle)
     {
         var logo = new Microsoft.Maui.Controls.Image { Source = "garrilin_logo.png", Aspect = Aspect.AspectFit, Margin = 7};

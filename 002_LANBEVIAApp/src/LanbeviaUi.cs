@@ -18,7 +18,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Rendering.Skia;
-using ZXing.Net.Maui;
 using ZXing;
 using GraphicsSize = Microsoft.Maui.Graphics.Size;
 using GridLength = Microsoft.Maui.GridLength;
@@ -47,7 +46,7 @@ public static class DocumentReadinessAnalyzer
     /// Dirty and Sent documents never need setup, whatever their readiness.
     /// </summary>
     public static bool NeedsSetup(LANBEVIADocument document, DocumentReadinessResult readiness)
-        => document.Status is not (DocumentStatus.Dirty or DocumentStatus.Sent) && !readiness.ReadyForTablet;
+        => document.Status is not (DocumentStatus.Signed or DocumentStatus.Synced) && !readiness.ReadyForTablet;
 
     public static DocumentReadinessResult Analyze(
         LANBEVIADocument document,
@@ -56,7 +55,7 @@ public static class DocumentReadinessAnalyzer
         => Analyze(
             document,
             options,
-            data.SyncQueue.Count(item => item.DocumentId == document.Id && item.State != SyncState.Uploaded),
+            data.SyncQueue.Count(item => item.DocumentId == document.Id && item.State != SyncState.Synced),
             data.SyncQueue.Count(item => item.DocumentId == document.Id && item.State == SyncState.Failed));
 
     internal static DocumentReadinessResult Analyze(
@@ -76,7 +75,7 @@ public static class DocumentReadinessAnalyzer
         AddCheck(checklist, blockers, !document.IsPrivateDraft, "Published version", "Publish the private draft before tablet use.");
         AddCheck(checklist, blockers, document.SupersededByDocumentId is null, "Current version", "Use the replacement version.");
         AddCheck(checklist, blockers, !DocumentWorkflowService.HasOpenException(document, options.Today), "Exceptions resolved", "A supervisor must resolve the reported exception.");
-        var readyForWork = document.Status == DocumentStatus.Ready;
+        var readyForWork = document.Status == DocumentStatus.ReadyToSign;
         // The title reflects the status, so the checklist reads correctly whether the check passes
         // or fails.
         AddCheck(checklist, blockers, readyForWork, readyForWork ? "Document is ready to sign" : "Document is not ready to sign", $"Status is {document.Status}.");
@@ -167,7 +166,7 @@ public static class DocumentReadinessAnalyzer
         if (!document.RecurrenceEnabled)
         {
             // Text fields are never required. Only signature, name, date and check fields count.
-            return document.Areas.Where(area => area.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Name or SignatureAreaKind.Date or SignatureAreaKind.Check);
+            return document.Areas.Where(area => area.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Name or SignatureAreaKind.Date or SignatureAreaKind.Done);
         }
 
         // An unparseable work date falls back to today so fields can still be chosen. The

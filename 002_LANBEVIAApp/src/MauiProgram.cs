@@ -1,6 +1,5 @@
 using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
-using LANBEVIA.App.Controls;
 using LANBEVIA.App.Services;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
@@ -48,7 +47,9 @@ public static class MauiProgram
         builder.ConfigureMauiHandlers(handlers =>
         {
             handlers.AddHandler<Microsoft.Maui.Controls.Button, Platforms.Windows.WindowsButtonHandler>();
+#if WINDOWS
             handlers.AddHandler<DepartmentColorSpectrum, Platforms.Windows.DepartmentColorSpectrumHandler>();
+#endif
         });
         var oldLocalAppData = Path.Combine(FileSystem.AppDataDirectory, "LANBEVIA");
         // The older folder is renamed only when no replacement PC was selected, no override is
@@ -105,7 +106,11 @@ public static class MauiProgram
         builder.Services.AddSingleton<CleanupPlanService>();
         builder.Services.AddSingleton<SmartSyncPlannerService>();
         builder.Services.AddSingleton<DiagnosticsPackagePlanService>();
+#if WINDOWS
         builder.Services.AddSingleton<IFolderPickerService, Platforms.Windows.WindowsFolderPickerService>();
+#else
+        builder.Services.AddSingleton<IFolderPickerService, ManualFolderPickerService>();
+#endif
         // Transient, so each resolution builds a new page on top of the shared singletons.
         builder.Services.AddTransient<MainPage>();
 

@@ -133,17 +133,17 @@ public sealed class RecurringCalendarPage : ContentPage
         _setStart = ActionButton("CalendarSetStart", "Set start date", false);
         _setStart.Clicked += (_, _) =>
         {
-            selection.StartDate = DateOnly.FromDateTime(start.Date);
+            selection.StartDate = DateOnly.FromDateTime(start.Date ?? DateTime.Today);
             RenderMonth();
         };
         start.DateSelected += (_, args) =>
         {
-            selection.StartDate = DateOnly.FromDateTime(args.NewDate);
+            selection.StartDate = DateOnly.FromDateTime(args.NewDate ?? DateTime.Today);
             RenderMonth();
         };
         end.DateSelected += (_, args) =>
         {
-            selection.EndDate = DateOnly.FromDateTime(args.NewDate);
+            selection.EndDate = DateOnly.FromDateTime(args.NewDate ?? DateTime.Today);
             RenderMonth();
         };
         var hasEnd = new CheckBox { AutomationId = "CalendarHasEnd", IsChecked = selection.HasEndDate, Color = Color.FromArgb("#0F5E8C") };
@@ -268,8 +268,8 @@ public sealed class RecurringCalendarPage : ContentPage
             // The mode index doubles as the CalendarScheduleKind value. The picker items must stay
             // in enum order.
             selection.Kind = (CalendarScheduleKind)mode.SelectedIndex;
-            range.IsVisible = selection.Kind == CalendarScheduleKind.Weekday;
-            weekInputs.IsVisible = selection.Kind == CalendarScheduleKind.Date;
+            range.IsVisible = selection.Kind == CalendarScheduleKind.Weekdays;
+            weekInputs.IsVisible = selection.Kind == CalendarScheduleKind.ExactDates;
             RenderMonth();
         }
         mode.SelectedIndexChanged += (_, _) => ApplyMode();
@@ -321,14 +321,14 @@ public sealed class RecurringCalendarPage : ContentPage
             {
                 // Pick the most specific message. Selected holidays while holidays are excluded
                 // come first, then a missing start date in weekday mode, then the generic message.
-                _error.Text = selection.Kind == CalendarScheduleKind.Date &&
+                _error.Text = selection.Kind == CalendarScheduleKind.ExactDates &&
                               selection.ExcludeAustrianPublicHolidays &&
                               selection.SelectedDates.Any(AustrianHolidayCalendar.IsPublicHoliday)
                     ? Caption(
                         "Remove selected holidays or include public holidays.",
                         "Ausgewählte Feiertage entfernen oder Feiertage zulassen.",
                         "Töröld a kijelölt ünnepnapokat, vagy engedélyezd az ünnepnapokat.")
-                    : Text(selection.Kind == CalendarScheduleKind.Weekday && selection.StartDate is null
+                    : Text(selection.Kind == CalendarScheduleKind.Weekdays && selection.StartDate is null
                         ? "Choose a start date."
                         : "Choose valid days and dates.");
             }
@@ -566,7 +566,7 @@ public sealed class RecurringCalendarPage : ContentPage
 
     private void RenderMonth()
     {
-        var needsStart = _selection.Kind == CalendarScheduleKind.Weekday && _selection.StartDate is null;
+        var needsStart = _selection.Kind == CalendarScheduleKind.Weekdays && _selection.StartDate is null;
         _setStart.IsVisible = needsStart;
         _error.Text = needsStart ? Text("Choose a start date.") : "";
         _month.Text = _selection.Month.ToString("Y", CustomerUiText.Culture(_selection.Language));
@@ -632,7 +632,7 @@ public sealed class RecurringCalendarPage : ContentPage
                 : Array.Empty<DateOnly>();
             // A week shows as selected only in exact-date mode, and only when every date WeekDates
             // returns for it is selected.
-            var weekSelected = _selection.Kind == CalendarScheduleKind.Date && fullWeek.Count > 0 &&
+            var weekSelected = _selection.Kind == CalendarScheduleKind.ExactDates && fullWeek.Count > 0 &&
                                fullWeek.All(_selection.IsSelected);
             var weekButton = new Button
             {
@@ -646,7 +646,7 @@ public sealed class RecurringCalendarPage : ContentPage
                 MinimumHeightRequest = _cellSize,
                 Padding = 0,
                 CornerRadius = 4,
-                IsEnabled = _selection.Kind == CalendarScheduleKind.Date
+                IsEnabled = _selection.Kind == CalendarScheduleKind.ExactDates
             };
             SemanticProperties.SetDescription(weekButton, CalendarDocumentPresentation.Week(week, _selection.Language));
             ToolTipProperties.SetText(weekButton, SemanticProperties.GetDescription(weekButton));
@@ -677,7 +677,7 @@ public sealed class RecurringCalendarPage : ContentPage
                     CornerRadius = 6,
                     IsEnabled = (holiday ||
                                 _selection.IsAllowed(date) ||
-                                (_selection.Kind == CalendarScheduleKind.Date && selected)),
+                                (_selection.Kind == CalendarScheduleKind.ExactDates && selected)),
                     BackgroundColor = holiday ? Color.FromArgb("#FEE4E2")
                         : selected ? Color.FromArgb("#0F5E8C")
                         : weekend ? Color.FromArgb("#F2F4F7")
@@ -697,7 +697,7 @@ public sealed class RecurringCalendarPage : ContentPage
                     // This rechecks the current state at click time instead of trusting the
                     // enabled flag from the last render. A click on a holiday that is not allowed
                     // and not selected does nothing.
-                    if (_selection.Kind == CalendarScheduleKind.Date &&
+                    if (_selection.Kind == CalendarScheduleKind.ExactDates &&
                         (_selection.IsAllowed(date) || _selection.IsSelected(date)))
                     {
                         _selection.ToggleDate(date);
@@ -709,7 +709,7 @@ public sealed class RecurringCalendarPage : ContentPage
         }
 
         var selectedDates = _selection.SelectedDates;
-        _summary.IsVisible = _selection.Kind == CalendarScheduleKind.Date;
+        _summary.IsVisible = _selection.Kind == CalendarScheduleKind.ExactDates;
         var full = string.Join(", ", selectedDates.Select(date => CustomerUiText.Format("{0:d}", _selection.Language, date)));
         // The summary shows at most six dates and then a "+n" count. The full list goes into the
         // tooltip and the screen reader description. For example, 9 dates show six and "+3".
@@ -719,7 +719,7 @@ public sealed class RecurringCalendarPage : ContentPage
         SemanticProperties.SetDescription(_summary, full);
         // In weekday mode the count covers only allowed days of the shown month, not the whole
         // range.
-        var signingDays = _selection.Kind == CalendarScheduleKind.Date
+        var signingDays = _selection.Kind == CalendarScheduleKind.ExactDates
             ? selectedDates.Count
             : Enumerable.Range(0, days).Count(day => _selection.IsAllowed(_selection.Month.AddDays(day)));
         _signingDays.Text = string.Format(CustomerUiText.Culture(_selection.Language),

@@ -46,6 +46,71 @@ public sealed class RecurringTabletRehearsalPage : ContentPage
         new ReadOnlyDictionary<int, AbsoluteLayout>(_pages);
 
     /// <summary>
+    /// Shows the rehearsal data as a tablet would: the date and task pickers on top, the status
+    /// and the signer statements below them, and the scrolling document pages with the task's
+    /// fields. The preferred task definition is preselected for the given date.
+    /// </summary>
+    public RecurringTabletRehearsalPage(
+        LANBEVIADataSet data,
+        DateOnly date,
+        int departmentId,
+        string language,
+        DocumentPreviewService previews,
+        Guid? preferredDefinitionId = null)
+    {
+        _data = data;
+        _departmentId = departmentId;
+        _language = language;
+        _previews = previews;
+        _preferredDefinitionId = preferredDefinitionId;
+        _pages = new Dictionary<int, AbsoluteLayout>();
+        Tasks = Array.Empty<RecurringTaskPresentationItem>();
+        Statements = Array.AsReadOnly(new[]
+        {
+            DocumentStatementPolicy.SigningText(data, language),
+            DocumentStatementPolicy.CheckboxText(data, language)
+        });
+        // Pages can be built before the scroll view reports its width; they start at this width
+        // and follow the real one from the first size change.
+        _previewWidth = 600;
+        Title = Text("Tablet rehearsal", "Tablet-Probe", "Táblagépes próba");
+        BackgroundColor = Color.FromArgb("#F5F7FA");
+        _date = new DatePicker { AutomationId = "RehearsalDate", Format = "dd.MM.yyyy", MinimumHeightRequest = 44, TextColor = Color.FromArgb("#101828") };
+        _tasks = new Picker { AutomationId = "RehearsalTask", Title = Text("Task", "Aufgabe", "Feladat"), MinimumHeightRequest = 44, TextColor = Color.FromArgb("#101828") };
+        _status = new Label { AutomationId = "RehearsalStatus", FontSize = 13, TextColor = Color.FromArgb("#101828"), LineBreakMode = LineBreakMode.WordWrap };
+        _statement = new Label { AutomationId = "RehearsalStatement", Text = string.Join("\n\n", Statements), FontSize = 13, TextColor = Color.FromArgb("#475467"), LineBreakMode = LineBreakMode.WordWrap };
+        // The 12-unit padding on each side is the 24 units OnScrollSizeChanged leaves as margin.
+        _papers = new VerticalStackLayout { Spacing = 12, Padding = new Thickness(12) };
+        _scroll = new ScrollView { AutomationId = "RehearsalPreview", Content = _papers };
+        var close = new Button { AutomationId = "RehearsalClose", Text = Text("Close", "Schließen", "Bezárás"), MinimumHeightRequest = 44 };
+        close.Clicked += OnCloseClicked;
+        _date.DateSelected += OnDateSelected;
+        _tasks.SelectedIndexChanged += OnTaskSelected;
+        _scroll.SizeChanged += OnScrollSizeChanged;
+        _scroll.Scrolled += OnPreviewScrolled;
+        var controls = new Grid
+        {
+            ColumnSpacing = 8,
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }
+        };
+        controls.Add(_date);
+        controls.Add(_tasks, 1, 0);
+        controls.Add(close, 2, 0);
+        var root = new Grid
+        {
+            Padding = new Thickness(12),
+            RowSpacing = 8,
+            RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star) }
+        };
+        root.Add(controls);
+        root.Add(_status, 0, 1);
+        root.Add(_statement, 0, 2);
+        root.Add(_scroll, 0, 3);
+        Content = root;
+        UpdateDate(date);
+    }
+
+    /// <summary>
     /// The first appearance loads whatever the controls preselected. A page that already shows a
     /// task is not reloaded.
     /// </summary>
@@ -254,7 +319,7 @@ public sealed class RecurringTabletRehearsalPage : ContentPage
         {
             return;
         }
-        UpdateDate(DateOnly.FromDateTime(args.NewDate));
+        UpdateDate(DateOnly.FromDateTime(args.NewDate ?? DateTime.Today));
         await LoadSelectedTaskFromControlsAsync();
     }
 
@@ -472,7 +537,7 @@ public sealed class RecurringTabletRehearsalPage : ContentPage
         SignatureAreaKind.Signature => Text("Signature", "Unterschrift", "Aláírás"),
         SignatureAreaKind.Name => Text("Name", "Name", "Név"),
         SignatureAreaKind.Date => Text("Date", "Datum", "Dátum"),
-        SignatureAreaKind.Checkbox => "☐",
+        SignatureAreaKind.Done => "☐",
         _ => Text("Text", "Text", "Szöveg")
     };
 

@@ -153,7 +153,7 @@ public sealed class RecurringTaskPreparationView : ContentView
         SignatureAreaKind[] kinds =
         [
             SignatureAreaKind.Signature, SignatureAreaKind.Name,
-            SignatureAreaKind.Date, SignatureAreaKind.Checkbox
+            SignatureAreaKind.Date, SignatureAreaKind.Done
         ];
         // Each icon matches the kind at the same index in kinds, so both arrays must be kept in
         // the same order.
@@ -286,7 +286,7 @@ public sealed class RecurringTaskPreparationView : ContentView
             SignatureAreaKind.Signature => Text("Signature", "Unterschrift", "Aláírás"),
             SignatureAreaKind.Name => Text("Name", "Name", "Név"),
             SignatureAreaKind.Date => Text("Date", "Datum", "Dátum"),
-            SignatureAreaKind.Checkbox => Text("Checkbox", "Kontrollkästchen", "Jelölőnégyzet"),
+            SignatureAreaKind.Done => Text("Checkbox", "Kontrollkästchen", "Jelölőnégyzet"),
             _ => Text("Text", "Text", "Szöveg")
         };
 

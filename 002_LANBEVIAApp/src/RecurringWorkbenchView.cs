@@ -111,7 +111,7 @@ public sealed class RecurringWorkbenchView : ContentView
             _table.Children.Clear();
             _table.Children.Add(_grid);
         }
-        _summary.Text = $"{Text("Received", "Empfangen", "Átvett")} {selected.Count(item => item.Stage == RecurringTaskStage.Received)} | {Text("Overdue", "Überfällig", "Lejárt")} {selected.Count(item => item.IsOverdue)} | {Text("Waiting", "Ausstehend", "Várakozó")} {selected.Count(item => item.Stage == RecurringTaskStage.Ready)}";
+        _summary.Text = $"{Text("Received", "Empfangen", "Átvett")} {selected.Count(item => item.Stage == RecurringTaskStage.ReceivedByPc)} | {Text("Overdue", "Überfällig", "Lejárt")} {selected.Count(item => item.IsOverdue)} | {Text("Waiting", "Ausstehend", "Várakozó")} {selected.Count(item => item.Stage == RecurringTaskStage.Due)}";
     }
 
     /// <summary>

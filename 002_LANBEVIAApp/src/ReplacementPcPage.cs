@@ -15,7 +15,7 @@ public sealed class ReplacementPcPage : ContentPage
     private readonly CheckBox _retireConsent, _importConsent, _activateConsent, _restartConsent;
     private bool _busy, _closed;
     private Task _inflight, _closing;
-    private ReplacementPcHubState _state = ReplacementPcHubState.FactoryNew;
+    private ReplacementPcHubState _state = ReplacementPcHubState.Unconfigured;
     public ReplacementPcSettingsSession Session { get; }
     public Task LastOperation { get; private set; } = Task.CompletedTask;
     public Exception LastError { get; private set; }
@@ -131,7 +131,7 @@ public sealed class ReplacementPcPage : ContentPage
         ReplacementPcHubStatus status = await Session.ReadStatusAsync(_scope.Token); _state = status.State;
         // Imported evidence is reread once the hub holds an imported or activated replacement, and
         // then takes precedence over inspected evidence below.
-        if (_state is ReplacementPcHubState.ImportedReplacement or ReplacementPcHubState.Activated) await Session.ObserveImportedEvidenceAsync(_scope.Token);
+        if (_state is ReplacementPcHubState.Imported or ReplacementPcHubState.Activated) await Session.ObserveImportedEvidenceAsync(_scope.Token);
         // Destination lines are added only when the status has one; otherwise only the state text
         // shows.
         _status.Text = _text.State(_state) + (status.Destination == null ? "" : "\n" + status.Destination.InstallationId + "\n" + status.Destination.OutputRoot);
@@ -151,11 +151,11 @@ public sealed class ReplacementPcPage : ContentPage
         foreach (Button button in _buttons) button.IsEnabled = !_busy && !_closed && button.AutomationId switch
         {
             "ReplacementSaveTicket" => Session.PreparedProfile != null,
-            "ReplacementPrepare" => _state is ReplacementPcHubState.FactoryNew or ReplacementPcHubState.Activated,
+            "ReplacementPrepare" => _state is ReplacementPcHubState.Unconfigured or ReplacementPcHubState.Activated,
             "ReplacementRestart" => Session.PreparedProfile != null && Session.CanRestart && (_restartConsent?.IsChecked ?? false),
-            "ReplacementRetireExport" => _state is ReplacementPcHubState.FactoryNew or ReplacementPcHubState.Active or ReplacementPcHubState.ExportFailed && Session.SelectedDestination != null && (_retireConsent?.IsChecked ?? false),
-            "ReplacementImport" => _state == ReplacementPcHubState.Prepared && Session.InspectedEvidence != null && (_importConsent?.IsChecked ?? false),
-            "ReplacementActivate" => _state == ReplacementPcHubState.ImportedReplacement && (_activateConsent?.IsChecked ?? false),
+            "ReplacementRetireExport" => _state is ReplacementPcHubState.Unconfigured or ReplacementPcHubState.RetirementPending && Session.SelectedDestination != null && (_retireConsent?.IsChecked ?? false),
+            "ReplacementImport" => _state == ReplacementPcHubState.DestinationPrepared && Session.InspectedEvidence != null && (_importConsent?.IsChecked ?? false),
+            "ReplacementActivate" => _state == ReplacementPcHubState.Imported && (_activateConsent?.IsChecked ?? false),
             _ => true
         };
     }

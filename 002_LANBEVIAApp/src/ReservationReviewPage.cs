@@ -160,7 +160,7 @@ public sealed class ReservationReviewPage : ContentPage
             // includes this submission and every receipt names the same submission, occurrence,
             // output hash and revision; an empty receipt list or any mismatch throws, so the
             // preview is never marked as saved.
-            if (acknowledgement.Disposition != RecurringAdmissionDisposition.AcceptedNewer ||
+            if (acknowledgement.Disposition != RecurringAdmissionDisposition.Accepted ||
                 acknowledgement.SavedWeek is not { } output || acknowledgement.SubmissionId != selected.Submission.Id ||
                 acknowledgement.OccurrenceId != selected.Submission.OccurrenceId ||
                 !output.IncludedSubmissionIds.Contains(selected.Submission.Id) || acknowledgement.Receipts.Count == 0 ||
@@ -288,12 +288,12 @@ public sealed class ReservationReviewPage : ContentPage
             ? $"{claim.LeaseId:D}\n{claim.Revision}\n{claim.PcCertificateFingerprint}\n{Pick("Offline", "Offline", "Offline")}: {claim.CapturedOffline}"
             : Pick("No reservation claim", "Kein Reservierungsnachweis", "Nincs foglalási adat");
         _reason.Text = Reason(preview.Evidence.Reason);
-        _checkmark.IsVisible = preview.Kind == SignatureAreaKind.Checkmark;
+        _checkmark.IsVisible = preview.Kind == SignatureAreaKind.Done;
         _checkmark.IsChecked = confirmation.CheckedAreaIds.Contains(key.AreaId);
         // A checkmark area is valid only without ink data, and a signature area is not valid until
         // its image decodes within bounds below. A checkmark that does carry ink data can still
         // become valid if that image decodes.
-        _inkValid = preview.Kind == SignatureAreaKind.Checkmark
+        _inkValid = preview.Kind == SignatureAreaKind.Done
             ? string.IsNullOrWhiteSpace(confirmation.SignatureImageBase64)
             : false;
         _ink.Source = null; _ink.IsVisible = false;
@@ -389,13 +389,13 @@ public sealed class ReservationReviewPage : ContentPage
     /// </summary>
     private string Reason(TaskReservationReviewReason reason) => reason switch
     {
-        TaskReservationReviewReason.Offline => Pick("Offline capture", "Offline-Erfassung", "Offline rögzítés"),
-        TaskReservationReviewReason.Expired => Pick("Reservation expired", "Reservierung abgelaufen", "Lejárt foglalás"),
-        TaskReservationReviewReason.Mismatch => Pick("Reservation mismatch", "Abweichender Nachweis", "Eltérő foglalás"),
-        TaskReservationReviewReason.Missing => Pick("Reservation missing", "Reservierung fehlt", "Hiányzó foglalás"),
-        TaskReservationReviewReason.ClockUntrusted => Pick("Clock requires review", "Uhrzeit prüfen", "Az idő ellenőrzendő"),
-        TaskReservationReviewReason.InvalidClaim => Pick("Invalid task scope", "Ungültiger Aufgabenbereich", "Érvénytelen feladathatókör"),
-        TaskReservationReviewReason.Conflict => Pick("Conflicting capture", "Widersprüchliche Erfassung", "Ütköző rögzítés"),
+        TaskReservationReviewReason.OfflineSubmission => Pick("Offline capture", "Offline-Erfassung", "Offline rögzítés"),
+        TaskReservationReviewReason.LeaseExpired => Pick("Reservation expired", "Reservierung abgelaufen", "Lejárt foglalás"),
+        TaskReservationReviewReason.ClaimMismatch => Pick("Reservation mismatch", "Abweichender Nachweis", "Eltérő foglalás"),
+        TaskReservationReviewReason.ReservationMissing => Pick("Reservation missing", "Reservierung fehlt", "Hiányzó foglalás"),
+        TaskReservationReviewReason.ClockUnsafe => Pick("Clock requires review", "Uhrzeit prüfen", "Az idő ellenőrzendő"),
+        TaskReservationReviewReason.InvalidScope => Pick("Invalid task scope", "Ungültiger Aufgabenbereich", "Érvénytelen feladathatókör"),
+        TaskReservationReviewReason.ConflictingEvidence => Pick("Conflicting capture", "Widersprüchliche Erfassung", "Ütköző rögzítés"),
         _ => reason.ToString()
     };
     /// <summary>

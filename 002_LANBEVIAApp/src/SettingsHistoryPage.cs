@@ -141,7 +141,7 @@ public sealed class SettingsHistoryPage : ContentPage
             // as the current value having changed.
             if (request == null)
             {
-                ShowStatus(SettingsHistoryText.Status(_language, SettingsHistoryRestoreStatus.CurrentChanged));
+                ShowStatus(SettingsHistoryText.Status(_language, SettingsHistoryRestoreStatus.Conflict));
                 return;
             }
             _preview.Children.Add(Text(SettingsHistoryText.Target(_language, request.Target), 14));
@@ -152,7 +152,7 @@ public sealed class SettingsHistoryPage : ContentPage
             // status explains why Restore stays disabled.
             if (request.RequiresNewRevision &&
                 (!_restore.SupportsPublishedRevisions || string.IsNullOrWhiteSpace(request.ExpectedCurrent.Revision)))
-                ShowStatus(SettingsHistoryText.Status(_language, SettingsHistoryRestoreStatus.PublicationUnavailable));
+                ShowStatus(SettingsHistoryText.Status(_language, SettingsHistoryRestoreStatus.RevisionRequired));
         }
         catch (OperationCanceledException) when (linked.IsCancellationRequested)
         {
@@ -188,7 +188,7 @@ public sealed class SettingsHistoryPage : ContentPage
             ClearPreview();
             // Rows are reloaded only on BackupSaved; a reload failure only shows an error and
             // still lets the restore result be reported and returned.
-            if (result.Status == SettingsHistoryRestoreStatus.BackupSaved)
+            if (result.Status == SettingsHistoryRestoreStatus.Applied)
             {
                 try
                 {

@@ -156,6 +156,10 @@ public sealed partial class SettingsPage : ContentPage
         // Only WinUI counts as desktop. Every other platform, including tablets, gets the compact
         // grid.
         var desktop = DeviceInfo.Platform == DevicePlatform.WinUI;
+        // Page texts and toggle rows go through the shared helpers: L picks the language from the
+        // settings text, OptionRow builds a desktop toggle row or a tablet tile.
+        var actions = new SettingsActions { Page = this, text = text, languageIndex = languageIndex };
+        var links = new NavigationLinks { desktop = desktop, actions = actions };
         // Cloud backup of signed documents is offered only on desktop. On other platforms the
         // account and disconnect buttons are still built and added to the tablet list, but they
         // stay hidden.
@@ -191,7 +195,7 @@ public sealed partial class SettingsPage : ContentPage
             var outputRow = CreateDesktopActionRow(outputButton, text.OutputFolder, outputPath);
             // Text and icon are replaced after CreateDesktopActionRow, so the row keeps the long
             // label as its caption and the button shows the short verb.
-            outputButton.Text = L("Choose folder", "Ordner wählen", "Mappa kiválasztása");
+            outputButton.Text = actions.L("Choose folder", "Ordner wählen", "Mappa kiválasztása");
             outputButton.ImageSource = "ui_hard_drive_normal.png";
             outputButton.FontFamily = "Segoe UI";
             // -1 clears any fixed width from CreateButton, so the button sizes to its text with at
@@ -201,9 +205,9 @@ public sealed partial class SettingsPage : ContentPage
             outputButton.Padding = new Thickness(12, 0);
             _desktopLanStatus = new Label { Text = lanStatus ?? "LAN", FontSize = 12, TextColor = DropboxStatusColor(lanConnected, false, false) };
             var cloudSection = new VerticalStackLayout { Spacing = 12 };
-            cloudSection.Children.Add(new Label { Text = L("Signed-PDF backup", "Backup signierter PDFs", "Aláírt PDF-ek biztonsági mentése"), FontSize = 14, TextColor = InterfaceText });
+            cloudSection.Children.Add(new Label { Text = actions.L("Signed-PDF backup", "Backup signierter PDFs", "Aláírt PDF-ek biztonsági mentése"), FontSize = 14, TextColor = InterfaceText });
             cloudSection.Children.Add(CloudAccountRow(text.GoogleDriveStatus, "ui_hard_drive_normal.png", _desktopGoogleDriveStatus, _googleDriveButton, disconnectGoogleDriveButton));
-            cloudSection.Children.Add(new Label { Text = L("Signed document storage", "Speicher für signierte Dokumente", "Aláírt dokumentumok tárolása"), FontSize = 14, TextColor = InterfaceText, Margin = new Thickness(0, 20, 0, 12) });
+            cloudSection.Children.Add(new Label { Text = actions.L("Signed document storage", "Speicher für signierte Dokumente", "Aláírt dokumentumok tárolása"), FontSize = 14, TextColor = InterfaceText, Margin = new Thickness(0, 20, 0, 12) });
             cloudSection.Children.Add(outputRow);
             // The Dropbox row goes in at index 2, after it has been appended: heading, Google
             // Drive, Dropbox, storage heading, output row. Moving the Add calls above changes what
@@ -219,10 +223,10 @@ public sealed partial class SettingsPage : ContentPage
                 cloudSection.Children.Add(CreateDesktopActionRow(CreateButton(text.CloudSync, configureCloud), null, null));
             }
             var documentSetup = CreateOptionSection(
-                L("Document setup", "Dokumenteinrichtung", "Dokumentum beállítása"),
+                actions.L("Document setup", "Dokumenteinrichtung", "Dokumentum beállítása"),
                 CreateOptionTile(text.PageSignatureSetup, text.Open, openPageSignatureSetup, "SettingsOptionPageandsignaturesetup", false, true),
-                CreateToggleTile(text.FieldGrid, placementGridEnabled, togglePlacementGrid, "SettingsOptionFieldgrid"),
-                CreateToggleTile(text.SignedAuditPage, appendSignedAuditPage, toggleSignedAuditPage, "SettingsOptionSignedauditpage"),
+                links.OptionRow(text.FieldGrid, placementGridEnabled, togglePlacementGrid, "SettingsOptionFieldgrid"),
+                links.OptionRow(text.SignedAuditPage, appendSignedAuditPage, toggleSignedAuditPage, "SettingsOptionSignedauditpage"),
                 CreateOptionTile(text.OperatorNames, operatorNamesSummary, configureOperatorNames, "SettingsOptionOperatornames", false, false),
                 CreateOptionTile(text.OverdueHour, $"{dailyDeadlineHour:00}:00", configureDailyDeadline, "SettingsOptionOverduehour", false, false));
             // The cast assumes CreateOptionSection returns a VerticalStackLayout. The later
@@ -231,38 +235,38 @@ public sealed partial class SettingsPage : ContentPage
             var documentSetupStack = (VerticalStackLayout)documentSetup;
             if (configureConfirmations is not null)
             {
-                var confirmationTexts = CreateButton(L("Confirmation texts", "Bestätigungstexte", "Megerősítő szövegek"), configureConfirmations);
+                var confirmationTexts = CreateButton(actions.L("Confirmation texts", "Bestätigungstexte", "Megerősítő szövegek"), configureConfirmations);
                 confirmationTexts.AutomationId = "SettingsConfirmationTexts";
                 documentSetupStack.Children.Add(CreateDesktopActionRow(confirmationTexts, null, null));
             }
             // Templates and field calibration sit with the document setup.
             var templatesSection = CreateOptionSection(
-                L("Templates & alignment", "Vorlagen & Ausrichtung", "Sablonok és igazítás"),
+                actions.L("Templates & alignment", "Vorlagen & Ausrichtung", "Sablonok és igazítás"),
                 CreateDesktopActionRow(CreateButton(text.TemplateManager, openTemplateManager), null, null),
                 CreateDesktopActionRow(CreateButton(text.PdfCalibration, openPdfCalibration), null, null));
             ((VerticalStackLayout)templatesSection).Padding = new Thickness(0, 24, 0, 0);
             documentSetupStack.Children.Add(templatesSection);
             // When a pairing invitation handler exists it replaces configureLan as the Connect
             // action. Only one of the two is ever wired to this button.
-            var connect = CreateButton(L("Connect devices", "Geräte verbinden", "Eszközök csatlakoztatása"), openPairingInvitation ?? configureLan, false);
+            var connect = CreateButton(actions.L("Connect devices", "Geräte verbinden", "Eszközök csatlakoztatása"), openPairingInvitation ?? configureLan, false);
             connect.AutomationId = "SettingsConnectDevices";
             var connectRow = CreateDesktopActionRow(
                 connect,
-                L("Connect devices", "Geräte verbinden", "Eszközök csatlakoztatása"),
+                actions.L("Connect devices", "Geräte verbinden", "Eszközök csatlakoztatása"),
                 _desktopLanStatus);
             // The button is relabelled after the row is built, so the row caption keeps the longer
             // "Connect devices" text.
-            connect.Text = L("Connect", "Verbinden", "Csatlakozás");
+            connect.Text = actions.L("Connect", "Verbinden", "Csatlakozás");
             connect.ImageSource = "ui_tablet_normal.png";
             connect.FontFamily = "Segoe UI";
             connect.WidthRequest = -1;
             connect.MinimumWidthRequest = 128;
             connect.Padding = new Thickness(12, 0);
             var connectBlock = CreateOptionSection(
-                L("Tablets & pairing", "Tablets & Kopplung", "Tabletek és párosítás"),
+                actions.L("Tablets & pairing", "Tablets & Kopplung", "Tabletek és párosítás"),
                 connectRow,
-                CreateToggleTile(text.ReleaseApproval, releaseApprovalEnabled, toggleReleaseApproval, "SettingsOptionTabletrelease"),
-                CreateToggleTile(text.KioskMode, kioskModeEnabled, toggleKioskMode, "SettingsOptionTabletkioskmode"));
+                links.OptionRow(text.ReleaseApproval, releaseApprovalEnabled, toggleReleaseApproval, "SettingsOptionTabletrelease"),
+                links.OptionRow(text.KioskMode, kioskModeEnabled, toggleKioskMode, "SettingsOptionTabletkioskmode"));
             // The approve and remove lambdas forward the device id unchanged. The same
             // construction is repeated in the tablet branch so both layouts behave alike.
             var deviceSection = CreateDeviceSectionWithRename(
@@ -290,7 +294,7 @@ public sealed partial class SettingsPage : ContentPage
                 // Exceptions goes first, ahead of the dashboard, when its handler is supplied. The
                 // later optional buttons are appended at the end.
                 operations.Insert(0, CreateButton(
-                    L("Exceptions", "Probleme", "Problémák"),
+                    actions.L("Exceptions", "Probleme", "Problémák"),
                     openExceptions,
                     false));
             }
@@ -301,28 +305,28 @@ public sealed partial class SettingsPage : ContentPage
             if (openPublicationReadiness is not null)
             {
                 operations.Add(CreateButton(
-                    L("Device files", "Gerätedokumente", "Eszközdokumentumok"),
+                    actions.L("Device files", "Gerätedokumente", "Eszközdokumentumok"),
                     openPublicationReadiness,
                     false));
             }
             if (openReservationReview is not null)
             {
                 var reviewButton = CreateButton(
-                    L("Offline captures", "Offline-Unterschriften", "Offline aláírások"),
+                    actions.L("Offline captures", "Offline-Unterschriften", "Offline aláírások"),
                     openReservationReview,
                     false);
                 reviewButton.AutomationId = "SettingsReservationReview";
                 operations.Add(reviewButton);
             }
             var workflow = CreateActionSection(
-                L("Workflow", "Arbeitsablauf", "Munkafolyamat"),
+                actions.L("Workflow", "Arbeitsablauf", "Munkafolyamat"),
                 operations);
             // The reservations toggle is added only when a handler exists and the section really
             // is a stack. Otherwise it is left out without an error.
             if (configureReservations is not null && workflow is VerticalStackLayout workflowStack)
             {
-                workflowStack.Children.Add(CreateToggleTile(
-                    L("Task reservations", "Aufgabenreservierung", "Feladatfoglalás"),
+                workflowStack.Children.Add(links.OptionRow(
+                    actions.L("Task reservations", "Aufgabenreservierung", "Feladatfoglalás"),
                     reservationsEnabled,
                     configureReservations,
                     "SettingsTaskReservations"));
@@ -352,12 +356,12 @@ public sealed partial class SettingsPage : ContentPage
             }, 0, 0);
             appearanceRow.Add(themeControl, 1, 0);
             var organizationSection = CreateOptionSection(
-                L("Appearance & branding", "Ansicht & Logo", "Megjelenés és arculat"),
+                actions.L("Appearance & branding", "Ansicht & Logo", "Megjelenés és arculat"),
                 appearanceRow,
                 CreateDesktopActionRow(CreateButton(text.Logo, configureLogo), null, null),
                 CreateCompanyNameRow(
-                    L("Company name", "Firmenname", "Cégnév"),
-                    L("Save", "Speichern", "Mentés"),
+                    actions.L("Company name", "Firmenname", "Cégnév"),
+                    actions.L("Save", "Speichern", "Mentés"),
                     readCompanyName?.Invoke() ?? string.Empty,
                     async name =>
                     {
@@ -418,7 +422,7 @@ public sealed partial class SettingsPage : ContentPage
             updatesSection.Children.Add(CreateActionSection(text.CheckUpdates, updates));
             updatesSection.Children.Add(CreatePublisherCredits());
             var supportTools = CreateActionSection(
-                L("Support & advanced", "Diagnose & Werkzeuge", "Diagnosztika és eszközök"),
+                actions.L("Support & advanced", "Diagnose & Werkzeuge", "Diagnosztika és eszközök"),
                 CreateButton(DiagnosticsText(text), openDiagnostics),
                 CreateButton(text.HealthCheck, openHealthCheck),
                 CreateButton(text.WorkflowTest, openWorkflowTest),
@@ -436,22 +440,22 @@ public sealed partial class SettingsPage : ContentPage
             // the same ids.
             content = CreateApprovedSettingsShell(new Label { Text = text.SettingsMode, FontSize = 18, TextColor = InterfaceText, VerticalTextAlignment = TextAlignment.Center },
                 [
-                    (L("Connections", "Verbindungen", "Kapcsolatok"), "SettingsSectionStorage", cloudSection),
-                    (L("Tablets & pairing", "Tablets & Kopplung", "Tabletek és párosítás"), "SettingsSectionTablets", tabletsColumn),
-                    (L("Appearance", "Darstellung", "Megjelenés"), "SettingsSectionAppearance", organizationSection),
-                    (L("Updates", "Updates", "Frissítések"), "SettingsSectionUpdates", updatesSection),
+                    (actions.L("Connections", "Verbindungen", "Kapcsolatok"), "SettingsSectionStorage", cloudSection),
+                    (actions.L("Tablets & pairing", "Tablets & Kopplung", "Tabletek és párosítás"), "SettingsSectionTablets", tabletsColumn),
+                    (actions.L("Appearance", "Darstellung", "Megjelenés"), "SettingsSectionAppearance", organizationSection),
+                    (actions.L("Updates", "Updates", "Frissítések"), "SettingsSectionUpdates", updatesSection),
                     (DiagnosticsText(text), "SettingsSectionSupport", supportTools),
-                    (L("Signing & documents", "Unterschriften und Dokumente", "Aláírás és dokumentumok"), "SettingsSectionSigning", documentSetup),
-                    (L("Workflow", "Arbeitsablauf", "Munkafolyamat"), "SettingsSectionOperations", workflow),
+                    (actions.L("Signing & documents", "Unterschriften und Dokumente", "Aláírás és dokumentumok"), "SettingsSectionSigning", documentSetup),
+                    (actions.L("Workflow", "Arbeitsablauf", "Munkafolyamat"), "SettingsSectionOperations", workflow),
                     (text.AdminTitle, "SettingsSectionAdministration", admin2)
                 ],
                 status,
-                L("Back to documents", "Zurück zu Dokumenten", "Vissza a dokumentumokhoz"),
+                actions.L("Back to documents", "Zurück zu Dokumenten", "Vissza a dokumentumokhoz"),
                 close,
-                L("Done", "Fertig", "Kész"),
+                actions.L("Done", "Fertig", "Kész"),
                 workspaceNavigation,
-                L("Search settings", "Einstellungen suchen", "Beállítások keresése"),
-                L("No matching settings", "Keine passenden Einstellungen", "Nincs találat"),
+                actions.L("Search settings", "Einstellungen suchen", "Beállítások keresése"),
+                actions.L("No matching settings", "Keine passenden Einstellungen", "Nincs találat"),
                 () => currentTheme);
         }
         else
@@ -549,13 +553,13 @@ public sealed partial class SettingsPage : ContentPage
 
             var interfaceOptions = new List<View>
             {
-                CreateToggleTile(text.ReleaseApproval, releaseApprovalEnabled, toggleReleaseApproval, "SettingsOptionTabletrelease"),
+                links.OptionRow(text.ReleaseApproval, releaseApprovalEnabled, toggleReleaseApproval, "SettingsOptionTabletrelease"),
                 CreateOptionTile(text.OperatorNames, operatorNamesSummary, configureOperatorNames, "SettingsOptionOperatornames", false, false),
                 CreateOptionTile(text.OverdueHour, $"{dailyDeadlineHour:00}:00", configureDailyDeadline, "SettingsOptionOverduehour", false, false),
-                CreateToggleTile(text.FieldGrid, placementGridEnabled, togglePlacementGrid, "SettingsOptionFieldgrid"),
+                links.OptionRow(text.FieldGrid, placementGridEnabled, togglePlacementGrid, "SettingsOptionFieldgrid"),
                 CreateOptionTile(text.PageSignatureSetup, text.Open, openPageSignatureSetup, "SettingsOptionPageandsignaturesetup", false, true),
-                CreateToggleTile(text.SignedAuditPage, appendSignedAuditPage, toggleSignedAuditPage, "SettingsOptionSignedauditpage"),
-                CreateToggleTile(text.KioskMode, kioskModeEnabled, toggleKioskMode, "SettingsOptionTabletkioskmode"),
+                links.OptionRow(text.SignedAuditPage, appendSignedAuditPage, toggleSignedAuditPage, "SettingsOptionSignedauditpage"),
+                links.OptionRow(text.KioskMode, kioskModeEnabled, toggleKioskMode, "SettingsOptionTabletkioskmode"),
                 CreateOptionTile(text.Appearance, isLightMode ? text.LightMode : text.DarkMode, () => isLightMode ? setDarkMode() : setLightMode(), "SettingsOptionAppearance", isLightMode, false)
             };
             var interfaceSection = CreateOptionSection(

@@ -6,13 +6,14 @@ using ButtonContentLayout = Microsoft.Maui.Controls.Button.ButtonContentLayout;
 using Colors = Microsoft.Maui.Graphics.Colors;
 using EntryKeyboard = Microsoft.Maui.Keyboard;
 using ImagePosition = Microsoft.Maui.Controls.Button.ButtonContentLayout.ImagePosition;
-using KeyboardAutoCapitalization = Microsoft.Maui.KeyboardAutoCapitalization;
 using LayoutOptions = Microsoft.Maui.Controls.LayoutOptions;
 using LANBEVIA.App.Services;
 using FontAttributes = Microsoft.Maui.Controls.FontAttributes;
+#if WINDOWS
 using HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment;
 using BrushColors = Microsoft.UI.Colors;
 using SolidColorBrush = Microsoft.UI.Xaml.Media.SolidColorBrush;
+#endif
 using ScrollBarVisibility = Microsoft.Maui.ScrollBarVisibility;
 
 namespace LANBEVIA.App;

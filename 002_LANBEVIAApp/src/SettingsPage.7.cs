@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using LibreOfficeIntegrationService = LANBEVIA.Core.LibreOfficeIntegrationService;
 
 namespace LANBEVIA.App;
 
@@ -17,6 +16,20 @@ public sealed partial class SettingsPage : ContentPage
         SigningComfortSettings? signingComfort = null, Action? signingComfortChanged = null)
     {
         var content = new VerticalStackLayout { Padding = new Thickness(38, 35), Spacing = 0 };
+        // Texts follow the language picker order: 1 German, 2 Hungarian, anything else English.
+        string Txt(string english, string german, string hungarian) => languageIndex switch { 1 => german, 2 => hungarian, _ => english };
+        void Section(string title) => content.Children.Add(new Label { Text = title, FontSize = 13, FontAttributes = FontAttributes.Bold, TextColor = InterfaceMuted, Margin = new Thickness(0, 24, 0, 8) });
+        // A row shows its title (and an optional detail line) on the left and the control on the right.
+        void Row(string title, View control, string? detail = null)
+        {
+            var labels = new VerticalStackLayout { Spacing = 2, VerticalOptions = LayoutOptions.Center };
+            labels.Children.Add(new Label { Text = title, FontSize = 14, TextColor = InterfaceText });
+            if (!string.IsNullOrEmpty(detail)) labels.Children.Add(new Label { Text = detail, FontSize = 12, TextColor = InterfaceMuted });
+            var row = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, ColumnSpacing = 12, Padding = new Thickness(0, 8) };
+            row.Add(labels);
+            row.Add(control, 1);
+            content.Children.Add(row);
+        }
         content.Children.Add(new Label { Text = text.SettingsMode, FontSize = 28, FontAttributes = FontAttributes.Bold, TextColor = InterfaceText, Margin = new Thickness(0, 0, 0, 24) });
         Section(Txt("Language & appearance", "Sprache & Darstellung", "Nyelv és megjelenés"));
         var language = new Picker { ItemsSource = new[] { "English", "Deutsch", "Magyar" }, SelectedIndex = languageIndex, AutomationId = "SettingsLanguagePicker", WidthRequest = 128, HeightRequest = 44, FontSize = 12, BackgroundColor = Colors.White, TextColor = InterfaceText };
@@ -96,11 +109,11 @@ public sealed partial class SettingsPage : ContentPage
         // The two appearance buttons keep their own background so the selected-theme highlight is
         // not overwritten by the theme colour.
         if (view is not Button button || (button.AutomationId != "SettingsAppearanceLight" && button.AutomationId != "SettingsAppearanceDark"))
-            view.BackgroundColor = InterfaceColor(original.Background, light);
+            view.BackgroundColor = TransformInterfaceColor(original.Background, light);
         // Only label colours listed in the dark palette are remapped; white text and custom
         // colours stay as set.
         if (view is Label label && original.Text is not null && !original.Text.Equals(Colors.White) && InterfaceDarkColors.ContainsKey(original.Text))
-            label.TextColor = InterfaceColor(original.Text, light);
+            label.TextColor = TransformInterfaceColor(original.Text, light);
         if (view is Button themedButton)
         {
             if (themedButton.StyleId == "DesktopSettingsCommand")
@@ -110,15 +123,15 @@ public sealed partial class SettingsPage : ContentPage
             if (themedButton.AutomationId?.StartsWith("SettingsSection", StringComparison.Ordinal) == true)
                 themedButton.TextColor = themedButton.TextColor?.Equals(Color.FromArgb("#185DBA")) == true || themedButton.TextColor?.Equals(Color.FromArgb("#81B6F5")) == true ? Color.FromArgb(light ? "#185DBA" : "#81B6F5") : light ? InterfaceMuted : Color.FromArgb("#B4C2D1");
             else if (themedButton.AutomationId != "SettingsAppearanceLight" && themedButton.AutomationId != "SettingsAppearanceDark" && !(original.Text?.Equals(Colors.White) == true))
-                themedButton.TextColor = InterfaceColor(original.Text, light);
-            themedButton.BorderColor = InterfaceColor(original.Border, light);
+                themedButton.TextColor = TransformInterfaceColor(original.Text, light);
+            themedButton.BorderColor = TransformInterfaceColor(original.Border, light);
         }
-        if (view is Picker picker) picker.TextColor = InterfaceColor(original.Text ?? InterfaceText, light);
-        if (view is BoxView box && box.AutomationId != "SettingsTabIndicator") box.Color = InterfaceColor(original.Line, light);
+        if (view is Picker picker) picker.TextColor = TransformInterfaceColor(original.Text ?? InterfaceText, light);
+        if (view is BoxView box && box.AutomationId != "SettingsTabIndicator") box.Color = TransformInterfaceColor(original.Line, light);
         if (view is Image image && image.Source is FileImageSource imageSource && imageSource.File.StartsWith("ui_", StringComparison.Ordinal))
-            image.Source = InterfaceImage(imageSource.File, light);
+            image.Source = TransformAssetPath(imageSource.File, light);
         if (view is Button imageButton && imageButton.ImageSource is FileImageSource buttonSource && buttonSource.File.StartsWith("ui_", StringComparison.Ordinal))
-            imageButton.ImageSource = InterfaceImage(buttonSource.File, light);
+            imageButton.ImageSource = TransformAssetPath(buttonSource.File, light);
         if (view is Layout layout)
             foreach (var child in layout.Children.OfType<View>()) ApplyInterfaceTheme(child, light);
         else if (view is ScrollView scrollView)

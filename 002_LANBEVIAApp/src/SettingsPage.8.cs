@@ -116,7 +116,7 @@ public sealed partial class SettingsPage : ContentPage
         /// any text starting with "Be" in any case picks Hungarian, and everything else falls back
         /// to English.
         /// </summary>
-        private string L(string english, string german, string hungarian)
+        public string L(string english, string german, string hungarian)
         {
             var mode = text!.SettingsMode;
             return mode == "Einstellungen" ? german : mode.StartsWith("Be", StringComparison.OrdinalIgnoreCase) ? hungarian : english;

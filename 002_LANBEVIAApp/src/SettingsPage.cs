@@ -30,6 +30,7 @@ namespace LANBEVIA.App
         private readonly ActivityIndicator _actionIndicator;
         private readonly string _readyStatus;
         private Button _disconnectGoogle, _disconnectDropbox;
+        private Button _lightButton = null!, _darkButton = null!;
         private int _interfaceLanguage;
         private bool _interfaceIsLight;
         private bool _replacementPcAttached;

@@ -114,7 +114,7 @@ public sealed class SignatureCapturePage : ContentPage
         private PointF _viewOffset;
         private float _viewScale=1, _minimumInkWidth, _minimumInkHeight;
         private byte[]? _restoredBytes;
-        private IImage? _restoredImage;
+        private Microsoft.Maui.Graphics.IImage? _restoredImage;
         public float StrokeWidth { get; set; } = 7;
         public bool RestoredInkQualityApproved { get; set; } = true;
         public void Restore(string? ink) => RestoreDraft(ink,true);

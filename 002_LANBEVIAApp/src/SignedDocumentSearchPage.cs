@@ -242,7 +242,7 @@ public sealed partial class SignedDocumentSearchPage : ContentPage, IAsyncDispos
         new SignedDocumentSearchFilter());
       linked.ThrowIfCancellationRequested();
       var captures = SignedDocumentSearch.Query(snapshot, new SignedDocumentSearchFilter
-      { DateBasis = SignedDocumentSearchDateBasis.CapturedAt });
+      { DateBasis = SignedDocumentSearchDateBasis.ActualSignedDate });
       return defaults.Concat(captures).ToArray();
     }, linked);
     linked.ThrowIfCancellationRequested();
@@ -401,8 +401,8 @@ public sealed partial class SignedDocumentSearchPage : ContentPage, IAsyncDispos
     {
       Text = _text.Text?.Trim() ?? "",
       DateBasis = _dateBasis.SelectedIndex == 1
-        ? SignedDocumentSearchDateBasis.CapturedAt
-        : SignedDocumentSearchDateBasis.ScheduledWorkday,
+        ? SignedDocumentSearchDateBasis.ActualSignedDate
+        : SignedDocumentSearchDateBasis.ScheduledWorkdayForRecurring,
       DepartmentId = department?.Id,
       DepartmentName = department?.Id is null ? department?.Name : null
     };
@@ -426,8 +426,8 @@ public sealed partial class SignedDocumentSearchPage : ContentPage, IAsyncDispos
       ? query
       : query with
       {
-        FromDate = DateOnly.FromDateTime(_from.Date),
-        ToDate = DateOnly.FromDateTime(_to.Date)
+        FromDate = DateOnly.FromDateTime(_from.Date ?? _defaultFrom),
+        ToDate = DateOnly.FromDateTime(_to.Date ?? _defaultTo)
       };
   }
 
@@ -583,6 +583,32 @@ public sealed partial class SignedDocumentSearchPage : ContentPage, IAsyncDispos
     row.BindingContextChanged += (_, _) => BindRow(row, name, department, workdate, captures);
     open.Clicked += async (_, _) => { if (row.BindingContext is SignedDocumentSearchResult result) await OpenAsync(result); };
     return row;
+  }
+
+  /// <summary>
+  /// Fills a recycled row from its bound result; a row without a result is blanked. Recurring
+  /// results show their scheduled workday next to the signed date.
+  /// </summary>
+  private void BindRow(Grid row, Label name, Label department, Label workdate, Label captures)
+  {
+    if (row.BindingContext is not SignedDocumentSearchResult result || result.MatchedConfirmations.Count == 0)
+    {
+      name.Text = department.Text = workdate.Text = captures.Text = "";
+      return;
+    }
+    name.Text = result.Document.OriginalFileName;
+    department.Text = (result.DepartmentId is int id ? _snapshot?.SectorNames.GetValueOrDefault(id) : null)
+      ?? result.DepartmentName ?? result.Document.Sector;
+    var signed = $"{Pick("Signed", "Unterschrieben", "Aláírva")}: {result.SignedDate.ToString("d", Culture)}";
+    workdate.Text = result.MatchedWorkDate is { } day
+      ? $"{Pick("Workday", "Arbeitstag", "Munkanap")}: {day.ToString("d", Culture)} | {signed}"
+      : signed;
+    var signers = string.Join(", ", result.MatchedConfirmations
+      .Select(confirmation => confirmation.SignerName)
+      .Where(signer => !string.IsNullOrWhiteSpace(signer))
+      .Distinct(StringComparer.CurrentCultureIgnoreCase));
+    captures.Text = $"{result.MatchedConfirmations.Count} {(result.MatchedConfirmations.Count == 1 ? Pick("capture", "Erfassung", "rögzítés") : Pick("captures", "Erfassungen", "rögzítés"))}"
+      + (signers.Length > 0 ? $" | {signers}" : "");
   }
 
   /// <summary>Requests cancellation without blocking the native lifecycle callback.</summary>

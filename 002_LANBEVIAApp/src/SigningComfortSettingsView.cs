@@ -71,9 +71,9 @@ public sealed class SigningComfortSettingsView : Grid
             OptionsChanged?.Invoke(this, current);
         }
         Add(worksiteLabel);
-        Add(worksite, 1, 0);
-        Add(hapticsLabel, 0, 1);
-        Add(haptics, 1, 1);
+        this.Add(worksite, 1, 0);
+        this.Add(hapticsLabel, 0, 1);
+        this.Add(haptics, 1, 1);
         // Handlers are attached after the initial IsToggled values are set, so building the view
         // never writes settings or raises OptionsChanged.
         worksite.Toggled += Notify;

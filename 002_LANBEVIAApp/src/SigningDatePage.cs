@@ -62,7 +62,7 @@ public sealed class SigningDatePage : ContentPage
         };
         next.Clicked += async (_, _) =>
             await CompleteAsync(
-                Services.SigningDateSelection.Display(_picker.Date));
+                Services.SigningDateSelection.Display(_picker.Date ?? DateTime.Today));
         cancel.Clicked += async (_, _) => await CompleteAsync(null);
         var actions = new Grid
         {

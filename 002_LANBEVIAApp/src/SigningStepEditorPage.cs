@@ -59,7 +59,7 @@ public sealed class SigningStepEditorPage : M.ContentPage
         var existing = document.Areas?.Where(area => area is not null && area.Id == fieldId).Take(2).ToArray();
         // Only a single match of kind Signature or Checkmark passes. No match, two matches with
         // the same id, or another kind all throw.
-        if (existing is not [{ Kind: SignatureAreaKind.Signature or SignatureAreaKind.Checkmark } only]) throw new ArgumentException("Select one signature or checkmark field.", nameof(fieldId));
+        if (existing is not [{ Kind: SignatureAreaKind.Signature or SignatureAreaKind.Done } only]) throw new ArgumentException("Select one signature or checkmark field.", nameof(fieldId));
         _original = only;
         // Copies the area, confirmation and binding collections, so later changes to the caller's
         // document do not alter what the policy check and the request see.
@@ -93,8 +93,8 @@ public sealed class SigningStepEditorPage : M.ContentPage
             MinimumHeightRequest = 48,
             ItemsSource = new[]
             {
-                SigningStepText.Role(SigningStepRole.Owner, Language),
-                SigningStepText.Role(SigningStepRole.Second, Language),
+                SigningStepText.Role(SigningStepRole.Worker, Language),
+                SigningStepText.Role(SigningStepRole.Reviewer, Language),
                 SigningStepText.Role(SigningStepRole.Witness, Language)
             },
             SelectedIndex = Enum.IsDefined(_original.Role) ? (int)_original.Role : -1
@@ -119,7 +119,7 @@ public sealed class SigningStepEditorPage : M.ContentPage
         // Duplicate ids keep only their first area, then the list is sorted by page, then Y, then
         // X.
         var choices = document.Areas
-            .Where(area => area is not null && area.Id != fieldId && area.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Checkmark)
+            .Where(area => area is not null && area.Id != fieldId && area.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Done)
             .GroupBy(area => area.Id).Select(group => group.First())
             .OrderBy(area => area.PageNumber).ThenBy(area => area.Y).ThenBy(area => area.X)
             .Select(area => new SigningStepPredecessorChoice(

@@ -119,7 +119,7 @@ public sealed class SigningSurface : Grid
         _body.RowDefinitions[0].Height=signature&&layout.Mode==SigningLayoutMode.Stacked?new(layout.PreviewHeight):GridLength.Star;
         _body.RowDefinitions[1].Height=signature&&layout.Mode==SigningLayoutMode.Stacked?GridLength.Star:new(0);
         _body.ColumnDefinitions[1].Width=signature&&layout.Mode==SigningLayoutMode.SideBySide?new(layout.SigningWidth):new(0);
-        SetRow(_signing,signature&&layout.Mode==SigningLayoutMode.Stacked?1:0);SetColumn(_signing,signature&&layout.Mode==SigningLayoutMode.SideBySide?1:0);
+        SetRow((BindableObject)_signing,signature&&layout.Mode==SigningLayoutMode.Stacked?1:0);SetColumn((BindableObject)_signing,signature&&layout.Mode==SigningLayoutMode.SideBySide?1:0);
         // In the document view the preview moves into signing row 2, which the pad would otherwise
         // use. It is hidden in the default layout mode.
         Place(_preview,document?_signing:_body,document?2:0);_preview.IsVisible=document||(signature&&layout.Mode!=default(SigningLayoutMode)&&_hasPreview);

@@ -4,7 +4,7 @@ namespace LANBEVIA.Core.Models;
 /// Members take implicit values from their order, so inserting one changes the number of every
 /// member after it.
 /// </summary>
-public enum DocumentStatus { Draft, ReadyToSign, Signed, Synced }
+public enum DocumentStatus { Draft, ReadyToSign, Signed, Synced, Hidden, Archived, Finalizing }
 
 public enum CalendarScheduleKind { Weekdays, ExactDates }
 
@@ -141,7 +141,7 @@ public enum PublicationDeviceStatus
 /// </summary>
 public enum PublicationReceiptStage { Unknown, Downloading, Downloaded, HashVerified, Ready, Blocked }
 
-public enum RecurringAdmissionDisposition { Retry, Accepted, NeedsReview, Invalid }
+public enum RecurringAdmissionDisposition { Retry, Accepted, NeedsReview, Invalid, Duplicate }
 
 public enum RecurringTaskResolution { Open, Missed, Closed }
 
@@ -175,4 +175,4 @@ public enum SigningStepRole { Worker, Reviewer, Witness }
 /// <summary>
 /// Pending is zero, so an item starts out pending unless another state is assigned.
 /// </summary>
-public enum SyncState { Pending, InProgress, Synced, Failed }
+public enum SyncState { Pending, InProgress, Synced, Failed, Blocked, Conflict, Removed }

@@ -11,6 +11,8 @@ public sealed record SyncQueueItem
     public Guid Id { get; init; } = Guid.NewGuid();
     public Guid DocumentId { get; init; }
     public string Operation { get; init; } = "";
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public SyncOperationKind Kind { get; init; }
     public string PayloadPath { get; init; } = "";
     public string PayloadHash { get; init; } = "";
     public long PayloadSizeBytes { get; init; }
@@ -31,6 +33,12 @@ public sealed record SyncQueueItem
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool RetryOnConnectionRecovery { get; init; }
     public string LastError { get; init; } = "";
+    /// <summary>
+    /// One of the SyncQueueTerminalStatus values once the item has finished; null (and left out of
+    /// the JSON) until then.
+    /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public string? TerminalOutcome { get; init; }
     public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
     public DateTimeOffset UpdatedAt { get; init; } = DateTimeOffset.UtcNow;
 }

@@ -69,7 +69,7 @@ public static class PublishedDocumentWithdrawalPolicy
                 .Any(record => ids.Contains(record.OldDocumentId)) ||
             // A stray copy that kept the withdrawn correlation is never work.
             data.Documents.Any(document =>
-                ids.Contains(document.RecurrenceSourceDocumentId) ||
+                ids.Contains(document.DraftSourceDocumentId ?? Guid.Empty) ||
                 ids.Contains(document.SupersededByDocumentId ?? Guid.Empty));
     }
 }

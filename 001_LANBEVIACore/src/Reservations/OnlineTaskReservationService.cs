@@ -125,12 +125,12 @@ public sealed class OnlineTaskReservationService
                 // Order sets precedence: an unsafe clock outranks offline capture, which outranks
                 // any lease check.
                 reason = receivedAt == null ? TaskReservationReviewReason.ClockUnsafe :
-                    submission.CapturedOffline ? TaskReservationReviewReason.OfflineCapture :
-                    current.Lease is not { } lease ? TaskReservationReviewReason.Unleased :
-                    lease.ExpiresAtUtc <= receivedAt.Value ? TaskReservationReviewReason.Expired :
+                    submission.CapturedOffline ? TaskReservationReviewReason.OfflineSubmission :
+                    current.Lease is not { } lease ? TaskReservationReviewReason.ReservationMissing :
+                    lease.ExpiresAtUtc <= receivedAt.Value ? TaskReservationReviewReason.LeaseExpired :
                     lease.OwnerDeviceId != actor.DeviceId || lease.Id != submission.LeaseId ||
-                    current.Revision != submission.LeaseRevision ? TaskReservationReviewReason.ActorMismatch :
-                    TaskReservationReviewReason.CurrentLease;
+                    current.Revision != submission.LeaseRevision ? TaskReservationReviewReason.ClaimMismatch :
+                    TaskReservationReviewReason.ReservationMatched;
             }
         }
         catch (ArgumentException)

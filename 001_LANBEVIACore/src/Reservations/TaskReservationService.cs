@@ -28,7 +28,7 @@ public sealed record TaskReservationEvidence(
     DateTimeOffset? ReceivedAtUtc)
 {
     [System.Text.Json.Serialization.JsonIgnore]
-    public bool NeedsReview => Reason is not TaskReservationReviewReason.None and not TaskReservationReviewReason.OfflineCaptured;
+    public bool NeedsReview => Reason is not TaskReservationReviewReason.ReservationMatched and not TaskReservationReviewReason.OfflineSubmission;
     [System.Text.Json.Serialization.JsonIgnore]
     public bool KeepLocalEvidence => true;
     [System.Text.Json.Serialization.JsonIgnore]

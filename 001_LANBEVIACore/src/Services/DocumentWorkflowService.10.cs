@@ -218,12 +218,12 @@ public sealed partial class DocumentWorkflowService
     private static void ValidateHistoryTarget(SettingsHistoryTarget target)
     {
         ArgumentNullException.ThrowIfNull(target);
-        // Barcode kinds need a positive department and every other kind needs zero. Only
+        // Department kinds need a positive department and every other kind needs zero. Only
         // FieldDefaults and Schedule may name a document, and Schedule must name one. Field id and
         // field kind must keep their defaults unless the kind is FieldDefaults. There, document
         // and field ids are either both set or both empty.
         if (!Enum.IsDefined(target.Kind) || !Enum.IsDefined(target.FieldKind) || target.DepartmentId < 0
-            || ((target.Kind is SettingsHistoryKind.DefaultBarcode or SettingsHistoryKind.DepartmentBarcode)
+            || ((target.Kind is SettingsHistoryKind.DepartmentName or SettingsHistoryKind.DepartmentVisibility)
                 != target.DepartmentId > 0)
             || (target.Kind is not (SettingsHistoryKind.FieldDefaults or SettingsHistoryKind.Schedule)
                 && target.DocumentId != Guid.Empty)

@@ -67,6 +67,46 @@ public sealed partial class DocumentWorkflowService
         return await attach(await _store.LoadAsync(token));
     }
 
+    /// <summary>
+    /// Adds the replacement history entry of a publication to the plan that is about to be saved,
+    /// so the retired source and its history are written together. An identical entry leaves the
+    /// plan unchanged; another revision for the same old document is a conflict.
+    /// </summary>
+    internal static async Task<LANBEVIADataSet> AddReplacementHistoryToPlanAsync(
+        LANBEVIADataSet plan,
+        Guid oldId,
+        Guid newId,
+        CancellationToken token)
+    {
+        string oldRevision = await PublishedRevisionAsync(plan, RequirePublishedIdentity(plan, oldId), token);
+        string newRevision = await PublishedRevisionAsync(plan, RequirePublishedIdentity(plan, newId), token);
+        var queued = (plan.PublishedDocumentReplacements ?? Array.Empty<PublishedDocumentReplacement>())
+            .SingleOrDefault(item => item.OldDocumentId == oldId);
+        if (queued is not null)
+        {
+            if (queued.NewDocumentId != newId ||
+                queued.OldTemplateRevision != oldRevision ||
+                queued.NewTemplateRevision != newRevision)
+                throw new StoreConflictException("Replacement history already contains another revision.");
+            return plan;
+        }
+        var history = new PublishedDocumentReplacement
+        {
+            OldDocumentId = oldId,
+            NewDocumentId = newId,
+            OldTemplateRevision = oldRevision,
+            NewTemplateRevision = newRevision,
+            Reason = "Published replacement",
+            RecordedAt = DateTimeOffset.UtcNow
+        };
+        return plan with
+        {
+            PublishedDocumentReplacements = new AppendOnlyList<PublishedDocumentReplacement>(
+                (plan.PublishedDocumentReplacements ?? Array.Empty<PublishedDocumentReplacement>())
+                .Append(history).ToArray())
+        };
+    }
+
     public async Task<SettingsHistoryRestoreResult> RestoreSettingsHistoryAsync(
         SettingsHistoryRestoreRequest request,
         SettingsHistoryRememberedFieldPreferences preferences,
@@ -110,17 +150,13 @@ public sealed partial class DocumentWorkflowService
                 SettingsHistoryRestoreStatus.Conflict, current);
         if (source is not null)
         {
-            string family = HistoryFamily(data, source);
+            HashSet<Guid> family = HistoryFamily(data, source);
             // Restoring is refused while the document's family has a recorded sync conflict, or
-            // another family member is finalizing or needs sign reconciliation.
-            if (data.SyncConflicts.Any(conflict =>
-                    conflict.FamilyId == family ||
-                    conflict.NewerDocumentId == source.Id ||
-                    conflict.RecordedDocumentId == source.Id) ||
+            // another family member is finalizing.
+            if (data.SyncConflicts.Any(conflict => family.Contains(conflict.DocumentId)) ||
                 data.Documents.Any(document => document.Id != source.Id &&
-                    document.FamilyId == family &&
-                    (document.Status == DocumentStatus.Finalizing ||
-                        document.SignMutationReconciliationRequired)))
+                    family.Contains(document.Id) &&
+                    document.Status == DocumentStatus.Finalizing))
                 return new SettingsHistoryRestoreResult(
                     SettingsHistoryRestoreStatus.Conflict, current);
         }

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Signature;
 using LANBEVIA.Core.Storage;
 
 namespace LANBEVIA.Core.Services;
@@ -102,7 +101,7 @@ public sealed partial class DocumentWorkflowService
                     RecurrenceSeriesId = source.RecurrenceEnabled ? Guid.NewGuid() : Guid.Empty,
                     RecurrenceWorkDate = "",
                     RecurrenceSequence = 0,
-                    Status = source.Areas.Count == 0 ? DocumentStatus.Draft : DocumentStatus.Ready,
+                    Status = source.Areas.Count == 0 ? DocumentStatus.Draft : DocumentStatus.ReadyToSign,
                     CreatedAt = DateTimeOffset.UtcNow,
                     UpdatedAt = DateTimeOffset.UtcNow
                 };
@@ -180,7 +179,7 @@ public sealed partial class DocumentWorkflowService
         var updated = document with
         {
             Areas = areas,
-            Status = areas.Length == 0 ? DocumentStatus.Draft : DocumentStatus.Ready,
+            Status = areas.Length == 0 ? DocumentStatus.Draft : DocumentStatus.ReadyToSign,
             UpdatedAt = DateTimeOffset.UtcNow
         };
         documents[index] = updated;

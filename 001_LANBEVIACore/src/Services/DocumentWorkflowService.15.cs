@@ -1,4 +1,5 @@
 using LANBEVIA.Core.Models;
+using LANBEVIA.Core.Publications;
 using LANBEVIA.Core.Storage;
 
 namespace LANBEVIA.Core.Services;
@@ -72,7 +73,7 @@ public sealed partial class DocumentWorkflowService
         }
         if (target.Kind == SettingsHistoryKind.FieldDefaults)
         {
-            var area = document.Areas.SingleOrDefault(area => area.Id == target.AreaId);
+            var area = document.Areas.SingleOrDefault(area => area.Id == target.FieldId);
             if (area is null)
             {
                 return null;
@@ -141,6 +142,19 @@ public sealed partial class DocumentWorkflowService
         });
         return new SettingsHistoryCurrent(value, hash, HistoryPublished(document));
     }
+
+    /// <summary>
+    /// Reads the current value under asset ownership, so the file revisions are hashed while no
+    /// other owner writes them.
+    /// </summary>
+    private async Task<SettingsHistoryCurrent?> ReadHistoryCurrentOwnedAsync(
+        SettingsHistoryTarget target,
+        SettingsHistoryRememberedFieldPreferences? preferences,
+        CancellationToken token) =>
+        _store.HasAssetOwnership
+            ? await GetSettingsHistoryCurrentAsync(target, preferences, token)
+            : await WithAssetOwnershipAsync(
+                service => service.GetSettingsHistoryCurrentAsync(target, preferences, token), token);
 
     public async Task<PublishedDocumentReplacement> RecordPublishedDocumentReplacementAsync(
         Guid oldDocumentId,

@@ -1,10 +1,6 @@
 using System.IO.Compression;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Paper;
-using LANBEVIA.Core.Pdf;
-using LANBEVIA.Core.Rendering;
 using LANBEVIA.Core.Storage;
-using LANBEVIA.Core.Text;
 
 namespace LANBEVIA.Core.Services;
 
@@ -110,7 +106,7 @@ public sealed partial class DocumentWorkflowService
             , RecurrenceDayAreaIds = keepFields
                 ? current.RecurrenceDayAreaIds
                 : new Dictionary<int, Guid>()
-            , Status = preservedAreas.Count > 0 ? DocumentStatus.WaitingForSign : DocumentStatus.Idle
+            , Status = preservedAreas.Count > 0 ? DocumentStatus.ReadyToSign : DocumentStatus.Draft
             , UpdatedAt = DateTimeOffset.UtcNow
         };
         documents[index] = updated;

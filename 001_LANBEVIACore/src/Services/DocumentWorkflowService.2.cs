@@ -30,7 +30,7 @@ public sealed partial class DocumentWorkflowService
         var folder = _store.Paths.GetSignedFolder(data.SignedRootFolder, document, timestamp);
         // existingPath is null, so the path is computed fresh for the document instead of reusing
         // an earlier one.
-        return CreateSignedPath(folder, document, timestamp, existingPath: null);
+        return CreateSignedPath(folder, document, timestamp, receivedFileName: null);
     }
 
     public async Task<RequiredFieldValidationResult> ValidateRequiredFieldsAsync(
@@ -45,14 +45,12 @@ public sealed partial class DocumentWorkflowService
             throw new InvalidOperationException("Document was not found.");
         }
 
-        // Duplicate or unknown ids in the completed list have no effect. Only the four listed
-        // kinds are required, and all other kinds are optional.
+        // Duplicate or unknown ids in the completed list have no effect. Only the listed kinds
+        // are required, and all other kinds are optional.
         var completed = completedAreaIds.ToHashSet();
         var required = document.Areas.Where(area => area.Kind is
             SignatureAreaKind.Signature or
-            SignatureAreaKind.Initials or
-            SignatureAreaKind.Field or
-            SignatureAreaKind.Approval).ToArray();
+            SignatureAreaKind.Done).ToArray();
         var missing = required.Where(area => !completed.Contains(area.Id)).Select(area => area.Id).ToArray();
 
         return new RequiredFieldValidationResult(required.Length, missing);
@@ -113,7 +111,7 @@ public sealed partial class DocumentWorkflowService
         // the same second overwrite each other.
         var reportPath = Path.Combine(reportFolder, $"DocGarriLin-alignment-{document.Id:N}-{DateTimeOffset.Now:yyyyMMdd-HHmmss}.pdf");
 
-        using var report = new PdfDocument();
+        using var report = new PdfSharp.Pdf.PdfDocument();
         var page = report.AddPage();
         page.Width = XUnit.FromMillimeter(210);
         page.Height = XUnit.FromMillimeter(297);
@@ -230,7 +228,7 @@ public sealed partial class DocumentWorkflowService
             StringComparison.Ordinal));
         var queue = data.SyncQueue
             .Select(item => RenameQueueItemSector(item, oldName, newName))
-            .Concat(affectedDocuments.Select(document => CreateQueueItem(document.Id, "sector-rename")))
+            .Concat(affectedDocuments.Select(document => CreateQueueItem(document.Id, "sector-rename", document.WorkingCopyPath)))
             .ToArray();
         var sectorNames = data.SectorNames.ToDictionary(pair => pair.Key, pair => pair.Value);
         foreach (var id in sectorNames.Where(pair => pair.Value.Equals(oldName, StringComparison.CurrentCultureIgnoreCase) || pair.Value.StartsWith(oldName + "/", StringComparison.CurrentCultureIgnoreCase)).Select(pair => pair.Key).ToArray())
@@ -261,7 +259,7 @@ public sealed partial class DocumentWorkflowService
             SectorNames = sectorNames,
             RecurringWeekOutputs = data.RecurringWeekOutputs.Select(o => o with
             {
-                Sector = o.Sector.Equals(oldName, StringComparison.CurrentCultureIgnoreCase) ? newName : o.Sector
+                Path = RenameSectorFolderPath(o.Path, oldName, newName)
             }).ToArray(),
             SectorParents = sectorParents,
             DepartmentFolderRenames = data.DepartmentFolderRenames.Append(
@@ -271,6 +269,79 @@ public sealed partial class DocumentWorkflowService
         // DepartmentFolderMove to be disposed uncommitted while the stored names still point at
         // the old folders.
         folderMove.Commit();
+    }
+
+    /// <summary>
+    /// Moves a document of the renamed department, or of one nested under it, to the new name with
+    /// the same prefix rule as the department names. A signed copy under the old department folder
+    /// follows the folder move whatever the document's sector.
+    /// </summary>
+    private static LANBEVIADocument RenameDocumentSector(LANBEVIADocument document, string oldName, string newName)
+    {
+        var renamed = document.Sector.Equals(oldName, StringComparison.CurrentCultureIgnoreCase) ||
+            document.Sector.StartsWith(oldName + "/", StringComparison.CurrentCultureIgnoreCase);
+        var signedCopyPath = RenameSectorFolderPath(document.SignedCopyPath, oldName, newName);
+        if (!renamed && string.Equals(signedCopyPath, document.SignedCopyPath, StringComparison.Ordinal))
+        {
+            return document;
+        }
+
+        return document with
+        {
+            Sector = renamed ? newName + document.Sector[oldName.Length..] : document.Sector,
+            SignedCopyPath = signedCopyPath,
+            UpdatedAt = DateTimeOffset.UtcNow
+        };
+    }
+
+    /// <summary>
+    /// The department id whose name (default names included) matches the sector ignoring case, as
+    /// invariant text, or "" when none does. A document given by id that carries its own
+    /// department id keeps that one.
+    /// </summary>
+    private static string AssignedSectorIndex(LANBEVIADataSet data, Guid documentId, string sector)
+    {
+        if (data.Documents.FirstOrDefault(document => document.Id == documentId) is { RecurrenceDepartmentId: > 0 } assigned)
+        {
+            return assigned.RecurrenceDepartmentId.ToString(CultureInfo.InvariantCulture);
+        }
+
+        return DepartmentNamesIncludingDefaults(data)
+            .Where(pair => string.Equals(pair.Value, sector, StringComparison.CurrentCultureIgnoreCase))
+            .Select(pair => pair.Key.ToString(CultureInfo.InvariantCulture))
+            .FirstOrDefault() ?? "";
+    }
+
+    /// <summary>
+    /// Queue items carry no department, only a payload path; a payload that lies in the moved
+    /// department folder is pointed at its new place.
+    /// </summary>
+    private static SyncQueueItem RenameQueueItemSector(SyncQueueItem item, string oldName, string newName)
+    {
+        var payloadPath = RenameSectorFolderPath(item.PayloadPath, oldName, newName);
+        return string.Equals(payloadPath, item.PayloadPath, StringComparison.Ordinal)
+            ? item
+            : item with { PayloadPath = payloadPath };
+    }
+
+    /// <summary>
+    /// Department folders sit directly under the "LANBEVIA" archive root, so "…/LANBEVIA/Sales/2024/…"
+    /// becomes "…/LANBEVIA/Vertrieb/2024/…". The trailing separator keeps "Sales2" unchanged.
+    /// </summary>
+    private static string RenameSectorFolderPath(string path, string oldName, string newName)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            return path;
+        }
+
+        var separator = Path.DirectorySeparatorChar.ToString();
+        var oldFolder = separator + Path.Combine("LANBEVIA", LANBEVIAPathPolicy.DepartmentPath(oldName)) + separator;
+        var index = path.IndexOf(oldFolder, StringComparison.OrdinalIgnoreCase);
+        return index < 0
+            ? path
+            : path[..index] + separator + Path.Combine("LANBEVIA", LANBEVIAPathPolicy.DepartmentPath(newName)) + separator +
+              path[(index + oldFolder.Length)..];
     }
 
     /// <summary>Applies a department rename inside this process.</summary>

@@ -1,6 +1,5 @@
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Storage;
-using LANBEVIA.Core.Security;
 
 namespace LANBEVIA.Core.Services;
 
@@ -192,7 +191,7 @@ public sealed partial class DocumentWorkflowService
         var updated = document with
         {
             UnsignedCopyPath = CaptureUnsignedCopy(document.WorkingCopyPath),
-            Status = document.Areas.Count > 0 ? DocumentStatus.ReadyToSign : DocumentStatus.Imported,
+            Status = document.Areas.Count > 0 ? DocumentStatus.ReadyToSign : DocumentStatus.Draft,
             UpdatedAt = DateTimeOffset.UtcNow
         };
         documents[index] = updated;
@@ -405,7 +404,7 @@ public sealed partial class DocumentWorkflowService
                 Sector = sector,
                 WorkingCopyPath = workingPath,
                 UnsignedCopyPath = CaptureUnsignedCopy(workingPath),
-                Status = source.Areas.Count > 0 ? DocumentStatus.ReadyToSign : DocumentStatus.Imported,
+                Status = source.Areas.Count > 0 ? DocumentStatus.ReadyToSign : DocumentStatus.Draft,
                 SignedCopyPath = "",
                 SignedAt = null,
                 SignedPayloadHash = "",

@@ -1,9 +1,4 @@
 using System.Collections.Concurrent;
-using LANBEVIA.Core.Contracts;
-using LANBEVIA.Core.Modules.DocumentImport;
-using LANBEVIA.Core.Modules.FileLocking;
-using LANBEVIA.Core.Signing;
-using LANBEVIA.Core.Signing.Pdf;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Models;
 using System.Collections.Generic;
@@ -44,7 +39,7 @@ public sealed partial class DocumentWorkflowService
             OriginalFileName = originalFileName,
             WorkingCopyPath = copyPath,
             UnsignedCopyPath = CaptureUnsignedCopy(copyPath),
-            Status = source.Areas.Count > 0 ? DocumentStatus.ReadyToSign : DocumentStatus.DocumentImported,
+            Status = source.Areas.Count > 0 ? DocumentStatus.ReadyToSign : DocumentStatus.Draft,
             SignedCopyPath = "",
             SignedAt = null,
             SignedPayloadHash = "",
@@ -153,6 +148,112 @@ public sealed partial class DocumentWorkflowService
         }
     }
 
+    /// <summary>
+    /// Runs under asset ownership and the signing gate. The confirmation is checked, the unsigned
+    /// original is stamped with every confirmation into the output folder, the manifest and the
+    /// frozen signed queue item are written, and the record, the queue item and a next recurring
+    /// week are saved together. An exact resubmission returns the stored document unchanged.
+    /// </summary>
+    private async Task<LANBEVIADocument> ConfirmSignatureCoreAsync(Guid documentId, SignatureConfirmation confirmation, CancellationToken cancellationToken)
+    {
+        var data = await _store.LoadAsync(cancellationToken);
+        var documents = data.Documents.ToList();
+        var index = documents.FindIndex(document => document.Id == documentId);
+        if (index < 0)
+        {
+            throw new InvalidOperationException("Document not found.");
+        }
+
+        var document = documents[index];
+        var area = document.Areas.FirstOrDefault(candidate => candidate.Id == confirmation.AreaId)
+            ?? throw new InvalidOperationException("Signature area not found.");
+        // Withdrawn or replaced templates, signing-step order and, for step layouts, the revision
+        // are checked here; a retry of a saved confirmation id is not signed a second time.
+        if ((await SigningStepCommitGuard.RequireOrdinaryAsync(data, document, confirmation, cancellationToken)).IsRetry)
+        {
+            return document;
+        }
+
+        if (document.Confirmations.Any(existing => SignatureFieldCoverage.Covers(document, existing, area.Id)))
+        {
+            throw new InvalidOperationException("This field is already signed.");
+        }
+
+        // A signer who saw another revision of the document or its layout must open it again.
+        // Legacy captures carry no revision.
+        if (!SigningStepPolicy.RequiresCapability(document) &&
+            !string.IsNullOrWhiteSpace(confirmation.ExpectedDocumentRevision) &&
+            !string.Equals(confirmation.ExpectedDocumentRevision, await DocumentSigningRevision.CreateAsync(document, cancellationToken), StringComparison.Ordinal))
+        {
+            throw new StoreConflictException("The document changed. Open the current version before signing.");
+        }
+
+        confirmation = DocumentStatementPolicy.CaptureSnapshot(data, confirmation);
+        var signedAt = DateTimeOffset.Now;
+        var signed = document with
+        {
+            Confirmations = document.Confirmations.Append(confirmation).ToArray(),
+            SignedAt = signedAt,
+            UpdatedAt = DateTimeOffset.UtcNow
+        };
+
+        // The output path is taken from the record as it was before signing, so a recurring week
+        // keeps writing its own file.
+        var sourcePath = File.Exists(document.UnsignedCopyPath) ? document.UnsignedCopyPath : document.WorkingCopyPath;
+        var folder = _store.Paths.GetSignedFolder(data.SignedRootFolder, document, signedAt);
+        // Room for the staged copy beside the output file and the output itself.
+        OutputDestinationCheck.Verify(folder, new FileInfo(sourcePath).Length * 2);
+        var signedPath = CreateSigningWritePath(folder, document, signedAt);
+        var stagingPath = CreateTemporaryPdfPath(signedPath);
+        try
+        {
+            File.Copy(sourcePath, stagingPath, true);
+            if (string.Equals(document.OriginalExtension, ".pdf", StringComparison.OrdinalIgnoreCase) &&
+                !TryStampSignedPdf(stagingPath, signed, confirmation, signedAt, data.AppendSignedAuditPage))
+            {
+                throw new InvalidOperationException(("The signed PDF could not be created. " + _lastPdfStampError).Trim());
+            }
+
+            ReplaceStampedPdf(stagingPath, signedPath);
+        }
+        finally
+        {
+            TryDeleteFile(stagingPath);
+        }
+
+        await WriteSignatureManifestAsync(signedPath, signed, confirmation, signedAt, cancellationToken);
+
+        // Recurring documents advance once every field of the work day is confirmed: within the
+        // week to the next scheduled day, otherwise the week is completed and the next week's
+        // document is created. Other documents are signed once no signature field is left open.
+        var requiredAreaIds = signed.RecurrenceEnabled
+            ? RecurringAreaIdsForCurrentDay(signed, signedAt)
+            : signed.Areas.Where(candidate => candidate.Kind == SignatureAreaKind.Signature).Select(candidate => candidate.Id).ToArray();
+        var completed = (!signed.RecurrenceEnabled || requiredAreaIds.Count > 0) &&
+            requiredAreaIds.All(areaId => RequiredAreaIsConfirmed(signed, signed.Confirmations, requiredAreaIds, areaId));
+        var advance = signed.RecurrenceEnabled && completed ? GetRecurrenceAdvance(signed, signedAt) : null;
+        var item = CreateSignedQueueItem(documentId, signedPath);
+        signed = signed with
+        {
+            SignedCopyPath = signedPath,
+            SignedPayloadHash = item.PayloadHash,
+            SignedPayloadSizeBytes = item.PayloadSizeBytes,
+            LastSignedQueueItemId = item.Id,
+            OutputDeliveryPending = false,
+            Status = !completed || advance is { SameWeek: true } ? DocumentStatus.ReadyToSign : DocumentStatus.Signed,
+            RecurrenceWorkDate = advance is { SameWeek: true }
+                ? advance.NextDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+                : signed.RecurrenceWorkDate
+        };
+        // The snapshot freezes the signed state with its payload, so a receiver projects exactly
+        // this revision.
+        var queue = data.SyncQueue.Append(item with { SigningSnapshot = QueuedSigningSnapshot.Capture(signed, item) }).ToList();
+        documents[index] = signed;
+        CreateNextRecurringDocumentIfNeeded(documents, queue, signed, signedPath, signedAt, advance);
+        await _store.SaveAsync(data with { Documents = documents, SyncQueue = queue }, cancellationToken);
+        return signed;
+    }
+
     public async Task CreateStampedPreviewAsync(LANBEVIADocument document, string previewPath, SignatureConfirmation sample, CancellationToken cancellationToken = default)
     {
         if (!_store.HasAssetOwnership)
@@ -203,7 +304,7 @@ public sealed partial class DocumentWorkflowService
                 RecurrenceEnabled = false,
                 Confirmations = confirmations
             };
-            if (!TryStampSignedPdf(previewPath, previewDocument, confirmations[0], sample.ConfirmedAt, addRecurringMarks: false, autoFitOverflow: false))
+            if (!TryStampSignedPdf(previewPath, previewDocument, confirmations[0], sample.ConfirmedAt, false, false))
             {
                 throw new InvalidOperationException("The PDF preview could not be created.");
             }
@@ -293,7 +394,7 @@ public sealed partial class DocumentWorkflowService
         // and the stored groups are taken from its result and not from the caller's input.
         var balanced = EnsureDistinctRecurringDayAreas(updated, expandedGroups, CalendarPendingDay(updated, calendarSchedule));
         updated = balanced.Document;
-        expandedGroups = balanced.Groups;
+        expandedGroups = balanced.DayAreaGroups;
         var representativeAreaIds = FirstAreaIdsByDay(expandedGroups);
         // An existing series id and template id are kept, so reconfiguring continues the same
         // series instead of starting a new one.
@@ -411,7 +512,7 @@ public sealed partial class DocumentWorkflowService
                     Sector = sector,
                     WorkingCopyPath = copyPath,
                     UnsignedCopyPath = CaptureUnsignedCopy(copyPath),
-                    Status = source.Areas.Count > 0 ? DocumentStatus.ReadyToSign : DocumentStatus.DocumentImported,
+                    Status = source.Areas.Count > 0 ? DocumentStatus.ReadyToSign : DocumentStatus.Draft,
                     SignedCopyPath = "",
                     SignedAt = null,
                     SignedPayloadHash = "",
@@ -449,7 +550,7 @@ public sealed partial class DocumentWorkflowService
 
             var balanced = EnsureDistinctRecurringDayAreas(target, expandedGroups, CalendarPendingDay(target, calendarSchedule));
             target = balanced.Document;
-            expandedGroups = balanced.Groups;
+            expandedGroups = balanced.DayAreaGroups;
             // The unsigned copy is checked only after the day areas are balanced. A document that
             // already holds confirmations but has no unsigned original cannot get a new recurring
             // week, and that failure aborts the whole call before anything is saved.

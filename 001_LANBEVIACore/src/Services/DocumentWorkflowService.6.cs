@@ -240,7 +240,7 @@ public sealed partial class DocumentWorkflowService
                 {
                     Status = nextInSameWindow
                         ? DocumentStatus.ReadyToSign
-                        : DocumentStatus.Completed,
+                        : DocumentStatus.Signed,
                     RecurrenceWorkDate = nextInSameWindow
                         ? nextDate!.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
                         : document.RecurrenceWorkDate,

@@ -451,7 +451,7 @@ public sealed partial class DocumentWorkflowService
     }
 
     private static void AppendAuditPage(
-        PdfDocument pdf,
+        PdfSharp.Pdf.PdfDocument pdf,
         string signedCopyPath,
         LANBEVIADocument document,
         SignatureConfirmation confirmation,

@@ -369,6 +369,7 @@ public sealed partial class DocumentWorkflowService
             eventHash = Sha256Hex($"{document.Id}|{document.OriginalFileName}|{document.Sector}|{confirmation.AreaId}|{confirmation.SignerName}|{signedAt:O}|{Path.GetFileName(signedCopyPath)}")
         };
         string json = JsonSerializer.Serialize(auditEvent, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+        Directory.CreateDirectory(Path.GetDirectoryName(_store.Paths.AuditLogPath)!);
         await File.AppendAllTextAsync(_store.Paths.AuditLogPath, json + Environment.NewLine, cancellationToken);
     }
 

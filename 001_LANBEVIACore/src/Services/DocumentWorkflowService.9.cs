@@ -1,10 +1,6 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using LANBEVIA.Core.Abstractions;
-using LANBEVIA.Core.BrandingArt;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Rendering;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Storage;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Fonts;

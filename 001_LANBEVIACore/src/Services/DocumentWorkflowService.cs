@@ -242,6 +242,12 @@ public sealed partial class DocumentWorkflowService
         }, cancellationToken);
     }
 
+    public async Task ClearLogoAsync(CancellationToken cancellationToken = default)
+    {
+        var data = await _store.LoadAsync(cancellationToken);
+        await _store.SaveAsync(data with { LogoFileName = "", LogoImageBase64 = "" }, cancellationToken);
+    }
+
     public async Task SetCompanyNameAsync(string text, CancellationToken cancellationToken = default)
     {
         // The limit applies after trimming, so the trimmed name may have at most 120 characters.

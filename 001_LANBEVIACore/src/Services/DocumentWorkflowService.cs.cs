@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Pdf;
-using LANBEVIA.Core.Signatures;
 using LANBEVIA.Core.Storage;
 using UglyToad.PdfPig;
 using PdfPigDocument = UglyToad.PdfPig.PdfDocument;
@@ -64,7 +62,7 @@ public async Task<PublishedDocumentWithdrawal> WithdrawPublishedDocumentAsync(Gu
                         await _store.SaveAsync(set with
                         {
                                 Documents = set.Documents.Select(document => document.Id == documentId ? document with { UpdatedAt = now } : document).ToArray(),
-                                PublishedDocumentWithdrawals = new ReadSnapshotVector<PublishedDocumentWithdrawal>([.. set.PublishedDocumentWithdrawals ?? [], withdrawal])
+                                PublishedDocumentWithdrawals = new AppendOnlyList<PublishedDocumentWithdrawal>([.. set.PublishedDocumentWithdrawals ?? [], withdrawal])
                         }, token);
                         return withdrawal;
                 }

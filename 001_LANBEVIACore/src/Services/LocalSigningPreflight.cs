@@ -207,8 +207,8 @@ public sealed class LocalSigningPreflight
             when (exception is not (OperationCanceledException or OutOfMemoryException))
         {
             throw new CheckFailure(original
-                ? LocalSigningStatus.OriginalFileInvalid
-                : LocalSigningStatus.PdfUnreadable);
+                ? LocalSigningStatus.InvalidOriginalPdf
+                : LocalSigningStatus.InvalidPdf);
         }
     }
 

@@ -123,7 +123,7 @@ public static class PublicationReadinessPolicy
         if (receipt.Version != 1 ||
             receipt.Id == Guid.Empty || receipt.Sequence <= 0 ||
             receipt.DeviceObservedAt == default || !Enum.IsDefined(receipt.Stage) ||
-            receipt.Stage == PublicationReceiptStage.Unspecified ||
+            receipt.Stage == PublicationReceiptStage.Unknown ||
             !Enum.IsDefined(receipt.BlockReason) ||
             (receipt.Stage == PublicationReceiptStage.Blocked) == (receipt.BlockReason == PublicationBlockReason.None) ||
             receipt.DownloadedContentBytes < 0 ||

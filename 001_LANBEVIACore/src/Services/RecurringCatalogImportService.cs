@@ -94,7 +94,7 @@ public sealed class RecurringCatalogImportService(JsonDocumentStore store) {
             || string.IsNullOrWhiteSpace(confirmation.DeviceId)
             || string.IsNullOrWhiteSpace(confirmation.DateText)
             || !day.Areas.Any(item => item.Id == confirmation.AreaId
-            && item.Kind is SignatureAreaKind.Ok or SignatureAreaKind.Done))
+            && item.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Done))
           throw new InvalidOperationException("The PC capture does not match its published task.");
         SignatureOutputValidation.Validate(day, [confirmation]);
         if (day.Areas.Any(item => item.Id == confirmation.AreaId

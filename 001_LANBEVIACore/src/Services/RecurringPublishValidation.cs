@@ -71,7 +71,7 @@ public static class RecurringPublishValidation
                 // missing from the areas is.
                 if (ids.Count == 0 || fields.Length != ids.Distinct().Count())
                     blocks.Add("Every scheduled task needs existing PDF fields.");
-                if (!fields.Any(field => field.Kind is SignatureAreaKind.Field or SignatureAreaKind.Done))
+                if (!fields.Any(field => field.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Done))
                     blocks.Add("Every task needs a signature or checkbox field.");
                 foreach (var area in fields)
                 {

@@ -9,7 +9,7 @@ namespace LANBEVIA.Core.Services;
 public static class RecurringTaskPolicy
 {
     public static bool IsDue(RecurringTaskOccurrence occurrence, DateOnly today)
-        => occurrence.Resolution == RecurringTaskResolution.NotStarted && occurrence.ScheduledDate <= today;
+        => occurrence.Resolution == RecurringTaskResolution.Open && occurrence.ScheduledDate <= today;
 
     public static bool IsOverdue(RecurringTaskOccurrence occurrence, DateOnly today)
         => IsDue(occurrence, today) && occurrence.ScheduledDate < today;
@@ -75,7 +75,8 @@ public static class RecurringTaskPolicy
                 DefinitionId = definition.Id,
                 WeekKey = key,
                 ScheduledDate = date,
-                RequiredAreaIds = areaIds
+                RequiredAreaIds = areaIds,
+                Resolution = RecurringTaskResolution.Open
             });
         }
 

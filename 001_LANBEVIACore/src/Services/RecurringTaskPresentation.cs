@@ -39,7 +39,7 @@ public static class RecurringTaskPresentation
   // Stage precedence runs top to bottom: review beats a recorded resolution, which beats backup
   // and completion. A scheduled date after the given day reads as Scheduled even if some
   // submissions already arrived.
-  RecurringTaskStage stage=needsReview?RecurringTaskStage.NeedsReview:occurrence.Resolution==RecurringTaskResolution.Missed?RecurringTaskStage.Missed:occurrence.Resolution==RecurringTaskResolution.Closed?RecurringTaskStage.Closed:backedUp?RecurringTaskStage.BackedUp:completed?RecurringTaskStage.Completed:occurrence.ScheduledDate>date?RecurringTaskStage.Scheduled:submissions.Length>0?RecurringTaskStage.Submitted:occurrence.ScheduledDate<date?RecurringTaskStage.Overdue:RecurringTaskStage.Due;
+  RecurringTaskStage stage=needsReview?RecurringTaskStage.NeedsReview:occurrence.Resolution==RecurringTaskResolution.Missed?RecurringTaskStage.Missed:occurrence.Resolution==RecurringTaskResolution.Closed?RecurringTaskStage.Closed:backedUp?RecurringTaskStage.ReceivedByPc:completed?RecurringTaskStage.WaitingForPc:occurrence.ScheduledDate>date?RecurringTaskStage.Planned:submissions.Length>0?RecurringTaskStage.PartiallyCompleted:occurrence.ScheduledDate<date?RecurringTaskStage.Overdue:RecurringTaskStage.Due;
   // Pending fields go into the report only while the occurrence is due and not under review.
   IReadOnlyList<Guid> reportPending=RecurringTaskPolicy.IsDue(occurrence,date)&&!needsReview?pending:Array.Empty<Guid>();
   Dictionary<Guid,RecurringTaskOccurrence> weekTasks=data.RecurringTaskOccurrences.Where(item=>item.WeekKey==occurrence.WeekKey).ToDictionary(item=>item.Id);

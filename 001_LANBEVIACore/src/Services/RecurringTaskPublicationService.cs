@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Storage;
-using LANBEVIA.Core.Utilities;
 using UglyToad.PdfPig;
 
 namespace LANBEVIA.Core.Services;

@@ -137,7 +137,7 @@ public sealed class RecurringWeekComposer(JsonDocumentStore store)
                 File.Copy(template.UnsignedCopyPath, staging);
                 proof = proof with { SignedCopyPath = staging };
                 if (!await Task.Run(() => DocumentWorkflowService.TryStampSignedPdf(
-                    staging, proof, confirmations[^1], latest, data.AppendSignedAuditPage, retainTemporaryEvidence: false), token))
+                    staging, proof, confirmations[^1], latest, data.AppendSignedAuditPage), token))
                     throw new InvalidOperationException("The recurring PDF could not be signed. The captured submissions are retained.");
                 if (!(await new SignedDocumentVerificationService().VerifyAsync(proof, token)).Passed)
                     throw new InvalidOperationException("The recurring PDF fields could not be verified. The captured submissions are retained.");
@@ -147,13 +147,13 @@ public sealed class RecurringWeekComposer(JsonDocumentStore store)
                 // Previews never carry superseded outputs. For saved weeks the earlier path joins
                 // the list only when the destination moved, and DistinctBy keeps one entry per
                 // path, compared case-insensitively as everywhere else here.
-                output.SupersededOutputs = localPreview ? Array.Empty<RecurringSupersededOutput>() :
+                output = output with { SupersededOutputs = localPreview ? Array.Empty<RecurringSupersededOutput>() :
                     (previous?.SupersededOutputs ?? Array.Empty<RecurringSupersededOutput>())
                     .Concat(previous is not null && !string.Equals(previous.Path, destination, StringComparison.OrdinalIgnoreCase)
                         ? new[] { new RecurringSupersededOutput(previous.Path, previous.Hash,
                             _store.Paths.GetDepartmentArchiveRoot(data.SignedRootFolder)) }
                         : Array.Empty<RecurringSupersededOutput>())
-                    .DistinctBy(item => item.Path, StringComparer.OrdinalIgnoreCase).ToArray();
+                    .DistinctBy(item => item.Path, StringComparer.OrdinalIgnoreCase).ToArray() };
                 var transaction = await DocumentAssetTransaction.BeginAsync(owned, proof, token);
                 await using (transaction)
                 {

@@ -15,5 +15,8 @@ public sealed record ReplacementPcDestinationProfileLocation(Guid ProfileId,stri
   [JsonIgnore]
   public string LocalDataKeyName=>PreferenceScope+".localdata.v1.key";
 }
+// Repeat of ReplacementPcPreparedDestinationProfile, which is built from ReplacementPcDestinationProfiles.cs; kept out of the build.
+#if LANBEVIA_REPEATED_DECLARATION
 public sealed record ReplacementPcPreparedDestinationProfile(int Version,ReplacementPcDestinationProfileLocation Location,ReplacementPcDestination Destination,DateTimeOffset PreparedAt);
+#endif
 public sealed record ReplacementPcDestinationProfileConfirmation(Guid ProfileId,Guid DestinationInstallationId,string PreservedWorkspaceRoot);

@@ -209,7 +209,7 @@ public sealed class ReplacementPcDestinationProfileService
         // retired and never falls back to an automatic hub start.
         if (status.Destination != prepared.Destination || status.State
             is not ReplacementPcHubState.DestinationPrepared
-            and not ReplacementPcHubState.Activating
+            and not ReplacementPcHubState.Imported
             and not ReplacementPcHubState.Activated
             and not ReplacementPcHubState.ImportPending)
         {

@@ -77,7 +77,7 @@ public sealed class ReplacementPcHubGate
             if (!Enum.IsDefined(status.State) || status.State == ReplacementPcHubState.Unconfigured ||
                 status.Destination is null || status.Destination.InstallationId == Guid.Empty ||
                 !Path.IsPathFullyQualified(status.Destination.OutputRoot) ||
-                ((status.State is ReplacementPcHubState.Retired or ReplacementPcHubState.ActivationInProgress or ReplacementPcHubState.Activated) && status.Retirement is null))
+                ((status.State is ReplacementPcHubState.Retired or ReplacementPcHubState.Imported or ReplacementPcHubState.Activated) && status.Retirement is null))
                 throw new InvalidDataException("Invalid handover state. Hub startup remains blocked.");
             // The marker must be exactly the single byte 1, and a state file without it is
             // rejected.
@@ -85,7 +85,7 @@ public sealed class ReplacementPcHubGate
                 throw new InvalidDataException("Missing handover configuration marker. Hub startup remains blocked.");
             // Activation states also need a 64-character hex digest and a local import-evidence
             // file.
-            if (status.State is ReplacementPcHubState.ActivationInProgress or ReplacementPcHubState.Activated && (status.ImportedDatabaseSha256?.Length != 64 ||
+            if (status.State is ReplacementPcHubState.Imported or ReplacementPcHubState.Activated && (status.ImportedDatabaseSha256?.Length != 64 ||
                 !status.ImportedDatabaseSha256.All(Uri.IsHexDigit) || !File.Exists(Path.Combine(Folder, "import-evidence.bin"))))
                 throw new InvalidDataException("Activated replacement requires its completed local import evidence. A retired source cannot activate.");
             return status;

@@ -25,12 +25,12 @@ public sealed class ReplacementPcRetirementCoordinator(ReplacementPcHandoverServ
             var status = await hub.ReadLockedAsync(token);
             // Any other state, or a pending or sealed state bound to a different destination,
             // belongs to another handover; the same destination may resume.
-            if (status.State is not (ReplacementPcHubState.Normal or ReplacementPcHubState.RetirementPending or ReplacementPcHubState.Sealed) ||
-                (status.State is ReplacementPcHubState.RetirementPending or ReplacementPcHubState.Sealed && status.Destination != destination))
+            if (status.State is not (ReplacementPcHubState.Unconfigured or ReplacementPcHubState.RetirementPending or ReplacementPcHubState.Retired) ||
+                (status.State is ReplacementPcHubState.RetirementPending or ReplacementPcHubState.Retired && status.Destination != destination))
                 throw new InvalidOperationException("Another handover already owns this hub. Preserve and resolve its evidence.");
             // A process crash after this write but before shutdown leaves a
             // fail-closed hub.
-            if (status.State == ReplacementPcHubState.Normal)
+            if (status.State == ReplacementPcHubState.Unconfigured)
                 await hub.WriteLockedAsync(new ReplacementPcHubStatus(ReplacementPcHubState.RetirementPending, destination, null, null), token);
         }
         // Draining happens after the admission lock is released and the pending state has been

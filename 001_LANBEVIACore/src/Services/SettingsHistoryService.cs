@@ -61,9 +61,9 @@ public sealed partial class SettingsHistoryService
                      .Order())
         {
             if (data.SectorNames.TryGetValue(id, out string? name))
-                settings.Add(new SettingsHistorySetting(new(SettingsHistoryKind.DepartmentName, SectorId: id), new() { Text = name }));
+                settings.Add(new SettingsHistorySetting(new(SettingsHistoryKind.DepartmentName, DepartmentId: id), new() { Text = name }));
 
-            settings.Add(new SettingsHistorySetting(new(SettingsHistoryKind.DepartmentVisibility, SectorId: id),
+            settings.Add(new SettingsHistorySetting(new(SettingsHistoryKind.DepartmentVisibility, DepartmentId: id),
                 new() { Visible = data.SectorVisibility.GetValueOrDefault(id, true) }));
         }
 
@@ -89,7 +89,7 @@ public sealed partial class SettingsHistoryService
             foreach (SignatureArea field in document.Areas.Where(field => ValidSize(field.Width) && ValidSize(field.Height)))
             {
                 settings.Add(new SettingsHistorySetting(
-                    new(SettingsHistoryKind.FieldDefaults, DocumentId: document.Id, AreaId: field.Id, AreaKind: field.Kind),
+                    new(SettingsHistoryKind.FieldDefaults, DocumentId: document.Id, FieldId: field.Id, FieldKind: field.Kind),
                     new()
                     {
                         FieldDefaults = new SettingsHistoryFieldDefaults(field.Width, field.Height)
@@ -102,7 +102,7 @@ public sealed partial class SettingsHistoryService
             foreach (KeyValuePair<SignatureAreaKind, SettingsHistoryFieldDefaults> remembered in rememberedFieldSizes)
             {
                 settings.Add(new SettingsHistorySetting(
-                    new(SettingsHistoryKind.FieldDefaults, AreaKind: remembered.Key),
+                    new(SettingsHistoryKind.FieldDefaults, FieldKind: remembered.Key),
                     new() { FieldDefaults = remembered.Value }));
             }
         }
@@ -118,7 +118,7 @@ public sealed partial class SettingsHistoryService
     /// gives its most recent entry.
     /// </summary>
     public Task<IReadOnlyList<SettingsHistoryEntry>> ReadAsync(CancellationToken token = default)
-        => WithHistoryAsync(async () => Array.AsReadOnly((await LoadAsync(token)).Entries.Reverse().ToArray()), token);
+        => WithHistoryAsync<IReadOnlyList<SettingsHistoryEntry>>(async () => Array.AsReadOnly((await LoadAsync(token)).Entries.Reverse().ToArray()), token);
 
     public async Task<IReadOnlyList<SettingsHistoryEntry>> RecordChangesAsync(
         IReadOnlyList<SettingsHistorySetting> before,

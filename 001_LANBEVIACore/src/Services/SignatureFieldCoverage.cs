@@ -26,7 +26,7 @@ public static class SignatureFieldCoverage
         var hasValues = !string.IsNullOrWhiteSpace(confirmation.SignerName) || !string.IsNullOrWhiteSpace(confirmation.SignatureImageBase64) || !string.IsNullOrWhiteSpace(confirmation.DateText) || !string.IsNullOrWhiteSpace(confirmation.DisplayText);
         // Name, date and initials fields follow the nearest signature, ties broken by Id; with no
         // signature on the page they all follow.
-        return fields.Where(area => area.Id == selected.Id || signerArea?.Id == area.Id || (area.Kind is SignatureAreaKind.Done && confirmation.CheckedAreaIds.Contains(area.Id)) || (hasValues && area.PageNumber == selected.PageNumber && area.Kind is SignatureAreaKind.SignerName or SignatureAreaKind.DocumentDate or SignatureAreaKind.CheckboxWithInitials && (signatures.Length == 0 || signerArea is not null && signatures.OrderBy(signature => Distance(area, signature)).ThenBy(signature => signature.Id).First().Id == signerArea.Id)));
+        return fields.Where(area => area.Id == selected.Id || signerArea?.Id == area.Id || (area.Kind is SignatureAreaKind.Done && confirmation.CheckedAreaIds.Contains(area.Id)) || (hasValues && area.PageNumber == selected.PageNumber && area.Kind is SignatureAreaKind.Name or SignatureAreaKind.Date or SignatureAreaKind.Text && (signatures.Length == 0 || signerArea is not null && signatures.OrderBy(signature => Distance(area, signature)).ThenBy(signature => signature.Id).First().Id == signerArea.Id)));
     }
     /// <summary>
     /// Returns the squared distance between centres, which is enough for ordering.

@@ -68,7 +68,7 @@ public sealed class SignedDocumentVerificationService
         // When the signing-capability policy applies, the name and date are only required if a
         // field that stamps them is being verified. Otherwise they are always checked when
         // non-empty.
-        if (!verifiesSigningCapability || confirmationAreas.Any(area => area.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Initials))
+        if (!verifiesSigningCapability || confirmationAreas.Any(area => area.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Name))
             VerifyExpectedText(items, signedText, "Name", confirmation.SignerName);
         if (!verifiesSigningCapability || confirmationAreas.Any(area => area.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Date))
             VerifyExpectedText(items, signedText, "Date", confirmation.DateText);

@@ -14,7 +14,8 @@ public enum LocalSigningStatus
     MissingPage,
     SignedHashMismatch,
     FileUnavailable,
-    FilesChanged
+    FilesChanged,
+    Indeterminate
 }
 
 public enum RecurringTaskStage
@@ -27,7 +28,9 @@ public enum RecurringTaskStage
     ReceivedByPc,
     NeedsReview,
     Missed,
-    Closed
+    Closed,
+    Exception,
+    BiologicalEvidenceRequired
 }
 
 public enum SignedDocumentSearchDateBasis
@@ -56,5 +59,6 @@ public enum SigningStepStatus
     StaleRevision,
     UnsupportedCapability,
     InvalidBinding,
-    CrossRoleBinding
+    CrossRoleBinding,
+    AttachmentReferenceInvalid
 }

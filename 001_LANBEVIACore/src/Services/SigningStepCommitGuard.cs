@@ -1,5 +1,6 @@
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Storage;
+using LANBEVIA.Core.Publications;
 using System.Security.Cryptography;
 
 namespace LANBEVIA.Core.Services;
@@ -129,7 +130,7 @@ public static class SigningStepCommitGuard
         var decision = RecurringSubmissionPolicy.Admit(data.RecurringTaskSubmissions, incoming);
         // Only an equivalent admission counts as a retry; any other disposition returns null and
         // the caller treats it as new work.
-        return decision.Disposition == RecurringAdmissionDisposition.Equivalent
+        return decision.Disposition == RecurringAdmissionDisposition.Retry
             ? RecurringSubmissionPolicy.Freeze(saved)
             : null;
     }
@@ -188,7 +189,7 @@ public static class SigningStepCommitGuard
             var coveredAreas = SignatureFieldCoverage.Areas(resolved, confirmation).ToArray();
             // A new confirmation may not also cover a different signing-step area, or it could
             // complete a later step out of order.
-            if (coveredAreas.Any(area => area.Kind == SignatureAreaKind.SigningStep && area.Id != selected.Id))
+            if (coveredAreas.Any(area => area.Kind == SignatureAreaKind.Signature && area.Id != selected.Id))
             {
                 throw new SigningStepRejectedException(new SigningStepDecision(SigningStepStatus.InvalidBinding, selected.Id));
             }

@@ -9,7 +9,7 @@ public static class SigningStepPolicy
 {
     public const string RequiredCapability = "signing-step-roles-v1";
     public static bool RequiresCapability(LANBEVIADocument document) =>
-        document.Areas.Any(area => area.Role != SigningStepRole.Sender ||
+        document.Areas.Any(area => area.Role != SigningStepRole.Worker ||
             (area.PredecessorAreaIds?.Count ?? 0) > 0 || area.RequireDifferentPredecessorName);
     public static SigningStepDecision ValidateLayout(LANBEVIADocument document)
     {
@@ -20,11 +20,11 @@ public static class SigningStepPolicy
         {
             if (field is null || field.Id == Guid.Empty || !fields.TryAdd(field.Id, field))
                 return new SigningStepDecision(SigningStepStatus.InvalidField, field?.Id ?? Guid.Empty);
-            if (field.Role is not (SigningStepRole.Sender or SigningStepRole.Reviewer or SigningStepRole.Witness))
+            if (field.Role is not (SigningStepRole.Worker or SigningStepRole.Reviewer or SigningStepRole.Witness))
                 return new SigningStepDecision(SigningStepStatus.UnknownRole, field.Id);
             // Only Sender fields may be non-capture areas; Reviewer and Witness steps must be
             // Signature or Done fields.
-            if (field.Role != SigningStepRole.Sender && !IsCaptureField(field))
+            if (field.Role != SigningStepRole.Worker && !IsCaptureField(field))
                 return new SigningStepDecision(SigningStepStatus.InvalidField, field.Id);
         }
         foreach (var field in fields.Values)
@@ -32,7 +32,7 @@ public static class SigningStepPolicy
             var predecessors = field.PredecessorAreaIds ?? Array.Empty<Guid>();
             // A non-Sender step, or any step that demands a different signer name, needs at least
             // one predecessor, because the name rule compares against predecessor confirmations.
-            if ((field.Role != SigningStepRole.Sender || field.RequireDifferentPredecessorName) && predecessors.Count == 0)
+            if ((field.Role != SigningStepRole.Worker || field.RequireDifferentPredecessorName) && predecessors.Count == 0)
                 return new SigningStepDecision(SigningStepStatus.MissingPredecessor, field.Id);
             if (predecessors.Distinct().Count() != predecessors.Count)
                 return Block(SigningStepStatus.DuplicatePredecessor, field.Id, predecessors);
@@ -101,7 +101,7 @@ public static class SigningStepPolicy
         var saved = document.Confirmations.Where(record => record.Id == confirmation.Id).ToArray();
         if (saved.Length != 0)
             return new SigningStepDecision(saved.Length == 1 && Equivalent(saved[0], confirmation)
-                ? SigningStepStatus.AlreadyConfirmed : SigningStepStatus.ConfirmationAlreadyUsed, field.Id);
+                ? SigningStepStatus.AlreadySaved : SigningStepStatus.ExistingEvidenceConflict, field.Id);
         // When no revision is supplied, the template revision is used; a blank template revision
         // falls back to null and then gives MissingRevision.
         currentRevision ??= string.IsNullOrWhiteSpace(document.RecurrenceTemplateRevision)

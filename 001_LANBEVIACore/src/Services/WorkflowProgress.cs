@@ -22,7 +22,7 @@ public static class WorkflowProgress
         var completed = document.Confirmations.SelectMany(confirmation => SignatureFieldCoverage.Areas(document, confirmation))
             .Select(area => area.Id).ToHashSet();
         return document.Areas
-            .Where(area => area.Kind is SignatureAreaKind.Textarea or SignatureAreaKind.Done)
+            .Where(area => area.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Done)
             .Where(area => !document.RecurrenceEnabled || ids.Contains(area.Id))
             .Where(area => !completed.Contains(area.Id))
             .OrderBy(area => area.PageNumber).ThenBy(area => area.Y).ThenBy(area => area.X)
@@ -32,7 +32,7 @@ public static class WorkflowProgress
     public static DepartmentWorkflowSummary Department(IEnumerable<LANBEVIADocument> documents, DateOnly date)
     {
         var visible = documents.Where(document => !document.IsPrivateDraft && !document.SupersededByDocumentId.HasValue && !document.TabletDisabled)
-            .Where(document => SignedToday(document, date) || document.Status is DocumentStatus.Draft or DocumentStatus.InspectionRejected && CalendarSchedulePolicy.IsDue(document, date))
+            .Where(document => SignedToday(document, date) || document.Status is DocumentStatus.Draft or DocumentStatus.ReadyToSign && CalendarSchedulePolicy.IsDue(document, date))
             .OrderBy(document => document.WorkflowOrder).ThenBy(document => document.OriginalFileName, StringComparer.OrdinalIgnoreCase)
             .ToArray();
         // A document stays open if it was not signed on the date, or if it was signed but still

@@ -508,8 +508,8 @@ public sealed partial class WorkspaceBackupArchive
                 };
                 // Delivery is marked pending only for signed documents whose signed file was
                 // actually restored.
-                restoredDocument.OutputDeliveryPending = document.SignedAt.HasValue &&
-                                                         mapping.ContainsKey(document.SignedCopyPath!);
+                restoredDocument = restoredDocument with { OutputDeliveryPending = document.SignedAt.HasValue &&
+                                                         mapping.ContainsKey(document.SignedCopyPath!) };
                 return restoredDocument;
             }).ToArray(),
             SyncQueue = snapshot.Data.SyncQueue.Select(item => item with { PayloadPath = RebaseText(item.PayloadPath) }).ToArray(),

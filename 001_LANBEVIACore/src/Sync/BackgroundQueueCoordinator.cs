@@ -78,14 +78,14 @@ public sealed class BackgroundQueueCoordinator
             // when the flush itself did not throw.
             data = await _store.LoadAsync(run.Token);
             return BackgroundQueuePolicy.HasPendingUploads(data)
-                ? BackgroundQueueResult.Failed
-                : BackgroundQueueResult.Completed;
+                ? BackgroundQueueResult.Retry
+                : BackgroundQueueResult.Complete;
         }
         catch (OperationCanceledException) when (run.IsCancellationRequested)
         {
             // If foreground use caused the cancellation, the result is Deferred; a timeout or
             // caller cancellation gives Failed.
-            lock (_gate) return _foreground ? BackgroundQueueResult.Deferred : BackgroundQueueResult.Failed;
+            lock (_gate) return _foreground ? BackgroundQueueResult.Deferred : BackgroundQueueResult.Retry;
         }
         finally
         {

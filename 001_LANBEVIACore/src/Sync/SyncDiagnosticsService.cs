@@ -16,7 +16,7 @@ public sealed class SyncDiagnosticsService
     {
         var data = await _store.LoadAsync(cancellationToken);
         var queue = data.SyncQueue;
-        var pending = queue.Count(item => item.State is SyncState.Queued or SyncState.Uploading);
+        var pending = queue.Count(item => item.State is SyncState.Pending or SyncState.InProgress);
         var failed = queue.Count(item => item.State == SyncState.Failed);
         var synced = queue.Count(item => item.State == SyncState.Synced);
         // Items count as duplicates only when document, operation and a non-blank payload hash all

@@ -40,7 +40,7 @@ public sealed class TabletOfflineQueueService
     {
         // Pending and Queued both count as waiting; other states are ignored, so any count above
         // zero shows "Sync now".
-        var pending = data.SyncQueue.Count(item => item.State is LANBEVIA.Core.Models.SyncState.Pending or LANBEVIA.Core.Models.SyncState.Queued);
+        var pending = data.SyncQueue.Count(item => item.State is LANBEVIA.Core.Models.SyncState.Pending);
         // Newest Synced entry by UpdatedAt; the nullable cast makes an empty queue yield null
         // instead of a default date.
         var lastSuccess = data.SyncQueue
@@ -60,11 +60,11 @@ public sealed class CustomerBackupPlanService
 {
     public CustomerBackupExportPlan CreatePlan(LANBEVIADataSet data, bool includeSecrets) =>
         new(
-            Documents: data.Documents.Count,
-            SectorsOrDepartments: data.SectorNames.Count,
-            LogoOrBranding: data.LogoImageBase64.Length > 0,
-            PrivateTokens: includeSecrets,
-            Detail: includeSecrets
+            DocumentCount: data.Documents.Count,
+            DepartmentCount: data.SectorNames.Count,
+            IncludesLogo: data.LogoImageBase64.Length > 0,
+            IncludesSecrets: includeSecrets,
+            Summary: includeSecrets
                 ? "Settings and selected private tokens"
                 : "Settings only. Private tokens excluded.");
 }

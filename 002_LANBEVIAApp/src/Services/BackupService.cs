@@ -66,6 +66,34 @@ public sealed class BackupService(LANBEVIA.Core.Storage.JsonDocumentStore store,
         Preferences.Default.Set("garrilin.last.restore.safety", safety);
     }
 
+    /// <summary>
+    /// Marks a signed document's output delivery as pending again, so the next output pass files
+    /// its signed PDF into the output folder once more.
+    /// </summary>
+    public async Task RequeueOutputDeliveryAsync(Guid documentId, AuditActor actor,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(actor);
+        await using var ownership = await store.AcquireAssetOwnershipAsync(cancellationToken);
+        var owned = store.WithAssetOwnership(ownership);
+        var data = await owned.LoadAsync(cancellationToken);
+        var document = data.Documents.FirstOrDefault(item => item.Id == documentId && item.SignedAt.HasValue)
+            ?? throw new InvalidOperationException("The signed document is no longer available.");
+        if (document.OutputDeliveryPending) return;
+        await owned.SaveAsync(data with
+        {
+            Documents = data.Documents.Select(item => item.Id == documentId
+                ? item with { OutputDeliveryPending = true, UpdatedAt = DateTimeOffset.UtcNow }
+                : item).ToArray()
+        }, cancellationToken);
+    }
+
     private string BackupPath(string kind) =>
         Path.Combine(BackupFolder, $"GarriLin-{kind}-{DateTimeOffset.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.zip");
+}
+
+/// <summary>Who asked for an operation, for the audit trail.</summary>
+public sealed record AuditActor(string Role, string Name)
+{
+    public static AuditActor Staff(string name) => new("Staff", name);
 }

@@ -1,6 +1,4 @@
-using LANBEVIA.Core.Certificates;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
@@ -25,7 +23,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, ISyncTranspo
             await ApplyDepartmentFoldersAsync(localDataSet, cancellationToken);
         }
         // A missing shared manifest gives no remote document, so the full upload below runs.
-        var dset = await TryGetJsonAsync<LANBEVIADataSet>(ManifestName, cancellationToken);
+        var dset = await DownloadJsonIfExistsAsync<LANBEVIADataSet>(ManifestName, cancellationToken);
         var remoteDocument = dset?.Documents.FirstOrDefault(candidate => candidate.Id == document.Id);
         // The remote copy counts as newer when its layout differs or any of its confirmations has
         // no equal local match.

@@ -2,14 +2,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using UglyToad.PdfPig;
-using LANBEVIA.Core.Archives;
-using LANBEVIA.Core.Model;
-using LANBEVIA.Core.Runtime;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
-using LANBEVIA.Core.Ordering;
-using LANBEVIA.Core.Validation;
 
 namespace LANBEVIA.App.Services;
 
@@ -36,7 +30,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, ISyncTranspo
         if (checkpointId == null)
         {
             _knownDriveCommits = Array.Empty<Guid>();
-            return await TryGetJsonFileAsync<LANBEVIADataSet>(ManifestName, cancellationToken);
+            return await DownloadJsonIfExistsAsync<LANBEVIADataSet>(ManifestName, cancellationToken);
         }
 
         var manifestCommits = new List<DriveManifestCommit>();
@@ -128,7 +122,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, ISyncTranspo
         if (manifestCommits.Count == 0 && !canExtendHistory)
         {
             _knownDriveCommits = Array.Empty<Guid>();
-            return await TryGetJsonFileAsync<LANBEVIADataSet>(ManifestName, cancellationToken);
+            return await DownloadJsonIfExistsAsync<LANBEVIADataSet>(ManifestName, cancellationToken);
         }
 
         LANBEVIADataSet dataSet = FoldDriveCommits(

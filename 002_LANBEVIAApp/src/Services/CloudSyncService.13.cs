@@ -43,7 +43,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
         return await JsonSerializer.DeserializeAsync<T>(jsonStream, JsonOptions, cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<string?> CheckForProviderChangesAsync(
+    private async Task<string?> CheckForProviderChangesAsync(
         DriveHistoryCheckpoint checkpoint,
         CancellationToken cancellationToken = default)
     {

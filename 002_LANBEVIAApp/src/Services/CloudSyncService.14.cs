@@ -29,7 +29,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
         // recorded (same path, id, revision, hash and length), the document is a later revision of
         // the same recurring week, and every earlier submission is still linked. Anything else
         // leaves the remote copy untouched.
-        if (existingFile != null && (previous == null || previous.Path != relativePath || previous.RemoteId != existingFile.Id || previous.RemoteRevision != existingFile.Revision || previous.ContentHash != existingFile.ContentHash || previous.Length != existingFile.Length || document.RecurringOutputWeek == null || previous.Week != document.RecurringOutputWeek || previous.Revision >= document.RecurringOutputRevision || previous.SubmissionIds.Any((Guid id) => !document.LinkedSubmissionIds.Contains(id))))
+        if (existingFile != null && (previous == null || previous.Path != relativePath || previous.RemoteId != existingFile.Id || previous.RemoteRevision != existingFile.Revision || previous.ContentHash != existingFile.ContentHash || previous.Length != existingFile.Length || document.RecurringOutputWeek == null || previous.Week != document.RecurringOutputWeek || previous.Revision >= document.RecurringOutputRevision || previous.SubmissionIds.Any((Guid id) => !document.Confirmations.Any(capture => capture.Id == id))))
         {
             throw new IOException("The Dropbox copy has different or newer content. It was kept; backup remains pending.");
         }

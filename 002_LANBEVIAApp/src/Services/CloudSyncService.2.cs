@@ -1,8 +1,6 @@
 using CsvHelper;
 using CsvHelper.Configuration;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Reporting;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
@@ -290,7 +288,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
                 {
                     // The write succeeds only if the remote is still at the revision that was
                     // read. With no remote manifest the revision is null.
-                    await WriteVersionedManifestAsync(payload, revision, cancellationToken);
+                    await SaveManifestAsync(payload, revision, cancellationToken);
                     await AdoptPublishedSettingsAsync(incoming, merged, cancellationToken);
                     await SaveCloudBaselineAsync(merged, cancellationToken);
                     return;

@@ -1,8 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using LANBEVIA.Core.Encoding;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
 
@@ -606,14 +604,14 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
                 using var response = await SendCloudRequestAsync(request, cancellationToken);
                 await EnsureDropboxSuccessAsync(response, "list Dropbox folder", cancellationToken);
                 await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
-                var listing = await System.Text.Json.JsonSerializer.DeserializeAsync<DropboxListFolderResult>(stream, JsonOptions, cancellationToken);
-                if (listing?.entries is not null)
+                var listing = await System.Text.Json.JsonSerializer.DeserializeAsync<DropboxListFolderResponse>(stream, JsonOptions, cancellationToken);
+                if (listing?.Entries is not null)
                 {
-                    entries.AddRange(listing.entries);
+                    entries.AddRange(listing.Entries);
                 }
-                cursor = listing?.cursor ?? "";
+                cursor = listing?.Cursor ?? "";
                 // Requires a non-empty cursor as well, so a reply without one cannot loop forever.
-                hasMore = listing?.has_more == true && !string.IsNullOrWhiteSpace(cursor);
+                hasMore = listing?.HasMore == true && !string.IsNullOrWhiteSpace(cursor);
             }
         }
         return entries;

@@ -7,7 +7,6 @@ using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
 using LANBEVIA.Core;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Serialization;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
 
@@ -30,7 +29,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
                     ?? throw new InvalidOperationException("Pair again using a new PC code.");
                 if (!string.Equals(invitation.Endpoint, Endpoint, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Pairing belongs to another Dropbox folder. Enter a new PC code.");
-                var decision = await TryGetJsonAsync<DropboxPairingDecision>(DropboxDecisionPath(invitation.Code), cancellationToken);
+                var decision = await DownloadJsonIfExistsAsync<DropboxPairingDecision>(DropboxDecisionPath(invitation.Code), cancellationToken);
                 // Code, PC, device id and key must all match an approved decision, so a stale
                 // decision or one for another device is ignored.
                 if (decision != null && decision.Code == invitation.Code && decision.PcId == invitation.PcId &&
@@ -51,7 +50,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
             foreach (var tracked in activeInvitations.ToArray()) {
                 var invitation = tracked.Invitation;
                 if (invitation.PcId != lan.DeviceId || !string.Equals(invitation.Endpoint, Endpoint, StringComparison.OrdinalIgnoreCase)) continue;
-                var request = await TryGetJsonAsync<DropboxPairingRequest>(DropboxRequestPath(invitation.Code), cancellationToken);
+                var request = await DownloadJsonIfExistsAsync<DropboxPairingRequest>(DropboxRequestPath(invitation.Code), cancellationToken);
                 if (request == null || request.Code != invitation.Code || !Guid.TryParse(request.DeviceId, out var candidateId) || !LanSecurity.IsValidDeviceKey(request.DeviceKey))
                     continue;
                 // An invitation binds to the first device that answers it. Requests from any other
@@ -68,7 +67,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
                 var expected = new DropboxPairingDecision(invitation.Code, invitation.PcId, device.DeviceId, device.DeviceKey, device.Approved);
                 // The decision is rewritten only when the stored one differs from the expected
                 // one.
-                if (await TryGetJsonAsync<DropboxPairingDecision>(DropboxDecisionPath(invitation.Code), cancellationToken) != expected)
+                if (await DownloadJsonIfExistsAsync<DropboxPairingDecision>(DropboxDecisionPath(invitation.Code), cancellationToken) != expected)
                     await PutPairingJsonAsync(DropboxDecisionPath(invitation.Code), expected, cancellationToken);
                 // An approved invitation is removed so it cannot pair again. An unapproved one is
                 // kept for later polls.
@@ -118,7 +117,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
         CancellationToken token) {
         ArgumentNullException.ThrowIfNull(document);
         if (!IsDropbox || !IsConfigured) throw new InvalidOperationException("Connect Dropbox backup first.");
-        if (!document.IsSigned) throw new InvalidOperationException("Only signed PDFs can be backed up.");
+        if (!document.SignedAt.HasValue) throw new InvalidOperationException("Only signed PDFs can be backed up.");
         if (length <= 0) throw new InvalidOperationException("Signed PDF is empty.");
         if (!DropboxSignedArchiveService.IsValidContentHash(contentHash)) throw new InvalidOperationException("Signed PDF hash is invalid.");
         // An upload session is reused only from the Uploading stage. Session() throws when
@@ -136,13 +135,13 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
             using var metadata = await ReadDropboxArchiveMetadataAsync(destinationPath, token);
             if (metadata != null) return ParseDropboxArchiveFile(metadata.RootElement, destinationPath);
         } catch (IOException) when (previous is { Stage: DropboxArchiveStage.Committing, RemoteRevision: { } revision }) {
-            return new DropboxArchiveRemoteFile(previous.RemoteFileId ?? temporaryPath, revision, previous.Length, contentHash);
+            return new DropboxArchiveRemoteFile(previous.RemoteId ?? temporaryPath, revision, previous.Length, contentHash);
         }
 
         // Every identity field must match for saved progress to be reused. Any mismatch starts a
         // new session from offset 0.
-        bool resumable = previous != null && previous.RemoteFolder == Endpoint && previous.LocalDocumentId == document.Id &&
-            previous.LocalRelativePath == relativePath && previous.Length == length && previous.ContentHash == contentHash;
+        bool resumable = previous != null && previous.Destination == Endpoint && previous.LocalDocumentId == document.Id &&
+            previous.Path == relativePath && previous.Length == length && previous.ContentHash == contentHash;
         bool committing = resumable && previous!.Stage == DropboxArchiveStage.Committing;
         try {
             if (committing) {
@@ -187,7 +186,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
             // Saved progress only ever advances by whole chunks, so an offset that is past the end
             // or not a multiple of 8 MiB cannot come from this loop and is rejected.
             if (offset > (ulong)length || offset % (ulong)chunkLength != 0) throw new InvalidOperationException("Dropbox upload progress is invalid.");
-            using var input = new FileStream(document.SourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan);
+            using var input = new FileStream(document.SignedCopyPath, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan);
             if (input.Length != length) throw new IOException("The signed PDF changed. Dropbox backup will resume after it settles.");
             // This guard runs before the remaining size is cast to long for the stream position.
             if ((ulong)length - offset > Int64.MaxValue) throw new InvalidOperationException("The remaining PDF size is invalid.");
@@ -202,7 +201,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
                 // Cancellation is checked again before each network append.
                 token.ThrowIfCancellationRequested();
                 await RefreshDropboxAccessTokenIfNeededAsync(token);
-                using var append = new HttpRequestMessage(HttpMethod.Post, _dropboxEndpoints.ContentApi("2/files/upload_session/append_v2"));
+                using var append = new HttpRequestMessage(HttpMethod.Post, _dropboxEndpoints.Content("2/files/upload_session/append_v2"));
                 AddDropboxAuthorization(append);
                 append.Content = new ByteArrayContent(bytes);
                 append.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
@@ -217,7 +216,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
             byte[] finalBytes = new byte[remaining];
             if (await input.ReadAtLeastAsync(finalBytes, remaining, false, token) != remaining) throw new IOException("Could not read the signed PDF.");
             await RefreshDropboxAccessTokenIfNeededAsync(token);
-            using var finish = new HttpRequestMessage(HttpMethod.Post, _dropboxEndpoints.ContentApi("2/files/upload_session/finish"));
+            using var finish = new HttpRequestMessage(HttpMethod.Post, _dropboxEndpoints.Content("2/files/upload_session/finish"));
             AddDropboxAuthorization(finish);
             finish.Content = new ByteArrayContent(finalBytes);
             finish.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
@@ -247,6 +246,8 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
         }
     }
 
+    // Repeat of EnsureDropboxArchiveFolderAsync; the build keeps the fuller copy in CloudSyncService.8.cs.
+#if LEGACY_REPEAT
     private async Task EnsureDropboxArchiveFolderAsync(string path, CancellationToken token) {
         await RefreshDropboxAccessTokenIfNeededAsync(token);
         using var request = new HttpRequestMessage(HttpMethod.Post, _dropboxEndpoints.Api("2/files/create_folder_v2"));
@@ -259,6 +260,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
             await EnsureDropboxArchiveSuccessAsync(response, token);
         }
     }
+#endif
 
     private async Task<DropboxArchiveRemoteFile?> ReadDropboxArchiveFileAsync(string path, CancellationToken token) {
         using var document = await ReadDropboxArchiveMetadataAsync(path, token);
@@ -345,6 +347,8 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
         return json.RootElement.GetProperty("startPageToken").GetString();
     }
 
+    // Repeat of the Drive change check; ReadDriveHistoryAsync uses CheckForProviderChangesAsync (.13).
+#if LEGACY_REPEAT
     private async Task<string?> TryGetUnchangedDriveCursorAsync(DriveHistoryCheckpoint checkpoint, CancellationToken cancellationToken) {
         await RefreshGoogleAccessTokenIfNeededAsync(cancellationToken);
         var query = System.Web.HttpUtility.ParseQueryString(string.Empty);
@@ -391,6 +395,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
         // Without newStartPageToken the old cursor is kept, and the caller then skips saving.
         return json.RootElement.TryGetProperty("newStartPageToken", out var newStart) ? newStart.GetString() : checkpoint.Cursor;
     }
+#endif
 
     private static bool IsDriveHistoryChange(DriveChange? change, string folderId, string? sharedFolderId, HashSet<string> trackedIds) {
         // A change without a file id cannot be ruled out, so it counts as relevant.
@@ -525,7 +530,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
             var pin = TrustedCheckpointFingerprint;
             // Fast path: the saved checkpoint is served only when Drive reports nothing relevant
             // since its cursor.
-            if (_driveCheckpoint is { } checkpoint && await TryGetUnchangedDriveCursorAsync(checkpoint, cancellationToken) is { } nextCursor) {
+            if (_driveCheckpoint is { } checkpoint && await CheckForProviderChangesAsync(checkpoint, cancellationToken) is { } nextCursor) {
                 // Scope and pin are checked again after each await, so a switch made meanwhile
                 // never writes into the new scope.
                 CheckHistoryReadScope(scope, pin, cancellationToken);
@@ -540,7 +545,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
             // Resolve the change checkpoint before reading data. Any Drive mutation after the start
             // invalidates the checkpoint, so no complete scan can disappear unseen afterward.
             var cursor = await TryGetDriveStartCursorAsync(cancellationToken);
-            var data = await ReadDriveCommittedManifestCoreAsync(cursor, cancellationToken);
+            var data = await ReadCommittedManifestAsync(cursor, cancellationToken);
             CheckHistoryReadScope(scope, pin, cancellationToken);
             return (data, _knownDriveCommits.ToArray());
         } finally {

@@ -393,7 +393,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
         using var response = await SendCloudRequestAsync(request, token);
         await EnsureGoogleDriveSuccessAsync(response, "find sync checkpoint", token);
         await using var stream = await response.Content.ReadAsStreamAsync(token);
-        CheckpointLookup? lookup = await JsonSerializer.DeserializeAsync<CheckpointLookup>(stream, JsonOptions, token);
+        DriveCommitFileList? lookup = await JsonSerializer.DeserializeAsync<DriveCommitFileList>(stream, JsonOptions, token);
         if (lookup?.Files is not { Count: 1 } || lookup.IncompleteSearch || !string.IsNullOrEmpty(lookup.NextPageToken))
             return null;
         DriveCommitFile? match = lookup.Files[0];

@@ -1,8 +1,5 @@
 using LANBEVIA.Core.Sync;
 using LANBEVIA.Core.Storage;
-using LANBEVIA.Core.Audit;
-using LANBEVIA.Core.Model;
-using LANBEVIA.Core.Graph;
 using System.IO.Compression;
 using System.Text.Json;
 using QRCoder;

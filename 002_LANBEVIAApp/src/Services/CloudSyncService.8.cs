@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using LANBEVIA.Core.Merge;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;

@@ -253,12 +253,12 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
             Documents = data.Documents.Select(document =>
             {
                 if (document.Sector is null) return document;
-                var relative = document.ArchivePath.TrimStart('~').TrimStart('/', '\\').Replace('\\', '/');
+                var relative = document.SignedCopyPath.TrimStart('~').TrimStart('/', '\\').Replace('\\', '/');
                 var parts = relative.Split('/', StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length <= 1 || !activePaths.Contains(parts[0])) return document;
                 parts[0] = DepartmentArchivePath(document.Sector);
                 var normalized = string.Join('/', parts);
-                return document with { ArchivePath = normalized.StartsWith("GarriLin/", StringComparison.Ordinal) ? normalized : "GarriLin/" + normalized };
+                return document with { SignedCopyPath = normalized.StartsWith("GarriLin/", StringComparison.Ordinal) ? normalized : "GarriLin/" + normalized };
             }).ToArray()
         };
     }

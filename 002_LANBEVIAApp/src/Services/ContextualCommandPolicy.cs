@@ -23,6 +23,28 @@ public sealed record ContextualCommandState(
 public static class ContextualCommandPolicy
 {
     /// <summary>
+    /// One state per command, in enum order. A document is a draft while it is private or still
+    /// waits for tablet release; an open workflow exception blocks it like a blocking reason.
+    /// </summary>
+    public static IReadOnlyList<ContextualCommandState> Evaluate(ContextualCommandInput input, int language)
+    {
+        var document = input.Document;
+        var selected = document is not null;
+        var draft = document is not null && (document.IsPrivateDraft || input.NeedsPublication);
+        var blocked = document is not null && (!string.IsNullOrWhiteSpace(input.BlockingReason)
+            || document.WorkflowExceptions.Any(exception => exception.ResolvedAt is null));
+        var completed = document is not null && !draft && document.Status is DocumentStatus.Signed or DocumentStatus.Synced;
+        var published = document is not null && !draft && !completed && (input.HasPendingWork || document.Status == DocumentStatus.ReadyToSign);
+        var hasOutput = document is not null && !string.IsNullOrWhiteSpace(document.SignedCopyPath);
+        var stated = blocked && string.IsNullOrWhiteSpace(input.BlockingReason)
+            ? input with { BlockingReason = RoadmapWorkText.Issue(language, "") }
+            : input;
+        return Enum.GetValues<ContextualWorkCommand>()
+            .Select(command => CreateState(command, stated, draft, blocked, published, completed, hasOutput, selected, language))
+            .ToArray();
+    }
+
+    /// <summary>
     /// Maps one command and the document's state flags to whether it is primary, enabled, and why
     /// it is disabled; the default arm covers the remaining output command.
     /// </summary>

@@ -28,7 +28,7 @@ public sealed class DnsSdNearbyPcDiscoveryAdapter : INearbyPcDiscoveryAdapter
                 // One record can yield several hints, each published separately.
                 foreach (var hint in DnsSdNearbyPcProtocol.Parse(record)) Add(new(hint));
             },
-            instance => Add(new(Lost: instance)),
+            instance => Add(new(LostInstance: instance)),
             error =>
             {
                 // Cancellation supersedes a late shutdown fault.
@@ -81,6 +81,32 @@ public static class DnsSdNearbyPcProtocol
         if (address.Equals(System.Net.IPAddress.Any) || address.Equals(System.Net.IPAddress.IPv6Any)
             || address.Equals(System.Net.IPAddress.Broadcast) || address.IsIPv6Multicast) return false;
         return address.AddressFamily is not AddressFamily.InterNetwork || address.GetAddressBytes()[0] < 224;
+    }
+
+    /// <summary>
+    /// Hints from one resolved record: version "1" and every known TXT key present, once, as strict
+    /// UTF-8, a valid advertisement, one hint per usable address. Anything else yields none.
+    /// </summary>
+    public static IReadOnlyList<NearbyPcHint> Parse(DnsSdServiceRecord record)
+    {
+        if (record?.Attributes is null || record.Addresses is null ||
+            !string.Equals(record.ServiceType, ServiceType, StringComparison.OrdinalIgnoreCase) ||
+            !Clean(record.Instance, 255)) return [];
+        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        try
+        {
+            foreach (var (key, value) in record.Attributes)
+                if (KnownAttribute(key) && (value is null || !values.TryAdd(key, Utf8.GetString(value)))) return [];
+        }
+        catch (ArgumentException) { return []; }
+        if (values.Count != 5 || values["v"] != "1") return [];
+        NearbyPcAdvertisement advertisement;
+        try { advertisement = NearbyPcAdvertisement.Create(values["id"], values["name"], values["fp"], values["app"], record.Port); }
+        catch (ArgumentException) { return []; }
+        return record.Addresses.Where(address => address is not null && Usable(address)).Distinct()
+            .Select(address => new NearbyPcHint(Endpoint(address, advertisement.Port), advertisement.DisplayName,
+                advertisement.CertificateFingerprint, advertisement.HubId, advertisement.AppVersion, record.Instance, NearbyPcSource.DnsSd))
+            .ToArray();
     }
 
     public static string Endpoint(System.Net.IPAddress address, int port) =>

@@ -1,7 +1,9 @@
+#if WINDOWS
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Data.Pdf;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
+#endif
 using Microsoft.Maui.Storage;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;

@@ -6,6 +6,7 @@ using UglyToad.PdfPig.Rendering.Skia;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using SkiaSharp;
+using Cell = DocumentFormat.OpenXml.Spreadsheet.Cell;
 
 namespace LANBEVIA.App.Services;
 
@@ -340,8 +341,8 @@ public sealed class DocumentPreviewService
             [],
             pages,
             pages.Count > 0,
-            TotalPageCount: totalPages,
-            LoadedPageCount: pagesToRead);
+            PageCount: totalPages,
+            RenderedPageCount: pagesToRead);
     }
 
     private static DocumentPreview ReadExcel(

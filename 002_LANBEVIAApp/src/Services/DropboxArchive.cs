@@ -19,4 +19,13 @@ internal sealed record DropboxArchiveRemoteFile(string Id, string Revision, long
 /// </summary>
 internal sealed record DropboxArchiveProgress(string Destination, string Session, string Path, long Length, string Hash,
     string ContentHash, string RemoteId, string RemoteRevision, RecurringWeekKey Week, long Revision, Guid[] SubmissionIds,
-    DateTimeOffset VerifiedAt, string Cycle = "");
+    DateTimeOffset VerifiedAt, string Cycle = "")
+{
+    // Resume state of an unfinished session upload; ledger rows written after a verified upload leave them unset.
+    public DropboxArchiveStage? Stage { get; init; }
+    public string? UploadSession { get; init; }
+    public ulong BytesUploaded { get; init; }
+    public Guid LocalDocumentId { get; init; }
+}
+
+internal enum DropboxArchiveStage { Uploading, Committing }

@@ -24,6 +24,7 @@ public sealed record CloudSetupStep(string Name, bool Passed, string Detail);
 public interface ICloudSyncPreferences
 {
     string Get(string key, string defaultValue);
+    string Get(string key) => Get(key, "");
     void Set(string key, string value);
     void Remove(string key);
 }

@@ -20,6 +20,7 @@ public sealed class DropboxSignedArchiveService
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly SemaphoreSlim _setupGate = new(1, 1);
     private readonly bool _isHub;
+    private readonly DropboxApiEndpoints _endpoints;
     private CloudSyncService _dropbox;
     private readonly object _connectionLock = new();
     private CancellationTokenSource _connectionCancellation = new();
@@ -32,8 +33,10 @@ public sealed class DropboxSignedArchiveService
         JsonDocumentStore store,
         ICloudSyncPreferences preferences,
         HttpClient client,
-        bool? isHub = null)
+        bool? isHub = null,
+        DropboxApiEndpoints? endpoints = null)
     {
+        _endpoints = endpoints ?? DropboxApiEndpoints.Default;
         _store = store;
         _preferences = preferences;
         _client = client;
@@ -95,7 +98,7 @@ public sealed class DropboxSignedArchiveService
     internal CloudSyncService CreateSetupCandidate()
     {
         if (!_isHub) throw new InvalidOperationException("Dropbox backup is available only on the PC.");
-        return new CloudSyncService(_store, _client, new TemporaryPreferences(), DropboxApiEndpoints.Default,
+        return new CloudSyncService(_store, _client, new TemporaryPreferences(), _endpoints,
             isHub: false);
     }
 
@@ -377,13 +380,13 @@ public sealed class DropboxSignedArchiveService
             throw new IOException("The backup does not match an exact durable PC weekly output.");
     }
 
-    private static bool IsDurableSignedPdf(LANBEVIADocument document) =>
+    internal static bool IsDurableSignedPdf(LANBEVIADocument document) =>
         document.SignedAt.HasValue && document.Confirmations.Count > 0 && !document.OutputDeliveryPending &&
         !document.IsPrivateDraft &&
         string.Equals(Path.GetExtension(document.SignedCopyPath), ".pdf",
             StringComparison.OrdinalIgnoreCase);
 
-    private static int ResolveDepartmentId(LANBEVIADataSet data, LANBEVIADocument document)
+    internal static int ResolveDepartmentId(LANBEVIADataSet data, LANBEVIADocument document)
     {
         // The week key wins first, then the recurrence department. Only after that is the sector
         // name matched, case-insensitively, against the configured names plus the generic names
@@ -411,11 +414,10 @@ public sealed class DropboxSignedArchiveService
         var safeName = LANBEVIAPathPolicy.SanitizePathSegment(
             Path.GetFileNameWithoutExtension(document.OriginalFileName));
         return FormattableString.Invariant(
-            $"Dept {departmentId}/{local:yyyy}/{LANBEVIAPathPolicy.MonthFolderName(local)}/" +
-            $"{cycle}-{sector}-{safeName}-{document.Id:N}.pdf");
+            $"Dept {departmentId}/{local:yyyy}/{LANBEVIAPathPolicy.MonthFolderName(local)}/{cycle}-{sector}-{safeName}-{document.Id:N}.pdf");
     }
 
-    private static string ArchiveCycle(LANBEVIADocument document)
+    internal static string ArchiveCycle(LANBEVIADocument document)
     {
         // One-off documents key their cycle on the full signed timestamp, so re-signing starts a
         // new ledger cycle and a new path. Recurring ones share a single cycle per week.
@@ -446,6 +448,17 @@ public sealed class DropboxSignedArchiveService
         }
         return (local, cycle);
     }
+
+    internal static bool IsValidContentHash(string? value) =>
+        value is { Length: 64 } && value.All(char.IsAsciiHexDigit);
+
+    /// <summary>The archive file under the GarriLin root, e.g. "/Backup/GarriLin" + "Dept 1/…pdf".</summary>
+    internal static string ArchivePath(string root, string relativePath) =>
+        root.TrimEnd('/') + "/" + relativePath.Replace('\\', '/').TrimStart('/');
+
+    /// <summary>The upload target before the copy to the final path; the content hash keeps retries of other bytes apart.</summary>
+    internal static string TemporaryArchivePath(string root, string relativePath, string contentHash) =>
+        root.TrimEnd('/') + "/.uploading/" + contentHash[..16].ToLowerInvariant() + "-" + Path.GetFileName(relativePath.Replace('\\', '/'));
 
     internal static string ParseFolder(string input)
     {
@@ -546,7 +559,7 @@ public sealed class DropboxSignedArchiveService
     }
 
     private CloudSyncService OpenDropbox() =>
-        new(_store, _client, new ArchivePreferences(_preferences), DropboxApiEndpoints.Default, isHub: false);
+        new(_store, _client, new ArchivePreferences(_preferences), _endpoints, isHub: false);
     private string ConnectionSession() => _preferences.Get(SessionKey, "");
     private CancellationToken UploadCancellationToken()
     {

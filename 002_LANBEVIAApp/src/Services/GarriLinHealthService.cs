@@ -33,7 +33,7 @@ public sealed class GarriLinHealthService
     public async Task<GarriLinHealthSnapshot> CreateSnapshotAsync(CancellationToken cancellationToken = default)
     {
         var data = await _store.LoadAsync(cancellationToken);
-        var pending = data.SyncQueue.Count(item => item.State != LANBEVIA.Core.Models.SyncState.Synchronized);
+        var pending = data.SyncQueue.Count(item => item.State != LANBEVIA.Core.Models.SyncState.Synced);
         // An item counts as failed when its state is Failed or it still carries an error, so one
         // item can be both pending and failed.
         var failed = data.SyncQueue.Count(item => item.State == LANBEVIA.Core.Models.SyncState.Failed || !string.IsNullOrWhiteSpace(item.LastError));

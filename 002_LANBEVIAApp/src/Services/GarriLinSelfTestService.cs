@@ -81,11 +81,11 @@ public sealed class GarriLinSelfTestService
             var document = await workflow.ImportDocumentAsync(source, "SelfTest", cancellationToken);
             // Area coordinates are fractions of the page (0..1); e.g. X 0.15 with Width 0.30 spans
             // 15% to 45% of the page width.
-            var signature = new SignatureArea { Kind = SignatureAreaKind.SignatureField, PageNumber = 1, X = 0.15, Y = 0.30, Width = 0.30, Height = 0.08 };
-            var name = new SignatureArea { Kind = SignatureAreaKind.NameField, PageNumber = 1, X = 0.15, Y = 0.41, Width = 0.30, Height = 0.05 };
-            var date = new SignatureArea { Kind = SignatureAreaKind.DateField, PageNumber = 1, X = 0.15, Y = 0.50, Width = 0.30, Height = 0.05 };
-            var note = new SignatureArea { Kind = SignatureAreaKind.TextField, PageNumber = 1, X = 0.15, Y = 0.59, Width = 0.55, Height = 0.08 };
-            var done = new SignatureArea { Kind = SignatureAreaKind.ConfirmationCheck, PageNumber = 1, X = 0.72, Y = 0.31, Width = 0.07, Height = 0.05 };
+            var signature = new SignatureArea { Kind = SignatureAreaKind.Signature, PageNumber = 1, X = 0.15, Y = 0.30, Width = 0.30, Height = 0.08 };
+            var name = new SignatureArea { Kind = SignatureAreaKind.Name, PageNumber = 1, X = 0.15, Y = 0.41, Width = 0.30, Height = 0.05 };
+            var date = new SignatureArea { Kind = SignatureAreaKind.Date, PageNumber = 1, X = 0.15, Y = 0.50, Width = 0.30, Height = 0.05 };
+            var note = new SignatureArea { Kind = SignatureAreaKind.Text, PageNumber = 1, X = 0.15, Y = 0.59, Width = 0.55, Height = 0.08 };
+            var done = new SignatureArea { Kind = SignatureAreaKind.Done, PageNumber = 1, X = 0.72, Y = 0.31, Width = 0.07, Height = 0.05 };
             // Each call returns the updated document, which is carried forward so the next area is
             // added to the latest state.
             foreach (var area in new[] { signature, name, date, note, done })

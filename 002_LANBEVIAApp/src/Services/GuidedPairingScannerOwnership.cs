@@ -1,4 +1,3 @@
-using LANBEVIA.Core.Desktop.GuidedPairing;
 
 namespace LANBEVIA.App.Services;
 

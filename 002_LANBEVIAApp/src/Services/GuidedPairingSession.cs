@@ -171,7 +171,7 @@ public sealed class GuidedPairingSession
             if (!decision.IsReady)
             {
                 _stage = GuidedPairingStage.DocumentPending;
-                _error = decision.Status == PublicationDeviceStatus.Rejected ? GuidedPairingError.DocumentRejected : GuidedPairingError.DocumentPending;
+                _error = decision.Status == PublicationDeviceStatus.Blocked ? GuidedPairingError.DocumentRejected : GuidedPairingError.DocumentPending;
                 return;
             }
             _stage = GuidedPairingStage.Ready;

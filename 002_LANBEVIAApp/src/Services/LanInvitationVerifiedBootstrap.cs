@@ -1,4 +1,3 @@
-using LANBEVIA.Core.Lan;
 
 namespace LANBEVIA.App.Services;
 

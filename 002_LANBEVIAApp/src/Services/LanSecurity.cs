@@ -134,7 +134,7 @@ public static class LanProtocolText
     /// Language 1 is German, 2 is Hungarian, anything else English; a compatible result yields an
     /// empty string.
     /// </summary>
-    public static string Describe(LanProtocolCompatibility result, int language) =>
+    public static string Describe(LanProtocolCompatibility result, int language = 0) =>
         result.IsCompatible
             ? ""
             : language switch

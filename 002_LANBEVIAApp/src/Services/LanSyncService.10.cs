@@ -10,16 +10,15 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using LANBEVIA.Core.Domain;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
-using LANBEVIA.CrashLogging;
 
 namespace LANBEVIA.App.Services;
 
 public sealed partial class LanSyncService : ISyncTransport, IReceiptedSyncTransport, IRecurringSyncTransport, IAsyncDisposable
 {
+#if LEGACY_REPEAT // repeat of LanSyncResponse; the handlers use LanSyncService.Messages.cs
     /// <summary>
     /// One record carries every kind of reply, so each property keeps its default of empty string,
     /// zero, false, null or empty list when a reply does not fill it.
@@ -67,6 +66,7 @@ public sealed partial class LanSyncService : ISyncTransport, IReceiptedSyncTrans
         public string HintPublication { get; init; } = "";
         public bool IdleVerificationHeartbeat { get; init; }
     }
+#endif
 
     /// <summary>
     /// Endpoint holds a single address and Endpoints a list, so a pairing payload can offer more

@@ -8,6 +8,7 @@ using LANBEVIA.Core.Sync;
 namespace LANBEVIA.App.Services;
 public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTransport, IRecurringSyncTransport, IAsyncDisposable
 {
+#if LEGACY_REPEAT // repeat of GuidedRecoveryCredential; the positional record is in LanSyncService.10.cs
     private sealed partial record GuidedRecoveryCredential
     {
         /// <summary>
@@ -31,6 +32,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
             CodeCommitment = this.CodeCommitment;
         }
     }
+#endif
     private sealed record GuidedRecoveryMetadata(int Version, string? WorkspaceBinding, LanInvitationSavedProofAttempt[]? Attempts);
     private sealed record InvitationExchange(LanInvitationResponse Response, string? ObservedPin, long ReceivedTimestamp);
     private sealed record PeerCapabilityCache(string DeviceId, string Fingerprint, LanProtocolCapabilities? Capabilities);

@@ -1,6 +1,4 @@
-using LANBEVIA.Core.Infrastructure;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Pdf;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
@@ -51,7 +49,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
 
     private static bool IsOpenSignedItem(SyncQueueItem item, LANBEVIADocument local)
     {
-        return item.DocumentId == local.Id && item.Operation == "signed" && item.State != SyncState.Delivered;
+        return item.DocumentId == local.Id && item.Operation == "signed" && item.State != SyncState.Synced;
     }
 
     private static bool HasSavedPcReceipt(SyncDeliveryReceipt[] receipts, LANBEVIADocument local, Guid id, string hash, long size)
@@ -69,7 +67,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
 
     private static bool IsOpenItem(SyncQueueItem item, LANBEVIADocument local)
     {
-        return item.DocumentId == local.Id && item.State != SyncState.Delivered;
+        return item.DocumentId == local.Id && item.State != SyncState.Synced;
     }
 
     private static bool IsSavedSignedItem(SyncQueueItem item, SyncDeliveryReceipt[] receipts, LANBEVIADocument local)
@@ -116,7 +114,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                 || !request.Document.RecurrenceEnabled
                 || item.DocumentId != request.Document.Id
                 || item.Operation != "signed"
-                || item.State == SyncState.Delivered);
+                || item.State == SyncState.Synced);
     }
 
     private static bool TryRepairLegacySignedPdf(string signedPath, string workingPath, LANBEVIADocument document, DateTimeOffset signedAt)

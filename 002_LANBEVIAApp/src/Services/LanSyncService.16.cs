@@ -67,11 +67,11 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                 // cancellations from colliding.
                 if (File.Exists(path)) File.Move(path, path + $".cancelled-{Guid.NewGuid():N}");
                 if (promotion.PreviousReadiness is not null) using (var stream = new MemoryStream(promotion.PreviousReadiness))
-                        await SyncedFileWriter.WriteAsync(stream, path, ownership: ownership).ConfigureAwait(false);
+                        await SyncedFileWriter.WriteAsync(stream, path, participant: ownership).ConfigureAwait(false);
                 // Assignments are touched only when the route was. With no previous bytes, the
                 // current file is set aside instead of restored.
                 if (lease.TouchedRoute && promotion.PreviousAssignments is not null) using (var stream = new MemoryStream(promotion.PreviousAssignments))
-                         await SyncedFileWriter.WriteAsync(stream, PublicationAssignmentsPath, ownership: ownership).ConfigureAwait(false);
+                         await SyncedFileWriter.WriteAsync(stream, PublicationAssignmentsPath, participant: ownership).ConfigureAwait(false);
                 else if (lease.TouchedRoute && File.Exists(PublicationAssignmentsPath)) File.Move(PublicationAssignmentsPath, PublicationAssignmentsPath + $".cancelled-{Guid.NewGuid():N}");
                 // In-memory route state is swapped under the gate. The revision increment lets
                 // readers detect that the route changed.
@@ -94,7 +94,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
     /// Ownership is held while the file is checked and hashed. A cached identity is reused only
     /// while the length and UTC write ticks both match.
     /// </summary>
-    private async Task<FileIdentity> FileIdentityAsync(string path, DocumentAssetTransaction.Ownership? participant, CancellationToken cancellationToken)
+    private async Task<FileIdentity> FileIdentityAsync(string path, CancellationToken cancellationToken, DocumentAssetTransaction.Ownership? participant = null)
     {
         await using var ownership =
             participant is null

@@ -7,8 +7,6 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using LANBEVIA.App.Architecture;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Sync;
@@ -51,7 +49,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                 // it skips the request parsing and the pairing check entirely.
                 if (BinaryPrimitives.ReadInt32BigEndian(header) == -2)
                 {
-                    await ProcessInvitationConnectionAsync(stream, (IPEndPoint)client.Client.RemoteEndPoint!, cancellationToken, disposeClient: true);
+                    await ProcessInvitationConnectionAsync(stream, (IPEndPoint)client.Client.RemoteEndPoint!, cancellationToken, markerAlreadyRead: true);
                     return;
                 }
 
@@ -80,7 +78,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                         response = await CreateChangeResponseAsync(request, cancellationToken);
                         break;
                     case "workspace-settings":
-                        response = await CreateWorkspaceSettingsResponseAsync(request.WorkspaceSettingsHash, request.WorkspaceLogoHash, cancellationToken);
+                        response = await GetWorkspaceSettingsResponseAsync(request.WorkspaceSettingsHash, request.WorkspaceLogoHash, cancellationToken);
                         break;
                     case "pull":
                         response = await CreateConditionalPullAsync(request, cancellationToken);
@@ -112,14 +110,14 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                     case "upload-finalize":
                     case "upload-open":
                     case "upload-chunk":
-                        response = await ReceiveUploadAsync(request, stream, cancellationToken);
+                        response = await HandleUploadAsync(request, stream, cancellationToken);
                         break;
                     case "publication-receipt":
                         response = await ReceivePublicationReceiptAsync(request, cancellationToken);
                         break;
                     case "reservation-acquire":
                     case "reservation-release":
-                        response = await ReceiveReservationAsync(request, cancellationToken);
+                        response = await RedeemTaskReservationAsync(request, cancellationToken);
                         break;
                     default:
                         response = new LanSyncResponse { Success = false, Message = UnknownCommandMessage };

@@ -14,12 +14,10 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using LANBEVIA.App.Services.Lan;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
-using LANBEVIA.Core.Workspace;
 
 namespace LANBEVIA.App.Services;
 
@@ -198,7 +196,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                 probe._peerPublications = [assignment];
                 var freshHealth = await ReverifyGuidedPeerAsync(peer, token).ConfigureAwait(false);
                 probe.RecordPeerProtocol(freshHealth, "health");
-                await probe.RecheckPublicationReadinessAsync(token).ConfigureAwait(false);
+                await probe.PublishReadinessReceiptsAsync(token).ConfigureAwait(false);
                 evidence = await probe.ReadGuidedLocalEvidenceAsync(peer, binding, ownership,
                     token).ConfigureAwait(false);
                 if (!PublicationReadinessPolicy.Evaluate(binding, evidence.Entry, evidence.Admission).IsReady)
@@ -236,7 +234,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                 // The assignments file is written while local ownership is still held, so it
                 // matches the saved data.
                 using var payload = new MemoryStream(JsonSerializer.SerializeToUtf8Bytes(_peerPublications, JsonOptions));
-                await LANBEVIA.Core.Services.SyncedFileWriter.WriteAsync(payload,
+                await SyncedFileWriter.WriteAsync(payload,
                     PublicationAssignmentsPath, token, ownership).ConfigureAwait(false);
                 return evidence;
             }

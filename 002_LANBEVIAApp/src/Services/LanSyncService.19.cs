@@ -10,7 +10,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using LANBEVIA.Core;
-using LANBEVIA.Core.Documents;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
@@ -214,7 +213,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
         // Only completed queue items are dropped; pending, failed and blocked work survives the
         // save.
         var unpublishedPullOperations = current.SyncQueue.Where(item =>
-            item.State != SyncState.Completed).ToArray();
+            item.State != SyncState.Synced).ToArray();
         await _workspaceSettingsGate.WaitAsync(cancellationToken);
         try
         {

@@ -9,7 +9,6 @@ using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
@@ -190,25 +189,25 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
     public event EventHandler<LanApprovedDevice>? DeviceApprovalRequested;
     public event EventHandler<LANBEVIADataSet>? WorkspaceSettingsChanged;
 
-    public LanSyncService(JsonDocumentStore store, ILanSyncPreferences? preferences = null, bool? isHub = null,
+    public LanSyncService(JsonDocumentStore store, ILanSyncPreferences? preferences = null, bool? isHubOverride = null,
         TimeProvider? registryClock = null, Func<TimeSpan, CancellationToken, string?, Task<LanDiscoveryResult>>? discovery = null,
-        ILocalDataProtector? localDataProtector = null)
+        ILocalDataProtector? protector = null)
     {
         _store = store;
         // Uses the injected preferences if given, otherwise isolated test storage or MAUI
         // preferences.
         _lanPreferences = preferences ?? (IsolatedTestPreferences.Enabled ? new IsolatedTestPreferences() : new MauiLanSyncPreferences());
         // By default only the WinUI desk computer acts as hub.
-        _isHub = isHub ?? DeviceInfo.Platform == DevicePlatform.WinUI;
+        _isHub = isHubOverride ?? DeviceInfo.Platform == DevicePlatform.WinUI;
         _registryClock = registryClock ?? TimeProvider.System;
         _discoverPeer = discovery ?? DiscoverHubAsync;
-        _reservationProtector = localDataProtector ?? NoOpLocalDataProtector.Instance;
+        _reservationProtector = protector ?? NoOpLocalDataProtector.Instance;
         // Replacement-PC preferences and invitations are set up only with a real data protector.
-        if (localDataProtector is not null and not NoOpLocalDataProtector)
+        if (protector is not null and not NoOpLocalDataProtector)
         {
             // This replaces the preferences object chosen above.
-            _lanPreferences = InitializeReplacementPc(localDataProtector);
-            InitializeInvitations(localDataProtector);
+            _lanPreferences = InitializeReplacementPc(protector);
+            InitializeInvitations(protector);
         }
     }
 

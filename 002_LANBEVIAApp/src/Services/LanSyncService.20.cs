@@ -4,12 +4,8 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
-using LANBEVIA.Core.Audit;
-using LANBEVIA.Core.Communication;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Personnel;
 using LANBEVIA.Core.Reservations;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
 
@@ -44,7 +40,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
         await using var ownership = await _store.AcquireAssetOwnershipAsync(token).ConfigureAwait(false);
         var dataSet = await _store.WithAssetOwnership(ownership).LoadAsync(token).ConfigureAwait(false);
 
-        var occurrence = dataSet.RecurringTaskOccurrences.Single(value => value.Id == request.OccurrenceId);
+        var occurrence = dataSet.RecurringTaskOccurrences.Single(value => value.Id == request.ReservationOccurrenceId);
         var template = dataSet.RecurringWeekSnapshots
             .Single(value => value.WeekStart == occurrence.WeekStart)
             .Template;
@@ -173,15 +169,14 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                     UploadVerifiedBytes = offset
                 };
             case "upload-finalize":
-                var finalized = new LanSyncResponse { Success = true };
-                finalized.UploadProof = await SignedUploadSessions.FinalizeAsync(
+                var finalized = new LanSyncResponse { Success = true, UploadProof = await SignedUploadSessions.FinalizeAsync(
                     request.DeviceId,
                     RequiredBinding(request),
                     request.UploadSessionId,
-                    token);
+                    token) };
                 return finalized;
             case "upload-deliver":
-                return await DeliverSignedUploadAsync(request, token).ConfigureAwait(false);
+                return await CompleteSignedUploadAsync(request, token).ConfigureAwait(false);
             default:
                 throw new InvalidDataException("Invalid upload command.");
         }

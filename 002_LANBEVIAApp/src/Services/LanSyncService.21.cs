@@ -10,7 +10,7 @@ using System.Text.Json;
 using LANBEVIA.App;
 using System.Runtime.ExceptionServices;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Security;
+using LANBEVIA.Core.Publications;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;

@@ -9,11 +9,8 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using LANBEVIA.App.Models;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Services;
-using LANBEVIA.Core.Stamping;
 using Microsoft.Win32;
 
 namespace LANBEVIA.App.Services;
@@ -34,7 +31,7 @@ public sealed record LanConnectionDiagnosis(
         step.Status == LanConnectionCheckStatus.Passed
         || (step.Status == LanConnectionCheckStatus.NotChecked
             && ((IsHub && step.Check is LanConnectionCheck.SecureConnection
-                    or LanConnectionCheck.CatalogAccess or LanConnectionCheck.DocumentDownload)
+                    or LanConnectionCheck.ContentCatalog or LanConnectionCheck.DocumentDownload)
                 || (step.Check == LanConnectionCheck.DocumentDownload
                     && step.Issue == LanConnectionIssue.NoAssignedDocuments))));
 }

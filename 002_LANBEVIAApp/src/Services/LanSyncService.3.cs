@@ -212,7 +212,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
         try
         {
             ThrowIfWorkspaceQuarantined();
-            return await PullFromPeerCoreAsync(cancellationToken);
+            return await PullAsync(cancellationToken);
         }
         finally
         {

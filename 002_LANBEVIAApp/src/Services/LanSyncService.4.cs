@@ -4,11 +4,7 @@ using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using LANBEVIA.Core.Sync;
-using LANBEVIA.Core.Audit;
-using LANBEVIA.Core.Recovery;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Storage;
-using LANBEVIA.App.Diagnostics;
 
 namespace LANBEVIA.App.Services;
 

@@ -8,11 +8,9 @@ using System.Buffers.Binary;
 using System.Runtime.Versioning;
 using System.Threading.Channels;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
-using LANBEVIA.Core.Validation;
 using LANBEVIA.App.Platforms.Windows;
 
 namespace LANBEVIA.App.Services;
@@ -154,7 +152,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
         _discoveryClient?.Dispose();
         _workspaceChanges?.Dispose();
         await StopNearbyAdvertisingAsync().ConfigureAwait(false);
-        await DrainServerTasksAsync([_acceptLoopTask, _discoveryLoopTask]
+        await DrainServerTasksAsync(new[] { _acceptLoopTask, _discoveryLoopTask }
             .OfType<Task>()).ConfigureAwait(false);
         Task[] clients;
         // Copy under the gate, because completion continuations remove entries from the set
@@ -203,7 +201,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                         continue;
                     var lease = await WindowsNearbyPcDnsSdAdvertiser.RegisterAsync(
                         advertisement, address, "docdsign-" + DeviceId + ".local",
-                        ttlSeconds: 0, token).ConfigureAwait(false);
+                        token: token).ConfigureAwait(false);
                     _nearbyAdvertisementLeases.Add(lease);
                 }
             }
@@ -382,11 +380,11 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
     /// Only the listed exception types are caught and recorded. A successful recheck clears the
     /// last error, and anything else propagates.
     /// </summary>
-    private async Task TryRecheckPublicationReadinessAsync(CancellationToken token)
+    private async Task TryPublishReadinessReceiptsAsync(CancellationToken token)
     {
         try
         {
-            await RecheckPublicationReadinessAsync(token).ConfigureAwait(false);
+            await PublishReadinessReceiptsAsync(token).ConfigureAwait(false);
             Volatile.Write(ref _publicationReadinessLastError, "");
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException

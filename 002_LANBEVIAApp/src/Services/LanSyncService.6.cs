@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using LANBEVIA.Core.Models;
+using LANBEVIA.Core.Publications;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
@@ -89,6 +90,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
         using var source = new MemoryStream(bytes);
         await SyncedFileWriter.WriteAsync(source, PublicationAssignmentsPath, token, ownership).ConfigureAwait(false);
     }
+#if LEGACY_REPEAT // repeat of LifecycleCheckpoint; Volatile.Read needs the class in LanSyncService.11.cs
     private readonly record struct LifecycleCheckpoint(DateOnly Date, int Refresh)
     {
         /// <summary>
@@ -97,6 +99,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
         /// </summary>
         public static LifecycleCheckpoint None { get; } = new(default, -1);
     }
+#endif
 
     public async Task RunExclusivePullAsync(Func<CancellationToken, Task> operation, CancellationToken cancellationToken = default)
     {

@@ -16,7 +16,9 @@ namespace LANBEVIA.App.Services;
 
 public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTransport, IRecurringSyncTransport, IAsyncDisposable
 {
+#if LEGACY_REPEAT // repeat of CatalogCheckpoint; the full record is in LanSyncService.2.cs
     private sealed partial record CatalogCheckpoint;
+#endif
 
     /// <summary>
     /// One file entry per document; hash and size defaults mean the sender supplied none, and the

@@ -1,4 +1,5 @@
 using LANBEVIA.Core.Models;
+using LANBEVIA.Core.Publications;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
@@ -380,7 +381,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
         }
 
         await ReverifyGuidedPeerAsync(peer, token).ConfigureAwait(false);
-        await stage.RecheckPublicationReadinessAsync(token).ConfigureAwait(false);
+        await stage.PublishReadinessReceiptsAsync(token).ConfigureAwait(false);
         RequireGuidedPeer(peer);
         // The evidence is read under asset ownership, so readiness entries and workspace data come
         // from one consistent snapshot. Ownership is released even when the read throws.
@@ -449,7 +450,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
         {
             LanGuidedApprovedPeer peer = lease.Peer;
             await ReverifyGuidedPeerAsync(peer, token).ConfigureAwait(false);
-            await RecheckPublicationReadinessAsync(token).ConfigureAwait(false);
+            await PublishReadinessReceiptsAsync(token).ConfigureAwait(false);
             DocumentAssetTransaction.Ownership ownership =
                 await _store.AcquireAssetOwnershipAsync(token).ConfigureAwait(false);
             try
@@ -496,7 +497,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
         LanGuidedApprovedPeer peer = lease.Peer;
         LANBEVIA.Core.Models.PublicationReadinessBinding binding = lease.Promotion.Binding;
         await ReverifyGuidedPeerAsync(peer, token).ConfigureAwait(false);
-        await RecheckPublicationReadinessAsync(token).ConfigureAwait(false);
+        await PublishReadinessReceiptsAsync(token).ConfigureAwait(false);
         DocumentAssetTransaction.Ownership ownership =
             await _store.AcquireAssetOwnershipAsync(token).ConfigureAwait(false);
         LanGuidedReadinessEvidence evidence;
@@ -778,6 +779,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
         }
     }
 
+#if LEGACY_REPEAT // divergent repeat of ApproveAsync (LanSyncService.14.cs) over APIs that exist nowhere
     public async Task<LanApprovedDevice> ApprovePendingInvitationAsync(
         LanPairingPendingApproval expectedPending,
         string deviceName = "",
@@ -891,4 +893,5 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
             }));
         return approved;
     }
+#endif
 }

@@ -10,7 +10,7 @@ public sealed partial class LanSyncService
 {
     private sealed partial record LanSyncResponse
     {
-        public string ServerName { get; init; }
+        public string ServerName { get; init; } = "";
 
         public LanProtocolCapabilities Capabilities { get; init; }
 
@@ -24,15 +24,15 @@ public sealed partial class LanSyncService
 
         public LanChangeNotice ChangeNotice { get; init; }
 
-        public string CatalogHash { get; init; }
+        public string CatalogHash { get; init; } = "";
 
         public bool CatalogUnchanged { get; init; }
 
         public bool CatalogDelta { get; init; }
 
-        public IReadOnlyList<Guid> CatalogDocumentIds { get; init; }
+        public IReadOnlyList<Guid> CatalogDocumentIds { get; init; } = [];
 
-        public IReadOnlyList<LanDocumentCompatibilityWarning> CompatibilityWarnings { get; init; }
+        public IReadOnlyList<LanDocumentCompatibilityWarning> CompatibilityWarnings { get; init; } = [];
 
         /// <summary>
         /// JsonIgnore keeps this out of the JSON, so a deserialized response always has it null.
@@ -49,13 +49,13 @@ public sealed partial class LanSyncService
 
         public RecurringTaskCatalog RecurringCatalog { get; init; }
 
-        public string RecurringCatalogHash { get; init; }
+        public string RecurringCatalogHash { get; init; } = "";
 
-        public IReadOnlyList<LanRecurringOriginal> RecurringOriginals { get; init; }
+        public IReadOnlyList<LanRecurringOriginal> RecurringOriginals { get; init; } = [];
 
         public bool AuthorizedPeer { get; init; }
 
-        public string Message { get; init; }
+        public string Message { get; init; } = "";
 
         public SyncDeliveryReceipt Receipt { get; init; }
 
@@ -67,7 +67,7 @@ public sealed partial class LanSyncService
 
         public LanDeviceDepartmentAccess DeviceDepartmentPolicy { get; init; }
 
-        public IReadOnlyList<LanPublicationAssignment> Publications { get; init; }
+        public IReadOnlyList<LanPublicationAssignment> Publications { get; init; } = [];
 
         public bool NeedsUnsignedTemplate { get; init; }
 
@@ -75,28 +75,28 @@ public sealed partial class LanSyncService
 
         public LANBEVIADataSet Data { get; init; }
 
-        public IReadOnlyList<LanSyncDocumentFile> Files { get; init; }
+        public IReadOnlyList<LanSyncDocumentFile> Files { get; init; } = [];
 
         /// <summary>
         /// This is never serialized, like ClientClock. A value here comes from the receiving side,
         /// not from what the other device sent.
         /// </summary>
         [JsonIgnore]
-        public string ObservedCertificateFingerprint { get; init; }
+        public string ObservedCertificateFingerprint { get; init; } = "";
 
         /// <summary>
         /// Base64 text grows by about a third over the raw chunk. For example, every 3 bytes become
         /// 4 characters, so 3,000 bytes take 4,000 characters.
         /// </summary>
-        public string ChunkBase64 { get; init; }
+        public string ChunkBase64 { get; init; } = "";
 
-        public string ContentHash { get; init; }
+        public string ContentHash { get; init; } = "";
 
         public long TotalBytes { get; init; }
 
-        public string WorkspaceSettingsHash { get; init; }
+        public string WorkspaceSettingsHash { get; init; } = "";
 
-        public string WorkspaceLogoHash { get; init; }
+        public string WorkspaceLogoHash { get; init; } = "";
 
         public bool WorkspaceLogoUnchanged { get; init; }
     }

@@ -90,9 +90,10 @@ public sealed class OfficeDocumentPreparationService(string? rendererPath = null
     }
     private string ResolveRenderer()
     {
-        if (!OperatingSystem.IsWindows()) throw new NotSupportedException("Prepare Word documents on the Windows app before sending them to a tablet.");
-        var configured = _rendererPath ?? Path.Combine(AppContext.BaseDirectory, "office", "program", "soffice.com");
-        if (!File.Exists(configured)) throw new FileNotFoundException("The offline Word renderer is missing. Reinstall DocGarriLin.");
+        // Off Windows the machine's LibreOffice (soffice or libreoffice on PATH) renders.
+        var configured = _rendererPath ?? (OperatingSystem.IsWindows() ? Path.Combine(AppContext.BaseDirectory, "office", "program", "soffice.com")
+            : new[] { "soffice", "libreoffice" }.SelectMany(name => (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries).Select(dir => Path.Combine(dir, name))).FirstOrDefault(File.Exists));
+        if (configured is null || !File.Exists(configured)) throw new FileNotFoundException("The offline Word renderer is missing. Reinstall DocGarriLin.");
         return Path.GetFullPath(configured);
     }
     private async Task RenderAsync(string renderer, string profile, PreparedWordDocument prepared, CancellationToken token)

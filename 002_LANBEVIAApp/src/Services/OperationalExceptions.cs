@@ -2,6 +2,10 @@ using LANBEVIA.Core.Storage;
 
 namespace LANBEVIA.App.Services;
 
+public enum OperationalExceptionKind { Sync, Conflict, Download, Output, Archive, WorkflowRule, Queue, Readiness }
+
+public enum OperationalExceptionAction { Retry, OpenRelated }
+
 /// <summary>
 /// Only Kind is required; each optional identifier defaults to null or an empty string, so a target
 /// names just the document, queue item, device or destination involved.

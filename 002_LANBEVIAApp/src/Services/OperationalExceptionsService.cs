@@ -26,7 +26,7 @@ public sealed class OperationalExceptionsService
         var documents = input.Data.Documents.ToDictionary(document => document.Id);
 
         // Real receiver/output/archive failures
-        foreach (var item in input.Data.SyncQueue.Where(item => item.State != SyncState.Completed &&
+        foreach (var item in input.Data.SyncQueue.Where(item => item.State != SyncState.Synced &&
             (item.State == SyncState.Failed || !string.IsNullOrWhiteSpace(item.LastError))))
         {
             // A missing route leaves route null, and the row then carries empty device and

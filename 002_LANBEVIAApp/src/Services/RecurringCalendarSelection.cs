@@ -27,8 +27,33 @@ public sealed class RecurringCalendarSelection
         Month   = new DateOnly(today.Year, today.Month, 1);
     }
 
+    /// <summary>
+    /// Opens the picker on the document's stored schedule, so editing starts from what was saved;
+    /// a document with none keeps its plain weekday mask, or the defaults.
+    /// </summary>
+    public RecurringCalendarSelection(LANBEVIADocument document, DateOnly today, string language)
+        : this(language, today, today, today)
+    {
+        if (document.RecurrenceSchedule is not { } schedule)
+        {
+            if (document.RecurrenceWeekdayMask is > 0 and <= 127) WeekdayMask = document.RecurrenceWeekdayMask;
+            return;
+        }
+        Kind = schedule.Kind;
+        ExcludeAustrianPublicHolidays = schedule.ExcludeAustrianPublicHolidays;
+        if (schedule.Kind == CalendarScheduleKind.ExactDates)
+        {
+            _dates.UnionWith(schedule.ExactDates);
+            return;
+        }
+        WeekdayMask = schedule.WeekdayMask;
+        StartDate = schedule.StartDate;
+        HasEndDate = schedule.EndDate is not null;
+        EndDate = schedule.EndDate ?? EndDate;
+    }
+
     public string Language { get; }
-    public CalendarScheduleKind Kind { get; set; } = CalendarScheduleKind.RecurringWeekly;
+    public CalendarScheduleKind Kind { get; set; } = CalendarScheduleKind.Weekdays;
     /// <summary>
     /// One bit per DayOfWeek, Sunday being bit 0, so the default 31 is Sunday through Thursday and
     /// 127 is every day.

@@ -165,7 +165,7 @@ namespace LANBEVIA.App.Services; public sealed class ReplacementPcProtectedIdent
     if(raw is not "0" and not "1")throw new InvalidDataException("Unknown authoritative reservation policy. Migration is blocked, not disabled.");
     return new(raw=="1");
   }
-  private async Task<Dictionary<string,string>> ReadLockedAsync(CancellationToken token)
+  private async Task<Dictionary<string,string>> ReadLockedAsync(CancellationToken token=default)
   {
     WorkspaceBackupArchive.RejectReparseAncestors(PreferencesFile);
     WorkspaceBackupArchive.RejectReparseAncestors(Marker);
@@ -211,7 +211,7 @@ namespace LANBEVIA.App.Services; public sealed class ReplacementPcProtectedIdent
     }
     return new(valuesValue,StringComparer.Ordinal);
   }
-  private async Task WriteLockedAsync(Dictionary<string,string> values,bool replace,CancellationToken token)
+  private async Task WriteLockedAsync(Dictionary<string,string> values,bool replace,CancellationToken token=default)
   {
     // Limits are at most 128 entries and 8,388,608 characters in total across all values.
     if(values.Count>128||values.Values.Any(v=>v is null)||values.Values.Sum(v=>(long)v.Length)>8388608)throw new InvalidDataException("LAN preference limit exceeded.");
@@ -230,7 +230,7 @@ namespace LANBEVIA.App.Services; public sealed class ReplacementPcProtectedIdent
     }
     finally{if(File.Exists(temporary))File.Delete(temporary);}
   }
-  private async Task<FileStream> LockAsync(CancellationToken token)
+  private async Task<FileStream> LockAsync(CancellationToken token=default)
   {
     // Retries only on sharing and lock violations, polling every 10 ms until the lock file opens
     // exclusively or the token is cancelled; any other IOException propagates. The open stream is

@@ -36,7 +36,7 @@ public sealed class ReplacementPcHubLifetime : IAsyncDisposable
         var status = await _hubGate.ReadStatusAsync(token);
         // Startup is allowed only when no handover is under way (None) or one has finished
         // (Activated); every intermediate state throws, so the server stays down.
-        if (status.State is not ReplacementPcHubState.None and not ReplacementPcHubState.Activated)
+        if (status.State is not ReplacementPcHubState.Unconfigured and not ReplacementPcHubState.Activated)
             throw new InvalidOperationException("Hub startup blocked by replacement-PC handover state: " + status.State);
         await _lan.StartServerAsync(token);
     }

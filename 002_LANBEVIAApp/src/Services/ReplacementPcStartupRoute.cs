@@ -9,8 +9,8 @@ public sealed record ReplacementPcStartupRoute(ReplacementPcHubStatus Status)
     /// hub opens.
     /// </summary>
     public bool OpenBeforeNormalStartup =>
-        Status.State is not ReplacementPcHubState.Current
-        and not ReplacementPcHubState.ActivatedReplacement;
+        Status.State is not ReplacementPcHubState.Unconfigured
+        and not ReplacementPcHubState.Activated;
     public bool MayStartNormalHub => !OpenBeforeNormalStartup;
-    public bool RequiresRecovery => Status.State == ReplacementPcHubState.ImportIncomplete;
+    public bool RequiresRecovery => Status.State == ReplacementPcHubState.ImportPending;
 }

@@ -12,13 +12,13 @@ internal sealed class ReplacementPcText(string language)
     public string Title => Pick("Replacement PC", "Ersatz-PC", "Csere PC");
     public string State(ReplacementPcHubState state) => state switch
     {
-        ReplacementPcHubState.Current => Pick("Current profile", "Aktuelles Profil", "Jelenlegi profil"),
-        ReplacementPcHubState.Prepared => Pick("Prepared; offline", "Vorbereitet; offline", "Előkészítve; offline"),
+        ReplacementPcHubState.Unconfigured => Pick("Current profile", "Aktuelles Profil", "Jelenlegi profil"),
+        ReplacementPcHubState.DestinationPrepared => Pick("Prepared; offline", "Vorbereitet; offline", "Előkészítve; offline"),
         ReplacementPcHubState.RetirementPending => Pick("Retirement pending; offline", "Stilllegung ausstehend; offline", "Leállítás folyamatban; offline"),
         ReplacementPcHubState.Retired => Pick("Old hub retired", "Alter PC stillgelegt", "Régi központ leállítva"),
-        ReplacementPcHubState.ImportIncomplete => Pick("Import incomplete; recovery required", "Import unvollständig; Wiederherstellung erforderlich", "Import hiányos; helyreállítás szükséges"),
-        ReplacementPcHubState.ImportedStandby => Pick("Imported; offline", "Importiert; offline", "Importálva; offline"),
-        ReplacementPcHubState.ActivatedReplacement => Pick("Replacement activated", "Ersatz-PC aktiviert", "Csere PC aktiválva"),
+        ReplacementPcHubState.ImportPending => Pick("Import incomplete; recovery required", "Import unvollständig; Wiederherstellung erforderlich", "Import hiányos; helyreállítás szükséges"),
+        ReplacementPcHubState.Imported => Pick("Imported; offline", "Importiert; offline", "Importálva; offline"),
+        ReplacementPcHubState.Activated => Pick("Replacement activated", "Ersatz-PC aktiviert", "Csere PC aktiválva"),
         _ => throw new ArgumentOutOfRangeException(nameof(state)),
     };
 }

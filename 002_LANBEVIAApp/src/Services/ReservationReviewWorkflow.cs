@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using LANBEVIA.Core.Models;
+using LANBEVIA.Core.Publications;
 using LANBEVIA.Core.Reservations;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
@@ -127,7 +128,7 @@ public sealed class ReservationReviewWorkflow
                 // Saved disposition, a saved week, a verified output file containing the
                 // submission, and a stored submission whose bytes equal the retained capture.
                 // Anything else throws, and the evidence stays for review.
-                if (acknowledgement.Disposition != RecurringAdmissionDisposition.Saved ||
+                if (acknowledgement.Disposition != RecurringAdmissionDisposition.Accepted ||
                     acknowledgement.SavedWeek is null ||
                     !await HasOutputAsync(saved, submission.Id, token) ||
                     !JsonSerializer.SerializeToUtf8Bytes(
@@ -185,7 +186,7 @@ public sealed class ReservationReviewWorkflow
     {
         // Payload-invalid and competing-hash evidence can never be admitted, whatever the task
         // state.
-        if (record.Reason is TaskReservationReviewReason.InvalidPayload or TaskReservationReviewReason.CompetingHash)
+        if (record.Reason is TaskReservationReviewReason.InvalidScope or TaskReservationReviewReason.ConflictingEvidence)
             throw new InvalidOperationException("Invalid or conflicting evidence cannot be forced into a task.");
         RecurringTaskOccurrence occurrence = data.RecurringTaskOccurrences.SingleOrDefault(item => item.Id == submission.OccurrenceId) ??
             throw new InvalidOperationException("The published task is no longer available.");
@@ -200,7 +201,7 @@ public sealed class ReservationReviewWorkflow
             submission.Confirmation.ExpectedDocumentRevision != expected.TemplateRevision ||
             !occurrence.RequiredAreaIds.Contains(expected.AreaId) ||
             week.Template.Areas.SingleOrDefault(field => field.Id == expected.AreaId)?.Kind is not
-                (SignatureAreaKind.Continuation or SignatureAreaKind.OrdinaryAttachment))
+                (SignatureAreaKind.Signature or SignatureAreaKind.Done))
             throw new InvalidOperationException("The capture does not match the exact published task scope.");
         // The withdrawal policy looks the template up among the documents. A week template no
         // longer listed is appended to a copy, so the policy still sees it, and the stored data is
@@ -235,7 +236,7 @@ public sealed class ReservationReviewWorkflow
         if (same.Length > 1 || (same.Length == 1 && !JsonSerializer.SerializeToUtf8Bytes(same[0], Json).SequenceEqual(bytes)) ||
             data.RecurringTaskSubmissions.Any(item => item.OccurrenceId == submission.OccurrenceId &&
                 item.Confirmation.AreaId == submission.Confirmation.AreaId && item.Id != submission.Id) ||
-            (same.Length == 1 && data.RecurringSubmissionDecisions.SingleOrDefault(item => item.SubmissionId == submission.Id) is not { Disposition: RecurringAdmissionDisposition.Saved }))
+            (same.Length == 1 && data.RecurringSubmissionDecisions.SingleOrDefault(item => item.SubmissionId == submission.Id) is not { Disposition: RecurringAdmissionDisposition.Accepted }))
             throw new InvalidOperationException("Another or conflicting capture already occupies this field. It cannot be replaced.");
     }
 
@@ -247,7 +248,7 @@ public sealed class ReservationReviewWorkflow
         // A submission counts as accepted only with exactly one decision, and that decision is
         // Saved. Duplicated or conflicting decisions exclude it from the prerequisites.
         HashSet<Guid> accepted = data.RecurringSubmissionDecisions
-            .GroupBy(item => item.SubmissionId).Where(group => group.Count() == 1 && group.Single().Disposition == RecurringAdmissionDisposition.Saved)
+            .GroupBy(item => item.SubmissionId).Where(group => group.Count() == 1 && group.Single().Disposition == RecurringAdmissionDisposition.Accepted)
             .Select(group => group.Key).ToHashSet();
         // Only accepted, unique, revision-consistent submissions of this occurrence act as earlier
         // signatures for the ordering check.
@@ -263,7 +264,7 @@ public sealed class ReservationReviewWorkflow
             Areas = template.Areas.Where(field => occurrence.RequiredAreaIds.Contains(field.Id)).ToArray()
         };
         // A capture may cover no attachment area except its own.
-        if (SignatureFieldCoverage.Areas(scope, incoming.Confirmation).Any(field => field.Kind == SignatureAreaKind.OrdinaryAttachment && field.Id != incoming.Confirmation.AreaId))
+        if (SignatureFieldCoverage.Areas(scope, incoming.Confirmation).Any(field => field.Kind == SignatureAreaKind.Done && field.Id != incoming.Confirmation.AreaId))
             throw new SigningStepRejectedException(new SigningStepDecision(SigningStepStatus.AttachmentReferenceInvalid, incoming.Confirmation.AreaId, null));
         var bindings = submissions.Append(incoming).GroupBy(item => item.Id)
             .ToDictionary(group => group.Key, group => (IReadOnlyList<Guid>)SignatureFieldCoverage

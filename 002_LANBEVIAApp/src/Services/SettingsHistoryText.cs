@@ -34,9 +34,9 @@ public static class SettingsHistoryText
             SettingsHistoryKind.CompanyLogo => Pick(language, "Company logo", "Firmenlogo", "Céglogó"),
             SettingsHistoryKind.DepartmentName => Pick(language, "Department name", "Abteilungsname", "Részleg neve"),
             SettingsHistoryKind.DepartmentVisibility => Pick(language, "Department visibility", "Abteilungssichtbarkeit", "Részleg láthatósága"),
-            SettingsHistoryKind.FieldDefaultSize => Pick(language, "Field size", "Feldgröße", "Mezőméret"),
+            SettingsHistoryKind.FieldDefaults => Pick(language, "Field size", "Feldgröße", "Mezőméret"),
             SettingsHistoryKind.Schedule => Pick(language, "Schedule", "Zeitplan", "Ütemezés"),
-            SettingsHistoryKind.OutputFolder => Pick(language, "Output folder", "Ausgabeordner", "Kimeneti mappa"),
+            SettingsHistoryKind.OutputLocation => Pick(language, "Output folder", "Ausgabeordner", "Kimeneti mappa"),
             _ => throw new ArgumentOutOfRangeException(nameof(target)),
         };
         var result = name;
@@ -44,7 +44,7 @@ public static class SettingsHistoryText
         // size entries also add " / kind" and the field id.
         if (target.DepartmentId > 0) result += " #" + target.DepartmentId;
         if (target.DocumentId != Guid.Empty) result += "\n" + target.DocumentId.ToString("D");
-        if (target.Kind == SettingsHistoryKind.FieldDefaultSize)
+        if (target.Kind == SettingsHistoryKind.FieldDefaults)
         {
             result += " / " + FieldKind(language, target.FieldKind);
             if (target.FieldId != Guid.Empty) result += "\n" + target.FieldId.ToString("D");
@@ -59,7 +59,7 @@ public static class SettingsHistoryText
         SignatureAreaKind.Signature => Pick(language, "Signature", "Unterschrift", "Aláírás"),
         SignatureAreaKind.Name => Pick(language, "Name", "Name", "Név"),
         SignatureAreaKind.Date => Pick(language, "Date", "Datum", "Dátum"),
-        SignatureAreaKind.Checkbox => Pick(language, "Checkbox", "Kontrollkästchen", "Jelölőnégyzet"),
+        SignatureAreaKind.Done => Pick(language, "Checkbox", "Kontrollkästchen", "Jelölőnégyzet"),
         _ => Pick(language, "Text", "Text", "Szöveg"),
     };
     public static string Value(int language, SettingsHistoryTarget target, SettingsHistoryValue value)
@@ -68,7 +68,7 @@ public static class SettingsHistoryText
         // The first populated member wins, so order matters. Non-empty text shows verbatim. Empty
         // but non-null text means cleared, which for the output folder means the default.
         if (value.Text is { Length: > 0 } text) return text;
-        if (value.Text is not null) return target.Kind == SettingsHistoryKind.OutputFolder
+        if (value.Text is not null) return target.Kind == SettingsHistoryKind.OutputLocation
                 ? Pick(language, "Default output folder", "Standard-Ausgabeordner", "Alapértelmezett kimeneti mappa")
                 : empty;
         if (value.Visible is { } visible) return visible
@@ -88,7 +88,7 @@ public static class SettingsHistoryText
         // A value with no member set reads as not scheduled.
         if (value.Schedule is not { } schedule) return Pick(language, "Not scheduled", "Nicht geplant", "Nincs ütemezve");
         string String(DateOnly date) => date.ToString("d", Culture(language));
-        var text2 = schedule.Kind == CalendarScheduleKind.Exact
+        var text2 = schedule.Kind == CalendarScheduleKind.ExactDates
             ? string.Join(", ", schedule.ExactDates.Select(String))
             : string.Join(", ", Enumerable.Range(0, 7)
                 .Where(day => (schedule.WeekdayMask & 1 << day) != 0)
@@ -104,11 +104,11 @@ public static class SettingsHistoryText
     /// </summary>
     public static string Status(int language, SettingsHistoryRestoreStatus status) => status switch
     {
-        SettingsHistoryRestoreStatus.Restored => Pick(language, "Setting restored", "Einstellung wiederhergestellt", "Beállítás helyreállítva"),
-        SettingsHistoryRestoreStatus.Newer => Pick(language, "This setting changed. Select it again to review the current value.", "Diese Einstellung wurde geändert. Erneut auswählen und den aktuellen Wert prüfen.", "Ez a beállítás megváltozott. Válassza ki újra a jelenlegi érték ellenőrzéséhez."),
-        SettingsHistoryRestoreStatus.PublishRequired => Pick(language, "A new published revision is required. Captured revisions are kept.", "Eine neue veröffentlichte Revision ist erforderlich. Erfasste Revisionen bleiben erhalten.", "Új közzétett verzió szükséges. A rögzített verziók megmaradnak."),
-        SettingsHistoryRestoreStatus.Missing => Pick(language, "This setting is no longer available.", "Diese Einstellung ist nicht mehr verfügbar.", "Ez a beállítás már nem érhető el."),
-        SettingsHistoryRestoreStatus.HistoryWarning => Pick(language, "Setting restored, but history could not be saved. Refresh before continuing.", "Einstellung wiederhergestellt, aber der Verlauf konnte nicht gespeichert werden. Vor dem Fortfahren aktualisieren.", "Beállítás helyreállítva, de az előzmény nem menthető. Folytatás előtt frissítsen."),
+        SettingsHistoryRestoreStatus.Applied => Pick(language, "Setting restored", "Einstellung wiederhergestellt", "Beállítás helyreállítva"),
+        SettingsHistoryRestoreStatus.Conflict => Pick(language, "This setting changed. Select it again to review the current value.", "Diese Einstellung wurde geändert. Erneut auswählen und den aktuellen Wert prüfen.", "Ez a beállítás megváltozott. Válassza ki újra a jelenlegi érték ellenőrzéséhez."),
+        SettingsHistoryRestoreStatus.RevisionRequired => Pick(language, "A new published revision is required. Captured revisions are kept.", "Eine neue veröffentlichte Revision ist erforderlich. Erfasste Revisionen bleiben erhalten.", "Új közzétett verzió szükséges. A rögzített verziók megmaradnak."),
+        SettingsHistoryRestoreStatus.NotAvailable => Pick(language, "This setting is no longer available.", "Diese Einstellung ist nicht mehr verfügbar.", "Ez a beállítás már nem érhető el."),
+        SettingsHistoryRestoreStatus.AppliedHistoryUnavailable => Pick(language, "Setting restored, but history could not be saved. Refresh before continuing.", "Einstellung wiederhergestellt, aber der Verlauf konnte nicht gespeichert werden. Vor dem Fortfahren aktualisieren.", "Beállítás helyreállítva, de az előzmény nem menthető. Folytatás előtt frissítsen."),
         _ => Pick(language, "The setting could not be restored. Select it again to retry.", "Die Einstellung konnte nicht wiederhergestellt werden. Zum Wiederholen erneut auswählen.", "A beállítás nem állítható helyre. Az újrapróbáláshoz válassza ki újra."),
     };
 }

@@ -72,7 +72,7 @@ public static class SigningStepEditorPolicy
                 "The selected field changed. Reload it before saving.");
         var original = originals[0];
         if (original.Kind != SignatureAreaKind.Signature &&
-            original.Kind != SignatureAreaKind.Checkmark) throw new ArgumentException(
+            original.Kind != SignatureAreaKind.Done) throw new ArgumentException(
             "Only selected signature/checkmark role metadata can be edited.", nameof(request));
         // Overwriting the three editable members with the originals and comparing proves every
         // other member is unchanged; any other difference rejects the request.

@@ -1,4 +1,6 @@
+#if WINDOWS
 using Windows.UI.ViewManagement;
+#endif
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 
@@ -8,7 +10,9 @@ internal sealed class SigningViewportMonitor
 {
     private readonly View _surface;
     private readonly Action<SigningViewport> _apply;
+#if WINDOWS
     private UISettings? _textSettings;
+#endif
 
     public SigningViewportMonitor(View surface, Action<SigningViewport> apply)
     {
@@ -30,24 +34,30 @@ internal sealed class SigningViewportMonitor
         // Detaching first keeps repeated Loaded/HandlerChanged events from stacking subscriptions
         // on old UISettings instances.
         Detach(sender, args);
+#if WINDOWS
         _textSettings = new UISettings();
         _textSettings.TextScaleFactorChanged += TextScaleChanged;
+#endif
         Refresh(sender, args);
     }
 
     private void Detach(object? sender, EventArgs args)
     {
+#if WINDOWS
         if (_textSettings is not null)
             _textSettings.TextScaleFactorChanged -= TextScaleChanged;
         _textSettings = null;
+#endif
     }
 
+#if WINDOWS
     /// <summary>
     /// UISettings raises this off the UI thread, so the refresh is marshalled to the surface's
     /// dispatcher before reading its size.
     /// </summary>
     private void TextScaleChanged(UISettings sender, object args)
         => _surface.Dispatcher.Dispatch(() => Refresh(sender, EventArgs.Empty));
+#endif
 
     private void Refresh(object? sender, EventArgs args)
     {
@@ -59,7 +69,9 @@ internal sealed class SigningViewportMonitor
         var textScale = 1d;
         var windowInset = Microsoft.Maui.Thickness.Zero;
         // Once detached the scale falls back to 1, matching the default used before attach.
+#if WINDOWS
         textScale = _textSettings?.TextScaleFactor ?? 1d;
+#endif
         // A scale change must refresh measurements even when the stretched canvas box remains mathematically equal.
         _apply(new SigningViewport(width, height, textScale, windowInset, 0));
     }
@@ -76,15 +88,24 @@ internal sealed class SpinnerDiagnosticSession
         bool enabled,
         Func<bool> isUiThread,
         Func<object?> capture,
-        System.TimeProvider clock)
+        System.TimeProvider? clock = null)
     {
         _enabled = enabled;
         _isUiThread = isUiThread;
         _capture = capture;
-        _clock = clock;
-        _started = clock.GetTimestamp();
-        _startedAt = clock.GetUtcNow();
+        _clock = clock ?? System.TimeProvider.System;
+        _started = _clock.GetTimestamp();
+        _startedAt = _clock.GetUtcNow();
+        // The newest enabled session is the one CaptureCurrent records into.
+        if (enabled) Volatile.Write(ref _current, this);
     }
+
+    /// <summary>
+    /// Records a sample in the newest enabled session that has not completed; false when there is
+    /// none or it declines the sample.
+    /// </summary>
+    internal static bool CaptureCurrent(string reason) =>
+        Volatile.Read(ref _current)?.TryRecord(reason) ?? false;
 
     /// <summary>
     /// Only the exact string "1" enables; "true", " 1" or null all leave the session off.
@@ -126,6 +147,7 @@ internal sealed class SpinnerDiagnosticSession
             // stops.
             if (_completed) return null;
             _completed = true;
+            Interlocked.CompareExchange(ref _current, null, this);
             return _enabled
                 ? new SpinnerDiagnosticReport(
                     _startedAt, _clock.GetUtcNow(), reason, _samples.ToArray(), SnapshotUiActivity())
@@ -276,6 +298,7 @@ internal sealed class SpinnerDiagnosticSession
             maximumDepth);
     }
 
+    private static SpinnerDiagnosticSession? _current;
     private readonly bool _enabled;
     private readonly Func<bool> _isUiThread;
     private readonly Func<object?> _capture;

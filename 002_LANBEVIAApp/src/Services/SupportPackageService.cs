@@ -72,7 +72,7 @@ public sealed class SupportPackageService
                 {
                     sector = group.Key,
                     total = group.Count(),
-                    pending = group.Count(document => document.Status == LANBEVIA.Core.Models.DocumentStatus.Pending && !document.TabletDisabled),
+                    pending = group.Count(document => document.Status == LANBEVIA.Core.Models.DocumentStatus.ReadyToSign && !document.TabletDisabled),
                     signedToday = group.Count(document => document.SignedAt?.Date == DateTimeOffset.Now.Date),
                     recurring = group.Count(document => document.RecurrenceEnabled),
                     tabletDisabled = group.Count(document => document.TabletDisabled),
@@ -89,7 +89,7 @@ public sealed class SupportPackageService
                 document.UpdatedAt,
                 document.SignedAt,
                 areaCount = document.Areas.Count,
-                signatureAreaCount = document.Areas.Count(area => area.Kind is SignatureAreaKind.BlankSignature or SignatureAreaKind.SignedSignature or SignatureAreaKind.AppliedSignature or SignatureAreaKind.Initials),
+                signatureAreaCount = document.Areas.Count(area => area.Kind is SignatureAreaKind.Signature),
                 confirmationCount = document.Confirmations.Count,
                 latestSigner = document.Confirmations.OrderByDescending(confirmation => confirmation.ConfirmedAt).FirstOrDefault()?.SignerName
             }),

@@ -15,7 +15,7 @@ public sealed class SyncDashboardService(SyncDiagnosticsService diagnostics, Clo
         var diagnostic = await diagnostics.CreateSnapshotAsync(cancellationToken);
         // Cast to nullable so FirstOrDefault gives null, not a default date, when nothing has
         // completed.
-        var lastSync = diagnostic.RecentItems.Where(item => item.State == SyncState.Completed)
+        var lastSync = diagnostic.RecentItems.Where(item => item.State == SyncState.Synced)
             .Select(item => (DateTimeOffset?)item.UpdatedAt).OrderByDescending(value => value).FirstOrDefault();
         var recentError = diagnostic.RecentItems.Where(item => item.State == SyncState.Failed)
             .Select(item => item.LastError).FirstOrDefault(error => !string.IsNullOrWhiteSpace(error)) ?? "";

@@ -58,7 +58,7 @@ public sealed class SyncQueuePresentationService
     public static SyncQueuePresentationSnapshot CreateSnapshot(LANBEVIADataSet data)
     {
         // Items still syncing count as pending alongside queued ones.
-        var pending = data.SyncQueue.Count(item => item.State is SyncState.Queued or SyncState.Syncing);
+        var pending = data.SyncQueue.Count(item => item.State is SyncState.Pending or SyncState.InProgress);
         var failed = data.SyncQueue.Count(item => item.State == SyncState.Failed);
         var synced = data.SyncQueue.Count(item => item.State == SyncState.Synced);
         // Covers queued, syncing and failed items. Negative payload sizes count as zero so they
@@ -93,8 +93,8 @@ public sealed class SyncQueuePresentationService
 
         return item.State switch
         {
-            SyncState.Queued => "Waiting to upload",
-            SyncState.Syncing => "Syncing",
+            SyncState.Pending => "Waiting to upload",
+            SyncState.InProgress => "Syncing",
             SyncState.Synced => "Synced",
             SyncState.Failed => "Needs retry",
             _ => item.State.ToString()

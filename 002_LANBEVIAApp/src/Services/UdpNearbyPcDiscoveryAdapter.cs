@@ -33,7 +33,7 @@ public sealed class UdpNearbyPcDiscoveryAdapter : INearbyPcDiscoveryAdapter
             // Shared address use lets several listeners on this machine bind the discovery port at
             // once.
             receiver.ExclusiveAddressUse = false;
-            if (OperatingSystem.IsWindows()) receiver.ReuseAddress = true;
+            if (OperatingSystem.IsWindows()) receiver.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             receiver.Bind(new IPEndPoint(IPAddress.Any, NearbyPcDiscovery.Port));
             using var sender = NearbyPcUdpAddressing.CreateBroadcastSender();
             sender.DontFragment = true;
@@ -71,7 +71,7 @@ public sealed class UdpNearbyPcDiscoveryAdapter : INearbyPcDiscoveryAdapter
                     var candidates = NearbyPcDiscovery.AcceptMatchingResponses(buffer[..count])
                         .Select(response => response.ToCandidate())
                         .ToArray();
-                    if (candidates.Length > 0) publish(new NearbyPcEvent(candidates));
+                    foreach (var candidate in candidates) publish(new NearbyPcEvent(candidate));
                 }
                 catch (SocketException ex) when (ex.SocketErrorCode is SocketError.TimedOut or SocketError.WouldBlock) { }
             }

@@ -136,7 +136,7 @@ internal static class WordPreparationQualityInspector
                 // and the larger of that width and the grid sum is used.
                 var declared = Math.Max(columns, properties is not null && Attribute(properties, "type") == "dxa" ? Number(Attribute(properties, "w")) : 0);
                 if (width > 0 && declared > width)
-                    result.Issues.Add(new(WordPreparationIssueKind.TableWidthExceedsSection, WordPreparationEvidence.HeuristicWarning, part, $"table {result.TableCount}", $"Declared/grid width {declared.ToString(CultureInfo.InvariantCulture)} twips exceeds section printable width {width.ToString(CultureInfo.InvariantCulture)} twips. The renderer may resize or reflow it; this is not proof of clipping.", Evidence: $"{declared.ToString(CultureInfo.InvariantCulture)} > {width.ToString(CultureInfo.InvariantCulture)} twips"));
+                    result.Issues.Add(new(WordPreparationIssueKind.TableWidthRisk, WordPreparationEvidence.HeuristicWarning, part, $"table {result.TableCount}", $"Declared/grid width {declared.ToString(CultureInfo.InvariantCulture)} twips exceeds section printable width {width.ToString(CultureInfo.InvariantCulture)} twips. The renderer may resize or reflow it; this is not proof of clipping.", Measurement: $"{declared.ToString(CultureInfo.InvariantCulture)} > {width.ToString(CultureInfo.InvariantCulture)} twips"));
             }
         }
         var sourceText = string.Join("\n", xmlParts.Values.SelectMany(xml => xml.Descendants().Where(e => IsWord(e, "t"))).Select(e => e.Value));
@@ -221,25 +221,25 @@ internal static class WordPreparationQualityInspector
             {
                 var (run, value) = pair;
                 if (value.ObservedFonts.Any(font => !FontMatches(run.Font, font)))
-                    issues.Add(new(WordPreparationIssueKind.ExplicitFontMismatch, WordPreparationEvidence.MeasuredOutput, run.SourcePart, run.Font, $"Unique explicit source text '{run.Text}' requests '{run.Font}'; matching PDF text uses {string.Join(", ", value.ObservedFonts)}. This is font-name change evidence, not an exact-layout claim.", value.Page, Evidence: $"{run.Text} -> {string.Join(", ", value.ObservedFonts)}"));
+                    issues.Add(new(WordPreparationIssueKind.FontSubstitutionEvidence, WordPreparationEvidence.MeasuredOutput, run.SourcePart, run.Font, $"Unique explicit source text '{run.Text}' requests '{run.Font}'; matching PDF text uses {string.Join(", ", value.ObservedFonts)}. This is font-name change evidence, not an exact-layout claim.", value.Page, Measurement: $"{run.Text} -> {string.Join(", ", value.ObservedFonts)}"));
             }
             var observedFonts = pages.SelectMany(p => p.Fonts).Distinct(StringComparer.Ordinal).ToArray();
             foreach (var (font, part) in source.Fonts)
                 if (!observedFonts.Any(observed => FontMatches(font, observed)))
-                    issues.Add(new(WordPreparationIssueKind.FontNotObservedInPdf, WordPreparationEvidence.HeuristicWarning, part, font, $"Requested font '{font}' was not observed in PDF text. Possible substitution, unused style/script or outlined text; no run-level substitution is proven. PDF fonts: {string.Join(", ", observedFonts)}."));
+                    issues.Add(new(WordPreparationIssueKind.FontNotObserved, WordPreparationEvidence.HeuristicWarning, part, font, $"Requested font '{font}' was not observed in PDF text. Possible substitution, unused style/script or outlined text; no run-level substitution is proven. PDF fonts: {string.Join(", ", observedFonts)}."));
             if (source.CachedPageCount is { } cached && cached != pages.Count)
-                issues.Add(new(WordPreparationIssueKind.StaleSourcePageCount, WordPreparationEvidence.HeuristicWarning, "docProps/app.xml", "Pages", $"Cached Word page count: {cached}; converted PDF: {pages.Count}. The Word value may be stale; changed page breaks are not proven."));
+                issues.Add(new(WordPreparationIssueKind.CachedPageCountMismatch, WordPreparationEvidence.HeuristicWarning, "docProps/app.xml", "Pages", $"Cached Word page count: {cached}; converted PDF: {pages.Count}. The Word value may be stale; changed page breaks are not proven."));
             if (source.PageBreaks > 0)
-                issues.Add(new(WordPreparationIssueKind.ExplicitPageBreaks, WordPreparationEvidence.HeuristicWarning, "word/document.xml", "page breaks", $"Source explicit page breaks: {source.PageBreaks}; converted pages: {pages.Count}. Their positions require visual approval."));
+                issues.Add(new(WordPreparationIssueKind.ExplicitPageBreakRisk, WordPreparationEvidence.HeuristicWarning, "word/document.xml", "page breaks", $"Source explicit page breaks: {source.PageBreaks}; converted pages: {pages.Count}. Their positions require visual approval."));
             foreach (var section in source.Sections.Where(s => s.WidthPoints > 0 && s.HeightPoints > 0))
             {
                 // A tolerance of 2 pt absorbs rounding between twips-derived points and PDF
                 // MediaBox sizes, for example 612 vs 611.95.
                 if (!pages.Any(page => Math.Abs(page.WidthPoints - section.WidthPoints) <= 2 && Math.Abs(page.HeightPoints - section.HeightPoints) <= 2))
-                    issues.Add(new(WordPreparationIssueKind.SectionPageSizeDiffers, WordPreparationEvidence.HeuristicWarning, "word/document.xml", $"section {section.Number}", $"Section size {section.WidthPoints:0.##} x {section.HeightPoints:0.##} pt was not observed among converted page sizes. Continuous sections may share a page."));
+                    issues.Add(new(WordPreparationIssueKind.PageSizeNotObserved, WordPreparationEvidence.HeuristicWarning, "word/document.xml", $"section {section.Number}", $"Section size {section.WidthPoints:0.##} x {section.HeightPoints:0.##} pt was not observed among converted page sizes. Continuous sections may share a page."));
             }
             if (source.ImageReferences > 0 && pages.Sum(p => p.ImageCount) == 0)
-                issues.Add(new(WordPreparationIssueKind.NoRasterImagesObserved, WordPreparationEvidence.HeuristicWarning, "converted PDF", "images", $"Source image references: {source.ImageReferences}; PDF raster image objects: 0. Images may be absent or represented as vector content; compare the visible logos."));
+                issues.Add(new(WordPreparationIssueKind.ImageCountRisk, WordPreparationEvidence.HeuristicWarning, "converted PDF", "images", $"Source image references: {source.ImageReferences}; PDF raster image objects: 0. Images may be absent or represented as vector content; compare the visible logos."));
             return new WordPreparationQualityReport(sourceHash, pdfHash, source, pages, issues);
         }, token);
     }
@@ -325,7 +325,7 @@ internal static class WordPreparationQualityInspector
             // An entry that exists but has zero length counts as missing.
             if (resolved is not null && zip.GetEntry(resolved) is { Length: > 0 })
                 continue;
-            result.Issues.Add(new(WordPreparationIssueKind.MissingEmbeddedImage, WordPreparationEvidence.SourceFact, part, id, $"Image relationship target '{target}' resolves to '{resolved ?? "invalid package target"}', which is missing or empty.", Evidence: target + " -> " + (resolved ?? "?")));
+            result.Issues.Add(new(WordPreparationIssueKind.EmbeddedImageTargetMissing, WordPreparationEvidence.SourceFact, part, id, $"Image relationship target '{target}' resolves to '{resolved ?? "invalid package target"}', which is missing or empty.", Measurement: target + " -> " + (resolved ?? "?")));
         }
     }
 

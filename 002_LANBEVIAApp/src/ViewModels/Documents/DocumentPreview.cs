@@ -1,3 +1,5 @@
+using LANBEVIA.App.Services;
+
 namespace LANBEVIA.App.ViewModels.Documents;
 
 /// <summary>

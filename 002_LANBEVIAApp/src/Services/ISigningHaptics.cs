@@ -1,0 +1,6 @@
+namespace LANBEVIA.App.Services;
+
+public interface ISigningHaptics
+{
+    void Success();
+}

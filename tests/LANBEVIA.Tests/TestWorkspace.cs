@@ -1,0 +1,71 @@
+using LANBEVIA.Core.Models;
+using LANBEVIA.Core.Services;
+using LANBEVIA.Core.Storage;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using SkiaSharp;
+
+namespace LANBEVIA.Tests;
+
+/// <summary>A temporary data root with the store and workflow built as MauiProgram builds them.</summary>
+public sealed class TestWorkspace : IDisposable
+{
+    public TestWorkspace()
+    {
+        Root = Path.Combine(Path.GetTempPath(), "lanbevia-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Root);
+        Store = new JsonDocumentStore(new LANBEVIAPathPolicy(Path.Combine(Root, "data")), NoOpLocalDataProtector.Instance);
+        Workflow = new DocumentWorkflowService(Store, new DocumentFormatRegistry());
+    }
+
+    public string Root { get; }
+    public JsonDocumentStore Store { get; }
+    public DocumentWorkflowService Workflow { get; }
+
+    public string CreatePdf(string name = "contract.pdf", int pages = 1)
+    {
+        var path = Path.Combine(Root, name);
+        using var document = new PdfDocument();
+        for (var i = 0; i < pages; i++)
+        {
+            var page = document.AddPage();
+            using var graphics = XGraphics.FromPdfPage(page);
+            graphics.DrawString($"Contract page {i + 1}", new XFont("DejaVu Sans", 14), XBrushes.Black, new XPoint(60, 80));
+        }
+        document.Save(path);
+        return path;
+    }
+
+    public static string SignatureInk()
+    {
+        using var bitmap = new SKBitmap(600, 200);
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            canvas.Clear(SKColors.Transparent);
+            using var pen = new SKPaint { Color = SKColors.Black, StrokeWidth = 8, IsStroke = true, IsAntialias = true };
+            var path = new SKPath();
+            path.MoveTo(40, 150);
+            path.CubicTo(120, 20, 200, 190, 300, 60);
+            path.CubicTo(380, 10, 460, 180, 560, 90);
+            canvas.DrawPath(path, pen);
+        }
+        using var image = SKImage.FromBitmap(bitmap);
+        return Convert.ToBase64String(image.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+    }
+
+    public async Task<LANBEVIADocument> ImportWithFieldsAsync(string department = "Finance")
+    {
+        var document = await Workflow.ImportDocumentAsync(CreatePdf(), department);
+        await Workflow.AddOrUpdateAreasAsync(document.Id,
+        [
+            new SignatureArea { Kind = SignatureAreaKind.Signature, PageNumber = 1, X = 0.1, Y = 0.7, Width = 0.35, Height = 0.1 },
+            new SignatureArea { Kind = SignatureAreaKind.Date, PageNumber = 1, X = 0.55, Y = 0.7, Width = 0.3, Height = 0.06 }
+        ]);
+        return (await Store.LoadAsync()).Documents.Single(item => item.Id == document.Id);
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
