@@ -48,10 +48,10 @@ public partial class MainPage
                 return;
             }
 
-            var window = new PreviewPagingPolicy().Calculate(GetPreviewPageBounds(scroll), scroll.ScrollY, scroll.Height);
+            var window = PreviewPagingPolicy.VisibleWindow(GetPreviewPageBounds(scroll), scroll.ScrollY, scroll.Height);
             // An unchanged window means the needed pages are already rendered or in flight, so
             // repeated scroll events do not start duplicate renders.
-            if (window == _previewPagingWindow)
+            if (window is null || window == _previewPagingWindow)
             {
                 return;
             }
@@ -60,8 +60,8 @@ public partial class MainPage
             // The render runs off the UI thread; by the time it returns the session or window may
             // have moved on, so ApplyPagedPreviewImages rechecks both against the current fields
             // before touching any image.
-            var output = await Task.Run(() => session.RenderPages(window)).ConfigureAwait(false);
-            await MainThread.InvokeOnMainThreadAsync(() => ApplyPagedPreviewImages(session, window, output.Pages));
+            var output = await Task.Run(() => session.GetPagesAsync(window.FirstPage, window.LastPage)).ConfigureAwait(false);
+            await MainThread.InvokeOnMainThreadAsync(() => ApplyPagedPreviewImages(session, window, output));
         }
         catch (Exception error) when (error is InvalidOperationException or IOException or UnauthorizedAccessException or ObjectDisposedException or ArgumentException)
         {
@@ -84,7 +84,7 @@ public partial class MainPage
             var pageTop = frame?.Y ?? 0;
             if (stack is not null && frame is Border {Content: AbsoluteLayout paper})
             {
-                TryGetInterfacePaperTop(scroll, stack, paper, out pageTop);
+                TryGetInterfacePaperTop(scroll, stack, (Border)frame, out pageTop);
             }
 
             return new PreviewPageBounds(pair.Key, pageTop, pair.Value.HeightRequest);
@@ -305,14 +305,14 @@ public partial class MainPage
 
     private string PublicationStatusText(PublicationDeviceStatus status) => status switch
     {
-        PublicationDeviceStatus.Awaiting => SafeText("Published; awaiting device report", "Veröffentlicht; Gerätemeldung ausstehend", "Közzétéve; eszközjelentésre vár"),
+        PublicationDeviceStatus.Published => SafeText("Published; awaiting device report", "Veröffentlicht; Gerätemeldung ausstehend", "Közzétéve; eszközjelentésre vár"),
         PublicationDeviceStatus.Downloading => SafeText("Downloading", "Wird heruntergeladen", "Letöltés"),
         PublicationDeviceStatus.Downloaded => SafeText("Downloaded", "Heruntergeladen", "Letöltve"),
-        PublicationDeviceStatus.Verified => SafeText("Files verified", "Dateien geprüft", "Fájlok ellenőrizve"),
-        PublicationDeviceStatus.ReadyForSigning => SafeText("Ready on device", "Auf dem Gerät bereit", "Kész az eszközön"),
-        PublicationDeviceStatus.NeedsAttention => SafeText("Needs attention", "Prüfung erforderlich", "Ellenőrzés szükséges"),
+        PublicationDeviceStatus.HashVerified => SafeText("Files verified", "Dateien geprüft", "Fájlok ellenőrizve"),
+        PublicationDeviceStatus.Ready => SafeText("Ready on device", "Auf dem Gerät bereit", "Kész az eszközön"),
+        PublicationDeviceStatus.Blocked => SafeText("Needs attention", "Prüfung erforderlich", "Ellenőrzés szükséges"),
         PublicationDeviceStatus.Withdrawn => SafeText("Withdrawn", "Zurückgezogen", "Visszavonva"),
-        PublicationDeviceStatus.RevisionChanged => SafeText("Revision changed", "Revision geändert", "A verzió megváltozott"),
+        PublicationDeviceStatus.IdentityChanged => SafeText("Revision changed", "Revision geändert", "A verzió megváltozott"),
         _ => SafeText("No device report", "Keine Gerätemeldung", "Nincs eszközjelentés")
     };
 
@@ -341,8 +341,8 @@ public partial class MainPage
                 return;
             }
 
-            await Task.Run(() => _workflow.WithdrawPublishedDocumentAsync(document.Id, revision, reason.Trim()));
-            await RefreshAsync(preferredSelectionId: document.Id, syncDevices: false);
+            await Task.Run(() => _workflow.WithdrawPublishedDocumentAsync(document.Id, revision, reason.Trim(), CancellationToken.None));
+            await RefreshAsync(preferredSelectionId: document.Id);
             ScheduleEditorSync();
         }
         catch (Exception error)
@@ -458,22 +458,22 @@ public partial class MainPage
                     _pendingRecurringPreviewFocus = null;
                 }
 
-                PreviewFocus.Focus(scroll, content, overlay.Frame, overlay.Paper);
+                _ = scroll.ScrollToAsync(overlay.Item1, ScrollToPosition.Center, false);
             });
         }
 
         scroll.Loaded += ApplyFocus;
         scroll.SizeChanged += ApplyFocus;
         content.SizeChanged += ApplyFocus;
-        overlay.Paper.SizeChanged += ApplyFocus;
-        overlay.Frame.SizeChanged += ApplyFocus;
+        overlay.Item2.SizeChanged += ApplyFocus;
+        overlay.Item1.SizeChanged += ApplyFocus;
         _detachRecurringPreviewFocus = () =>
         {
             scroll.Loaded -= ApplyFocus;
             scroll.SizeChanged -= ApplyFocus;
             content.SizeChanged -= ApplyFocus;
-            overlay.Paper.SizeChanged -= ApplyFocus;
-            overlay.Frame.SizeChanged -= ApplyFocus;
+            overlay.Item2.SizeChanged -= ApplyFocus;
+            overlay.Item1.SizeChanged -= ApplyFocus;
         };
         // Called once directly in case the view is already laid out and no further event arrives.
         ApplyFocus(null, EventArgs.Empty);

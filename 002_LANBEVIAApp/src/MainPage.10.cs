@@ -13,7 +13,7 @@ public partial class MainPage : ContentPage
     private void UpdateMobileLanStatus()
     {
         var colors = VisualThemePalette.Current(_appSettings.LightModeEnabled);
-        var pending = _data.SyncQueue.Count(item => item.State != SyncState.Completed);
+        var pending = _data.SyncQueue.Count(item => item.State != SyncState.Synced);
         MobileRefreshButton.Text = MobileRefreshActionText();
         var peer = _lanSync.PeerStatus;
         // A live peer link needs both the machine online and a recent peer contact; either alone
@@ -49,7 +49,7 @@ public partial class MainPage : ContentPage
 
         // Anything not Completed counts as queued, so Failed items keep the queue label orange
         // alongside Pending ones.
-        var queuedCount = _data.SyncQueue.Count(item => item.State != SyncState.Completed);
+        var queuedCount = _data.SyncQueue.Count(item => item.State != SyncState.Synced);
         TopDocumentStatusLabel.Text = _selectedDocument is null
             ? TopNoDocumentText()
             : DepartmentName(_selectedDocument.Sector) + " | " + _selectedDocument.OriginalFileName;
@@ -232,7 +232,7 @@ public partial class MainPage : ContentPage
         }
 
         UpdateMobileLanStatus();
-        var pending = _data.SyncQueue.Count(item => item.State != SyncState.Completed);
+        var pending = _data.SyncQueue.Count(item => item.State != SyncState.Synced);
         var lastSync = LastMobileSyncDisplayText(_language.ToString());
         var colors = VisualThemePalette.Current(_appSettings.LightModeEnabled);
         MobileSyncStatusLabel.Text = string.IsNullOrWhiteSpace(detailOverride)

@@ -94,7 +94,7 @@ public partial class MainPage : ContentPage
             await PullCloudDocumentsIfAvailableAsync(quiet: false, cancellationToken: token, alreadyRunning: true);
         });
         if (!_workspaceWindowActive) return;
-        await RefreshAsync(_selectedDocument?.Id, preserveMessage: false);
+        await RefreshAsync(_selectedDocument?.Id);
         if (!_workspaceWindowActive) return;
         // The wizard opens at most once per page. Setting GARRILIN_SKIP_SETUP_WIZARD to exactly "1"
         // suppresses it.
@@ -164,9 +164,10 @@ public partial class MainPage : ContentPage
     {
         base.OnHandlerChanged();
         _spinnerDiagnosticSession?.TryRecord("page-handler-changed");
+#if WINDOWS
         if (Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement rootElement)
         {
-            var keyHandler = new Microsoft.UI.Xaml.Input.KeyEventHandler(OnWindowsEditorKeyDown);
+            var keyHandler = new Microsoft.UI.Xaml.Input.KeyEventHandler(OnCanvasKeyDown);
             // A new delegate for the same method and target compares equal, so this removal drops
             // a handler added by an earlier handler change and avoids duplicate key handling.
             rootElement.RemoveHandler(Microsoft.UI.Xaml.UIElement.PreviewKeyDownEvent, keyHandler);
@@ -182,8 +183,10 @@ public partial class MainPage : ContentPage
             }
             AttachFieldSaveCloseGuard();
         }
+#endif
     }
 
+#if WINDOWS
     static object? WindowsKeyboardParent(object? element)
         => element is Microsoft.UI.Xaml.DependencyObject dependency
             ? Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(dependency)
@@ -200,14 +203,15 @@ public partial class MainPage : ContentPage
             or Microsoft.UI.Xaml.Controls.DatePicker
             or Microsoft.UI.Xaml.Controls.TimePicker
             or Microsoft.UI.Xaml.Controls.CalendarDatePicker;
+#endif
 
     void OnLanDeviceApprovalRequested(object? sender, LanApprovedDevice device)
     {
         if (DeviceInfo.Platform != DevicePlatform.WinUI || string.IsNullOrWhiteSpace(device.DeviceId))
             return;
-        MainThread.BeginInvokeOnMainThread(() =>
+        MainThread.BeginInvokeOnMainThread(async () =>
         {
-            if (ApplicationLanguageState.State.Value is { } appLanguage) Resources = ApplicationLanguageState.State.GetResources(appLanguage);
+            await HandleDeviceApprovalRequiredAsync(device);
         });
     }
 
@@ -321,7 +325,7 @@ public partial class MainPage : ContentPage
                         // backup, other files are only marked as edited, and then the cache and
                         // data are reloaded before the sync is queued.
                         var updatedDocument = editingWord
-                            ? await _wordSigning.PrepareExistingAsync(document.Id, createBackup: true)
+                            ? await _wordSigning.PrepareExistingAsync(document.Id, keepFields: true)
                             : await _workflow.MarkDocumentContentEditedAsync(document.Id);
                         _selectedDocument = updatedDocument;
                         _previewService.ClearCache();

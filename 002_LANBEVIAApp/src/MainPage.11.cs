@@ -105,6 +105,7 @@ namespace LANBEVIA.App
             }
         }
 
+#if LEGACY_REPEAT // repeat of UiText; the positional record callers use is in MainPage.34.xaml.cs
         private sealed partial record UiText
         {
             /// <summary>
@@ -341,5 +342,6 @@ namespace LANBEVIA.App
 
             public string CustomStorage { get; init; }
         }
+#endif
     }
 }

@@ -72,7 +72,7 @@ public partial class MainPage
                 // Each navigating action closes the settings modal first, so the next screen opens
                 // over the main page rather than on top of settings.
                 await Navigation.PopModalAsync();
-                await ConfigureLanSyncAsync(guidedPairingOnOpen: true);
+                await ConfigureLanSyncAsync(autoDiscover: true);
             }
             catch (Exception error)
             {
@@ -115,7 +115,7 @@ public partial class MainPage
             try
             {
                 await Navigation.PopModalAsync();
-                await ConfigureLanSyncAsync(guidedPairingOnOpen: false);
+                await ConfigureLanSyncAsync(autoDiscover: false);
             }
             catch (Exception error)
             {
@@ -172,7 +172,7 @@ public partial class MainPage
             try
             {
                 await Navigation.PopModalAsync();
-                await ConfigureLanSyncAsync(guidedPairingOnOpen: true);
+                await ConfigureLanSyncAsync(autoDiscover: true);
             }
             catch (Exception error)
             {
@@ -435,7 +435,7 @@ public partial class MainPage
         updateButton.Clicked += async (_, _) =>
         {
             await Navigation.PopModalAsync();
-            await CheckForUpdatesAsync(showNoUpdateMessage: false);
+            await CheckForUpdatesAsync(automatic: true);
         };
 
         var updateSourceButton = new Button

@@ -2,10 +2,8 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
 using QRCoder;
 using LANBEVIA.App.Services;
-using LANBEVIA.Core.Documents;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
-using LANBEVIA.Core.Signatures;
 using LANBEVIA.Core.Storage;
 
 namespace LANBEVIA.App;
@@ -45,6 +43,8 @@ public partial class MainPage : ContentPage
             // refresh status rather than rebuilding this list here.
             var deviceItems = _lanSync.ApprovedDevices;
             var pageText = CreateSettingsPageText();
+            // The status callbacks below refresh the page built at the end of this block.
+            SettingsPage page = null!;
             Func<Task> configureOutput = async () => await ConfigureOutputFolderAsync();
             Func<Task> configureLan = async () =>
             {
@@ -69,13 +69,13 @@ public partial class MainPage : ContentPage
             Func<Task> disconnectDropbox = async () =>
             {
                 await DisconnectDropboxAsync();
-                await RefreshSettingsCloudStatusAsync();
+                await RefreshSettingsCloudStatusAsync(page);
             };
             Func<Task> configureGoogleDrive = async () => await ConfigureGoogleDriveSyncAsync();
             Func<Task> disconnectGoogleDrive = async () =>
             {
                 await DisconnectGoogleDriveAsync();
-                await RefreshSettingsCloudStatusAsync();
+                await RefreshSettingsCloudStatusAsync(page);
             };
             // These texts and flags are captured once at open time; later changes reach the page
             // only through RefreshSettingsCloudStatusAsync(page).
@@ -141,13 +141,13 @@ public partial class MainPage : ContentPage
             {
                 _lanSync.ApproveDevice(deviceId);
                 MessageLabel.Text = DeviceApprovedMessageText();
-                await RefreshSettingsCloudStatusAsync();
+                await RefreshSettingsCloudStatusAsync(page);
             };
             Func<string, Task> removeDevice = async (deviceId) =>
             {
                 _lanSync.RemoveDevice(deviceId);
                 MessageLabel.Text = DeviceRemovedMessageText();
-                await RefreshSettingsCloudStatusAsync();
+                await RefreshSettingsCloudStatusAsync(page);
             };
             Func<Task> closeModals = PopAllModalsAsync;
             Func<Task> configureUpdateSource = ConfigureUpdateSourceAsync;
@@ -166,7 +166,7 @@ public partial class MainPage : ContentPage
             {
                 ApplyLanguage(LanguageFromIndex(index), true);
                 await RefreshAsync(_selectedDocument?.Id, false);
-                await RefreshSettingsCloudStatusAsync();
+                await RefreshSettingsCloudStatusAsync(page);
             };
             // Index mapping must match LanguageFromIndex: 0 for the default, 1 German, 2
             // Hungarian; any other language shows as 0.
@@ -218,7 +218,7 @@ public partial class MainPage : ContentPage
             {
                 if (await RenamePairedDeviceAsync(deviceId))
                 {
-                    await RefreshSettingsCloudStatusAsync();
+                    await RefreshSettingsCloudStatusAsync(page);
                 }
             };
             Action applyTouchTargets = ApplyTabletTouchTargets;
@@ -231,7 +231,7 @@ public partial class MainPage : ContentPage
             Func<Task>? configureOnlineReservations = _lanSync.IsHub ? new Func<Task>(ConfigureOnlineReservationsAsync) : null;
             Func<Task>? openPairingInvitation = _lanSync.IsHub ? new Func<Task>(OpenPairingInvitationAsync) : null;
             Func<Task>? openReservationReview = _lanSync.IsHub ? new Func<Task>(OpenReservationReviewAsync) : null;
-            var page = new SettingsPage(title, subtitle, qrTitle, qrImageSource, null, deviceItems, pageText, configureOutput, configureLan, scanPairing, importPairing, configureCloud, configureDropbox, disconnectDropbox, configureGoogleDrive, disconnectGoogleDrive, dropboxText, disconnectDropboxText, googleDriveText, disconnectGoogleDriveText, dropboxStatusLabel, dropboxConnectedStatus, dropboxArchiveStatusBusy, googleDriveStatus, googleDriveConnectedStatus, googleArchiveStatusBusy, configureLogo, exportSupport, openSyncDashboard, openHealthCheck, openWorkflowTest, openPdfAlignmentCalibration, openDailyChecklist, openSyncRepairAssistant, openAdvancedTools, toggleTabletReleaseApproval, tabletReleaseApprovalRequired, configureOperatorNames, operatorSummary, configureDailyDeadline, dailyDeadlineHour, togglePlacementGrid, placementGridEnabled, openPageSignatureSetup, signedAuditPageEnabled, openDiagnostics, openSetupChecklist, openSigningHistory, openSetupWizard, openTemplateManager, openDocumentStatusDashboard, createSampleDocument, toggleKioskMode, kioskMode, fullscreenMode, setFullscreenMode, setDarkMode, openSectorQueue, chooseCloudPreset, openCloudCleanup, openCustomerMode, backupData, restoreBackup, toggleSignedAuditPage, exportCustomerConfig, importCustomerConfig, configureAdminPin, checkForUpdates, openUpdateHistory, cleanCustomerReset,
+            page = new SettingsPage(title, subtitle, qrTitle, qrImageSource, null, deviceItems, pageText, configureOutput, configureLan, scanPairing, importPairing, configureCloud, configureDropbox, disconnectDropbox, configureGoogleDrive, disconnectGoogleDrive, dropboxText, disconnectDropboxText, googleDriveText, disconnectGoogleDriveText, dropboxStatusLabel, dropboxConnectedStatus, dropboxArchiveStatusBusy, googleDriveStatus, googleDriveConnectedStatus, googleArchiveStatusBusy, configureLogo, exportSupport, openSyncDashboard, openHealthCheck, openWorkflowTest, openPdfAlignmentCalibration, openDailyChecklist, openSyncRepairAssistant, openAdvancedTools, toggleTabletReleaseApproval, tabletReleaseApprovalRequired, configureOperatorNames, operatorSummary, configureDailyDeadline, dailyDeadlineHour, togglePlacementGrid, placementGridEnabled, openPageSignatureSetup, signedAuditPageEnabled, openDiagnostics, openSetupChecklist, openSigningHistory, openSetupWizard, openTemplateManager, openDocumentStatusDashboard, createSampleDocument, toggleKioskMode, kioskMode, fullscreenMode, setFullscreenMode, setDarkMode, openSectorQueue, chooseCloudPreset, openCloudCleanup, openCustomerMode, backupData, restoreBackup, toggleSignedAuditPage, exportCustomerConfig, importCustomerConfig, configureAdminPin, checkForUpdates, openUpdateHistory, cleanCustomerReset,
                 approveDevice, removeDevice, closeModals, configureUpdateSource, updateSourceText, archiveFolderText, logoImage, selectedDocumentName, changeLanguage, currentLanguageIndex, syncMobileSources, mobileSyncStatus, navigationItems,
                 saveCompanyName, companyName, openConfirmationSettings, DropboxArchiveNeedsRetryForUi, GoogleArchiveNeedsRetryForUi, LanStatusText(), LanConnectedForUi, pairedDeviceListState, renameDevice,
                 SigningComfort, applyTouchTargets, openOperationalExceptions, WindowsTrayReceiverEnabled(), toggleTrayReceiver, openSettingsHistory, configureDeviceDepartments, openPublicationReadiness, configureOnlineReservations, _lanSync.OnlineReservationsEnabled, openPairingInvitation, openReservationReview);
@@ -448,7 +448,7 @@ public partial class MainPage : ContentPage
             return;
         }
 
-        var selection = await OpenNearbyPcPickerAsync();
+        var selection = await SelectNearbyPcAsync();
         if (selection is null)
         {
             return;
@@ -542,7 +542,7 @@ public partial class MainPage : ContentPage
             MessageLabel.Text = LanSyncPulledMessageText(pulled);
             // The flush runs after the timestamp and refresh, so the pulled-count message stays
             // visible while queued items are sent.
-            await FlushWhenOnlineAsync(alertOnSameTransfer: false, keepStatusMessage: true);
+            await FlushWhenOnlineAsync(keepStatusMessage: true);
         }
         catch (Exception exception) when (DeviceInfo.Platform == DevicePlatform.Android)
         {

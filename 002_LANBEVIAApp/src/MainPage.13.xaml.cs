@@ -104,7 +104,7 @@ public partial class MainPage : ContentPage
         var pulled = await _cloudSync.PullFromCloudThenUploadManifestAsync();
         if (DeviceInfo.Platform == DevicePlatform.WinUI)
             await _workflow.EnsureSignedDocumentsInOutputFolderAsync();
-        await RefreshAsync(_selectedDocument?.Id, keepMessage: false);
+        await RefreshAsync(_selectedDocument?.Id);
         MessageLabel.Text = CloudSyncReadyMessageText(pulled);
         await FlushWhenOnlineAsync();
     }
@@ -295,7 +295,7 @@ public partial class MainPage : ContentPage
             if (DeviceInfo.Platform == DevicePlatform.WinUI)
                 await _workflow.EnsureSignedDocumentsInOutputFolderAsync();
             MarkCloudSyncSuccess();
-            await RefreshAsync(_selectedDocument?.Id, keepMessage: false);
+            await RefreshAsync(_selectedDocument?.Id);
             MessageLabel.Text = CloudSyncReadyMessageText(pulled);
             await FlushWhenOnlineAsync();
         }
@@ -329,7 +329,7 @@ public partial class MainPage : ContentPage
         await _cloudSync.DisconnectDropboxAsync(_networkStatus.IsOnline);
         _lastCloudSyncError = null;
         _appSettings.CloudProvider = "Google Drive";
-        MarkCloudSyncFailure(null, recordHistory: true);
+        MarkCloudSyncFailure(null);
         UpdateCloudStatus();
         MessageLabel.Text = DropboxDisconnectedMessageText();
     }
@@ -447,7 +447,7 @@ private static string Base64UrlEncode(ReadOnlySpan<byte> bytes)
                 {
                     var retried = await _sync.RetryFailedAsync();
                     await FlushWhenOnlineAsync(forceSync: true);
-                    await RefreshAsync(_selectedDocument?.Id, keepMessage: false);
+                    await RefreshAsync(_selectedDocument?.Id);
                     MessageLabel.Text = $"Retry queued: {retried}";
                     await Navigation.PopModalAsync();
                     await OpenSyncDashboardAsync();
@@ -455,7 +455,7 @@ private static string Base64UrlEncode(ReadOnlySpan<byte> bytes)
                 new InfoListAction("Keep local for conflicts", async () =>
                 {
                     var resolved = await _workflow.ResolveConflictsKeepLocalAsync();
-                    await RefreshAsync(_selectedDocument?.Id, keepMessage: false);
+                    await RefreshAsync(_selectedDocument?.Id);
                     MessageLabel.Text = $"Conflicts resolved: {resolved}";
                     await Navigation.PopModalAsync();
                     await OpenSyncDashboardAsync();
@@ -468,7 +468,7 @@ private static string Base64UrlEncode(ReadOnlySpan<byte> bytes)
                 }),
                 new InfoListAction("Refresh", async () =>
                 {
-                    await RefreshAsync(_selectedDocument?.Id, keepMessage: false);
+                    await RefreshAsync(_selectedDocument?.Id);
                     await Navigation.PopModalAsync();
                     await OpenSyncDashboardAsync();
                 })

@@ -83,7 +83,7 @@ public partial class MainPage : ContentPage
                 uploadToken => _cloudSync.RunExclusiveAsync(
                     cloudToken => _lanSync.RunExclusivePullAsync(
                         pullToken => _lanSync.RunExclusiveReceiveAsync(
-                            receiveToken => Drafts.RunExclusiveAsync(operation, receiveToken),
+                            receiveToken => _draftStore.RunExclusiveAsync(operation, receiveToken),
                             pullToken),
                         cloudToken),
                     uploadToken),

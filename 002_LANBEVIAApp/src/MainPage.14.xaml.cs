@@ -1,12 +1,9 @@
-using LANBEVIA.App.Controls;
 using LANBEVIA.App.Services;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
-using LANBEVIA.Core.Collaboration;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
-using LANBEVIA.Core.Signing;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
 using SkiaSharp;
@@ -197,7 +194,7 @@ public partial class MainPage : ContentPage
                 new InfoListAction("Run diagnostics", async () => { await Navigation.PopModalAsync(); await OpenDiagnosticsAsync(); }),
                 new InfoListAction("Create test workflow", async () => { await Navigation.PopModalAsync(); await CreateDemoWorkflowAsync(); })
             },
-            primaryActionText: "Close"));
+            closeText: "Close"));
     }
 
     private static InfoListItem SetupChecklistItem(string title, bool done, string detail)
@@ -259,20 +256,20 @@ public partial class MainPage : ContentPage
             "Output dry run",
             "Checks write access and shows the signed-document path format.",
             rows,
-            primaryActionText: "Close"));
+            closeText: "Close"));
     }
 
     private DocumentReadinessOptions CreateReadinessOptions(bool includeReleaseApproval) {
         var outputFolder = _paths.GetSignedRootFolder(_data.SignedRootFolder);
         var outputState = _outputFolderReadiness.Read(outputFolder);
         return new DocumentReadinessOptions(
-            LocalToday: _presentationLocalDate,
-            RequireTabletRelease: _appSettings.RequireTabletRelease,
+            Today: _presentationLocalDate,
+            RequireReleaseApproval: _appSettings.RequireTabletRelease,
             IncludeReleaseApproval: includeReleaseApproval,
-            OutputFolderReady: outputState.StartsWith("Writable:", StringComparison.OrdinalIgnoreCase),
-            OutputFolderStatus: outputState,
-            CloudSyncAvailable: WorkingCloudSyncEnabled && _cloudSync.IsConfigured,
-            NetworkAvailable: _networkStatus.IsOnline);
+            OutputFolderWritable: outputState.StartsWith("Writable:", StringComparison.OrdinalIgnoreCase),
+            OutputFolderDetail: outputState,
+            CloudConfigured: WorkingCloudSyncEnabled && _cloudSync.IsConfigured,
+            NetworkOnline: _networkStatus.IsOnline);
     }
 
     private Task<string> CheckOutputFolderReadinessAsync(bool force = false)
@@ -303,9 +300,9 @@ public partial class MainPage : ContentPage
             ? new[] { new InfoListItem("Layout", "No placement issues found.") }
             : report.Issues.Select(issue => new InfoListItem($"{issue.Severity} - {issue.Title}", issue.Detail)));
         await Navigation.PushModalAsync(new InfoListPage("Field quality", _selectedDocument.OriginalFileName + " | " + DepartmentName(_selectedDocument.Sector), rows,
-            primaryActionText: "Close",
+            closeText: "Close",
             actions: new[] {
-                new InfoListAction("Open readiness", async () => { await Navigation.PopModalAsync(); await OpenSelectedDocumentReadinessAsync(); }, IsPrimary: true),
+                new InfoListAction("Open readiness", async () => { await Navigation.PopModalAsync(); await OpenReadinessFixesAsync(); }, Primary: true),
                 new InfoListAction("Open editor", async () => { await Navigation.PopModalAsync(); OnNavDocumentsClicked(this, EventArgs.Empty); })
             }));
     }
@@ -313,15 +310,15 @@ public partial class MainPage : ContentPage
     private async Task OpenSelectedDocumentLifecycleAsync() {
         if (_selectedDocument is null) { await DisplayAlert("Document lifecycle", Texts.SelectDocumentMessage, "OK"); return; }
         await Navigation.PushModalAsync(new InfoListPage("Document lifecycle", _selectedDocument.OriginalFileName + " | " + DepartmentName(_selectedDocument.Sector), DocumentLifecycleItems(_selectedDocument),
-            primaryActionText: "Close",
-            actions: new[] { new InfoListAction("Field quality", async () => { await Navigation.PopModalAsync(); await OpenSelectedDocumentQualityAsync(); }, IsPrimary: true) }));
+            closeText: "Close",
+            actions: new[] { new InfoListAction("Field quality", async () => { await Navigation.PopModalAsync(); await OpenSelectedDocumentQualityAsync(); }, Primary: true) }));
     }
     	
     private async Task OpenPageSignatureSetupAsync() {
         var selected = _selectedDocument;
         // Pending counts every item not yet saved, which includes the failed ones also shown
         // separately.
-        var pending = _data.SyncQueue.Count(item => item.State != SyncState.Saved);
+        var pending = _data.SyncQueue.Count(item => item.State != SyncState.Synced);
         var failed = _data.SyncQueue.Count(item => item.State == SyncState.Failed);
         var rows = new List<InfoListItem> {
             new("Selected document", selected is null ? "No document selected" : selected.OriginalFileName + " | " + DepartmentName(selected.Sector)),
@@ -334,11 +331,11 @@ public partial class MainPage : ContentPage
             "Page and signing setup",
             "Field layout, signing rules, and offline queue tune-up.",
             rows,
-            primaryActionText: "Close",
+            closeText: "Close",
             actions: new[] {
-                new InfoListAction("Balanced fields", async () => await ApplyFieldPresetAsync(DocumentFieldPreset.Balanced), IsPrimary: true),
-                new InfoListAction("Larger signatures", async () => await ApplyFieldPresetAsync(DocumentFieldPreset.LargerSignatures)),
-                new InfoListAction("Compact check boxes", async () => await ApplyFieldPresetAsync(DocumentFieldPreset.CompactCountryCheckboxes)),
+                new InfoListAction("Balanced fields", async () => await ApplyFieldPresetAsync(DocumentFieldPreset.Balanced), Primary: true),
+                new InfoListAction("Larger signatures", async () => await ApplyFieldPresetAsync(DocumentFieldPreset.LargeSignature)),
+                new InfoListAction("Compact check boxes", async () => await ApplyFieldPresetAsync(DocumentFieldPreset.CompactChecks)),
                 new InfoListAction("Field quality", async () => { await Navigation.PopModalAsync(); await OpenSelectedDocumentQualityAsync(); }),
                 new InfoListAction("Compact queue", async () => {
                     var compacted = await _sync.CompactPendingAsync();
@@ -349,7 +346,7 @@ public partial class MainPage : ContentPage
                     // compaction.
                     await OpenPageSignatureSetupAsync();
                 }),
-                new InfoListAction("Sync now", async () => { await FlushWhenOnlineAsync(showMessageWhenOffline: true, manual: true); await RefreshAsync(_selectedDocument?.Id); await Navigation.PopModalAsync(); await OpenPageSignatureSetupAsync(); })
+                new InfoListAction("Sync now", async () => { await FlushWhenOnlineAsync(showNoNetworkWarning: true, forceSync: true); await RefreshAsync(_selectedDocument?.Id); await Navigation.PopModalAsync(); await OpenPageSignatureSetupAsync(); })
             }));
     }
 

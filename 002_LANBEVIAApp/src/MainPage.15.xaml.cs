@@ -1,9 +1,6 @@
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Devices;
-using LANBEVIA.Core.Fields;
-using LANBEVIA.Core.Pdf;
-using LANBEVIA.Core.Validation;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.App.Services;
 using QRCoder;
@@ -38,7 +35,7 @@ public partial class MainPage : ContentPage
             // Each recurring week output adds its source document again, so a document with
             // outputs is counted once per output in the per-department record totals below.
             var documents = _data.Documents
-                .Concat(_data.RecurringWeekOutputs.Select(output => _data.Documents.FirstOrDefault(document => document.Id == output.DocumentId)!))
+                .Concat(_data.RecurringWeekOutputs.Select(output => _data.Documents.FirstOrDefault(document => document.RecurrenceSeriesId == output.Key.SeriesId && document.RecurrenceDepartmentId == output.Key.DepartmentId)!))
                 .ToArray();
             // The list shows one summary row per department first, then one row per document with
             // confirmation states, newest update first.
@@ -46,7 +43,7 @@ public partial class MainPage : ContentPage
                 .GroupBy(document => DepartmentName(document.Sector))
                 .OrderBy(group => group.Key)
                 .Select(group => new InfoListItem(group.Key, $"{group.Count()} record(s) | {group.OrderBy(document => document.OriginalFileName).Select(document => $"{document.OriginalFileName}: {StatusLabel(document.Status)}").FirstOrDefault()}"))
-                .Concat(documents.Where(document => document.ConfirmationStates.Count > 0)
+                .Concat(documents.Where(document => document.Confirmations.Count > 0)
                     .OrderByDescending(document => document.UpdatedAt)
                     .Select(document =>
                     {
@@ -130,7 +127,7 @@ public partial class MainPage : ContentPage
                     {
                         // After syncing, the page is closed and rebuilt so the rows show the
                         // refreshed data instead of the state from before the sync.
-                        await FlushWhenOnlineAsync(showNoNetworkWarning: true, showCompletionStatus: true);
+                        await FlushWhenOnlineAsync(showNoNetworkWarning: true, announceSuccess: true);
                         await RefreshAsync(_selectedDocument?.Id);
                         await Navigation.PopModalAsync();
                         await OpenRecurringWeekOverviewAsync();
@@ -182,7 +179,7 @@ public partial class MainPage : ContentPage
                     await RefreshAsync(_selectedDocument?.Id);
                     // The sync runs without warnings so renaming still works offline; it is sent
                     // whenever a network is available.
-                    await FlushWhenOnlineAsync(showNoNetworkWarning: false, showCompletionStatus: false);
+                    await FlushWhenOnlineAsync(showNoNetworkWarning: false, announceSuccess: false);
                 },
                 () => ConfigureLanSyncAsync(true),
                 ConfigureCloudSyncAsync,
@@ -284,7 +281,7 @@ public partial class MainPage : ContentPage
         {
             // The output folder is checked first so a missing folder is reported before the counts
             // are shown.
-            await CheckOutputFolderReadinessAsync(showDialog: true);
+            await CheckOutputFolderReadinessAsync(force: true);
             var today = DateOnly.FromDateTime(DateTime.Now);
             // Two option sets are compared: true means ready for the tablet today, false means
             // prepared for release. So "Tablet ready" can be lower than "Prepared".
@@ -322,7 +319,7 @@ public partial class MainPage : ContentPage
                 [
                     new InfoListAction("Sync now", async () =>
                     {
-                        await FlushWhenOnlineAsync(showNoNetworkWarning: true, showCompletionStatus: true);
+                        await FlushWhenOnlineAsync(showNoNetworkWarning: true, announceSuccess: true);
                         await RefreshAsync(_selectedDocument?.Id);
                         await Navigation.PopModalAsync();
                         await OpenDocumentStatusDashboardAsync();

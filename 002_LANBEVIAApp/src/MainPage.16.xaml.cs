@@ -9,8 +9,6 @@ using Microsoft.Maui.Storage;
 using Microsoft.Maui.Controls;
 using Microsoft.Win32;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.PdfEditing;
-using LANBEVIA.Core.Platform;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using SkiaSharp;
@@ -183,7 +181,7 @@ public partial class MainPage : ContentPage
         // then by name ignoring case.
         var documents = scopedDocuments
             .OrderBy(document => document.TabletDisabled)
-            .ThenByDescending(document => document.Status == DocumentStatus.Active)
+            .ThenByDescending(document => document.Status == DocumentStatus.ReadyToSign)
             .ThenBy(document => document.OriginalFileName, StringComparer.OrdinalIgnoreCase)
             .Select(ToMultiDocumentEditorItem)
             .ToArray();
@@ -437,7 +435,7 @@ public partial class MainPage : ContentPage
 
     private void ClearRecurrencePreview(bool redraw = true)
     {
-        FinishRecurringTaskPreparation();
+        FinishRecurringTaskPreparation(null);
         _recurrencePreviewWeekdayMask = null;
         HideRecurringSetupPanel();
         // Any placement still awaiting a tap is completed with null, so the waiting caller does
@@ -507,7 +505,7 @@ public partial class MainPage : ContentPage
         while (true)
         {
             var panelChoice = await ShowRecurringDayPanelAsync(document, day, selectedAreaIds);
-            if (panelChoice.Action == RecurringPanelAction.Disable)
+            if (panelChoice.Action == RecurringPanelAction.Cancel)
             {
                 return (document, [], true, false);
             }
@@ -533,7 +531,7 @@ public partial class MainPage : ContentPage
             }
             else if (panelChoice.Action == RecurringPanelAction.NewCheck)
             {
-                selectedArea = await WaitForRecurringAreaPlacementAsync(document, day, SignatureAreaKind.Checkbox);
+                selectedArea = await WaitForRecurringAreaPlacementAsync(document, day, SignatureAreaKind.Done);
                 document = _selectedDocument ?? document;
             }
             else if (panelChoice.Action == RecurringPanelAction.ExistingArea)

@@ -445,7 +445,7 @@ public partial class MainPage
 
     private string RecurringAreaActionWord(SignatureAreaKind kind) => kind switch
     {
-        SignatureAreaKind.Check => RecurringCheckWord(),
+        SignatureAreaKind.Done => RecurringCheckWord(),
         SignatureAreaKind.Name => Texts.AreaName,
         SignatureAreaKind.Text => Texts.AreaText,
         SignatureAreaKind.Date => Texts.AreaDate,

@@ -4,10 +4,7 @@ using System.Threading.Channels;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Storage;
-using LANBEVIA.App.Resources.Styles;
-using LANBEVIA.Core.Options;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Print;
 using LANBEVIA.Core.Services;
 using LANBEVIA.App.Services;
 using LANBEVIA.Core.Storage;
@@ -44,7 +41,7 @@ public partial class MainPage : ContentPage
 
         // Any queue item that has not reached Completed counts as waiting, whatever state it is
         // in.
-        var unfinished = _data.SyncQueue.Count(item => item.State != SyncState.Completed);
+        var unfinished = _data.SyncQueue.Count(item => item.State != SyncState.Synced);
         if (unfinished > 0)
             warnings.Add(_language switch
             {
@@ -141,7 +138,7 @@ public partial class MainPage : ContentPage
     {
         // The document is resolved again first, so the path and the verification both refer to the
         // current signed output.
-        document = await _workflow.ResolveSignedOutputAsync(document);
+        document = await _workflow.ResolveCommittedSignedOutputAsync(document, CancellationToken.None);
         var path = document.SignedCopyPath;
         var exists = !string.IsNullOrWhiteSpace(path) && File.Exists(path);
         // Verification runs even when the file is missing, because the fallback list reports what
@@ -186,7 +183,7 @@ public partial class MainPage : ContentPage
             {
                 try
                 {
-                    await PullCloudDocumentsIfAvailableAsync(silent: true, forceImport: true);
+                    await PullCloudDocumentsIfAvailableAsync(quiet: true, forceImport: true);
                     await Navigation.PopModalAsync();
                     await ShowSignedDocumentPreviewAsync(document);
                 }
@@ -281,6 +278,8 @@ public partial class MainPage : ContentPage
         });
     }
 
+    // Foreign fragment (another class's vocabulary): kept out of the build, see README.
+#if FOREIGN_FRAGMENT
     /// <summary>
     /// Opens the signature pad. A non-null restoredInk resumes a saved drawing, and saveInk is
     /// called to persist ink as the user draws.
@@ -829,6 +828,7 @@ public partial class MainPage : ContentPage
         RenderDocumentRows();
         return cancelled;
     }
+#endif
 
     private SignatureArea[] RequiredDoneAreasForSigning(SignatureArea selectedArea)
     {
@@ -845,7 +845,7 @@ public partial class MainPage : ContentPage
         if (_selectedDocument is null)
             return [];
 
-        var doneAreas = _selectedDocument.Areas.Where(area => area.Kind == SignatureAreaKind.Checkbox);
+        var doneAreas = _selectedDocument.Areas.Where(area => area.Kind == SignatureAreaKind.Done);
         if (LANBEVIA.Core.Services.SigningStepPolicy.RequiresCapability(_selectedDocument))
             doneAreas = doneAreas.Where(area => area.Role == selectedArea.Role && !_selectedDocument.Confirmations.Any(capture => SignatureFieldCoverage.Covers(_selectedDocument, capture, area.Id)));
         if (_selectedDocument.RecurrenceEnabled && DateOnly.TryParse(_selectedDocument.RecurrenceWorkDate, out var workDate))
@@ -853,7 +853,7 @@ public partial class MainPage : ContentPage
             var currentDayAreaIds = RecurringAreaIdsForDay(_selectedDocument, (int)workDate.DayOfWeek).ToHashSet();
             doneAreas = doneAreas.Where(area => currentDayAreaIds.Contains(area.Id));
         }
-        if (selectedArea.Kind == SignatureAreaKind.Checkbox)
+        if (selectedArea.Kind == SignatureAreaKind.Done)
             doneAreas = doneAreas.Append(selectedArea);
 
         return doneAreas
@@ -867,7 +867,7 @@ public partial class MainPage : ContentPage
 
     private async Task OpenSignaturePadTestAsync()
     {
-        var ink = await CaptureSignatureAsync();
+        var ink = await CapturePersonalSignatureInkAsync(default!, "");
         if (string.IsNullOrWhiteSpace(ink))
         {
             MessageLabel.Text = SignaturePadTestCancelledText();
@@ -899,6 +899,8 @@ public partial class MainPage : ContentPage
         return null;
     }
 
+    // Foreign fragment (another class's vocabulary): kept out of the build, see README.
+#if FOREIGN_FRAGMENT
     /// <summary>
     /// Switching documents commits the current document and resets the step and preview state
     /// before the new document is loaded.
@@ -960,4 +962,5 @@ public partial class MainPage : ContentPage
                 _ = OpenSignatureReaderAsync(SignatureAreaKind.Signature);
         }
     }
+#endif
 }

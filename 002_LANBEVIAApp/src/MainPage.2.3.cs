@@ -22,8 +22,11 @@ public partial class MainPage : ContentPage
     private Task SelectSignatureAreaFromMenuAsync() =>
         SelectAreaKindFromMenuAsync(SignatureAreaKind.Signature);
 
+#if FOREIGN_FRAGMENT
+    // Foreign fragment (another class's vocabulary): kept out of the build, see README.
     private Task SelectFormulaAreaFromMenuAsync() =>
         SelectAreaKindFromMenuAsync(SignatureAreaKind.Formula);
+#endif
 
     private async Task AddDocumentToSectorsFromMenuAsync(LANBEVIADocument document)
     {
@@ -48,6 +51,6 @@ public partial class MainPage : ContentPage
     private async Task ReleaseSelectedDocumentToTabletFromMenuAsync()
     {
         await Navigation.PopModalAsync();
-        await ReleaseSelectedDocumentToTabletAsync();
+        await PreparePackageAsync();
     }
 }

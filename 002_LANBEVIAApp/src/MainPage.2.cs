@@ -70,14 +70,14 @@ public partial class MainPage : ContentPage
             .Take(30)
             .Select(item => CreateDiagnosticsQueueItem(item, language)));
         items.AddRange(_cloudSync.DownloadFailures.Select(failure => new InfoListItem(
-            Format("Download failed: {0}", failure.OriginalFileName),
-            Format("Attempts: {0} | Retry after: {1} | Last seen: {2}", failure.FailureCount, failure.NextAttemptUtc, failure.LastFailedAtUtc))));
+            Format("Download failed: {0}", failure.FileName),
+            Format("Attempts: {0} | Retry after: {1} | Last seen: {2}", failure.Attempts, failure.NextRetryAt, failure.Revision))));
         items.AddRange(_performance.ReadRecent(8).Select(entry => new InfoListItem(
             Format("Slow operation: {0}", entry.Operation),
             Format("{0:0.#} ms | {1:g}", entry.DurationMilliseconds, entry.EndedAt))));
         items.AddRange(_performance.Summarize().Take(8).Select(summary => new InfoListItem(
             Format("Performance summary: {0}", summary.Operation),
-            Format("Avg {0} ms | Max {1} ms | Samples {2} | Last {3:g}", Math.Round(summary.AverageMilliseconds), summary.MaximumMilliseconds, summary.Samples, summary.LastEndedAt))));
+            Format("Avg {0} ms | P95 {1} ms | Samples {2}", Math.Round(summary.AverageMilliseconds), Math.Round(summary.P95Milliseconds), summary.Count))));
 
         await Navigation.PushModalAsync(CreateDiagnosticsInfoPage(language, items, new InfoListAction[]
         {
@@ -92,10 +92,18 @@ public partial class MainPage : ContentPage
             new(WorkflowTestTitleText(), () => RunWorkflowTestAsync(_ => Task.CompletedTask)),
             new("Connection report", async () => await OpenConnectionReportAsync()),
             new(ConnectionRepairText.Title(LanguagePicker.SelectedIndex), async () => await OpenConnectionRepairAsync()),
-            new("Output dry run", () => RunOutputDryRunAsync(default)),
-            new("Compact queue", async () => await CleanUpQueueAsync(queueCleanup => NavigateToWithCleanup(queueCleanup))),
+            new("Output dry run", () => RunOutputDryRunAsync()),
+            new("Compact queue", async () =>
+            {
+                var compacted = await _sync.CompactPendingAsync();
+                MessageLabel.Text = Format("Queue compacted: {0} duplicate item(s) removed.", compacted);
+                await Navigation.PopModalAsync();
+                await OpenDiagnosticsAsync();
+            }),
             new("Performance report", async () => await OpenPerformanceReportAsync()),
             new("Audit viewer", async () => await OpenAuditViewerAsync()),
+            // Foreign fragment (another class's vocabulary): kept out of the build, see README.
+#if FOREIGN_FRAGMENT
             new("Test signature pad", async () =>
             {
                 await Navigation.PushModalAsync(new SignaturePage(
@@ -111,6 +119,7 @@ public partial class MainPage : ContentPage
                 var preview = await _previewService.CreatePreviewAsync(path);
                 MessageLabel.Text = $"Test PDF: {Path.GetFileName(path)} | {await preview.GetInfoAsync()}";
             }),
+#endif
             new("Clear preview cache", async () =>
             {
                 _previewService.ClearCache();
@@ -222,7 +231,7 @@ public partial class MainPage : ContentPage
         // slowest overall.
         var recentSlowOperations = _performance.ReadRecent(30).OrderByDescending(entry => entry.DurationMilliseconds).Take(10).ToArray();
         var items = new List<InfoListItem>();
-        items.Add(new("Documents", $"{_data.Documents.Count} total | {_data.Documents.Count(document => document.Status == DocumentStatus.Ready)} ready | {_data.Documents.Count(document => document.Status == DocumentStatus.Signed)} signed"));
+        items.Add(new("Documents", $"{_data.Documents.Count} total | {_data.Documents.Count(document => document.Status == DocumentStatus.ReadyToSign)} ready | {_data.Documents.Count(document => document.Status == DocumentStatus.Signed)} signed"));
         items.Add(new("Sync", $"{_data.SyncQueue.Count(item => item.State != SyncState.Synced)} pending | {_data.SyncQueue.Count(item => item.State == SyncState.Failed)} failed"));
         items.Add(new("Preview cache", $"{cachedPreviews} cached preview(s)"));
         items.AddRange(largeDocuments.Select(item => new InfoListItem("Large file: " + item.Document.OriginalFileName, FormatByteSize(item.Size) + " | " + DepartmentName(item.Document.Sector))));
@@ -348,7 +357,11 @@ public partial class MainPage : ContentPage
                 // A WinUI dialog needs the element's XamlRoot. Before the handler and platform
                 // view exist, or before the view is in a window, showing would fail, so the loop
                 // keeps waiting instead.
+#if WINDOWS
                 if (page.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement { XamlRoot: not null })
+#else
+                if (page.Handler is not null)
+#endif
                 {
                     return await show(page);
                 }

@@ -151,6 +151,7 @@ public partial class MainPage
         return _selectedDocument.Areas.LastOrDefault(area => area.PageNumber == pageNumber && area.Width > 0 && area.Height > 0
             && x >= area.X && x <= area.X + area.Width && y >= area.Y && y <= area.Y + area.Height)?.Id;
     }
+#if WINDOWS
     /// <summary>Handles a left drag on a document-field overlay.</summary>
     private void BeginFieldPointer(View target, AbsoluteLayout page, Guid? fieldId, ResizeCorner? corner, int pageNumber,
         Microsoft.UI.Xaml.UIElement element, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs args)
@@ -206,7 +207,9 @@ public partial class MainPage
         DocumentsView.IsEnabled = false;
         args.Handled = true;
     }
+#endif
 
+#if WINDOWS
     /// <summary>Continues moving, resizing or creating a field overlay.</summary>
     private void MoveFieldPointer(AbsoluteLayout page, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs args)
     {
@@ -228,6 +231,7 @@ public partial class MainPage
         }
         args.Handled = true;
     }
+#endif
 
     private void UpdateFieldPointerAt(FieldPointerSession session, Microsoft.Maui.Graphics.Point point)
     {
@@ -323,6 +327,7 @@ public partial class MainPage
         }
     }
 
+#if WINDOWS
     /// <summary>Completes field move, resize, or creation gestures.</summary>
     private async Task EndFieldPointerAsync(AbsoluteLayout page, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs args)
     {
@@ -425,15 +430,18 @@ public partial class MainPage
             await ShowErrorAsync(error);
         }
     }
+#endif
 
     /// <summary>Returns editor keyboard ownership to the scrollable canvas.</summary>
     private void FocusFieldCanvas()
     {
+#if WINDOWS
         if (_previewScrollView?.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Control canvas)
         {
             canvas.IsTabStop = true;
             canvas.Focus(Microsoft.UI.Xaml.FocusState.Programmatic);
         }
+#endif
     }
 
     /// <summary>Restores the last valid field after runtime input loss.</summary>
@@ -456,7 +464,9 @@ public partial class MainPage
         {
             session.Page.Children.Remove(guide);
         }
+#if WINDOWS
         session.Element.ReleasePointerCapture(session.Pointer);
+#endif
         foreach (var field in session.Fields)
         {
             if (_fieldOverlays.TryGetValue(field.Id, out var overlay))

@@ -1,6 +1,8 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
+#if WINDOWS
 using Microsoft.UI.Text;
+#endif
 using LANBEVIA.App.Services;
 using LANBEVIA.Core;
 using LANBEVIA.Core.Models;
@@ -43,7 +45,7 @@ public partial class MainPage : ContentPage
         {
             candidates = candidates.Where(document => DocumentMatchesSearch(document, _documentSearchText)).ToArray();
         }
-        DocumentReadinessOptions readinessOptions = CreateReadinessOptions();
+        DocumentReadinessOptions readinessOptions = CreateReadinessOptions(true);
         // A single snapshot serves the filter, the sort and every row so that all three agree on
         // each document's readiness.
         DocumentReadinessSnapshot readinessSnapshot = new(_data, readinessOptions);
@@ -52,7 +54,7 @@ public partial class MainPage : ContentPage
         IReadOnlyList<LANBEVIADocument> filteredDocuments = _documentQueueFilter switch
         {
             DocumentQueueFilter.Ready => candidates.Where(document => readinessSnapshot.Get(document).ReadyForTablet).ToArray(),
-            DocumentQueueFilter.Signed => candidates.Where(document => document.TabletDisabled || document.Status is DocumentStatus.Signed or DocumentStatus.Delivered).ToArray(),
+            DocumentQueueFilter.Signed => candidates.Where(document => document.TabletDisabled || document.Status is DocumentStatus.Signed or DocumentStatus.Synced).ToArray(),
             DocumentQueueFilter.Hidden => candidates.Where(document => document.TabletDisabled || document.Status is DocumentStatus.Hidden or DocumentStatus.Archived).ToArray(),
             DocumentQueueFilter.Attention => candidates.Where(document => DocumentReadinessAnalyzer.NeedsSetup(document, readinessSnapshot.Get(document))).ToArray(),
             _ => candidates
@@ -61,13 +63,10 @@ public partial class MainPage : ContentPage
         // AddedAt comes first.
         DocumentListItem[] refreshedItems = filteredDocuments
             .OrderBy(document => DocumentQueuePriority(document, readinessSnapshot))
-            .ThenBy(document => document.Order)
-            .ThenByDescending(document => document.AddedAt)
-            .Select(document => new DocumentListItem
+            .ThenBy(document => document.WorkflowOrder)
+            .ThenByDescending(document => document.CreatedAt)
+            .Select(document => new DocumentListItem(document, StatusLabel(document.Status), SyncStatusLabel(document), readinessSnapshot.Get(document))
             {
-                Document = document,
-                Date = document.AddedAt,
-                Readiness = readinessSnapshot.Get(document),
                 InterfaceLanguage = _language.ToString()
             }).ToArray();
         ApplyDocumentRows(refreshedItems);
@@ -175,10 +174,10 @@ public partial class MainPage : ContentPage
             ? _data.Documents
             : _data.Documents.Where(document => string.Equals(document.Sector, _selectedSectorFilter, StringComparison.OrdinalIgnoreCase)).ToArray();
         // Without a snapshot passed in, a new one is built from the current options.
-        readinessSnapshot ??= new DocumentReadinessSnapshot(_data, CreateReadinessOptions());
+        readinessSnapshot ??= new DocumentReadinessSnapshot(_data, CreateReadinessOptions(true));
         int allCount = sectorScope.Count;
         int readyCount = sectorScope.Count(document => readinessSnapshot.Get(document).ReadyForTablet);
-        int signedCount = sectorScope.Count(document => document.TabletDisabled || document.Status is DocumentStatus.Signed or DocumentStatus.Delivered);
+        int signedCount = sectorScope.Count(document => document.TabletDisabled || document.Status is DocumentStatus.Signed or DocumentStatus.Synced);
         int hiddenCount = sectorScope.Count(document => document.TabletDisabled || document.Status is DocumentStatus.Hidden or DocumentStatus.Archived);
         int attentionCount = sectorScope.Count(document => DocumentReadinessAnalyzer.NeedsSetup(document, readinessSnapshot.Get(document)));
         FilterAllButton.Text = $"{FilterAllText()} {allCount}";
@@ -228,7 +227,7 @@ public partial class MainPage : ContentPage
     {
         if (IsActionNeededDocument(document, readinessSnapshot)) return 0;
         if (IsReadinessReady(document, readinessSnapshot)) return 1;
-        if (document.Status is DocumentStatus.Signed or DocumentStatus.Delivered || document.SignedAt is not null) return 2;
+        if (document.Status is DocumentStatus.Signed or DocumentStatus.Synced || document.SignedAt is not null) return 2;
         if (document.TabletDisabled) return 4;
         return 3;
     }

@@ -2,6 +2,7 @@ using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using Microsoft.Maui.Controls.PlatformConfiguration.WindowsSpecific;
+using Label = Microsoft.Maui.Controls.Label;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 #if WINDOWS && !ANDROID && !IOS && !MACCATALYST
@@ -58,7 +59,7 @@ public partial class MainPage
             ? InspectorSelectDocumentText()
             : $"{StatusLabel(document.Status)} | {InspectorFieldsText()}: {document.Areas.Count} | {InspectorPagesText()}: {_currentPreviewPageCount?.ToString() ?? "-"}" +
               (document.Status is DocumentStatus.Signed or DocumentStatus.Archived ? string.Empty
-                  : "\n" + TabletReadinessDisplayText(DocumentReadinessAnalyzer.Analyze(document, _data, CreateReadinessOptions(checkFileSystem: true))));
+                  : "\n" + TabletReadinessDisplayText(DocumentReadinessAnalyzer.Analyze(document, _data, CreateReadinessOptions(true))));
         InspectorRecurringLabel.Text = InspectorRecurrenceText(document);
         if (document?.RecurrenceEnabled == true)
         {
@@ -66,7 +67,7 @@ public partial class MainPage
             InspectorRecurringLabel.Text += "\n" + CalendarDocumentPresentation.Signed(document, _language.ToString());
         }
         InspectorOutputLabel.Text = _paths.GetSignedRootFolder(_data.SignedRootFolder);
-        var syncAttention = _data.SyncQueue.Count(item => item.State != SyncState.Synchronized);
+        var syncAttention = _data.SyncQueue.Count(item => item.State != SyncState.Synced);
         var syncFailed = _data.SyncQueue.Count(item => item.State == SyncState.Failed);
         InspectorSyncLabel.Text = $"{LanStatusText()}\n{InspectorQueueText()}: {syncAttention} {InspectorPendingText()} | {syncFailed} {InspectorFailedText()}\n{LastSyncLabelText()}: {LastMobileSyncDisplayText(_language.ToString())}";
         RefreshEditorInspector(document);
@@ -451,7 +452,7 @@ public partial class MainPage
 
         _editorRedoStack.Push(CloneAreas(_selectedDocument!.Areas));
         var snapshot = _editorUndoStack.Pop();
-        await ApplyAreaSnapshotAsync(snapshot);
+        await RestoreAreaSnapshotAsync(snapshot);
         MessageLabel.Text = EditorUndoMessageText();
     }
 
@@ -464,7 +465,7 @@ public partial class MainPage
 
         _editorUndoStack.Push(CloneAreas(_selectedDocument!.Areas));
         var snapshot = _editorRedoStack.Pop();
-        await ApplyAreaSnapshotAsync(snapshot);
+        await RestoreAreaSnapshotAsync(snapshot);
         MessageLabel.Text = EditorRedoMessageText();
     }
 

@@ -79,6 +79,8 @@ public partial class MainPage : ContentPage
             Y = ClampAreaPosition(SnapRatio(centerY - (height / 2d)), height)
         };
     }
+    // Foreign fragment (another class's vocabulary): kept out of the build, see README.
+#if FOREIGN_FRAGMENT
     /// <summary>
     /// Starts first-page rendering immediately and continues the remaining pages without blocking the UI.
     /// </summary>
@@ -367,6 +369,7 @@ public partial class MainPage : ContentPage
                 ex.Message));
         }
     }
+#endif
 
     private PreviewRenderKey CreatePreviewRenderKey(Guid id, string path, DateTime written)
     {
@@ -528,16 +531,14 @@ public partial class MainPage : ContentPage
                 }
 
                 var id = _selectedDocument.Id;
-                var path = _selectedDocument.SourcePath;
+                var path = _selectedDocument.WorkingCopyPath;
                 var zoomBeforeLoad = _previewZoom;
-                var fullPreview = await Task.Run(() => _pdfService.TryCreateEditablePreview(
-                    path,
-                    _previewZoom * AppSettingsService.DefaultReferenceImageScalePercent / 100.0));
+                var fullPreview = await _previewService.CreatePreviewAsync(path);
                 // The full preview is applied only when the document, the path (compared
                 // case-insensitively) and the zoom are unchanged since the click.
                 if (_selectedDocument?.Id == id
                     && string.Equals(
-                        _selectedDocument.SourcePath,
+                        _selectedDocument.WorkingCopyPath,
                         path,
                         StringComparison.OrdinalIgnoreCase)
                     && Math.Abs(zoomBeforeLoad - _previewZoom) < 0.001)

@@ -122,7 +122,8 @@ public partial class MainPage : ContentPage
                     AttachFieldPointerInput(
                         areaBorder,
                         overlayHost,
-                        areaId: area.Id,
+                        fieldId: area.Id,
+                        corner: null,
                         pageNumber: area.PageNumber);
                 }
                 else if (!canPatchExisting)
@@ -152,7 +153,7 @@ public partial class MainPage : ContentPage
         var content = new Grid { IsClippedToBounds = false };
         content.Children.Add(new Label
         {
-            Text = area.Kind == SignatureAreaKind.ConfirmationCheckbox
+            Text = area.Kind == SignatureAreaKind.Done
                 ? (isCompleted ? "✓" : "☐")
                 : DeviceInfo.Platform == DevicePlatform.WinUI
                     ? recurrenceDays.Count > 0
@@ -169,7 +170,7 @@ public partial class MainPage : ContentPage
             InputTransparent = true
         });
         // Confirmation checkboxes and locked fields never get a delete button.
-        if (DeviceInfo.Platform != DevicePlatform.Android && isSelected && !area.IsLocked && area.Kind != SignatureAreaKind.ConfirmationCheckbox)
+        if (DeviceInfo.Platform != DevicePlatform.Android && isSelected && !area.IsLocked && area.Kind != SignatureAreaKind.Done)
         {
             var deleteArea = new Button
             {
@@ -222,7 +223,7 @@ public partial class MainPage : ContentPage
         }
         if (_selectedDocument is null || IsAreaCompleted(area)) return false;
         // Without recurrence, every signable kind stays required until a confirmation covers it.
-        if (!_selectedDocument.RecurrenceEnabled) return area.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Initials or SignatureAreaKind.Checkbox or SignatureAreaKind.ConfirmationCheckbox;
+        if (!_selectedDocument.RecurrenceEnabled) return area.Kind is SignatureAreaKind.Signature or SignatureAreaKind.Done;
         // If the work date is missing or cannot be parsed, no recurring field counts as required.
         if (!DateOnly.TryParse(_selectedDocument.RecurrenceWorkDate, out var date)) return false;
         // DayOfWeek numbering is used, where Sunday is 0, matching the dictionary keys.
@@ -286,7 +287,7 @@ public partial class MainPage : ContentPage
         };
         if (DeviceInfo.Platform == DevicePlatform.WinUI)
         {
-            AttachFieldPointerInput(handle, overlayHost, areaId: areaId, resizeCorner: corner, pageNumber: 1);
+            AttachFieldPointerInput(handle, overlayHost, fieldId: areaId, corner: corner, pageNumber: 1);
             return handle;
         }
         // On platforms other than WinUI, resizing uses a pan gesture. A tap on the handle also

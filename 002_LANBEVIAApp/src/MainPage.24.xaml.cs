@@ -304,7 +304,7 @@ public partial class MainPage : ContentPage
         {
             SuppressPreviewTapBriefly();
             PushEditorUndoSnapshot();
-            _selectedDocument = await _workflow.UpsertAreaAsync(_selectedDocument!.Id, area, allowLocked);
+            _selectedDocument = await _workflow.AddOrUpdateAreaAsync(_selectedDocument!.Id, area);
             _selectedAreaId = null;
             MessageLabel.Text = Texts.AreaUpdatedMessage;
             RedrawSignatureAreas();

@@ -7,9 +7,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Storage;
-using LANBEVIA.Core.Import;
 using LANBEVIA.App.Services;
 
 namespace LANBEVIA.App;

@@ -119,7 +119,7 @@ public partial class MainPage : ContentPage
         // Any status other than Ready, Signed or Synced lands here. The English and German texts
         // match the release reason above, so both cases merge into one group in the department
         // summary; the Hungarian texts differ, so there they stay separate.
-        if (document.Status != DocumentStatus.Ready)
+        if (document.Status != DocumentStatus.ReadyToSign)
         {
             return _language switch
             {
@@ -188,7 +188,7 @@ public partial class MainPage : ContentPage
     {
         // This uses DateTime.Now for the hour while the date checks use _presentationLocalDate, so
         // the two can disagree around midnight.
-        if (document.TabletDisabled || document.Status != DocumentStatus.Ready || !IsDocumentAvailableOnTabletToday(document) || DateTime.Now.Hour < _appSettings.DailyDeadlineHour)
+        if (document.TabletDisabled || document.Status != DocumentStatus.ReadyToSign || !IsDocumentAvailableOnTabletToday(document) || DateTime.Now.Hour < _appSettings.DailyDeadlineHour)
         {
             return false;
         }
@@ -724,7 +724,7 @@ public partial class MainPage : ContentPage
     /// </summary>
     private string StatusLabel(DocumentStatus status) => status switch
     {
-        DocumentStatus.Ready => Texts.StatusReady,
+        DocumentStatus.ReadyToSign => Texts.StatusReady,
         DocumentStatus.Signed => Texts.StatusSigned,
         DocumentStatus.Synced => Texts.StatusSynced,
         _ => Texts.StatusDraft

@@ -64,7 +64,7 @@ public partial class MainPage
         // it was signed locally.
         if (queue.Length == 0)
         {
-            return AppendRecurrenceStatus(document, CustomerUiText.Get(document.Status == DocumentStatus.SignedLocally ? "Signed locally" : "Local", _language.ToString()));
+            return AppendRecurrenceStatus(document, CustomerUiText.Get(document.Status == DocumentStatus.Signed ? "Signed locally" : "Local", _language.ToString()));
         }
 
         // State checks run in severity order: any failed row wins over sending, sending over
@@ -74,12 +74,12 @@ public partial class MainPage
             return AppendRecurrenceStatus(document, CustomerUiText.Get("Sync failed", _language.ToString()));
         }
 
-        if (queue.Any(item => item.State == SyncState.Sending))
+        if (queue.Any(item => item.State == SyncState.InProgress))
         {
             return AppendRecurrenceStatus(document, CustomerUiText.Get("Syncing", _language.ToString()));
         }
 
-        if (queue.Any(item => item.State == SyncState.Queued))
+        if (queue.Any(item => item.State == SyncState.Pending))
         {
             return AppendRecurrenceStatus(document, CustomerUiText.Get("Queued for sync", _language.ToString()));
         }

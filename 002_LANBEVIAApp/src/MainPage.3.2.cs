@@ -34,8 +34,6 @@ using Windows.Graphics.Imaging;
 using Microsoft.UI.Xaml.Media.Imaging;
 #endif
 using DocumentInterfaceState = LANBEVIA.Core.Models.LANBEVIADocument;
-using EventLogService = LANBEVIA.Core.Services.EventLogService;
-using DocumentPreviewSurface = LANBEVIA.App.Services.DocumentPreviewSurface;
 namespace LANBEVIA.App;
 
 public partial class MainPage

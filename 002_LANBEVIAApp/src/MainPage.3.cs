@@ -1,8 +1,6 @@
 using LANBEVIA.App.Platforms;
-using LANBEVIA.App.Models;
 using LANBEVIA.App.Services;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using Microsoft.Maui.ApplicationModel;
@@ -13,7 +11,9 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Platform;
 using Microsoft.Win32;
+#if WINDOWS
 using Windows.Storage.Pickers;
+#endif
 
 namespace LANBEVIA.App;
 
@@ -78,7 +78,7 @@ public partial class MainPage : ContentPage
                 // The guarded case must stay before the plain Publish case: non-drafts are
                 // released to the tablet, drafts fall through to the publish path below.
                 case ContextualWorkCommand.Publish when !document.IsPrivateDraft:
-                    await ReleaseSelectedDocumentToTabletAsync();
+                    await PreparePackageAsync();
                     ScheduleEditorSync();
                     break;
                 case ContextualWorkCommand.Publish:
@@ -122,7 +122,7 @@ public partial class MainPage : ContentPage
     }
 
     private static SyncDeliveryReceipt? ComparisonReceipt(LANBEVIADocument document, LANBEVIADataSet data)
-        => data.DeliveryReceipts.LastOrDefault(item => item.DocumentId == document.Id && item.Kind == document.SignatureKind);
+        => data.DeliveryReceipts.LastOrDefault(item => item.DocumentId == document.Id && item.QueueItemId == document.LastSignedQueueItemId);
 
     private async Task OpenSavedPdfComparisonAsync(LANBEVIADocument document, CancellationToken token = default)
     {
@@ -200,7 +200,7 @@ public partial class MainPage : ContentPage
                 break;
             case OperationalExceptionKind.Output when target.DocumentId is { } documentId:
                 await Task.Run(() => _backup.RequeueOutputDeliveryAsync(documentId,
-                    AuditActor.Staff(_activeDevice.DisplayName), token), token);
+                    AuditActor.Staff(_lanSync.DeviceName), token), token);
                 break;
             case OperationalExceptionKind.Archive when target.Destination == "Dropbox":
                 await RunDropboxArchiveTickAsync(token, true);

@@ -344,7 +344,7 @@ public partial class MainPage : ContentPage
         {
             // Editor sync is rescheduled only after a successful release; errors are shown to the
             // user instead of escaping the event handler.
-            try { await ReleaseSelectedDocumentToTabletAsync(); ScheduleEditorSync(); }
+            try { await PreparePackageAsync(); ScheduleEditorSync(); }
             catch (Exception error) { await ShowErrorAsync(error); }
         });
         _interfaceSend.WidthRequest = 180;

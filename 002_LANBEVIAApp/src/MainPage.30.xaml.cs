@@ -324,7 +324,7 @@ public partial class MainPage : ContentPage
     private async Task RunOperatorChoiceAsync()
     {
         await Navigation.PopModalAsync();
-        await ReleaseSelectedDocumentToTabletAsync();
+        await PreparePackageAsync();
     }
 
     private async Task RunCustomerInfoChoiceAsync()
@@ -416,7 +416,7 @@ public partial class MainPage : ContentPage
     private sealed partial record CustomerChoices(
         string Title,
         string? Cancel,
-        (string Label, string Value)[] Options)
+        params (string Label, string Value)[] Options)
     {
         /// <summary>
         /// Maps a stored option value back to its display label. The match is ordinal, so it is

@@ -1,14 +1,14 @@
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
+#endif
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Platforms;
 using LANBEVIA.Core.Services;
-using LANBEVIA.Core.ViewModels;
 using SkiaSharp;
 using System.Collections.Concurrent;
 using System.Net.Http;
@@ -28,6 +28,7 @@ namespace LANBEVIA.App;
 
 public partial class MainPage : ContentPage
 {
+#if LEGACY_REPEAT // repeat of CustomerChoices; callers use the copy with Resolve in MainPage.30.xaml.cs
     /// <summary>
     /// Each option is a pair of two strings. Cancel is kept apart from the options.
     /// </summary>
@@ -35,6 +36,7 @@ public partial class MainPage : ContentPage
         string Title,
         string Cancel,
         System.ValueTuple<string, string>[] Options);
+#endif
 
     private sealed record CustomerInfoScreen(
         string Title,
@@ -55,7 +57,7 @@ public partial class MainPage : ContentPage
     /// Defaults configure only the signed archive and exit afterwards. ResultPath stays null unless
     /// a caller supplies it.
     /// </summary>
-    private sealed record GoogleDriveCommandPayload(
+    private sealed partial record GoogleDriveCommandPayload(
         string FolderId,
         string AccessToken,
         bool ConfigureMainSync = false,
@@ -64,8 +66,13 @@ public partial class MainPage : ContentPage
         string ResultPath = null);
 
     private sealed record FieldPointerSession(
+#if WINDOWS
         Microsoft.UI.Xaml.UIElement Element,
         Microsoft.UI.Xaml.Input.Pointer Pointer,
+#else
+        object Element,
+        object Pointer,
+#endif
         AbsoluteLayout Page,
         Guid DocumentId,
         Point Start,

@@ -9,13 +9,11 @@ using Microsoft.UI.Input;
 using WindowsInputCoordinateMode = Microsoft.UI.Input.CoordinateMode;
 using WindowsPointerDevice = Microsoft.UI.Input.PointerDevice;
 using WindowsPointerDeviceType = Microsoft.UI.Input.PointerDeviceType;
-#endif
 using WinRT;
+#endif
 using LANBEVIA.App.Services;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
-using LANBEVIA.Core.PdfObjects;
-using LANBEVIA.Core.Templates;
 
 namespace LANBEVIA.App;
 

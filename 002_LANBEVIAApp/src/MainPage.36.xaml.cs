@@ -31,6 +31,8 @@ public partial class MainPage : ContentPage
         await Navigation.PopModalAsync(); await CreateDemoWorkflowAsync();
     }
 
+#if FOREIGN_FRAGMENT
+    // Foreign fragment (another class's vocabulary): kept out of the build, see README.
     private async Task OnClearCacheClicked()
     {
         _previewService.ClearCache();
@@ -38,6 +40,7 @@ public partial class MainPage : ContentPage
         await Navigation.PopModalAsync();
         await OpenDiagnosticsAsync();
     }
+#endif
 
     private async Task OnSyncMobileSourcesClicked()
     {
@@ -51,6 +54,7 @@ public partial class MainPage : ContentPage
     /// Subscribes pointer handlers on the WinUI element behind a MAUI view; the handler can be
     /// replaced later, so attaching is repeated whenever it changes.
     /// </summary>
+#if WINDOWS
     private void AttachFieldPointerHandlers(View target, AbsoluteLayout page, Guid? fieldId, ResizeCorner? corner, int pageNumber)
     {
         Microsoft.UI.Xaml.UIElement attached = null;
@@ -83,6 +87,7 @@ public partial class MainPage : ContentPage
         target.HandlerChanged += (_, _) => AttachPlatformView();
         AttachPlatformView();
     }
+#endif
 
     private Func<SignatureArea, bool> AreaWithId(Guid id)
     {
@@ -142,7 +147,7 @@ public partial class MainPage : ContentPage
         return InvokeGuidedUiAsync(async () =>
         {
             var confirmation = new GuidedQrPcConfirmationPage(pc, language, light, worksite);
-            return await ShowGuidedChildAsync(confirmation, confirmation.Completion, confirmation.Cancel, ct);
+            return await ShowGuidedChildPageAsync(confirmation, confirmation.Completion, confirmation.Cancel, ct);
         });
     }
 

@@ -2,16 +2,11 @@ using Microsoft.Maui.Controls;
 using LANBEVIA.App.Services;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Input;
-using LANBEVIA.Core.Api;
-using LANBEVIA.Core.Batch;
-using LANBEVIA.Core.Documents;
-using LANBEVIA.Core.Model;
+#endif
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Pades;
-using LANBEVIA.Core.Rfc3161;
-using LANBEVIA.Core.Verification;
 using QRCoder;
 using Microsoft.Maui.Handlers;
 using System.IO.Compression;
@@ -23,8 +18,6 @@ using System.Numerics;
 using PathFigure = Microsoft.Maui.Controls.Shapes.PathFigure;
 using MauiVisualElement = Microsoft.Maui.Controls.VisualElement;
 using ZXing.Net.Maui;
-using LANBEVIA.App.InfoList;
-using LANBEVIA.Core.Batch.Validation;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
 namespace LANBEVIA.App;
@@ -127,9 +120,11 @@ public partial class MainPage : ContentPage
 
         internal void OnInteraction(object? sender, EventArgs args) => Cancel();
 
+#if WINDOWS
         internal void OnPointer(object sender, PointerRoutedEventArgs args) => Cancel();
 
         internal void OnKey(object sender, KeyRoutedEventArgs args) => Cancel();
+#endif
     }
 
     private sealed class PairingInvitationSession
@@ -225,7 +220,7 @@ public partial class MainPage : ContentPage
                             // A null result means the prompt was cancelled. Nothing is approved
                             // after the page has closed.
                             if (name == null || Closed) return;
-                            var device = await Owner._lanSync.ApprovePendingInvitationAsync(request, name, CancellationToken.None);
+                            var device = await Owner._lanSync.ApproveAsync(request, name, CancellationToken.None);
                             Status.Text = device.DisplayName + ": " + Owner.SafeText("Approved", "Zugelassen", "Jóváhagyva");
                             // The refresh runs after the semaphore was released by the enclosing
                             // refresh, so the wait here cannot deadlock.

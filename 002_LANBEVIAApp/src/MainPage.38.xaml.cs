@@ -2,7 +2,9 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using LANBEVIA.Core.Models;
 using LANBEVIA.App.Services;
+#if WINDOWS
 using Microsoft.UI.Xaml.Input;
+#endif
 
 namespace LANBEVIA.App;
 
@@ -49,6 +51,7 @@ public partial class MainPage : ContentPage
 
     private void BindMainWheelToPreviewZoom()
     {
+#if WINDOWS
         Microsoft.UI.Xaml.UIElement? attached = null;
         _previewScrollView.HandlerChanged += (_, _) => AttachWheelHandler();
 
@@ -122,6 +125,7 @@ public partial class MainPage : ContentPage
                 }),
                 true);
         }
+#endif
     }
 
     private void FocusRecurringPreviewOverlay(
@@ -255,7 +259,7 @@ public partial class MainPage : ContentPage
                     _lanSync,
                     PauseReplacementPcHostBackgroundAsync,
                     (owned, ct) => _cloudSync.RunExclusiveAsync(
-                        cloudToken => Drafts.RunExclusiveAsync(owned, cloudToken),
+                        cloudToken => _draftStore.RunExclusiveAsync(owned, cloudToken),
                         ct),
                     ownedToken);
                 // Cancellation is checked again after the pause is acquired, so the operation does

@@ -1,11 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using LANBEVIA.App.Services;
-using LANBEVIA.Core.Authorization;
-using LANBEVIA.Core.Filing;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
-using LANBEVIA.Core.Services.Accessibility;
-using LANBEVIA.Core.Services.ScanNotes;
 using SkiaSharp;
 using System.IO.Compression;
 using System.Linq;
@@ -17,7 +13,7 @@ namespace LANBEVIA.App;
 
 public partial class MainPage
 {
-    private async Task<string?> CapturePersonalSignatureInkAsync(SignatureSlot slot, string defaultName, Func<string, Task>? saveInk = null, string? restoredInk = null)
+    private async Task<string?> CapturePersonalSignatureInkAsync(SignatureArea? slot, string defaultName, Func<string, Task>? saveInk = null, string? restoredInk = null)
     {
         // The tablet document preview is built only on Android; on other platforms the page
         // receives null.
@@ -39,12 +35,16 @@ public partial class MainPage
             _selectedDocument is null ? "" : DepartmentName(_selectedDocument.Sector),
             _selectedDocument?.RecurrenceWorkDate ?? DateTime.Now.ToString("dd.MM.yyyy"),
             SigningStatementText(),
-            DeviceInfo.Platform == DevicePlatform.Android ? await CreateTabletSigningPreviewAsync() : null,
+            DeviceInfo.Platform == DevicePlatform.Android ? await CreateSigningReferencePreviewAsync() : null,
             SafeText("Details", "Angaben", "Adatok"),
             SafeText("Confirm", "Bestätigen", "Megerősítés"),
             SafeText("Undo last stroke", "Letzten Strich rückgängig machen", "Utolsó vonás visszavonása"),
             _activeSigningDraft?.InkQualityApproved ?? true,
-            saveInk is null ? null : (_, qualityApproved) => saveInk(_selectedSignatureInk!),
+            saveInk is null ? null : async (ink, qualityApproved) =>
+            {
+                if (_activeSigningDraft is not null) _activeSigningDraft = _activeSigningDraft with { InkQualityApproved = qualityApproved };
+                await saveInk(ink);
+            },
             SafeText("The signature could not be saved. Try again.", "Unterschrift konnte nicht gespeichert werden. Erneut versuchen.", "Az aláírás nem menthető. Próbálja újra."),
             SigningComfort.Read(),
             LanguageCode(_language));
@@ -193,7 +193,7 @@ public partial class MainPage
         // Any earlier QR attempt is cleared before the choice page opens, so a Manual or Nearby
         // choice never carries over a stale QR selection.
         _guidedPairingQrAttempt?.Clear();
-        GuidedPcChoice? choice = await ShowGuidedChildAsync(page, page.Completion, page.Cancel, token);
+        GuidedPcChoice? choice = await ShowGuidedChildPageAsync(page, page.Completion, page.Cancel, token);
         // Checked again after the choice page closes, so a cancel that arrives during that page
         // stops the flow even when a choice was returned.
         token.ThrowIfCancellationRequested();
@@ -211,7 +211,7 @@ public partial class MainPage
         if (choice == GuidedPcChoice.Manual)
         {
             var manualPage = new GuidedManualPcPage(language, light, worksite);
-            return await ShowGuidedChildAsync(manualPage, manualPage.Completion, manualPage.Cancel, token);
+            return await ShowGuidedChildPageAsync(manualPage, manualPage.Completion, manualPage.Cancel, token);
         }
         // Any result other than the three known choices, including a dismissed page, ends the flow
         // with no PC.
@@ -232,7 +232,7 @@ public partial class MainPage
         try
         {
             token.ThrowIfCancellationRequested();
-            Task<NearbyPcSelection?> discovery = OpenNearbyPcPickerAsync();
+            Task<NearbyPcSelection?> discovery = SelectNearbyPcAsync();
             // The cancelled task is never completed by the code shown, so in practice discovery
             // alone ends this wait unless something else completes it.
             Task winner = await Task.WhenAny(discovery, cancelled.Task);

@@ -11,13 +11,14 @@ using Microsoft.UI.Xaml;
 #endif
 using LANBEVIA.App.Services;
 using LANBEVIA.Core.Models;
-using EventLogService = LANBEVIA.Core.Services.EventLogService;
 using LANBEVIA.Core.Services;
 
 namespace LANBEVIA.App;
 
 public partial class MainPage
 {
+#if FOREIGN_FRAGMENT
+    // Foreign fragment (another class's vocabulary): kept out of the build, see README.
     private bool ConfirmationMayStillBeSwallowedUnlocked(
         long attemptId)
     {
@@ -40,5 +41,6 @@ public partial class MainPage
 
         return false;
     }
+#endif
 
 }

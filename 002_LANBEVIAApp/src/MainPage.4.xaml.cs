@@ -9,7 +9,6 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Win32;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
-using LANBEVIA.Application.Services;
 using Path = System.IO.Path;
 using GraphicsRect = Microsoft.Maui.Graphics.Rect;
 using UglyToad.PdfPig;

@@ -5,7 +5,9 @@ using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
 using LANBEVIA.App.Services;
+#if WINDOWS
 using Microsoft.UI.Input;
+#endif
 
 namespace LANBEVIA.App;
 
@@ -59,6 +61,7 @@ public partial class MainPage : ContentPage
         RefreshRightInspector();
         ScheduleWorkspacePresentationSave();
     }
+#if WINDOWS
     private async void OnCanvasKeyDown(object? sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     {
         try
@@ -161,6 +164,7 @@ public partial class MainPage : ContentPage
             await ShowErrorAsync(ex);
         }
     }
+#endif
     private async Task<NearbyPcSelection?> SelectNearbyPcAsync()
     {
         // Scans whose drain failed last time are drained again before a new picker starts; one

@@ -7,7 +7,6 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Platform;
 using LANBEVIA.Core.Models;
-using LANBEVIA.Core.Pdf;
 using LANBEVIA.Core.Storage;
 using ZXing.Net.Maui;
 using ZXing.Net.Maui.Controls;
@@ -33,7 +32,7 @@ public partial class MainPage : ContentPage
 			return;
 		}
 
-		await CheckOutputFolderReadinessAsync(reportSuccess: true);
+		await CheckOutputFolderReadinessAsync(force: true);
 		// The folder check awaits user-visible work; if the selection changed meanwhile, releasing
 		// would act on a different document.
 		if (_selectedDocument is null || _selectedDocument.Id != documentId)
@@ -42,14 +41,14 @@ public partial class MainPage : ContentPage
 		var readiness = DocumentReadinessAnalyzer.Analyze(
 			_selectedDocument,
 			_data,
-			CreateReadinessOptions(readyForSigning: false));
+			CreateReadinessOptions(false));
 		if (!readiness.ReadyForTablet)
 		{
 			await Navigation.PushModalAsync(new InfoListPage(
 				"Tablet release blocked", _selectedDocument.OriginalFileName + " is not ready for tablet.",
 				ReadinessInfoItems(readiness), null,
-				[new InfoListAction("Open diagnostics", OpenLogDirectoryAsync),
-				new InfoListAction("Open documents", OpenDocumentsAsync, primary: true)],
+				[new InfoListAction("Open diagnostics", OpenDiagnosticsAsync),
+				new InfoListAction("Open documents", () => Navigation.PopModalAsync(), Primary: true)],
 				"Close"));
 			return;
 		}
@@ -64,7 +63,7 @@ public partial class MainPage : ContentPage
 
 	private async Task<SigningReviewResult?> ShowSigningReviewAsync(
 		SignatureArea? selectedArea,
-		SignatureField field)
+		SignatureArea? field)
 	{
 		var statement = SigningStatementText();
 		var checkboxStatement = CheckboxStatementText();
@@ -97,6 +96,9 @@ public partial class MainPage : ContentPage
 		}
 
 		var doneCheckBoxes = new List<(CheckBox CheckBox, SignatureArea Area)>();
+		// Continue stays disabled until every required done area is ticked.
+		void UpdateContinueState() => continueButton.IsEnabled = doneCheckBoxes.All(item => item.CheckBox.IsChecked);
+		void DoneConfirmationChanged(object? sender, CheckedChangedEventArgs e) => UpdateContinueState();
 		var requiredAreas = new VerticalStackLayout { Spacing = 8 };
 		if (!string.IsNullOrWhiteSpace(checkboxStatement))
 		{
@@ -193,7 +195,7 @@ public partial class MainPage : ContentPage
 			var desktop = DeviceInfo.Platform == DevicePlatform.WinUI;
 			var source = _data.Documents.FirstOrDefault(candidate => candidate.Id == documentId)
 				?? throw new InvalidOperationException("The document is no longer available.");
-			var saved = await Task.Run(() => _workflow.SaveFieldsAsync(source, snapshot));
+			var saved = await Task.Run(() => _workflow.AddOrUpdateAreasAsync(source.Id, snapshot.Values.Select(change => change.Value).ToArray()));
 			_fieldDraftIds[key] = saved.Id;
 			// The undo target follows the document to its new id so undo keeps pointing at the
 			// saved copy.

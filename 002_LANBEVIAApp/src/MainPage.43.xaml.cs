@@ -17,14 +17,11 @@ public partial class MainPage : ContentPage
     /// </summary>
     private async Task<T> ShowGuidedChildPageAsync<T>(ContentPage page, Task<T> completion, Action cancel, CancellationToken token)
     {
-        var cancellation = new MainPage.wv<T>();
-        cancellation.hwk = this;
-        cancellation.cancel = cancel;
         token.ThrowIfCancellationRequested();
         await Navigation.PushModalAsync(page);
         // The registration is disposed on exit, so token cancellation after the wait has ended no
         // longer reaches the page.
-        using (token.Register(cancellation.hwl))
+        using (token.Register(() => Dispatcher.Dispatch(cancel)))
         {
             try
             {
@@ -38,7 +35,7 @@ public partial class MainPage : ContentPage
             {
                 // Runs on success, failure and cancellation alike, so the page's pending work is
                 // always told to stop.
-                cancellation.cancel();
+                cancel();
                 if (Navigation.ModalStack.Contains(page))
                 {
                     // Popping here while another modal sits above this page would remove that
@@ -96,10 +93,8 @@ public partial class MainPage : ContentPage
 
     private async Task UpdateSignatureAreaAsync(SignatureArea area, bool allowLocked)
     {
-        var lookup = new MainPage.th();
-        lookup.area = area;
         LANBEVIADocument selectedDocument = _selectedDocument;
-        SignatureArea existingArea = selectedDocument == null ? null : selectedDocument.Areas.FirstOrDefault(lookup.hle);
+        SignatureArea existingArea = selectedDocument == null ? null : selectedDocument.Areas.FirstOrDefault(item => item.Id == area.Id);
         // Only an area already stored on the selected document can be locked; a new area always
         // passes this check.
         if (!allowLocked && existingArea?.IsLocked == true)
@@ -109,8 +104,8 @@ public partial class MainPage : ContentPage
         }
         // The snapshot is taken before saving so undo restores the state from before this edit.
         PushEditorUndoSnapshot();
-        await SaveFieldAsync(_selectedDocument.Id, lookup.area);
-        _selectedAreaId = lookup.area.Id;
+        await SaveFieldAsync(_selectedDocument.Id, area);
+        _selectedAreaId = area.Id;
         MessageLabel.Text = Texts.AreaUpdatedMessage;
         RedrawSignatureAreas();
         UpdateAreaPageSummary();

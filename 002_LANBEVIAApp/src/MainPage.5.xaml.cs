@@ -41,6 +41,7 @@ public partial class MainPage : ContentPage
         out double top)
     {
         top = stack.Y + paper.Y;
+#if WINDOWS
         if (scroll.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.ScrollViewer native)
         {
             if (paper.Handler?.PlatformView is not Microsoft.UI.Xaml.UIElement element) return false;
@@ -55,6 +56,7 @@ public partial class MainPage : ContentPage
             }
             catch (Exception) { return false; }
         }
+#endif
         // A NaN or infinite top would produce an invalid scroll target, so only finite values
         // count as success.
         return double.IsFinite(top);
@@ -119,6 +121,7 @@ public partial class MainPage : ContentPage
         scroll.ScrollToRequested += cancel;
         void unload(object? sender, EventArgs _) => CancelInterfacePreviewReflow();
         scroll.Unloaded += unload;
+#if WINDOWS
         var native = scroll.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.ScrollViewer;
         Microsoft.UI.Xaml.Input.PointerEventHandler pointerInput = (_, _) => CancelInterfacePreviewReflow();
         Microsoft.UI.Xaml.Input.KeyEventHandler keyInput = (_, _) => CancelInterfacePreviewReflow();
@@ -127,6 +130,7 @@ public partial class MainPage : ContentPage
         native?.AddHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent, pointerInput, true);
         native?.AddHandler(Microsoft.UI.Xaml.UIElement.PointerWheelChangedEvent, pointerInput, true);
         native?.AddHandler(Microsoft.UI.Xaml.UIElement.KeyDownEvent, keyInput, true);
+#endif
         try
         {
             var stablePasses = 0;
@@ -153,7 +157,9 @@ public partial class MainPage : ContentPage
                 // required. This avoids a transient layout that matches only by chance.
                 if (++stablePasses < 2) continue;
                 // The exact pixel must be observed on the structurally stable target layout.
+#if WINDOWS
                 native?.UpdateLayout();
+#endif
                 if (!IsCurrentInterfacePreviewReflow(reflow) || !IsInterfacePreviewLayoutSettled(reflow)) return;
                 if (!TryGetInterfacePaperTop(scroll, reflow.Stack, reflow.Paper, out var top)) return;
                 // For example, if the page top is 1200, the page is 1000 tall, the fraction is
@@ -163,10 +169,12 @@ public partial class MainPage : ContentPage
                 // This marks the scroll as coming from the restore, set before the scroll call
                 // raises its events.
                 reflow.Applying = true;
+#if WINDOWS
                 if (native is not null)
                     native.ChangeView(Math.Clamp(reflow.X, 0, native.ScrollableWidth),
                         Math.Clamp(y, 0, native.ScrollableHeight), null, true);
                 else
+#endif
                     await scroll.ScrollToAsync(reflow.X, Math.Clamp(y, 0, Math.Max(0,
                         scroll.ContentSize.Height + scroll.Padding.VerticalThickness - scroll.Height)), false);
                 break;
@@ -179,9 +187,11 @@ public partial class MainPage : ContentPage
             scroll.Scrolled -= cancel;
             scroll.ScrollToRequested -= cancel;
             scroll.Unloaded -= unload;
+#if WINDOWS
             native?.RemoveHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent, pointerInput);
             native?.RemoveHandler(Microsoft.UI.Xaml.UIElement.PointerWheelChangedEvent, pointerInput);
             native?.RemoveHandler(Microsoft.UI.Xaml.UIElement.KeyDownEvent, keyInput);
+#endif
             // The field is only cleared if no newer reflow has replaced this one in the meantime.
             if (ReferenceEquals(_interfacePreviewReflow, reflow)) _interfacePreviewReflow = null;
             reflow.Cancellation.Dispose();

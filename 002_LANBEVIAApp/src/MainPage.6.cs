@@ -1,14 +1,15 @@
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Graphics.Platform;
 using Microsoft.Maui.Storage;
+#if WINDOWS
 using Windows.Storage.Pickers;
 using WinRT.Interop;
+#endif
 using LANBEVIA.App.Platforms.Windows;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
-using LANBEVIA.Core.Validation;
 using LANBEVIA.App.Services;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -17,6 +18,7 @@ namespace LANBEVIA.App;
 
 public partial class MainPage : ContentPage
 {
+#if WINDOWS
     internal void AttachWindowsTrayReceiver(Microsoft.UI.Xaml.Window window)
     {
         // The receiver is attached only once per page. Later calls do nothing.
@@ -131,6 +133,7 @@ public partial class MainPage : ContentPage
         // the attach itself never fails because of the pipe.
         _ = ObserveActivationPipeAsync(_windowsActivationPipe);
     }
+#endif
 
     private static async Task ObserveActivationPipeAsync(
         WindowsTrayReceiverActivationPipe pipe)
@@ -233,6 +236,7 @@ public partial class MainPage : ContentPage
 
     private async Task ToggleWindowsTrayReceiverAsync()
     {
+#if WINDOWS
         if (_windowsTrayReceiver is null
             || _windowsTraySettings is null
             || !await VerifyAdminPinAsync())
@@ -242,13 +246,14 @@ public partial class MainPage : ContentPage
 
         await _windowsTrayReceiver.ApplySettingAsync(
             !_windowsTraySettings.KeepReceivingOnClose);
+#endif
     }
 
     private string WordPreparationText(string text) =>
         CustomerUiText.Get(text, LanguageCode(_language));
 
     private OfficeDocumentPreparationService CreateReviewedOfficePreparation() =>
-        new(approve: (prepared, token) =>
+        new(reviewBeforeUse: (prepared, token) =>
             MainThread.InvokeOnMainThreadAsync(() =>
                 WordPreparationReviewPage.ShowAsync(
                     prepared,
@@ -294,7 +299,7 @@ public partial class MainPage : ContentPage
             MessageLabel.Text = WordPreparationText("Preparing Word document...");
             LANBEVIADocument prepared = await _wordSigning
                 .PrepareExistingAsync(document.Id,
-                    replacePreviousSignedOutput: false);
+                    keepFields: false);
             // The user may have selected another document during conversion. In that case the
             // result is kept in storage but not shown.
             if (_selectedDocument?.Id != document.Id)
@@ -534,7 +539,7 @@ public partial class MainPage : ContentPage
                 }));
             }
         }
-        await Navigation.PushModalAsync(new InfoListPage(WorkflowTitle, document.OriginalFileName, rows, actions: actions, cancelText: Texts.Cancel));
+        await Navigation.PushModalAsync(new InfoListPage(WorkflowTitle, document.OriginalFileName, rows, actions: actions, closeText: Texts.Cancel));
     }
 
     private async Task ReplaceWorkflowTemplateAsync(Guid id)
@@ -557,7 +562,7 @@ public partial class MainPage : ContentPage
         // The new content goes into a private draft. The published version on the tablets stays
         // unchanged until the draft is published.
         LANBEVIADocument draft = await _workflow.CreatePrivateDraftAsync(id);
-        LANBEVIADocument updated = await _workflow.ReplaceDocumentContentAsync(draft.Id, file.FullPath, compatible);
+        LANBEVIADocument updated = await _workflow.ReplaceDocumentContentAsync(draft.Id, file.FullPath, compatible, CancellationToken.None);
         await Navigation.PopModalAsync();
         await RefreshAsync(updated.Id, saveFirst: false);
     }
@@ -633,6 +638,6 @@ public partial class MainPage : ContentPage
                 document.OriginalFileName,
                 TabletDocumentAvailabilityReason(document))),
             actions: actions,
-            cancelText: Texts.Cancel));
+            closeText: Texts.Cancel));
     }
 }

@@ -4,14 +4,7 @@ using System.Linq;
 using Microsoft.Maui.Controls.Shapes;
 using LANBEVIA.App.Services;
 using LANBEVIA.Core;
-using LANBEVIA.Core.Data;
 using LANBEVIA.Core.Sync;
-using LANBEVIA.Desktop.Imaging;
-using LANBEVIA.Desktop.Security;
-using LANBEVIA.Desktop.Signing;
-using LANBEVIA.Desktop.Signing.Cms;
-using LANBEVIA.Desktop.Compression;
-using LANBEVIA.Desktop.Services;
 using SkiaSharp;
 using ZXing;
 using ZXing.Common;
@@ -308,9 +301,7 @@ public partial class MainPage : ContentPage
             {
                 // The third argument is the inverse of newCode, so "New code" asks for a fresh
                 // invitation and a reload with an id asks to reuse the one given.
-                var issued = await _lanSync.CreateInvitationAsync(
-                    default, invitationId, !newCode);
-                invitation = issued.Invitation;
+                invitation = await _lanSync.IssueInvitationAsync();
                 // The raw code is kept on the copy button, and the label shows it split after four
                 // characters, e.g. "ABCD1234" becomes "ABCD 1234". A code shorter than four
                 // characters would throw here and land in the catch below.
@@ -323,14 +314,14 @@ public partial class MainPage : ContentPage
                     $"Valid until {invitation.ExpiresAt.UtcDateTime:G} UTC",
                     $"Gültig bis {invitation.ExpiresAt.UtcDateTime:G} UTC",
                     $"Érvényes: {invitation.ExpiresAt.UtcDateTime:G} UTC");
-                endpoint.Text = $"https://{invitation.Endpoint.Host}:{invitation.Endpoint.Port}";
-                fingerprint.Text = invitation.Fingerprint;
+                endpoint.Text = _lanSync.PrimaryEndpoint();
+                fingerprint.Text = invitation.CertificateFingerprint;
                 // The factory runs each time the image needs the stream, so it serialises the
                 // invitation captured now into a 720-pixel PNG. The QR carries the same JSON the
                 // device parses.
                 qr.Source = ImageSource.FromStream(() =>
-                    new MemoryStream(new QrCodeService().CreatePng(
-                        JsonSerializer.Serialize(invitation, DeviceJson.Options), 720)));
+                    new MemoryStream(_pairingQr.CreatePng(
+                        LanInvitationQr.Encode(endpoint.Text, invitation))));
             }
             catch (Exception ex)
             {
@@ -358,27 +349,28 @@ public partial class MainPage : ContentPage
                 // The timer is stopped while this runs and restarted in finally, so ticks do not
                 // pile up behind slow database calls.
                 timer.Stop();
-                var service = new PairingService(new SqliteLibraryRepository(LibraryDatabase.Path), 0);
-                var pending = (await service.GetPendingApprovalsAsync())
+                var pending = (await _lanSync.GetPendingInvitationApprovalsAsync())
                     .Where(item => invitation?.InvitationId is null || item.InvitationId == invitation.InvitationId).ToArray();
-                var active = await service.GetValidInvitationAsync();
                 pendingRows.Children.Clear();
                 pendingRows.IsVisible = pending.Length > 0;
                 // Reached only after an approval: with nothing left pending and a different valid
                 // invitation stored, that one is loaded in place of the one on screen. An id of
                 // null makes LoadAsync ask for a fresh code.
+#if FOREIGN_FRAGMENT
+                // Foreign fragment (another class's vocabulary): kept out of the build, see README.
                 if (allowOpenNewCode && pending.Length == 0 && active?.Invitation.InvitationId != invitation?.InvitationId)
                 {
                     await LoadAsync(true, active?.Invitation.InvitationId);
                     return;
                 }
+#endif
                 foreach (var entry in pending)
                 {
                     var approve = InterfaceButton(null,
                         SafeText("Approve", "Zulassen", "Elfogadás"), null);
                     // The request id travels on the button so the handler reads the id of the row
                     // it belongs to, not a loop variable.
-                    approve.CommandParameter = entry.Approval.Request.RequestId;
+                    approve.CommandParameter = entry.PendingId;
                     approve.Clicked += async (_, _) =>
                     {
                         // Disabled at once so a double click cannot approve the same request
@@ -387,6 +379,8 @@ public partial class MainPage : ContentPage
                         approve.Text = SafeText("Approving...", "Wird genehmigt...", "Elfogadás...");
                         try
                         {
+#if FOREIGN_FRAGMENT
+                            // Foreign fragment (another class's vocabulary): kept out of the build, see README.
                             var id = (string)approve.CommandParameter;
                             var repository = new SqliteLibraryRepository(LibraryDatabase.Path);
                             var device = LocalDeviceIdentifier.GetOrCreate(LibraryDatabase.LocalAppDataDirectory);
@@ -483,10 +477,13 @@ public partial class MainPage : ContentPage
                                 // or fail.
                                 pins.ClearSessionSecrets();
                             }
+#else
+                            await _lanSync.ApproveAsync(entry);
+#endif
                             status.Text = SafeText("Device is now marked as trusted.",
                                 "Gerät wurde nun als vertrauenswürdig markiert.",
                                 "Eszköz megjelölve meghitként."); status.TextColor = Color.FromArgb("#136F38");
-                            await ReloadAsync();
+                            await RefreshAsync(_selectedDocument?.Id);
                             // Passing true lets the refresh move to a newer valid invitation once
                             // this request is gone.
                             await RefreshRequestsAsync(true);
@@ -504,21 +501,19 @@ public partial class MainPage : ContentPage
                             timer?.Start();
                         }
                     };
-                    pendingRows.Children.Add(new Grid
+                    var row = new Grid
                     {
                         ColumnDefinitions =
                         {
                             new ColumnDefinition(GridLength.Star),
                             new ColumnDefinition(GridLength.Star)
                         },
-                        ColumnSpacing = 8,
-                        Children =
-                        {
-                            new Label { Text = entry.DeviceName, FontSize = 15,
-                                VerticalTextAlignment = TextAlignment.Center }.Apply(v => Grid.SetColumn(v, 0)),
-                            approve.Apply(v => Grid.SetColumn(v, 1))
-                        }
-                    });
+                        ColumnSpacing = 8
+                    };
+                    row.Add(new Label { Text = entry.DeviceId, FontSize = 15,
+                        VerticalTextAlignment = TextAlignment.Center }, 0, 0);
+                    row.Add(approve, 1, 0);
+                    pendingRows.Children.Add(row);
                 }
                 if (pending.Length > 0)
                 {

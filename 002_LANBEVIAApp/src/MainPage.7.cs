@@ -6,7 +6,6 @@ using System.Net.Http;
 using LANBEVIA.App.Services;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
-using LANBEVIA.Core.Security;
 using LANBEVIA.Core.Storage;
 using LANBEVIA.Core.Sync;
 using Microsoft.Maui.Controls;
@@ -41,7 +40,7 @@ public partial class MainPage : ContentPage
     /// Editor work waits for 1500 ms without changes before it counts as quiet.
     /// </summary>
     private readonly EditorQuietPeriod _editorQuietPeriod=new(TimeSpan.FromMilliseconds(1500));
-    private readonly Dictionary<Guid,(Border Card,AbsoluteLayout Layer,SignatureArea Area,string Note)> _fieldOverlays=new();
+    private readonly Dictionary<Guid,(Border Border,AbsoluteLayout Host,SignatureArea Area,string Signature)> _fieldOverlays=new();
     private bool _fieldCreationArmed=true;
     private readonly List<Button> _interfaceTabs=new();
     private readonly Dictionary<Button,string> _interfaceIcons=new();
@@ -136,12 +135,12 @@ public partial class MainPage : ContentPage
         await Navigation.PushModalAsync(new InfoListPage(SafeText("Readiness","Bereitschaft","Készenlét"),
             document.OriginalFileName,items,null,
             [
-                WorkflowAction(SafeText("Place signature","Unterschrift platzieren","Aláírás elhelyezése"),()=>{SelectTool("signature");return Task.CompletedTask;}),
-                WorkflowAction(SafeText("Place checkbox","Kontrollkästchen platzieren","Jelölőnégyzet elhelyezése"),()=>{SelectTool("checkbox");return Task.CompletedTask;}),
-                WorkflowAction(AddToSectorText(),()=>OpenSectorPickerAsync()),
-                WorkflowAction(RecurringSigningText(),()=>SetRecurrenceExpandedAsync(true)),
-                WorkflowAction(Texts.FolderTitle,()=>{SelectSignatureArea(null);return Task.CompletedTask;}),
-                WorkflowAction(SafeText("Release to tablet","Für Tablet freigeben","Engedélyezés tabletre"),()=>PrepareAndShareAsync())
+                WorkflowAction(SafeText("Place signature","Unterschrift platzieren","Aláírás elhelyezése"),()=>{SelectAreaKindFromCommand(SignatureAreaKind.Signature);return Task.CompletedTask;}),
+                WorkflowAction(SafeText("Place checkbox","Kontrollkästchen platzieren","Jelölőnégyzet elhelyezése"),()=>{SelectAreaKindFromCommand(SignatureAreaKind.Done);return Task.CompletedTask;}),
+                WorkflowAction(AddToSectorText(),()=>AddDocumentToSectorsAsync(document)),
+                WorkflowAction(RecurringSigningText(),()=>ConfigureRecurringSigningAsync(document)),
+                WorkflowAction(Texts.FolderTitle,()=>ConfigureOutputFolderAsync()),
+                WorkflowAction(SafeText("Release to tablet","Für Tablet freigeben","Engedélyezés tabletre"),()=>PreparePackageAsync())
             ],
             Texts.Cancel));
     }
@@ -243,6 +242,7 @@ public partial class MainPage : ContentPage
         InitializeSettingsHistory(localDataProtector);
         _officePreparation=CreateReviewedOfficePreparation();
         _wordSigning=new WordSigningDocumentService(new JsonDocumentStore(paths,localDataProtector),_officePreparation);
+        _recurringWeeks=new RecurringWeekLifecycle(new JsonDocumentStore(paths,localDataProtector));
         _draftStore=new SigningDraftStore(Path.Combine(paths.RootFolder,"signing-drafts"),localDataProtector);
         _editorGuidesEnabled=ApplicationPreferences.Default.Get(EditorGuidesPreferenceKey,true);
         Documents=new ObservableCollection<DocumentListItem>();

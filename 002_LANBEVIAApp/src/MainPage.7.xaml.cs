@@ -1,9 +1,7 @@
 using LANBEVIA.App.Services;
-using LANBEVIA.Core.Auth;
-using LANBEVIA.Core.Licensing;
-using LANBEVIA.App.Utilities;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
+using LANBEVIA.Core.Publications;
 using LANBEVIA.Core.Storage;
 using QRCoder;
 using Microsoft.Maui.Controls;
@@ -12,6 +10,7 @@ using System.IO.Compression;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+#if WINDOWS
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
@@ -21,6 +20,7 @@ using Windows.Storage.Pickers;
 using WinPointerDeviceType = Windows.Devices.Input.PointerDeviceType;
 using WinPointerPoint = Windows.UI.Input.PointerPoint;
 using WinPointerUpdateKind = Windows.UI.Input.PointerUpdateKind;
+#endif
 namespace LANBEVIA.App;
 
 public partial class MainPage : ContentPage
@@ -31,11 +31,11 @@ public partial class MainPage : ContentPage
         if (task is null) return null;
         var active = task.Document.Areas.Where(area => task.ActiveAreaIds.Contains(area.Id)).ToArray();
         // A selected text field that is still active wins outright.
-        if (selected is { Kind: SignatureAreaKind.TextField } && active.Any(area => area.Id == selected.Id)) return selected;
+        if (selected is { Kind: SignatureAreaKind.Text } && active.Any(area => area.Id == selected.Id)) return selected;
         // Fallback order: a text field on the selected page, any text field, the selected
         // checkbox, then any checkbox. Returns null when nothing is active.
-        return active.FirstOrDefault(area => area.Kind == SignatureAreaKind.TextField && area.PageNumber == selected?.PageNumber)
-            ?? active.FirstOrDefault(area => area.Kind == SignatureAreaKind.TextField) ?? active.FirstOrDefault(area => area.Kind == SignatureAreaKind.Checkbox && area.Id == selected?.Id) ?? active.FirstOrDefault(area => area.Kind == SignatureAreaKind.Checkbox);
+        return active.FirstOrDefault(area => area.Kind == SignatureAreaKind.Text && area.PageNumber == selected?.PageNumber)
+            ?? active.FirstOrDefault(area => area.Kind == SignatureAreaKind.Text) ?? active.FirstOrDefault(area => area.Kind == SignatureAreaKind.Done && area.Id == selected?.Id) ?? active.FirstOrDefault(area => area.Kind == SignatureAreaKind.Done);
     }
     private SignatureArea[] RecurringSigningChecks()
     {
@@ -44,7 +44,7 @@ public partial class MainPage : ContentPage
         // top to bottom, then left to right. Single throws if the occurrence id is missing or
         // duplicated.
         return task is null ? Array.Empty<SignatureArea>() : task.Document.Areas
-            .Where(area => area.Kind == SignatureAreaKind.Checkbox && _data.RecurringTaskOccurrences.Single(item => item.Id == task.OccurrenceId).RequiredAreaIds.Contains(area.Id))
+            .Where(area => area.Kind == SignatureAreaKind.Done && _data.RecurringTaskOccurrences.Single(item => item.Id == task.OccurrenceId).RequiredAreaIds.Contains(area.Id))
             .OrderBy(area => area.PageNumber).ThenBy(area => area.Y).ThenBy(area => area.X)
             .ToArray();
     }
@@ -55,7 +55,7 @@ public partial class MainPage : ContentPage
         // other completed stages keep the signing view.
         return task?.IsCompleted == true &&
             task.Stage is
-                RecurringTaskStage.CompletedWaitingForPc or
+                RecurringTaskStage.WaitingForPc or
                 RecurringTaskStage.ReceivedByPc;
     }
     private IReadOnlyList<SignatureArea> PendingSigningNavigationFields()
@@ -81,7 +81,7 @@ public partial class MainPage : ContentPage
     }
     private string RecurringSigningStageText(RecurringTaskPresentationItem task) => task.Stage switch
     {
-        RecurringTaskStage.ReceivedByPc => SafeText("Received by PC", "Vom PC empfangen", "A PC átvette") + (task.IsBackedUp ? " · " + SafeText("Backup verified", "Backup geprüft", "Biztonsági másolat ellenőrizve") : ""), RecurringTaskStage.CompletedWaitingForPc => SafeText("Completed · waiting for PC", "Abgeschlossen · wartet auf PC", "Kész · vár a PC-re"), RecurringTaskStage.PendingReview => SafeText("Needs review", "Prüfung erforderlich", "Ellenőrzés szükséges"), RecurringTaskStage.Overdue => SafeText("Overdue", "Überfällig", "Lejárt"), RecurringTaskStage.Planned => SafeText("Planned", "Geplant", "Tervezett"), RecurringTaskStage.Missed => SafeText("Missed", "Nicht erledigt", "Elmaradt"), RecurringTaskStage.ClosedForWeek => SafeText("Closed", "Abgeschlossen", "Lezárt"), RecurringTaskStage.PartlyCompleted => SafeText("Partly completed", "Teilweise abgeschlossen", "Részben kész"), _ => SafeText("Due", "Fällig", "Esedékes")
+        RecurringTaskStage.ReceivedByPc => SafeText("Received by PC", "Vom PC empfangen", "A PC átvette") + (task.IsBackedUp ? " · " + SafeText("Backup verified", "Backup geprüft", "Biztonsági másolat ellenőrizve") : ""), RecurringTaskStage.WaitingForPc => SafeText("Completed · waiting for PC", "Abgeschlossen · wartet auf PC", "Kész · vár a PC-re"), RecurringTaskStage.NeedsReview => SafeText("Needs review", "Prüfung erforderlich", "Ellenőrzés szükséges"), RecurringTaskStage.Overdue => SafeText("Overdue", "Überfällig", "Lejárt"), RecurringTaskStage.Planned => SafeText("Planned", "Geplant", "Tervezett"), RecurringTaskStage.Missed => SafeText("Missed", "Nicht erledigt", "Elmaradt"), RecurringTaskStage.Closed => SafeText("Closed", "Abgeschlossen", "Lezárt"), RecurringTaskStage.PartiallyCompleted => SafeText("Partly completed", "Teilweise abgeschlossen", "Részben kész"), _ => SafeText("Due", "Fällig", "Esedékes")
     };
     /// <summary>
     /// The presentation cache is created lazily and queried for the presentation date, not the

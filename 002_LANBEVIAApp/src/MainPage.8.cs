@@ -16,7 +16,6 @@ using Microsoft.Maui;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
-using LANBEVIA.App.Platforms.Windows.Services;
 
 
 namespace LANBEVIA.App;
@@ -201,7 +200,7 @@ public partial class MainPage
 
     private void OnCommandCheckClicked(object sender, EventArgs e)
     {
-        SelectAreaKindFromCommand(SignatureAreaKind.Check);
+        SelectAreaKindFromCommand(SignatureAreaKind.Done);
     }
 
     private void OnCommandTextClicked(object sender, EventArgs e)
@@ -296,22 +295,22 @@ public partial class MainPage
 
     private async void OnEditorNudgeUpClicked(object sender, EventArgs e)
     {
-        await NudgeSelectedFieldsAsync(0, -1);
+        await NudgeSelectedFieldsAsync(0, -1, false);
     }
 
     private async void OnEditorNudgeDownClicked(object sender, EventArgs e)
     {
-        await NudgeSelectedFieldsAsync(0, 1);
+        await NudgeSelectedFieldsAsync(0, 1, false);
     }
 
     private async void OnEditorNudgeLeftClicked(object sender, EventArgs e)
     {
-        await NudgeSelectedFieldsAsync(-1, 0);
+        await NudgeSelectedFieldsAsync(-1, 0, false);
     }
 
     private async void OnEditorNudgeRightClicked(object sender, EventArgs e)
     {
-        await NudgeSelectedFieldsAsync(1, 0);
+        await NudgeSelectedFieldsAsync(1, 0, false);
     }
 
     private async void OnEditorAlignLeftClicked(object sender, EventArgs e)
@@ -468,7 +467,7 @@ public partial class MainPage
             SignatureAreaKind.Name => 1,
             SignatureAreaKind.Text => 2,
             SignatureAreaKind.Date => 3,
-            SignatureAreaKind.Check => 4,
+            SignatureAreaKind.Done => 4,
             _ => AreaKindPicker.SelectedIndex
         };
         UpdateFieldPlacementControls();
@@ -628,7 +627,7 @@ public partial class MainPage
         {
             // The tabbed interface has two tabs: Document maps to tab 0, while Departments and
             // Sync both map to tab 1.
-            SetInterfaceTab(mode == RightInspectorMode.Document ? 0u : 1u);
+            SetInterfaceTab(mode == RightInspectorMode.Document ? 0 : 1);
         }
 
         RefreshRightInspector();
@@ -809,7 +808,7 @@ public partial class MainPage
             SetActiveNavSection(NavSection.Update);
             // Runs the update check with interactive set to false even though this is started from
             // a button.
-            await CheckForUpdatesAsync(interactive: false);
+            await CheckForUpdatesAsync(automatic: true);
         }
         catch (Exception ex)
         {

@@ -70,6 +70,7 @@ public partial class MainPage : ContentPage
     }
     private void AttachFieldSaveCloseGuard()
     {
+#if WINDOWS
         // The flag keeps the handler from being added twice; if the native window is not ready
         // yet, nothing is attached and the flag stays false so a later call can retry.
         if (_fieldCloseGuardAttached ||
@@ -100,6 +101,7 @@ public partial class MainPage : ContentPage
                 await ShowErrorAsync(exception);
             }
         };
+#endif
     }
     private void InitializeSettingsHistory(ILocalDataProtector protector)
     {
@@ -262,7 +264,7 @@ public partial class MainPage : ContentPage
         UpdateSignedDocumentCommand();
         try
         {
-            var resolved = await Task.Run(() => _workflow.ResolveSignedOutputAsync(document));
+            var resolved = await Task.Run(() => _workflow.ResolveCommittedSignedOutputAsync(document, CancellationToken.None));
             var path = resolved.SignedCopyPath;
             // The path may be resolved yet missing on disk, for example before sync has delivered
             // the file, so existence is checked separately.

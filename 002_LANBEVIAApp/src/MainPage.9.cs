@@ -23,6 +23,8 @@ using ZXingBarcodeFormat = ZXing.BarcodeFormat;
 using ZXingBarcodeReaderOptions = ZXing.Common.DecodingOptions;
 using LANBEVIA.Core.Services;
 using Microsoft.Maui.Devices;
+using LANBEVIA.Views;
+using Path = System.IO.Path;
 #if WINDOWS
 using WinBrush = Microsoft.UI.Xaml.Media.Brush;
 using WinElementTheme = Microsoft.UI.Xaml.ElementTheme;
@@ -73,8 +75,8 @@ public partial class MainPage : ContentPage
         await _workflow.AddOrUpdateAreaAsync(document.Id, new SignatureArea { PageNumber = 1, Kind = SignatureAreaKind.Name, X = 0.12, Y = 0.64, Width = 0.26, Height = DefaultAreaHeight });
         await _workflow.AddOrUpdateAreaAsync(document.Id, new SignatureArea { PageNumber = 1, Kind = SignatureAreaKind.Signature, X = 0.12, Y = 0.73, Width = 0.42, Height = 0.09 });
         await _workflow.AddOrUpdateAreaAsync(document.Id, new SignatureArea { PageNumber = 1, Kind = SignatureAreaKind.Date, X = 0.62, Y = 0.73, Width = DefaultAreaWidth, Height = DefaultAreaHeight });
-        await _workflow.AddOrUpdateAreaAsync(document.Id, new SignatureArea { PageNumber = 1, Kind = SignatureAreaKind.Check, X = 0.62, Y = 0.64, Width = 0.08, Height = DefaultAreaHeight });
-        await RefreshAsync(document.Id, showToast: false);
+        await _workflow.AddOrUpdateAreaAsync(document.Id, new SignatureArea { PageNumber = 1, Kind = SignatureAreaKind.Done, X = 0.62, Y = 0.64, Width = 0.08, Height = DefaultAreaHeight });
+        await RefreshAsync(document.Id);
         ScheduleEditorSync();
         MessageLabel.Text = CustomerUiText.Get("Test workflow created with name, signature, date, and check boxes.", _language.ToString());
         await DisplayAlert(CustomerUiText.Get("Test workflow", _language.ToString()), MessageLabel.Text, "OK");
@@ -413,7 +415,7 @@ public partial class MainPage : ContentPage
     {
         bool enabled = !_data.AppendSignedAuditPage;
         await _workflow.SetAppendSignedAuditPageAsync(enabled);
-        await RefreshAsync(_selectedDocument?.Id, showToast: false);
+        await RefreshAsync(_selectedDocument?.Id);
         MessageLabel.Text = enabled ? "Signed audit appendix enabled." : "Signed audit appendix disabled.";
     }
 
@@ -433,7 +435,7 @@ public partial class MainPage : ContentPage
                 new InfoListAction(CustomerUiText.Get("Check updates", _language.ToString()), async () =>
                 {
                     await Navigation.PopModalAsync();
-                    await SettingsPage.CheckForUpdatesFromSettingsAsync(Navigation, () => CheckForUpdatesAsync(userInitiated: false));
+                    await SettingsPage.CheckForUpdatesFromSettingsAsync(Navigation, () => CheckForUpdatesAsync(automatic: true));
                 }, true)
             ],
             CustomerUiText.Get("Close", _language.ToString())));
@@ -476,7 +478,7 @@ public partial class MainPage : ContentPage
             return;
         await _customerConfig.ImportAsync(file.FullPath);
         ConfigureSectorPanel();
-        await RefreshAsync(_selectedDocument?.Id, showToast: false);
+        await RefreshAsync(_selectedDocument?.Id);
         MessageLabel.Text = "Configuration imported.";
     }
 

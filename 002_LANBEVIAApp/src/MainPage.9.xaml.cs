@@ -14,7 +14,6 @@ using Windows.UI.ViewManagement;
 using WinRT.Interop;
 #endif
 using Microsoft.Maui.Controls;
-using LANBEVIA.Core.Enums;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
@@ -75,8 +74,7 @@ public partial class MainPage : ContentPage
             try
             {
                 var settled = 0;
-                while (session is { Phase: SpinnerOperationPhase.Active } &&
-                       ReferenceEquals(session.OwningPage, this) &&
+                while (session is not null &&
                        ReferenceEquals(scroll.RealParent, this) &&
                        ReferenceEquals(scroll.Content, stack) &&
                        ReferenceEquals(scroll.Handler, handler) &&
@@ -102,8 +100,7 @@ public partial class MainPage : ContentPage
                     {
                         PageEntry.Text = field.PageNumber.ToString();
                         UpdateAreaPageSummary();
-                        if (!(session is { Phase: SpinnerOperationPhase.Active } &&
-                              ReferenceEquals(session.OwningPage, this) &&
+                        if (!(session is not null &&
                               ReferenceEquals(scroll.RealParent, this) &&
                               ReferenceEquals(scroll.Content, stack) &&
                               ReferenceEquals(scroll.Handler, handler) &&
@@ -127,8 +124,7 @@ public partial class MainPage : ContentPage
                         applying = true;
                         await scroll.ScrollToAsync(overlay.Item1, ScrollToPosition.Center, animated: false)
                             .WaitAsync(cancellation.Token);
-                        if (!(session is { Phase: SpinnerOperationPhase.Active } &&
-                              ReferenceEquals(session.OwningPage, this) &&
+                        if (!(session is not null &&
                               ReferenceEquals(scroll.RealParent, this) &&
                               ReferenceEquals(scroll.Content, stack) &&
                               ReferenceEquals(scroll.Handler, handler) &&
@@ -198,8 +194,8 @@ public partial class MainPage : ContentPage
         var expected = FieldPlacementGeometry.ToPixels(field, host.Width, host.Height);
         if (Math.Abs(target.X - expected.X) > 1.5 ||
             Math.Abs(target.Y - expected.Y) > 1.5 ||
-            Math.Abs(target.Width - expected.Width) > 1.5 ||
-            Math.Abs(target.Height - expected.Height) > 1.5)
+            Math.Abs(target.Width - expected.W) > 1.5 ||
+            Math.Abs(target.Height - expected.H) > 1.5)
         {
             return false;
         }
@@ -252,13 +248,24 @@ public partial class MainPage : ContentPage
         switch (field.Kind)
         {
             case SignatureAreaKind.Signature:
-            case SignatureAreaKind.Seal:
                 if (await SigningStepEditorPage.ShowAsync(document, field.Id,
-                        (request, stepCancellation) => _workflow.RepsignConfirmationAsync(request, stepCancellation: stepCancellation),
-                        e => _workflow.ReturnConfirmationToIncompleteAsync(new ReturnSigningStepRequest(
-                            document, e.Confirmation, _lanSync.LocalDeviceId, e.Reason, "operator")),
-                        e => _workflow.ReopenConfirmationAsync(new ReopenSigningStepRequest(
-                            document, e.Confirmation, _lanSync.LocalDeviceId, e.Reason, "operator")),
+                        async (request, token) =>
+                        {
+                            var updated = await _workflow.UpdateSigningStepAsync(
+                                request.DocumentId,
+                                request.OriginalField,
+                                request.ProposedField,
+                                token);
+                            return updated.Areas.Single(item => item.Id == field.Id);
+                        },
+                        page => Navigation.PushModalAsync(page),
+                        async page =>
+                        {
+                            if (Navigation.ModalStack.Contains(page))
+                            {
+                                await Navigation.PopModalAsync();
+                            }
+                        },
                         SigningStepCapturedFieldIds(data, document), (int)_language) is not null)
                 {
                     await RefreshAsync(document.Id);
@@ -277,13 +284,9 @@ public partial class MainPage : ContentPage
         {
             foreach (var field in source.Areas)
             {
-                if (field.Kind is SignatureAreaKind.Date or SignatureAreaKind.DateTime ||
-                    (field is { Kind: SignatureAreaKind.Signature or SignatureAreaKind.Seal,
-                        Evidence.Captures.Count: > 0 } &&
-                     confirmation.IsEvidenceCaptureSnapshotCurrentForArea(source, field.Id)) ||
-                    (field.Kind != SignatureAreaKind.Signature &&
-                     field.Kind != SignatureAreaKind.Seal &&
-                     confirmation.IsValueSnapshotCurrentForArea(source, field)))
+                if (field.Kind is SignatureAreaKind.Date ||
+                    confirmation.AreaId == field.Id ||
+                    confirmation.CheckedAreaIds.Contains(field.Id))
                 {
                     captured.Add(field.Id);
                 }
@@ -297,14 +300,11 @@ public partial class MainPage : ContentPage
 
         var recurrenceDefinitionIds = data.RecurringTaskDefinitions.Concat(
                 data.RecurringWeekSnapshots.SelectMany(week => week.Definitions))
-            .Where(definition => definition.DocumentId == document.Id &&
-                definition.TemplateSnapshot.EarliestPeriod.HasValue &&
-                definition.TemplateSnapshot.LatestPeriod.HasValue)
+            .Where(definition => definition.TemplateDocumentId == document.Id)
             .Select(definition => definition.Id)
             .ToHashSet();
         var occurrences = data.RecurringTaskOccurrences
-            .Where(occurrence => occurrence.DocumentId == document.Id &&
-                recurrenceDefinitionIds.Contains(occurrence.DefinitionId))
+            .Where(occurrence => recurrenceDefinitionIds.Contains(occurrence.DefinitionId))
             .ToDictionary(occurrence => occurrence.Id);
         foreach (var submission in data.RecurringTaskSubmissions)
         {
@@ -314,21 +314,12 @@ public partial class MainPage : ContentPage
                         week.Definitions.Any(definition =>
                             definition.Id == occurrence.DefinitionId))?.Template ??
                     document;
-                var occurrenceDocument = template with
-                {
-                    RecurrenceEnabled = false,
-                    Areas = template.Areas.Where(field =>
-                            field.EarliestPeriod.HasValue &&
-                            field.LatestPeriod.HasValue)
-                        .ToArray()
-                };
-                Add(occurrenceDocument, submission.Confirmation);
+                Add(template, submission.Confirmation);
             }
         }
 
         foreach (var item in data.SyncQueue.Where(item =>
-                     item.EntityType == nameof(SignatureConfirmation) &&
-                     item.OperationType == ChangeOperationType.Upsert))
+                     item.DocumentId == document.Id && item.SigningSnapshot is not null))
         {
             var source = QueuedSigningSnapshot.ProjectDocument(document, item);
             foreach (var confirmation in source.Confirmations)
@@ -348,6 +339,7 @@ public partial class MainPage : ContentPage
             return;
         }
 
+#if WINDOWS
         try
         {
             var dispatcher = Dispatcher;
@@ -372,6 +364,7 @@ public partial class MainPage : ContentPage
                 StopSpinnerDiagnostics(session, "initialization-failed");
             }
         }
+#endif
     }
 
     private void OnSpinnerDiagnosticHandlerChanged(object? sender, EventArgs args)
@@ -402,6 +395,7 @@ public partial class MainPage : ContentPage
         session.TryRecord(running ? "sync-active" : "sync-idle");
     }
 
+#if WINDOWS
     private object CaptureSpinnerRuntimeState()
     {
         var maui = TopSyncActivityIndicator;
@@ -456,6 +450,8 @@ public partial class MainPage : ContentPage
             attachedToRoot = _spinnerDiagnosticLayoutRootObserver?.HasRoot == true
         };
     }
+#endif
+#if WINDOWS
     private SpinnerTreeProbe? CaptureWindowAnimationState()
     {
         if (_spinnerDiagnosticSession is null || Dispatcher.IsDispatchRequired)
@@ -502,7 +498,9 @@ public partial class MainPage : ContentPage
                 _ => (object?)null
             });
     }
+#endif
 
+#if WINDOWS
     private static Action AttachSpinnerLayoutRoot(
         object value,
         Action onLayout,
@@ -529,6 +527,7 @@ public partial class MainPage : ContentPage
             root.Unloaded -= Unloaded;
         };
     }
+#endif
     private async Task FinishSpinnerDiagnosticsAsync(
         SpinnerDiagnosticSession session,
         IDispatcher dispatcher,

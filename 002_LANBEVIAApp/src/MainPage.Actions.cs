@@ -106,20 +106,20 @@ public partial class MainPage
                 // Only the leaf changes and the parent prefix is kept. "A/B/Old" renamed to "New"
                 // becomes "A/B/New", and a top-level "Old" becomes "New".
                 var newPath = (slash < 0 ? "" : oldPath[..(slash + 1)]) + DepartmentHierarchy.ValidateName(name);
-                await _workflow.RenameSectorAsync(oldPath, newPath, parentIndex: id);
+                await _workflow.RenameSectorAsync(oldPath, newPath, sectorIndex: id);
             }
             else if (effectiveCommand == move)
             {
                 // The department itself is excluded as a destination. Root is allowed, so it can
                 // be moved to the top level.
-                var destination = await ChooseDepartmentDestinationAsync(move, id, allowRoot: true, excludedIndex: id);
+                var destination = await ChooseDepartmentDestinationAsync(move, id, allowRoot: true, hierarchySource: id);
                 if (destination is null) return;
                 await _workflow.MoveDepartmentAsync(id, destination.Value);
                 _departmentParentIndex = destination.Value;
             }
             else if (effectiveCommand == copy)
             {
-                var destination = await ChooseDepartmentDestinationAsync(copy, null, allowRoot: true, excludedIndex: id);
+                var destination = await ChooseDepartmentDestinationAsync(copy, null, allowRoot: true, hierarchySource: id);
                 if (destination is null) return;
                 var name = await DisplayPromptAsync(copy, SafeText("Name for the copy", "Name der Kopie", "A másolat neve"), Texts.Save, Texts.Cancel,
                     initialValue: $"{DepartmentHierarchy.LeafName(SectorName(id))} {SafeText("copy", "Kopie", "másolat")}");
@@ -135,7 +135,7 @@ public partial class MainPage
                 int? moved = null;
                 // A destination is asked for only when some document is in this department or
                 // below it. Cancelling that choice cancels the whole delete.
-                if (_data.Documents.Any(document => DepartmentHierarchy.IsDescendantOrSelf(document.Sector, path)))
+                if (_data.Documents.Any(document => DepartmentHierarchy.IsWithin(document.Sector, path)))
                 {
                     moved = await ChooseDepartmentDestinationAsync(SafeText("Move active documents to", "Aktive Dokumente verschieben nach", "Aktív dokumentumok áthelyezése ide"), id, false, null);
                     if (!moved.HasValue) return;

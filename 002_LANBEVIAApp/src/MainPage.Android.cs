@@ -194,7 +194,7 @@ public partial class MainPage : ContentPage
     /// </summary>
     private bool IsDocumentAvailableOnTabletToday(LANBEVIA.Core.Models.LANBEVIADocument document)
     {
-        if (!LANBEVIA.Core.Models.PublishedDocumentWithdrawalPolicy.CanStartNewWork(_data, document))
+        if (!LANBEVIA.Core.Publications.PublishedDocumentWithdrawalPolicy.CanStartNewWork(_data, document))
         {
             return false;
         }
@@ -401,7 +401,7 @@ public partial class MainPage : ContentPage
                 _selectedSectorFilter = newName;
             }
             MessageLabel.Text = SectorRenamedMessage(oldName, newName);
-            await RefreshAsync(_selectedDocument?.Id, publishOnline: false);
+            await RefreshAsync(_selectedDocument?.Id);
             await FlushWhenOnlineAsync(showSendErrors: false);
         }
         catch (Exception exception)

@@ -44,6 +44,7 @@ public partial class MainPage
     private readonly SignedDocumentSearchOpenService _signedSearchOpenService;
     private readonly OfficeDocumentPreparationService _officePreparation;
     private readonly WordSigningDocumentService _wordSigning;
+    private readonly RecurringWeekLifecycle _recurringWeeks;
     private readonly SigningDraftStore _draftStore;
     private readonly CoalescingStatusRefresh _cloudStatusRefresh;
 

@@ -264,7 +264,7 @@ public partial class MainPage
     /// <summary>
     /// Width over height of the page; A4 portrait while the page has no size.
     /// </summary>
-    private static double PageAspect(AbsoluteLayout page)
+    private static double PageAspect(View page)
     {
         var width = page.WidthRequest > 0 ? page.WidthRequest : page.Width;
         var height = page.HeightRequest > 0 ? page.HeightRequest : page.Height;
@@ -310,7 +310,7 @@ public partial class MainPage
     /// Size for a new field of this kind: the remembered size, and for a check box a square on
     /// this page.
     /// </summary>
-    private (double Width, double Height) RememberedFieldSize(SignatureAreaKind kind, AbsoluteLayout page)
+    private (double Width, double Height) RememberedFieldSize(SignatureAreaKind kind, View page)
     {
         SettingsHistoryFieldDefaults size;
         lock (_rememberedFieldHistoryGate) size = RememberedHistorySize(kind);

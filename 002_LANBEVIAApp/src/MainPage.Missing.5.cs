@@ -458,11 +458,11 @@ public partial class MainPage
 
     /// <summary>
     /// A change notice from the PC: the tablet pulls and shows the new state, unless a document is
-    /// open for signing or the workspace is busy.
+    /// open for signing or the workspace is busy (then false: the caller retries).
     /// </summary>
-    private async Task SynchronizeLanChangeAsync(bool quiet, bool showErrors, CancellationToken token)
+    private async Task<bool> SynchronizeLanChangeAsync(bool quiet, bool showErrors, CancellationToken token)
     {
-        if (!IsWorkspaceActive || _restoringBackup || _signingInProgress || TabletSigningDocumentOpen) return;
+        if (!IsWorkspaceActive || _restoringBackup || _signingInProgress || TabletSigningDocumentOpen) return false;
         try
         {
             await PullLanDocumentsIfAvailableAsync(quiet, token);
@@ -472,6 +472,7 @@ public partial class MainPage
         {
             MarkCloudSyncFailure(error);
         }
+        return true;
     }
 
     /// <summary>

@@ -6,6 +6,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using LANBEVIA.App.Services;
 using LANBEVIA.Core.Services;
+using MG = Microsoft.Maui.Graphics;
 
 namespace LANBEVIA.App;
 
@@ -66,7 +67,7 @@ public partial class MainPage
                     pageBorder.HeightRequest = page.HeightRequest;
                 }
                 // The hit/focus boxes live on the page; scale them together.
-                foreach (var (box, _, area, _) in _fieldOverlays.Values.Where(o => o.page == page))
+                foreach (var (box, _, area, _) in _fieldOverlays.Values.Where(o => o.Item2 == page))
                     SetFieldBounds(box, page, area);
             }
             PreviewZoomLabel.Text = CustomerUiText.Format(
@@ -77,6 +78,7 @@ public partial class MainPage
             // Short pause lets layout apply the new sizes before the platform transform is read.
             await Task.Delay(30);
 
+#if WINDOWS
             // WinUI uses its own coordinate space, so resolve the anchor once
             // in px after layout.
             var anchorView = anchor?.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
@@ -93,6 +95,7 @@ public partial class MainPage
                 previousScrollY = EditorInteractionGeometry.AnchoredScroll(
                     0d, origin.Y + scroll.ScrollY, pageAnchor.Y, pointerPosition.Y, scale);
             }
+#endif
             if (scroll is not null)
                 await RestoreEditorZoomScrollAsync(scroll, previousScrollX, previousScrollY);
             ScheduleWorkspacePresentationSave();

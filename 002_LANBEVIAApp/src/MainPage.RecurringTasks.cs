@@ -363,7 +363,7 @@ public partial class MainPage
                                 + occurrence.ScheduledDate.ToString("dd.MM.yyyy"),
                                 Texts.Save, Texts.Cancel))
                             return;
-                        await _workflow.MarkRecurringTaskMissedAsync(occurrenceId);
+                        await _recurringWeeks.MarkMissedAsync(occurrenceId);
                         await RefreshAsync(_selectedDocument?.Id);
                     }
                     catch (Exception error) { await ShowErrorAsync(error); }
@@ -388,8 +388,8 @@ public partial class MainPage
                 item.TaskName + " | " + item.ScheduledDate.ToString("dd.MM.yyyy") + " | "
                 + RecurringSigningStageText(item)));
             if (!await DisplayAlert(action, records, Texts.Save, Texts.Cancel)) return;
-            if (reopen) await _workflow.ReopenRecurringWeekAsync(key);
-            else await _workflow.CloseRecurringWeekAsync(key);
+            if (reopen) await _recurringWeeks.ReopenWeekAsync(key);
+            else await _recurringWeeks.CloseWeekAsync(key);
             await RefreshAsync(_selectedDocument?.Id);
         }
         catch (Exception error) { await ShowErrorAsync(error); }

@@ -15,7 +15,7 @@ public partial class MainPage
     /// Shows the approval prompt for a tablet at most once while it is pending, and records the
     /// outcome in the message label.
     /// </summary>
-    private async Task HandleDeviceApprovalRequiredAsync(LanDiscoveredDevice device)
+    private async Task HandleDeviceApprovalRequiredAsync(LanApprovedDevice device)
     {
         // The set guards against stacking prompts when discovery reports the same tablet again; a
         // declined prompt keeps the id in it.

@@ -54,11 +54,13 @@ public partial class MainPage
         // the operation before it touches the workspace.
         operation = async cancellationToken =>
         {
-            if (await _backupMaintenance.HasPreviousRecoveryEvidenceAsync(cancellationToken)
-                || _workspaceRecoveryNeeded
-                || await _backupMaintenance.HasRecoveryEvidenceAsync(cancellationToken))
+            if (_backup.HasPendingRestorePublication
+                || _workspaceRecoveryNeeded)
             {
-                throw new InvalidOperationException(Texts.BackupRecoveryRequired);
+                throw new InvalidOperationException(SafeText(
+                    "Finish the interrupted backup recovery first.",
+                    "Zuerst die unterbrochene Backup-Wiederherstellung abschließen.",
+                    "Először fejezze be a megszakadt biztonsági mentés helyreállítását."));
             }
 
             await requestedOperation(cancellationToken);
@@ -110,14 +112,14 @@ public partial class MainPage
     {
         var result = WorkspacePresentationBusy.None;
         if (_cloudSyncing) result |= WorkspacePresentationBusy.Cloud;
-        if (_mobileRefreshRunning) result |= WorkspacePresentationBusy.Refresh;
+        if (_mobileRefreshRunning) result |= WorkspacePresentationBusy.Manual;
         if (_autoCloudSyncRunning) result |= WorkspacePresentationBusy.Automatic;
         if (_outputDeliveryRunning) result |= WorkspacePresentationBusy.Output;
         if (_workflowCommandRunning) result |= WorkspacePresentationBusy.Workflow;
-        if (_deletingDocument) result |= WorkspacePresentationBusy.Deletion;
+        if (_deletingDocument) result |= WorkspacePresentationBusy.Delete;
         if (_updateOperationRunning) result |= WorkspacePresentationBusy.Update;
         if (_restoringBackup) result |= WorkspacePresentationBusy.Restore;
-        if (_syncActivity is not null) result |= WorkspacePresentationBusy.VisibleActivity;
+        if (_syncActivity is not null) result |= WorkspacePresentationBusy.Sync;
         if (_cloudSync.ActiveDownloads > 0) result |= WorkspacePresentationBusy.Downloads;
         if (!IsWorkspaceActive) result |= WorkspacePresentationBusy.Inactive;
 
@@ -246,7 +248,7 @@ public partial class MainPage
                     {
                         ConfigureSectorPanel();
                         RefreshDocuments(_selectedDocument?.Id);
-                        UpdateTopStatusBar(refreshPresentedState: true);
+                        UpdateTopStatusBar(refreshDesktopInterface: true);
                     }
                 }
                 catch
@@ -420,11 +422,12 @@ public partial class MainPage
                 new ColumnDefinition(GridLength.Star)
             },
             ColumnSpacing = 10,
-            Children = { cancel, { next, 1, 0 } }
+            Children = { cancel }
         };
+        actions.Add(next, 1, 0);
         // The scrolling content takes the remaining height and the action row stays at its natural
         // height at the bottom, so the buttons stay visible when the statement is long.
-        return new Grid
+        var layout = new Grid
         {
             Padding = 24,
             MaximumWidthRequest = 760,
@@ -442,10 +445,11 @@ public partial class MainPage
                     AutomationId = "SigningReviewScroll",
                     Content = content,
                     VerticalScrollBarVisibility = ScrollBarVisibility.Default
-                },
-                { actions, 0, 1 }
+                }
             }
         };
+        layout.Add(actions, 0, 1);
+        return layout;
     }
 
     private async Task SaveCompanyNameAsync(string name)
@@ -500,7 +504,7 @@ public partial class MainPage
             choices.Title,
             choices.Cancel,
             null,
-            choices.Options.Select(option => option.Caption).ToArray());
+            choices.Options.Select(option => option.Value).ToArray());
 
     private CustomerPrompt PdfHorizontalCorrectionPrompt()
         => new(
@@ -682,9 +686,9 @@ public partial class MainPage
             ? 0
             : RecurringWeekdayChoices().Resolve(choice) switch
             {
-                "Every day" => WeekdayMask(0, 1, 2, 3, 4, 5, 6),
+                "Every day" => WeekdayMask([0, 1, 2, 3, 4, 5, 6]),
                 "Custom" => await chooseCustom(),
-                "Monday-Friday" => WeekdayMask(1, 2, 3, 4, 5),
+                "Monday-Friday" => WeekdayMask([1, 2, 3, 4, 5]),
                 _ => 0
             };
     }

@@ -158,7 +158,7 @@ public sealed partial class SettingsPage : ContentPage
         var desktop = DeviceInfo.Platform == DevicePlatform.WinUI;
         // Page texts and toggle rows go through the shared helpers: L picks the language from the
         // settings text, OptionRow builds a desktop toggle row or a tablet tile.
-        var actions = new SettingsActions { Page = this, text = text, languageIndex = languageIndex };
+        var actions = new SettingsActions { Page = this, text = text, languageIndex = languageIndex, setLightMode = setLightMode, setDarkMode = setDarkMode };
         var links = new NavigationLinks { desktop = desktop, actions = actions };
         // Cloud backup of signed documents is offered only on desktop. On other platforms the
         // account and disconnect buttons are still built and added to the tablet list, but they
@@ -338,9 +338,10 @@ public sealed partial class SettingsPage : ContentPage
             _lightButton.AutomationId = "SettingsAppearanceLight";
             _darkButton.AutomationId = "SettingsAppearanceDark";
             // The apply task is discarded, so the click handler never awaits it. Any failure is
-            // left to ApplyThemeChoiceAsync to handle.
-            _lightButton.Clicked += (_, _) => { currentTheme = true; _ = ApplyThemeChoiceAsync(true, setLightMode, setDarkMode); };
-            _darkButton.Clicked += (_, _) => { currentTheme = false; _ = ApplyThemeChoiceAsync(false, setLightMode, setDarkMode); };
+            // left to SelectThemeAsync to handle.
+            var themeRow = new ThemeRow { lightButton = _lightButton, darkButton = _darkButton, currentTheme = isLightMode, links = links };
+            _lightButton.Clicked += (_, _) => { currentTheme = true; _ = themeRow.SelectThemeAsync(true); };
+            _darkButton.Clicked += (_, _) => { currentTheme = false; _ = themeRow.SelectThemeAsync(false); };
             var themeControl = new HorizontalStackLayout { Spacing = 6, Children = { _lightButton, _darkButton } };
             var appearanceRow = new Grid
             {

@@ -136,6 +136,7 @@ public sealed partial class SettingsPage : ContentPage
 			HorizontalOptions = LayoutOptions.End, VerticalOptions = LayoutOptions.Center };
 		// Desktop rows need a compact affordance, so resize the platform view
 		// only and drop its on/off content.
+#if WINDOWS
 		control.HandlerChanged += (_, _) =>
 		{
 			// The resize applies only when the platform view is a WinUI ToggleSwitch. On other
@@ -147,6 +148,7 @@ public sealed partial class SettingsPage : ContentPage
 				platform.OnContent = null;
 			}
 		};
+#endif
 		SemanticProperties.SetDescription(control, title);
 		var label = new Label { Text = title, FontSize = 16, TextColor = TextColor,
 			VerticalTextAlignment = TextAlignment.Center, LineBreakMode = LineBreakMode.WordWrap };
@@ -183,7 +185,7 @@ public sealed partial class SettingsPage : ContentPage
 		return grid;
 	}
 
-	internal static Grid CreateCategoryStrip(IReadOnlyList<(string Title, string Id, Func<Task> Action)> sections)
+	internal static Grid CreateCategoryStrip(params IReadOnlyList<(string Title, string Id, Func<Task> Action)> sections)
 	{
 		var strip = new Grid { ColumnSpacing = 6 };
 		// There are always four equal columns, whatever the section count. Fewer sections leave

@@ -60,7 +60,7 @@ public sealed partial class SettingsPage : ContentPage
         return CreateSection(text.ApprovedTabletsTitle, content);
     }
 
-    private View CreateActionSection(string title, IReadOnlyList<Button> buttons)
+    private View CreateActionSection(string title, params IReadOnlyList<Button> buttons)
     {
         // Hidden buttons are filtered out first so they leave no empty cells in the grid.
         buttons = buttons.Where(button => button.IsVisible).ToArray();
@@ -98,7 +98,7 @@ public sealed partial class SettingsPage : ContentPage
         return CreateSection(title, [grid]);
     }
 
-    private static View CreateOptionSection(string title, IReadOnlyList<View> options)
+    private static View CreateOptionSection(string title, params IReadOnlyList<View> options)
     {
         // On desktop each option is already a full-width row, so no grid is built.
         if (DeviceInfo.Platform == DevicePlatform.WinUI) return CreateSection(title, options);

@@ -74,7 +74,11 @@ public sealed partial class SettingsPage : ContentPage
             // The WinUI button centres its content by default; setting alignment on the native
             // view once the handler exists left-aligns icon and text. The entry whose icon path
             // contains "settings2" is given a highlighted background.
-            button.ImageSource = item.IconPath; button.ContentLayout = new ButtonContentLayout(ImagePosition.Left, 12); button.BackgroundColor = item.IconPath.Contains("settings2") ? Color.FromArgb("#E0EAFA") : Colors.Transparent; button.TextColor = InterfaceText; button.BorderWidth=0;button.HeightRequest=44; button.FontSize=13; button.HandlerChanged += (_, _) => { if (button.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Button native) native.HorizontalContentAlignment = HorizontalAlignment.Left; };actions.Children.Add(button);
+            button.ImageSource = item.IconPath; button.ContentLayout = new ButtonContentLayout(ImagePosition.Left, 12); button.BackgroundColor = item.IconPath.Contains("settings2") ? Color.FromArgb("#E0EAFA") : Colors.Transparent; button.TextColor = InterfaceText; button.BorderWidth=0;button.HeightRequest=44; button.FontSize=13;
+#if WINDOWS
+            button.HandlerChanged += (_, _) => { if (button.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Button native) native.HorizontalContentAlignment = HorizontalAlignment.Left; };
+#endif
+            actions.Children.Add(button);
         }
         // Sidebar rows: fixed 88 for the logo header, the remaining height for scrolling actions,
         // and 40 for the version label.
@@ -114,6 +118,58 @@ public sealed partial class SettingsPage : ContentPage
         // Falls back to the light theme when no isLight callback is supplied.
         ApplyInterfaceTheme(shell, isLight?.Invoke() ?? true);
         return shell;
+
+        Task ShowSection(int index)
+        {
+            selected = index;
+            heading.Text = sections[index].Name;
+            panel.Content = sections[index].Content;
+            // The section is restyled on every switch, since it may have been built under the
+            // other theme; the selected tab gets the accent and its indicator line.
+            var light = isLight?.Invoke() ?? true;
+            ApplyInterfaceTheme(sections[index].Content, light);
+            for (var i = 0; i < buttons.Count; i++)
+            {
+                buttons[i].TextColor = i == selected ? Color.FromArgb(light ? "#185DBA" : "#81B6F5") : light ? InterfaceMuted : Color.FromArgb("#B4C2D1");
+                tabLines[i].Color = i == selected ? Color.FromArgb("#2167BC") : Colors.Transparent;
+            }
+            FitTabsToRows(index);
+            return Task.CompletedTask;
+        }
+
+        Task ToggleSearch()
+        {
+            search.IsVisible = !search.IsVisible;
+            // Hiding the bar clears its text, which raises TextChanged and shows the selected
+            // section again.
+            if (search.IsVisible) search.Focus();
+            else search.Text = "";
+            return Task.CompletedTask;
+        }
+
+        // The rows of a section are the children of its layout (looked up through scroll views
+        // and borders); a row matches when one of its labels contains the query.
+        static List<View> FindMatchingSettings(View content, string query) => content switch
+        {
+            ScrollView { Content: View scrolled } => FindMatchingSettings(scrolled, query),
+            Border { Content: View inner } => FindMatchingSettings(inner, query),
+            Layout layout => layout.Children.OfType<View>().Where(row => MatchesDesktopSearch(row, query.Trim())).ToList(),
+            _ => MatchesDesktopSearch(content, query.Trim()) ? [content] : []
+        };
+
+        // Tabs of one strip share a width, the widest tab's, so the wrapped rows line up; the
+        // selected tab keeps its indicator.
+        void FitTabsToRows(int index)
+        {
+            if (tabs.Width <= 0) return;
+            var widest = buttons.Max(button => button.Measure(double.PositiveInfinity, double.PositiveInfinity).Width);
+            var margin = tabHosts[0].Margin.HorizontalThickness;
+            var perRow = Math.Max(1, (int)(tabs.Width / Math.Max(1, widest + margin)));
+            var width = tabs.Width / Math.Min(perRow, tabHosts.Count) - margin;
+            foreach (var host in tabHosts) host.WidthRequest = Math.Max(widest, width);
+            for (var i = 0; i < tabLines.Count; i++)
+                tabLines[i].Color = i == index ? Color.FromArgb("#2167BC") : Colors.Transparent;
+        }
     }
 
     /// <summary>

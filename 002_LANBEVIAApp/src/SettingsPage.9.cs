@@ -4,6 +4,8 @@ public sealed partial class SettingsPage : ContentPage
 {
     private sealed partial class RowHover
     {
+        public View row;
+
         internal void OnPointerExited(object? sender, PointerEventArgs e)
         {
             row.BackgroundColor = Colors.Transparent;

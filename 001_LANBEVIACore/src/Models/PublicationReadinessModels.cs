@@ -11,7 +11,7 @@ public sealed record PublicationReadinessEntry
     public int Version { get; init; } = 1;
     public PublicationReadinessBinding Binding { get; init; } = new();
     public DateTimeOffset PublishedAt { get; init; }
-    public PublicationReadinessReceipt LatestReceipt { get; init; } = new();
+    public PublicationReadinessReceipt? LatestReceipt { get; init; }
     public DateTimeOffset? PcReceivedAt { get; init; }
     public DateTimeOffset? WithdrawnAt { get; init; }
     public PublicationBlockReason WithdrawalReason { get; init; } = PublicationBlockReason.None;

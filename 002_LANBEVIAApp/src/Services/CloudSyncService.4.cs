@@ -420,6 +420,8 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
         // Hosts other than Google bypass the retry loop and Google authorization.
         if (request.RequestUri?.Host != "www.googleapis.com")
             return await _httpClient.SendAsync(request, completion, cancellationToken);
+        // A configured base URL (a local stand-in) takes the place of www.googleapis.com.
+        if (GoogleApiBaseUrl.Length > 0) request.RequestUri = new Uri(new Uri(GoogleApiBaseUrl), request.RequestUri.PathAndQuery);
         // Only string and byte-array bodies can be buffered and sent again. Any other body is sent
         // once and its response is returned as is.
         bool replayable = request.Content == null || request.Content is StringContent or ByteArrayContent;

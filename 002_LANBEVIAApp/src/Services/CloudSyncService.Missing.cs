@@ -701,6 +701,9 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
         return new SharedCheckpointRead(history with { PublisherFingerprint = fingerprint }, envelope.Body.Length);
     }
 
+    /// <summary>Where Drive requests go instead of https://www.googleapis.com; empty for Google itself.</summary>
+    internal string GoogleApiBaseUrl { get; init; } = "";
+
     internal IReadOnlyDictionary<string, string> GoogleDriveArchiveConnectionValues() =>
         GoogleDriveArchiveConnectionKeys.ToDictionary(key => key, key => _preferences.Get(key, ""));
 

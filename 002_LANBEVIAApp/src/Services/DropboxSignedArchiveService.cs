@@ -14,6 +14,8 @@ public sealed class DropboxSignedArchiveService
     private const string SessionKey = "garrilin.archive.dropbox.session";
     private const string DisconnectedKey = "garrilin.archive.dropbox.disconnected";
     private const string VerifiedAtKey = "garrilin.archive.dropbox.verifiedAt";
+    // One base URL for the Dropbox API and content hosts (a local stand-in); unset means Dropbox itself.
+    private const string ApiBaseUrlKey = "garrilin.archive.dropbox.apiBaseUrl";
     private readonly JsonDocumentStore _store;
     private readonly ICloudSyncPreferences _preferences;
     private readonly HttpClient _client;
@@ -36,7 +38,8 @@ public sealed class DropboxSignedArchiveService
         bool? isHub = null,
         DropboxApiEndpoints? endpoints = null)
     {
-        _endpoints = endpoints ?? DropboxApiEndpoints.Default;
+        _endpoints = endpoints ?? (preferences.Get(ApiBaseUrlKey, "") is { Length: > 0 } baseUrl
+            ? new DropboxApiEndpoints(baseUrl, baseUrl) : DropboxApiEndpoints.Default);
         _store = store;
         _preferences = preferences;
         _client = client;

@@ -106,7 +106,7 @@ public sealed record LanProtocolCompatibility(
                 SignatureAreaKind.Name => "name",
                 SignatureAreaKind.Date => "date",
                 SignatureAreaKind.Text => "text",
-                SignatureAreaKind.Checkbox => "checkbox",
+                SignatureAreaKind.Done => "checkbox",
                 _ => "unknown-field"
             };
             // Unknown area kinds are rejected even with no peer, since no feature name can

@@ -145,7 +145,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
             .Where((LanPublicationAssignment assignment) =>
                 assignment.Binding.DeviceId == peer.DeviceId
                 && LanSecurity.KeysMatch(assignment.Binding.PcCertificateFingerprint, peer.CertificateFingerprint))
-            .Select((LanPublicationAssignment assignment) => ToGuidedDocumentTarget(assignment, data))
+            .Select((LanPublicationAssignment assignment) => CreateGuidedDocumentTargetFromData(data, assignment))
             .ToArray();
     }
 

@@ -43,8 +43,8 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                         && JsonSerializer.Serialize(foundDocument, JsonOptions) != JsonSerializer.Serialize(promotion.PreviousDocument, JsonOptions))
                     || (foundWeek is not null
                         && (JsonSerializer.Serialize(foundWeek, JsonOptions) != promotion.PreparedWeek
-                            || current.SyncQueue.Any(item => item.OperationId == promotion.QueueOperationId)
-                            || current.RecurringTaskSubmissions.Any(item => item.OperationId == promotion.OperationId))))
+                            || current.SyncQueue.Any(item => item.Id == promotion.QueueOperationId)
+                            || current.RecurringTaskSubmissions.Any(item => item.Id == promotion.OperationId))))
                     throw new InvalidOperationException("Prepared publication changed or captured work appeared. Retain it for protected review; normal flows stay quarantined.");
                 // The document is replaced by its previous version, or removed when there was
                 // none, and everything tied to the week is dropped.
@@ -53,10 +53,10 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                     Documents = [.. current.Documents.Where(document => document.Id != documentId),
                         .. promotion.PreviousDocument is null ? Enumerable.Empty<LANBEVIADocument>() : new[] { promotion.PreviousDocument }],
                     RecurringWeekSnapshots = [.. current.RecurringWeekSnapshots.Where(week => week.Id != promotion.WeekId)],
-                    RecurringTaskDefinitions = [.. current.RecurringTaskDefinitions.Where(item => item.WeekId != promotion.WeekId)],
-                    RecurringTaskOccurrences = [.. current.RecurringTaskOccurrences.Where(item => item.WeekId != promotion.WeekId)],
-                    SectorNames = current.SectorNames.Where(item => item.Key >= 7000000 && item.Key < 8000000).ToDictionary(),
-                    SectorParents = current.SectorParents.Where(item => snapshot.SectorNames.ContainsKey(item.Key)).ToDictionary()
+                    RecurringTaskDefinitions = [.. current.RecurringTaskDefinitions.Where(item => !promotion.DefinitionIds.Contains(item.Id))],
+                    RecurringTaskOccurrences = [.. current.RecurringTaskOccurrences.Where(item => !promotion.OccurrenceIds.Contains(item.Id))],
+                    SectorNames = current.SectorNames.Where(item => !promotion.SectorIds.Contains(item.Key)).ToDictionary(),
+                    SectorParents = current.SectorParents.Where(item => !promotion.SectorIds.Contains(item.Key)).ToDictionary()
                 };
                 // The workspace is saved before the side files are moved, so a failure below
                 // leaves the restored store in place.

@@ -63,20 +63,20 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
             await GuardGuidedTenantAsync(peer.CertificateFingerprint, current, token, null).ConfigureAwait(false);
             RequireGuidedPeer(peer);
             var data = await current.LoadAsync(token).ConfigureAwait(false);
-            var assignment = currentStage._peerPublications.Single(x => x.PublicationId == binding.PublicationId)
+            var assignment = currentStage._peerPublications.Single(x => x.Binding.PublicationId == binding.PublicationId)
                 with
             {
                 // The receipt sequence only moves forward: the larger of the peer's latest receipt
                 // and the staged assignment is kept.
                 ReceiptSequence = Math.Max(
                     evidence.Entry.LatestReceipt.Sequence,
-                    currentStage._peerPublications.Single(x => x.PublicationId == binding.PublicationId).ReceiptSequence)
+                    currentStage._peerPublications.Single(x => x.Binding.PublicationId == binding.PublicationId).ReceiptSequence)
             };
             var week = assignment.Week is null
                 ? null
-                : staged.RecurringWeekSnapshots.Single(x => x.Id == assignment.Week.WeekId);
+                : staged.RecurringWeekSnapshots.Single(x => x.Key == assignment.Week);
             var document = week?.Template
-                ?? staged.Documents.Single(x => x.Id == assignment.Document.DocumentId);
+                ?? staged.Documents.Single(x => x.Id == assignment.Binding.DocumentId);
             // Only a single document can collide with local work; a weekly template is checked
             // through the existing week snapshot below instead.
             var previous = week is null
@@ -85,7 +85,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
             // Confirmations, pending or ready-to-sign status, private drafts, undelivered output
             // and queued sync items all count as local work that replacement would lose.
             if (previous is not null && (previous.Confirmations.Count != 0
-                || previous.Status is DocumentStatus.PendingConfirmation or DocumentStatus.ReadyToSign
+                || previous.Status is DocumentStatus.Finalizing or DocumentStatus.ReadyToSign
                 || previous.IsPrivateDraft || previous.OutputDeliveryPending
                 || data.SyncQueue.Any(q => q.DocumentId == document.Id)))
             {
@@ -93,14 +93,14 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
             }
             var definitions = week is null
                 ? Array.Empty<RecurringTaskDefinition>()
-                : week.Definitions.Where(x => x.WeekId == week.Id).ToArray();
+                : week.Definitions.ToArray();
             var occurrences = week is null
                 ? Array.Empty<RecurringTaskOccurrence>()
-                : staged.RecurringTaskOccurrences.Where(x => x.WeekId == week.Id).ToArray();
+                : staged.RecurringTaskOccurrences.Where(x => x.WeekKey == week.Key).ToArray();
             var sectorIds = staged.SectorNames.Keys
-                .Where(x => document.PrimarySectorId is not null
+                .Where(x => LanDeviceDepartmentAccessPolicy.ResolveDepartmentId(staged, document) is { } primary
                     && StorableSectorHierarchy.IsDescendantOf(
-                        document.PrimarySectorId.Value, x, staged.SectorParents.ToDictionary()))
+                        primary, x, staged.SectorParents.ToDictionary()))
                 .ToArray();
             // Previous assignment and readiness bytes are captured before anything is written, so
             // the promotion record holds what existed beforehand.
@@ -141,15 +141,17 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
             ProtectGuidedDirectory(runDirectory);
             // The copy is changed instead of the staged record. The signed path is cleared and
             // delivery reset because only unsigned content is promoted.
-            var durableDocument = document with { };
-            durableDocument.WorkingCopyPath = await CopyGuidedAssetAsync(document.WorkingCopyPath,
-                Path.Combine(runDirectory, "content.pdf"), ownership, token)
-                .ConfigureAwait(false);
-            durableDocument.UnsignedCopyPath = await CopyGuidedAssetAsync(document.UnsignedCopyPath,
-                Path.Combine(runDirectory, "unsigned.pdf"), ownership, token)
-                .ConfigureAwait(false);
-            durableDocument.SignedCopyPath = "";
-            durableDocument.OutputDeliveryPending = false;
+            var durableDocument = document with
+            {
+                WorkingCopyPath = await CopyGuidedAssetAsync(document.WorkingCopyPath,
+                    Path.Combine(runDirectory, "content.pdf"), ownership, token)
+                    .ConfigureAwait(false),
+                UnsignedCopyPath = await CopyGuidedAssetAsync(document.UnsignedCopyPath,
+                    Path.Combine(runDirectory, "unsigned.pdf"), ownership, token)
+                    .ConfigureAwait(false),
+                SignedCopyPath = "",
+                OutputDeliveryPending = false
+            };
             document = durableDocument;
             if (week is not null)
                 week = week with { Template = document };
@@ -224,7 +226,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                         currentStage._lanPreferences.Get(PeerDepartmentAssignmentKey, "null"));
                     _peerDepartmentAssignment = currentStage._peerDepartmentAssignment;
                     _peerPublications = _peerPublications
-                        .Where(x => x.PublicationId != binding.PublicationId)
+                        .Where(x => x.Binding.PublicationId != binding.PublicationId)
                         .Append(assignment)
                         .ToArray();
                     _openedPublicationFiles.Clear();

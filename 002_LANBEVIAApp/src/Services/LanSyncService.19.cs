@@ -65,7 +65,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
             var recurringVersion = _recurringCatalogHash;
             if (response.RecurringProtocolVersion == 1) await PullRecurringCatalogAsync(cancellationToken);
             Volatile.Write(ref _lastPullWasUnchanged, _recurringCatalogHash == recurringVersion);
-            await TryRecheckPublicationReadinessAsync(cancellationToken);
+            await TryPublishReadinessReceiptsAsync(cancellationToken);
             RecordPeerSync();
             return 0;
         }
@@ -238,7 +238,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
         // The catalog is remembered only after the save, so a failed save makes the next pull
         // request a full catalog again.
         RememberCatalog(response);
-        await TryRecheckPublicationReadinessAsync(cancellationToken);
+        await TryPublishReadinessReceiptsAsync(cancellationToken);
         RecordPeerSync();
         return pulled.Count + current.Documents.Count(document => deletedIds.Contains(document.Id));
     }

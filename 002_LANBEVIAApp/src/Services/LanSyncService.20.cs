@@ -42,7 +42,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
 
         var occurrence = dataSet.RecurringTaskOccurrences.Single(value => value.Id == request.ReservationOccurrenceId);
         var template = dataSet.RecurringWeekSnapshots
-            .Single(value => value.WeekStart == occurrence.WeekStart)
+            .Single(value => value.Key == occurrence.WeekKey)
             .Template;
         await RequireRecurringDepartmentAccessAsync(
             request,
@@ -113,7 +113,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
 
         // Every outcome other than Acquired or Released ends up here. Only HeldByOther gets the
         // message about another device; all the others get the generic retry message.
-        throw new InvalidOperationException(result.Disposition == TaskReservationDisposition.HeldByOther
+        throw new InvalidOperationException(result.Disposition == TaskReservationDisposition.Occupied
             ? "Another device is signing this field. Try again after it finishes."
             : "The reservation could not be confirmed. Try again.");
     }

@@ -78,8 +78,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                     // Never substitute a standalone document that merely shares the ID.
                     recurringSnapshot = data.RecurringWeekSnapshots
                         .SingleOrDefault(candidate => assignment.Week is not null
-                            && WorkspaceKey.Equals(candidate.Key.DepartmentId, assignment.Week.DepartmentId)
-                            && candidate.Key.WeekId == assignment.Week.WeekId);
+                            && candidate.Key == assignment.Week);
                     // A weekly assignment resolves only through its recurring snapshot, whose
                     // unsigned template serves as both working and unsigned copy, so content and
                     // template hashes are compared against the same file.
@@ -95,7 +94,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                     {
                         // Zero matches leave the document null and produce MissingFiles;
                         // SingleOrDefault throws if the ID appears twice.
-                        document = data.Documents.SingleOrDefault(candidate => candidate.Id == assignment.DocumentId);
+                        document = data.Documents.SingleOrDefault(candidate => candidate.Id == assignment.Binding.DocumentId);
                     }
                     var block = PublicationBlockReason.None;
                     long contentBytes = 0;
@@ -105,7 +104,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                         if (document is null || !File.Exists(document.WorkingCopyPath)
                             || !File.Exists(document.UnsignedCopyPath))
                         {
-                            block = PublicationBlockReason.MissingFiles;
+                            block = PublicationBlockReason.PdfMissing;
                         }
                         else
                         {
@@ -118,7 +117,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                             contentBytes = long.Min(content.Length, binding.ContentSizeBytes);
                             templateBytes = long.Min(template.Length, binding.TemplateSizeBytes);
                             if (content.Hash != binding.ContentHash || template.Hash != binding.TemplateHash)
-                                block = PublicationBlockReason.Tampered;
+                                block = PublicationBlockReason.HashMismatch;
                             else
                             {
                                 // Recurring weeks derive their revision from the template and
@@ -129,7 +128,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                                     : await RecurringTemplateRevision.CreateAsync(
                                         recurringSnapshot.Template, recurringSnapshot.Definitions, token).ConfigureAwait(false);
                                 if (expectedRevision != binding.Revision)
-                                    block = PublicationBlockReason.StaleSnapshot;
+                                    block = PublicationBlockReason.TemplateStale;
                                 else
                                 {
                                     // Validate both underlying PDF streams and every signature area
@@ -144,9 +143,9 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                                         // A PDF with no pages counts as unopenable, not as
                                         // ineligible.
                                         if (originalPdf.NumberOfPages < 1 || templatePdf.NumberOfPages < 1)
-                                            block = PublicationBlockReason.OpenFailure;
+                                            block = PublicationBlockReason.PdfNotOpenable;
                                         else if (document.Areas.Any(field => field.PageNumber > originalPdf.NumberOfPages))
-                                            block = PublicationBlockReason.Ineligible;
+                                            block = PublicationBlockReason.UnsupportedFields;
                                         else
                                         {
                                             // The cache of already-opened publications is cleared
@@ -183,7 +182,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                                             || !PublishedDocumentWithdrawalPolicy.CanStartNewWork(
                                                 data, document)))
                                     {
-                                        block = PublicationBlockReason.Ineligible;
+                                        block = PublicationBlockReason.UnsupportedFields;
                                     }
                                 }
                             }
@@ -193,7 +192,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                         exception is IOException or UnauthorizedAccessException
                         or PdfDocumentFormatException)
                     {
-                        block = PublicationBlockReason.OpenFailure;
+                        block = PublicationBlockReason.PdfNotOpenable;
                     }
                     // Only a document with no block at all yields ReadyForSigning; every other
                     // outcome is RefusedBeforeCommit with its reason.
@@ -204,8 +203,8 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                     // rather than add new entries.
                     var alreadyRecorded = latest?.Binding == binding && latest.Sequence >= assignment.ReceiptSequence
                         && latest.Stage == (terminal
-                            ? PublicationReceiptStage.ReadyForSigning
-                            : PublicationReceiptStage.RefusedBeforeCommit)
+                            ? PublicationReceiptStage.Ready
+                            : PublicationReceiptStage.Blocked)
                         && latest.BlockReason == block;
                     // A new receipt's sequence exceeds both the stored one and the desktop's, e.g.
                     // stored 4 and assignment 7 give 8; checked arithmetic throws instead of
@@ -216,8 +215,8 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                         Binding = binding,
                         Sequence = checked(Math.Max(existingEntry.LatestReceipt?.Sequence ?? 0, assignment.ReceiptSequence) + 1),
                         Stage = terminal
-                            ? PublicationReceiptStage.ReadyForSigning
-                            : PublicationReceiptStage.RefusedBeforeCommit,
+                            ? PublicationReceiptStage.Ready
+                            : PublicationReceiptStage.Blocked,
                         BlockReason = block,
                         DeviceObservedAt = DateTimeOffset.Now,
                         DownloadedContentBytes = contentBytes,

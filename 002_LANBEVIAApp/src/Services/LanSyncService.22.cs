@@ -51,7 +51,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
             var file = response.Files.SingleOrDefault(file => file.DocumentId == documentId);
             // Only a completed, tablet-visible, non-draft, unsuperseded and undeleted document may
             // be pulled. Anything else means the PC view has moved on since the list was shown.
-            if (incoming is null || file is null || incoming.Status != DocumentStatus.Completed ||
+            if (incoming is null || file is null || incoming.Status != DocumentStatus.ReadyToSign ||
                 incoming.TabletDisabled || incoming.IsPrivateDraft || incoming.SupersededByDocumentId is not null ||
                 response.Data!.DeletedDocumentIds.Contains(documentId))
                 throw new StoreConflictException("This document is no longer ready on the PC. Return to the department list and sync.");

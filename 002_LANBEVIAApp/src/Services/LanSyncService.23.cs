@@ -101,6 +101,7 @@ public sealed class LanGuidedPairingRouteLease : IAsyncDisposable
     internal bool TouchedRoute { get; set; }
     internal LanSyncService? Stage { get; set; }
     internal GuidedPrimaryPromotion? Promotion { get; set; }
+    internal Task<LanGuidedReadinessEvidence>? PrimaryPreparation { get; set; }
 
     public Task<LanGuidedApprovedPeer> VerifyAndApplyAsync(
         LanGuidedPairingCandidate candidate,

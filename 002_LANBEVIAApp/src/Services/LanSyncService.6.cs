@@ -21,11 +21,11 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
         // An id that matches neither a document nor a week is reported as a copy failure instead
         // of throwing.
         if (document is null && week is null)
-            return new LanPublicationDeviceStatus(new PublicationReadinessDecision(PublicationDeviceStatus.Blocked, PublicationBlockReason.CopyFailure), default);
+            return new LanPublicationDeviceStatus(new PublicationReadinessDecision(PublicationDeviceStatus.Blocked, PublicationBlockReason.LocalSaveFailed), default);
         var binding = document is not null
             ? await BuildPublicationBindingAsync(deviceId, data, document, access, ownership, token).ConfigureAwait(false)
             : await BuildWeekPublicationBindingAsync(deviceId, week!, access, ownership, token).ConfigureAwait(false);
-        if (binding is null) return new LanPublicationDeviceStatus(new PublicationReadinessDecision(PublicationDeviceStatus.Blocked, PublicationBlockReason.CopyFailure), default);
+        if (binding is null) return new LanPublicationDeviceStatus(new PublicationReadinessDecision(PublicationDeviceStatus.Blocked, PublicationBlockReason.LocalSaveFailed), default);
         var entry = await ReadinessStore.GetAsync(binding, token, ownership).ConfigureAwait(false);
         // A stored entry for the same publication keeps its own binding, so the evaluation uses
         // what the device was actually given.

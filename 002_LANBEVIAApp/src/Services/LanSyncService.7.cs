@@ -117,7 +117,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
     {
         var data = await _store.LoadAsync(token);
         var accepted = data.RecurringSubmissionDecisions.Where(item =>
-            item.Disposition == RecurringAdmissionDisposition.AcceptedNew)
+            item.Disposition == RecurringAdmissionDisposition.Accepted)
             .Select(item => item.SubmissionId).ToHashSet();
         foreach (var key in keys)
         {

@@ -81,7 +81,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
         // has changed since the customer confirmed, rejects the request before anything is stopped
         // or deleted.
         var status = await ReadReplacementPcStatusAsync(token);
-        if (status.State != ReplacementPcState.Normal ||
+        if (status.State != ReplacementPcHubState.Unconfigured ||
             (await identity.Boundary.ReadAsync(token))[DeviceIdPreferenceKey] !=
             expectedDeviceId)
         {
@@ -154,12 +154,12 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
         // noticed on the next one.
         ThrowIfWorkspaceQuarantined();
         return new ReservationReviewWorkflow(
-            isHub: true,
+            isHost: true,
             _store,
             new JsonTaskReservationStore(
                 Path.Combine(_store.Paths.RootFolder, "task-reservations-v1"),
                 _reservationProtector,
-                fileProtectionAvailable: true),
+                requireProtectedStorage: true),
             _receivePushGate,
             ResolveReservationReviewActorAsync);
     }
@@ -207,9 +207,9 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                         Path.Combine(_store.Paths.RootFolder,
                             "task-reservations-v1"),
                         _reservationProtector,
-                        fileProtectionAvailable: true),
+                        requireProtectedStorage: true),
                     _registryClock,
-                    new TaskReservationOptions(HostedSubmissionMayAttach: true));
+                    new TaskReservationOptions(Enabled: true));
             }
         }
     }
@@ -288,7 +288,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                 item => item.SubmissionId)
             .Where(group => group.Count() == 1 &&
                             group.Single().Disposition ==
-                            RecurringAdmissionDisposition.Completed)
+                            RecurringAdmissionDisposition.Accepted)
             .Select(group => group.Key)
             .ToHashSet();
         // Submissions whose id appears more than once are dropped completely, and so is the empty
@@ -438,10 +438,10 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
             new TaskReservationSubmission(
                 submission.Id,
                 JsonSerializer.SerializeToUtf8Bytes(submission, JsonOptions),
-                SubmissionCapturedOffline: claim is null || claim.CapturedOffline ||
+                CapturedOffline: claim is null || claim.CapturedOffline ||
                                            !validClaim,
-                SuppliedLeaseId: validClaim ? claim!.LeaseId : null,
-                SuppliedRevision: validClaim ? claim!.Revision : null),
+                LeaseId: validClaim ? claim!.LeaseId : null,
+                LeaseRevision: validClaim ? claim!.Revision : null),
             token).ConfigureAwait(false);
         // Throwing fails the push, while the capture is retained on both sides for a review on the
         // PC.

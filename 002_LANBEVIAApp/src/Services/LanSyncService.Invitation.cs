@@ -334,29 +334,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
 
     public Task<IReadOnlyList<LanGuidedDocumentTarget>> PullGuidedPairingTargetsAsync(
         LanGuidedApprovedPeer peer, CancellationToken token = default)
-        => RequireGuidedPeer(peer).RunAsync(async pairedToken =>
-    {
-        await ReverifyGuidedPeerAsync(peer, pairedToken).ConfigureAwait(false);
-        var rows = await SendWithPublicationTicketsAsync(peer.Endpoint, new LanSyncRequest
-        {
-            Command = "guided_document_targets",
-            PairingCode = peer.PairingCode,
-            ApprovalToken = "",
-            DeviceId = peer.DeviceId,
-            DeviceKey = peer.DeviceKey,
-            CertificateFingerprint = peer.CertificateFingerprint,
-            Capabilities = LanProtocolCapabilities.Current
-        }, pairedToken).ConfigureAwait(false);
-        // The catalog size is checked before decoding, to bound the work spent on a response that
-        // is too large.
-        if (!rows.Success || rows.Workspace.Documents.Count > LanReadinessTargetCatalog.MaximumCatalogTargets)
-        {
-            throw new InvalidDataException("Invalid guided target catalog.");
-        }
-
-        return LanReadinessTargetCatalog.DecodeAndValidateAuthoritative(
-            rows.Workspace);
-    }, token);
+        => RequireGuidedPeer(peer).RunAsync(pairedToken => LoadGuidedTargetsAsync(peer, pairedToken), token);
 
     public Task<LanGuidedReadinessEvidence> ReadGuidedPairingEvidenceAsync(
         LanGuidedApprovedPeer peer,
@@ -477,8 +455,8 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
             RequireGuidedPeer(lease.Peer);
             // The stored task is the one returned; callers that await either one observe the same
             // outcome.
-            lease.ProofPreparepulish = prepareCoreAsync();
-            return lease.ProofPreparepulish;
+            lease.PrimaryPreparation = prepareCoreAsync();
+            return lease.PrimaryPreparation;
         }
     }
 

@@ -64,10 +64,10 @@ public sealed partial class LanSyncService
         }
     }
 
-    private bool PeerAllowsDepartment(LANBEVIADataSet data, int departmentId) =>
+    internal bool PeerAllowsDepartment(LANBEVIADataSet data, int departmentId) =>
         PeerDepartmentPolicy() is not { } policy || LanDeviceDepartmentAccessPolicy.CanAccessDepartment(policy, data, departmentId);
 
-    private bool PeerAllowsDocument(LANBEVIADataSet data, LANBEVIADocument document) =>
+    internal bool PeerAllowsDocument(LANBEVIADataSet data, LANBEVIADocument document) =>
         PeerDepartmentPolicy() is not { } policy || policy.CanAccess(data, document);
 
     /// <summary>A department tile is shown when it, a parent or one of its subdepartments is assigned.</summary>
@@ -299,7 +299,7 @@ public sealed partial class LanSyncService
     private static string WorkspaceLogoHash(string? logoBase64) =>
         string.IsNullOrEmpty(logoBase64) ? "" : Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(logoBase64)));
 
-    private LANBEVIADataSet? FreshHubSettings =>
+    internal LANBEVIADataSet? FreshHubSettings =>
         _hubSettings is { } settings && LanSecurity.KeysMatch(settings.Fingerprint, PeerCertificateFingerprint) &&
         _registryClock.GetUtcNow() - settings.ReceivedAt < TimeSpan.FromMinutes(5) ? settings.Data : null;
 }

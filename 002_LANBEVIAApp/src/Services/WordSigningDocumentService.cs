@@ -146,7 +146,7 @@ public sealed class WordSigningDocumentService
         {
             replaced=await Task.Run(()=>replacementWorkflow.ReplaceDocumentContentAsync(
                 target.Id,pdfPath,keepFields,CancellationToken.None,
-                commitSourceBinding:true,retainQualifiedEvents:false));
+                preservePreviousWorkingCopy:false,preserveExistingAssetPaths:false));
         }
         else
         {
@@ -175,7 +175,7 @@ public sealed class WordSigningDocumentService
             }
             replaced=await Task.Run(()=>replacementWorkflow.ReplaceDocumentContentAsync(
                 target.Id,pdfPath,keepFields,CancellationToken.None,
-                commitSourceBinding:false,retainQualifiedEvents:true));
+                preservePreviousWorkingCopy:false,preserveExistingAssetPaths:true));
         }
         await LocalWordSourcePolicy.CompleteBindingAsync(
             replaced,CancellationToken.None);
@@ -225,7 +225,7 @@ public sealed class WordSigningDocumentService
             second,FileMode.Open,FileAccess.Read,FileShare.Read,65536,useAsync:true);
         // Equal lengths are checked first, so files of different sizes are never hashed.
         return one.Length==two.Length
-            && (await SHA256.HashDataAsync(one,token)).SequenceEqual(
+            && Enumerable.SequenceEqual(await SHA256.HashDataAsync(one,token),
                 await SHA256.HashDataAsync(two,token));
     }
 }

@@ -1,0 +1,136 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using LANBEVIA.App.Services;
+using LANBEVIA.Core.Models;
+using LANBEVIA.Core.Services;
+using LANBEVIA.Core.Storage;
+
+namespace LANBEVIA.Tests;
+
+/// <summary>
+/// Jobs 13–16: a PC hub and a tablet, each a LanSyncService built as MauiProgram builds it (its
+/// own data root and JsonDocumentStore, no data protector), talking TLS over the loopback address.
+/// GARRILIN_ISOLATED_TEST=1 (set for the life of each pair) makes the hub listen on loopback with a
+/// random port and keeps the LAN preferences in memory.
+/// </summary>
+[Collection("Essentials")]
+public sealed class LanSyncTests
+{
+    [Fact]
+    public async Task HubStartsTlsServerAndYieldsPairingPayload()
+    {
+        await using var pair = await LanPair.StartAsync();
+
+        var payload = JsonNode.Parse(pair.Hub.CreatePairingPayload())!;
+        Assert.Matches("^[0-9]{6}$", (string)payload["pairingCode"]!);
+        Assert.True(LanSecurity.IsValidDeviceKey((string)payload["certificateFingerprint"]!));
+        var diagnosis = await pair.Hub.DiagnoseConnectionAsync();
+        Assert.Equal(LanConnectionCheckStatus.Passed, diagnosis.Steps[0].Status);
+    }
+
+    [Fact]
+    public async Task TabletAppliesPairingPayloadAndIsApprovedButWrongCodeIsRefused()
+    {
+        await using var pair = await LanPair.StartAsync();
+
+        pair.Tablet.ApplyPairingPayload(pair.LoopbackPayload(code: "000000"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => pair.Tablet.CheckPeerAsync());
+        Assert.DoesNotContain(pair.Hub.ApprovedDevices, device => device.DeviceId == pair.Tablet.DeviceId);
+
+        pair.Tablet.ApplyPairingPayload(pair.LoopbackPayload());
+        await pair.Tablet.CheckPeerAsync();
+        Assert.Contains(pair.Hub.ApprovedDevices, device => device.DeviceId == pair.Tablet.DeviceId && device.Approved);
+    }
+
+    [Fact]
+    public async Task TabletPullsPublishedDocumentAndSignedPushReachesHubOutputWithReceipt()
+    {
+        await using var pair = await LanPair.StartAsync();
+        var output = Path.Combine(pair.HubSpace.Root, "output");
+        await pair.HubSpace.Workflow.SetSignedRootFolderAsync(output);
+        var published = await pair.HubSpace.ImportWithFieldsAsync();
+        pair.Tablet.ApplyPairingPayload(pair.LoopbackPayload());
+
+        Assert.Equal(1, await pair.Tablet.PullFromPeerAsync());
+        var pulled = (await pair.TabletSpace.Store.LoadAsync()).Documents.Single(document => document.Id == published.Id);
+        var signature = pulled.Areas.Single(area => area.Kind == SignatureAreaKind.Signature);
+        var signed = await pair.TabletSpace.Workflow.ConfirmSignatureAsync(pulled.Id, new SignatureConfirmation
+        {
+            AreaId = signature.Id, SignerName = "Anna Berger", SignatureImageBase64 = TestWorkspace.SignatureInk(), DateText = "14.12.2026"
+        });
+        var item = (await pair.TabletSpace.Store.LoadAsync()).SyncQueue.Single(queued => queued.DocumentId == signed.Id);
+
+        var receipt = await pair.Tablet.PushWithReceiptAsync(signed, item);
+
+        Assert.Equal(item.Id, receipt.QueueItemId);
+        Assert.NotNull(receipt.OutputSavedAt);
+        var hubCopy = (await pair.HubSpace.Store.LoadAsync()).Documents.Single(document => document.Id == published.Id);
+        Assert.Equal(DocumentStatus.Signed, hubCopy.Status);
+        Assert.StartsWith(output, hubCopy.SignedCopyPath);
+        Assert.True(File.Exists(hubCopy.SignedCopyPath));
+    }
+
+    [Fact]
+    public async Task DeviceDepartmentAccessLimitsWhatTheTabletPulls()
+    {
+        await using var pair = await LanPair.StartAsync();
+        await pair.HubSpace.Workflow.SetSectorNameAsync(1, "Finance");
+        await pair.HubSpace.Workflow.SetSectorNameAsync(2, "Kitchen");
+        var finance = await pair.HubSpace.ImportWithFieldsAsync("Finance");
+        await pair.HubSpace.ImportWithFieldsAsync("Kitchen");
+        pair.Tablet.ApplyPairingPayload(pair.LoopbackPayload());
+        await pair.Tablet.CheckPeerAsync();
+        var access = await pair.Hub.GetDeviceDepartmentAccessAsync(pair.Tablet.DeviceId);
+
+        await pair.Hub.SetDeviceDepartmentAccessAsync(pair.Tablet.DeviceId, false, [1], access.Revision);
+        await pair.Tablet.PullFromPeerAsync();
+
+        var pulled = Assert.Single((await pair.TabletSpace.Store.LoadAsync()).Documents);
+        Assert.Equal(finance.Id, pulled.Id);
+    }
+
+    /// <summary>A started hub and an unpaired tablet, each over its own temporary workspace.</summary>
+    private sealed class LanPair : IAsyncDisposable
+    {
+        private LanPair()
+        {
+            Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
+            CloudEssentialsForTests.Install();
+            Hub = new LanSyncService(HubSpace.Store, isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
+            Tablet = new LanSyncService(TabletSpace.Store, isHubOverride: false, protector: NoOpLocalDataProtector.Instance);
+        }
+
+        public TestWorkspace HubSpace { get; } = new();
+        public TestWorkspace TabletSpace { get; } = new();
+        public LanSyncService Hub { get; }
+        public LanSyncService Tablet { get; }
+
+        public static async Task<LanPair> StartAsync()
+        {
+            var pair = new LanPair();
+            await pair.Hub.StartServerAsync();
+            return pair;
+        }
+
+        /// <summary>The hub's payload, pointed at its loopback listener (the payload lists LAN addresses only).</summary>
+        public string LoopbackPayload(string? code = null)
+        {
+            var payload = JsonNode.Parse(Hub.CreatePairingPayload())!;
+            var port = int.Parse(((string)payload["endpoint"]!).Split(':')[^1]);
+            var endpoint = new IPEndPoint(IPAddress.Loopback, port).ToString();
+            payload["endpoint"] = endpoint;
+            payload["endpoints"] = new JsonArray(endpoint);
+            if (code is not null) payload["pairingCode"] = code;
+            return payload.ToJsonString();
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Tablet.DisposeAsync();
+            await Hub.DisposeAsync();
+            HubSpace.Dispose();
+            TabletSpace.Dispose();
+            Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System.IO.Compression;
+using LANBEVIA.App.Services;
+using LANBEVIA.Core.Services;
+using LANBEVIA.Core.Storage;
+using LANBEVIA.Core.Sync;
+
+namespace LANBEVIA.Tests;
+
+/// <summary>Job 23: the support package zips the summary, the audit log and the crash log.</summary>
+[Collection("Essentials")]
+public sealed class SupportPackageTests
+{
+    [Fact]
+    public async Task SupportPackageHoldsSummaryAuditAndCrashLog()
+    {
+        CloudEssentialsForTests.Install();
+        using var workspace = new TestWorkspace();
+        await CloudTestDocuments.SignedPdfAsync(workspace);
+        var crashLog = new CrashLogService(workspace.Store.Paths);
+        await crashLog.RecordAsync(new IOException("Disk full"));
+        // The services as MauiProgram registers them, with their preference stores passed in.
+        var lan = new LanSyncService(workspace.Store, new MemoryCloudPreferences(), isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
+        var cloud = new CloudSyncService(workspace.Store, new HttpClient(), new MemoryCloudPreferences(), DropboxApiEndpoints.Default);
+        var support = new SupportPackageService(workspace.Store, new AlwaysOnline(), lan, cloud, crashLog);
+
+        var zipPath = await support.CreateAsync();
+
+        using var zip = ZipFile.OpenRead(zipPath);
+        var names = zip.Entries.Select(entry => entry.FullName).ToArray();
+        Assert.Contains(names, name => name.Contains("summary", StringComparison.OrdinalIgnoreCase));
+        Assert.Contains(names, name => name.Contains("audit", StringComparison.OrdinalIgnoreCase));
+        var crash = zip.Entries.Single(entry => entry.FullName.Contains("crash", StringComparison.OrdinalIgnoreCase));
+        using var reader = new StreamReader(crash.Open());
+        Assert.Contains("System.IO.IOException", await reader.ReadToEndAsync());
+    }
+
+    private sealed class AlwaysOnline : INetworkStatus
+    {
+        public bool IsOnline => true;
+    }
+}
