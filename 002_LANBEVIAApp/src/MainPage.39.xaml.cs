@@ -156,7 +156,7 @@ public partial class MainPage
                 // the user has accepted the update, failures are always presented to them.
                 UpdatePresentationDecision failure = UpdatePresentationPolicy.ForFailedCheck(ex, automatic && !installStarted, _language.ToString());
                 MessageLabel.Text = failure.Message;
-                if (failure.Action == UpdatePromptAction.None)
+                if (failure.Action is UpdatePromptAction.None or UpdatePromptAction.Hide)
                 {
                     // Only IO and access errors while writing the crash log are swallowed; the
                     // original update error is already on the message label.

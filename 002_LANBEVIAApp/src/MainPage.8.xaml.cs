@@ -188,28 +188,13 @@ public partial class MainPage : ContentPage
             await _settingsHistoryObservationGate.WaitAsync().ConfigureAwait(false);
             try
             {
-                var before = await _settingsHistoryAdapter.CaptureAsync();
-                var after = before;
-                var page = new SettingsHistoryPage(
-                    _settingsHistory,
-                    _language == AppLanguage.German ? "de"
-                        : _language == AppLanguage.Hungarian ? "hu" : "en",
-                    () => _settingsHistoryAdapter.CaptureAsync(),
-                    candidate =>
-                    {
-                        // Each applied candidate replaces after, so only the final applied state
-                        // is recorded against the state captured on opening.
-                        after = candidate;
-                        return _settingsHistoryAdapter.ApplyAsync(candidate);
-                    });
-                await Navigation.PushModalAsync(page).ConfigureAwait(true);
-                await page.Completion;
-                await Navigation.PopModalAsync().ConfigureAwait(true);
-                // A reference check is enough here: after stays the same object as before unless a
-                // candidate was applied.
-                if (!ReferenceEquals(before, after))
-                    await _settingsHistory.RecordChangesAsync(before, after);
-                _settingsHistorySnapshot = after;
+                await SettingsHistoryPage.ShowAsync(_settingsHistory,
+                    async (target, token) => await _settingsHistoryAdapter.ReadCurrentAsync(target, token),
+                    _settingsHistoryAdapter.Handler, (int)_language, _appSettings.LightModeEnabled,
+                    page => Navigation.PushModalAsync(page), () => Navigation.PopModalAsync());
+                // The history service records each restore itself; the snapshot moves past them so
+                // the next observation does not record them again.
+                _settingsHistorySnapshot = await _settingsHistoryAdapter.CaptureAsync();
             }
             finally
             {

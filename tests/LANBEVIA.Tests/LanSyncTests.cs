@@ -89,14 +89,18 @@ public sealed class LanSyncTests
         Assert.Equal(finance.Id, pulled.Id);
     }
 
-    /// <summary>A started hub and an unpaired tablet, each over its own temporary workspace.</summary>
-    private sealed class LanPair : IAsyncDisposable
+    /// <summary>
+    /// A started hub and an unpaired tablet, each over its own temporary workspace. The hub takes a
+    /// real protector where its job needs one (reservations, handover); a discoverable hub starts
+    /// outside the isolated mode, so it listens on the LAN and answers the UDP discovery probe.
+    /// </summary>
+    internal sealed class LanPair : IAsyncDisposable
     {
-        private LanPair()
+        private LanPair(ILocalDataProtector? hubProtector)
         {
             Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
             CloudEssentialsForTests.Install();
-            Hub = new LanSyncService(HubSpace.Store, isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
+            Hub = new LanSyncService(HubSpace.Store, isHubOverride: true, protector: hubProtector ?? NoOpLocalDataProtector.Instance);
             Tablet = new LanSyncService(TabletSpace.Store, isHubOverride: false, protector: NoOpLocalDataProtector.Instance);
         }
 
@@ -105,9 +109,10 @@ public sealed class LanSyncTests
         public LanSyncService Hub { get; }
         public LanSyncService Tablet { get; }
 
-        public static async Task<LanPair> StartAsync()
+        public static async Task<LanPair> StartAsync(ILocalDataProtector? hubProtector = null, bool discoverable = false)
         {
-            var pair = new LanPair();
+            var pair = new LanPair(hubProtector);
+            if (discoverable) Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
             await pair.Hub.StartServerAsync();
             return pair;
         }

@@ -42,7 +42,7 @@ public sealed class ReplacementPcProfilePreferences : IPreferences, ICloudSyncPr
         // The file is only created when the hub reports the workspace as never initialized; in
         // every other state missing preferences are an error.
         if (gate.ReadStatusAsync(CancellationToken.None).GetAwaiter().GetResult().State
-            is not ReplacementPcHubState.Unconfigured)
+            is not (ReplacementPcHubState.Unconfigured or ReplacementPcHubState.DestinationPrepared))
         {
             throw new IOException(
                 "Selected profile preferences are missing. They will not be recreated after import.");

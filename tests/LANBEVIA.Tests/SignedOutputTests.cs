@@ -1,0 +1,108 @@
+using System.Globalization;
+using LANBEVIA.App.Services;
+using LANBEVIA.Core.Models;
+using LANBEVIA.Core.Services;
+using LANBEVIA.Core.Storage;
+
+namespace LANBEVIA.Tests;
+
+/// <summary>
+/// Job 6 (output folder, logo, company) and job 11 (signed output: search, open, verify, compare),
+/// through the services MainPage uses: SignedDocumentSearchOpenService over the store, the
+/// SignedDocumentVerificationService singleton, and the hub's receipt for SavedPdfComparisonSession.
+/// </summary>
+[Collection("Essentials")]
+public sealed class SignedOutputTests
+{
+    [Fact]
+    public async Task OutputFolderLogoAndCompanyAreStoredAndSigningFilesIntoTheDepartmentFolder()
+    {
+        using var workspace = new TestWorkspace();
+        var output = Path.Combine(workspace.Root, "output");
+        await workspace.Workflow.SetSignedRootFolderAsync(output);
+        await workspace.Workflow.SetLogoAsync("C:/pictures/logo.png", [1, 2, 3]);
+        await workspace.Workflow.SetCompanyNameAsync("  Garri Foods  ");
+
+        var signed = await SignAsync(workspace);
+
+        var data = await workspace.Store.LoadAsync();
+        Assert.Equal(("logo.png", "AQID", "Garri Foods"), (data.LogoFileName, data.LogoImageBase64, data.CompanyName));
+        var signedAt = signed.SignedAt!.Value;
+        Assert.Equal(Path.Combine(output, "LANBEVIA", "Finance", signedAt.ToString("yyyy", CultureInfo.InvariantCulture), signedAt.ToString("MM MMMM", CultureInfo.InvariantCulture)),
+            Path.GetDirectoryName(signed.SignedCopyPath));
+        Assert.True(File.Exists(signed.SignedCopyPath));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => workspace.Workflow.SetLogoAsync("empty.png", []));
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => workspace.Workflow.SetCompanyNameAsync(new string('x', 121)));
+        var kept = await workspace.Store.LoadAsync();
+        Assert.Equal(("AQID", "Garri Foods"), (kept.LogoImageBase64, kept.CompanyName));
+    }
+
+    [Fact]
+    public async Task SignedDocumentIsFoundByNameAndDateVerifiedAndAChangedByteIsRefused()
+    {
+        using var workspace = new TestWorkspace();
+        await workspace.Workflow.SetSignedRootFolderAsync(Path.Combine(workspace.Root, "output"));
+        var signed = await SignAsync(workspace);
+        var day = DateOnly.FromDateTime(signed.Confirmations.Single().ConfirmedAt.Date);
+        var opener = new SignedDocumentSearchOpenService(workspace.Store);
+        var snapshot = await opener.LoadSnapshotAsync();
+
+        var hit = Assert.Single(SignedDocumentSearch.Query(snapshot, new() { Text = "CONTRACT", FromDate = day, ToDate = day }));
+        Assert.Equal("Anna Berger", hit.MatchedSignerName);
+        Assert.Empty(SignedDocumentSearch.Query(snapshot, new() { Text = "contract", FromDate = day.AddDays(1) }));
+        Assert.Empty(SignedDocumentSearch.Query(snapshot, new() { Signer = "Ben" }));
+        Assert.Throws<ArgumentException>(() => SignedDocumentSearch.Query(snapshot, new() { FromDate = day, ToDate = day.AddDays(-1) }));
+        await using (var opened = await opener.PrepareAsync(hit.Document))
+            Assert.Equal(signed.SignedPayloadHash, opened.Hash, ignoreCase: true);
+        Assert.True((await new SignedDocumentVerificationService().VerifyAsync(signed)).Passed);
+
+        var bytes = await File.ReadAllBytesAsync(signed.SignedCopyPath);
+        bytes[^1] ^= 0x20;
+        await File.WriteAllBytesAsync(signed.SignedCopyPath, bytes);
+        await Assert.ThrowsAsync<IOException>(() => opener.PrepareAsync(hit.Document));
+        File.Copy(signed.UnsignedCopyPath, signed.SignedCopyPath, overwrite: true);
+        Assert.False((await new SignedDocumentVerificationService().VerifyAsync(signed)).Passed);
+    }
+
+    [Fact]
+    public async Task SavedPdfIsComparedWithTheOriginalUntilItChanges()
+    {
+        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
+        CloudEssentialsForTests.Install();
+        using var workspace = new TestWorkspace();
+        await workspace.Workflow.SetSignedRootFolderAsync(Path.Combine(workspace.Root, "output"));
+        var signed = await SignAsync(workspace);
+        var data = await workspace.Store.LoadAsync();
+        var item = data.SyncQueue.Single(queued => queued.Id == signed.LastSignedQueueItemId);
+        await using var hub = new LanSyncService(workspace.Store, isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
+        var receipt = await hub.PushWithReceiptAsync(signed, item);
+        var root = workspace.Store.Paths.GetSignedRootFolder(data.SignedRootFolder);
+
+        var session = await SavedPdfComparisonSession.OpenAsync(signed, root, receipt);
+        Assert.Equal((1, 2), (session.PageCount, session.SavedPageCount));
+        var field = signed.Areas.Single(area => area.Kind == SignatureAreaKind.Signature);
+        var frame = await session.GetPageAsync(1, quarterTurns: 1, fieldId: field.Id);
+        Assert.Equal((frame.Original.Width, frame.Original.Height), (frame.Saved.Width, frame.Saved.Height));
+        Assert.NotEqual(frame.Original.ImageBytes, frame.Saved.ImageBytes);
+        var other = await Assert.ThrowsAsync<SavedPdfComparisonException>(() => SavedPdfComparisonSession.OpenAsync(signed, workspace.Root + "-elsewhere", receipt));
+        Assert.Equal("Root", other.Kind);
+
+        var bytes = await File.ReadAllBytesAsync(signed.SignedCopyPath);
+        bytes[^1] ^= 0x20;
+        await File.WriteAllBytesAsync(signed.SignedCopyPath, bytes);
+        var changed = await Assert.ThrowsAsync<SavedPdfComparisonException>(() => session.GetPageAsync(1));
+        Assert.Equal("Changed", changed.Kind);
+        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
+    }
+
+    private static async Task<LANBEVIADocument> SignAsync(TestWorkspace workspace)
+    {
+        var document = await workspace.ImportWithFieldsAsync();
+        var signature = document.Areas.Single(area => area.Kind == SignatureAreaKind.Signature);
+        return await workspace.Workflow.ConfirmSignatureAsync(document.Id, new SignatureConfirmation
+        {
+            AreaId = signature.Id, SignerName = "Anna Berger", SignatureImageBase64 = TestWorkspace.SignatureInk(), DateText = "14.12.2026"
+        });
+    }
+}
