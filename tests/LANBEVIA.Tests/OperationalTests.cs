@@ -35,6 +35,9 @@ public sealed class OperationalTests
         Assert.False(string.IsNullOrWhiteSpace(before.LastError));
         var row = inbox.Project(await Load(default)).Single(row => row.Target.QueueItemId == failed.Id);
         Assert.True(row.CanRetry);
+        // MainPage's retry acts on Queue rows; the inbox titles them as a delivery problem.
+        Assert.Equal(OperationalExceptionKind.Queue, row.Target.Kind);
+        Assert.Equal("Delivery needs attention", row.Title);
 
         // The retry MainPage passes for a queue row.
         Task Retry(OperationalExceptionTarget target, CancellationToken token) => sync.RetryFailedItemAsync(target.QueueItemId!.Value, token);

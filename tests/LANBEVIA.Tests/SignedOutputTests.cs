@@ -68,7 +68,6 @@ public sealed class SignedOutputTests
     [Fact]
     public async Task SavedPdfIsComparedWithTheOriginalUntilItChanges()
     {
-        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
         CloudEssentialsForTests.Install();
         using var workspace = new TestWorkspace();
         await workspace.Workflow.SetSignedRootFolderAsync(Path.Combine(workspace.Root, "output"));
@@ -93,7 +92,6 @@ public sealed class SignedOutputTests
         await File.WriteAllBytesAsync(signed.SignedCopyPath, bytes);
         var changed = await Assert.ThrowsAsync<SavedPdfComparisonException>(() => session.GetPageAsync(1));
         Assert.Equal("Changed", changed.Kind);
-        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
     }
 
     private static async Task<LANBEVIADocument> SignAsync(TestWorkspace workspace)

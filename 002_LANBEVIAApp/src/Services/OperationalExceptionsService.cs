@@ -35,7 +35,7 @@ public sealed class OperationalExceptionsService
             // Conflict-state queue items are listed but not retryable; they are resolved through
             // the conflict rows below.
             AddRow("queue:" + item.Id,
-                new OperationalExceptionTarget(OperationalExceptionKind.Sync, item.DocumentId,
+                new OperationalExceptionTarget(OperationalExceptionKind.Queue, item.DocumentId,
                     item.Id, null, route?.DeviceId ?? "", route?.Destination ?? "",
                     "", "", null, item.PayloadPath),
                 item.LastError, item.State != SyncState.Conflict,
