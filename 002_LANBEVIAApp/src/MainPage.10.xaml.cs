@@ -412,7 +412,7 @@ public partial class MainPage : ContentPage
                 return;
             }
 
-            await using var stream = await file.OpenReadAsync();
+            await using var stream = File.OpenRead(file.FullPath);
             // The logo is buffered fully in memory before it is stored, so the picker stream is
             // closed when the method returns.
             using var memory = new MemoryStream();

@@ -341,7 +341,7 @@ public partial class MainPage : ContentPage
 
         // The whole picked file is read into memory and handed over as a byte array; a cancelled
         // picker changes nothing.
-        await using Stream stream = await result.OpenReadAsync();
+        await using Stream stream = File.OpenRead(result.FullPath);
         using var memory = new MemoryStream();
         await stream.CopyToAsync(memory);
         await _workflow.SetLogoAsync(result.FileName, memory.ToArray());

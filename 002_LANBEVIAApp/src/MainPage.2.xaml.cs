@@ -100,6 +100,9 @@ public partial class MainPage
     private void AttachFieldPageInput(AbsoluteLayout page, int pageNumber)
     {
         AttachFieldPointerInput(page, page, null, null, pageNumber);
+#if !WINDOWS
+        page.GestureRecognizers.Add(CreatePageTapRecognizer(pageNumber));
+#endif
     }
 
     private void AttachFieldPointerInput(View target, AbsoluteLayout page, Guid? fieldId, ResizeCorner? corner, int pageNumber = 1)

@@ -339,6 +339,7 @@ public partial class MainPage : ContentPage
         // before the focus button, with the workspace button placed after them at index 1.
         MoveInterfaceView(DocumentListFocusButton, commands, 0); SetInterfaceIcon(DocumentListFocusButton, "focus", true);
         MoveInterfaceView(TopOpenSignedButton, commands, 0); SetInterfaceIcon(TopOpenSignedButton, "folder_check", true);
+        MoveInterfaceView(TopEditButton, commands, 0); SetInterfaceIcon(TopEditButton, "pen_line", true);
         commands.Children.Insert(1, workspaceButton);
         _interfaceSend = InterfaceButton("tablet", "", async (_, _) =>
         {

@@ -41,6 +41,7 @@ public partial class MainPage
         var titleBlock = new VerticalStackLayout { Spacing = 2, VerticalOptions = LayoutOptions.Center };
         MoveInterfaceView(MobileDocumentTitleLabel, titleBlock, 0);
         MoveInterfaceView(MobileDocumentCalendarLabel, titleBlock, 0);
+        MoveInterfaceView(MobileOperatorLabel, titleBlock, 0);
         title.Add(titleBlock, 1, 0);
         MobileDocumentTitleLabel.FontFamily = "Manrope";
         MobileDocumentTitleLabel.FontSize = 14;

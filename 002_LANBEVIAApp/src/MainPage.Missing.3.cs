@@ -60,6 +60,7 @@ public partial class MainPage
         var departments = DepartmentChildren();
         _interfaceDepartmentVisible.Text = $"{departments.Count(IsSectorVisible)} / {departments.Count} "
             + SafeText("shown on tablets", "auf Tablets sichtbar", "látható a tableteken");
+        StyleInterfaceDepartmentRows(light);
         _interfaceLanConnectionLabel.Text = LanStatusText();
         _interfaceLanConnectionLabel.TextColor = LanStatusColor();
         _interfaceDriveIndicator.Update(IsGoogleDriveConnectedForUi() || IsDropboxConnectedForUi(), CloudStatusText(), light);

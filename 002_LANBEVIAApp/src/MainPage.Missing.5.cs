@@ -430,6 +430,8 @@ public partial class MainPage
             return;
         }
         if (!_networkStatus.IsOnline || !_lanSync.HasPeerAddress) return;
+        // Work that failed while the PC was unreachable is sent again once the PC answers.
+        await _sync.ResumeAfterConnectionRecoveryAsync(token);
         await _sync.FlushPendingAsync(token);
         var pulled = await _lanSync.PullFromPeerAsync(token);
         RecordMobileSyncTimestamp();

@@ -144,12 +144,14 @@ public partial class MainPage
         {
             _data = await _workflow.LoadAsync();
             _ = ObserveSettingsHistoryAsync();
+            ApplySectorNamesFromData();
             ConfigureSectorPanel();
             RefreshDocuments(preferredSelectionId);
             ApplyCompanyName();
             ApplyLogo();
             UpdateCloudStatus();
             RefreshTabletInterface();
+            RefreshRecurringWorkbench();
         });
     }
 

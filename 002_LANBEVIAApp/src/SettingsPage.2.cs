@@ -158,7 +158,7 @@ public sealed partial class SettingsPage : ContentPage
         var desktop = DeviceInfo.Platform == DevicePlatform.WinUI;
         // Page texts and toggle rows go through the shared helpers: L picks the language from the
         // settings text, OptionRow builds a desktop toggle row or a tablet tile.
-        var actions = new SettingsActions { Page = this, text = text, languageIndex = languageIndex, setLightMode = setLightMode, setDarkMode = setDarkMode };
+        var actions = new SettingsActions { Page = this, text = text, languageIndex = languageIndex, setLightMode = setLightMode, setDarkMode = setDarkMode, dropboxText = dropboxText, configureDropbox = configureDropbox, googleDriveText = googleDriveText, configureGoogleDrive = configureGoogleDrive };
         var links = new NavigationLinks { desktop = desktop, actions = actions };
         // Cloud backup of signed documents is offered only on desktop. On other platforms the
         // account and disconnect buttons are still built and added to the tablet list, but they
@@ -168,13 +168,13 @@ public sealed partial class SettingsPage : ContentPage
         // alone decide the colour, whatever the provider.
         _desktopDropboxStatus = new Label { Text = cloudStatusText, FontSize = 12, TextColor = DropboxStatusColor(isDropboxConnected, isCloudSyncing, dropboxNeedsRetry) };
         _desktopGoogleDriveStatus = new Label { Text = googleDriveStatusText, FontSize = 12, TextColor = DropboxStatusColor(isGoogleDriveConnected, isGoogleDriveSyncing, googleDriveNeedsRetry) };
-        _dropboxButton = CreateStatusButton(dropboxText, cloudStatusText, configureDropbox, isDropboxConnected, isCloudSyncing, dropboxNeedsRetry);
+        _dropboxButton = CreateStatusButton(dropboxText, cloudStatusText, actions.ConfigureDropboxAsync, isDropboxConnected, isCloudSyncing, dropboxNeedsRetry);
         var disconnectDropboxButton = CreateButton(disconnectDropboxText, disconnectDropbox);
         _dropboxButton.IsVisible = _signedBackupAvailable;
         // Disconnect shows only when backup is available and the account is already connected.
         // With no connection there is nothing to disconnect.
         disconnectDropboxButton.IsVisible = _signedBackupAvailable && isDropboxConnected;
-        _googleDriveButton = CreateStatusButton(googleDriveText, googleDriveStatusText, configureGoogleDrive, isGoogleDriveConnected, isGoogleDriveSyncing, googleDriveNeedsRetry);
+        _googleDriveButton = CreateStatusButton(googleDriveText, googleDriveStatusText, actions.ConfigureGoogleDriveAsync, isGoogleDriveConnected, isGoogleDriveSyncing, googleDriveNeedsRetry);
         var disconnectGoogleDriveButton = CreateButton(disconnectGoogleDriveText, disconnectGoogleDrive);
         _googleDriveButton.IsVisible = _signedBackupAvailable;
         disconnectGoogleDriveButton.IsVisible = _signedBackupAvailable && isGoogleDriveConnected;
@@ -397,13 +397,13 @@ public sealed partial class SettingsPage : ContentPage
             }
             var admin = new List<Button>
             {
-                CreateButton(text.CustomerMode, openCustomerMode),
-                CreateButton(text.CreateBackup, createBackup),
-                CreateButton(text.RestoreBackup, restoreBackup),
-                CreateButton(text.ExportConfig, exportConfig),
-                CreateButton(text.ImportConfig, importConfig),
-                CreateButton(text.AdminPin, configureAdminPin),
-                CreateButton(text.CleanCustomerReset, cleanCustomerReset)
+                actions.Button(text.CustomerMode, openCustomerMode),
+                actions.Button(text.CreateBackup, createBackup),
+                actions.Button(text.RestoreBackup, restoreBackup),
+                actions.Button(text.ExportConfig, exportConfig),
+                actions.Button(text.ImportConfig, importConfig),
+                actions.Button(text.AdminPin, configureAdminPin),
+                actions.Button(text.CleanCustomerReset, cleanCustomerReset)
             };
             var updates = new List<Button>
             {

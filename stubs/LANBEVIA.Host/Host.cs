@@ -15,7 +15,7 @@ namespace LANBEVIA.Host;
 
 public sealed partial class Host
 {
-    public const string Commands = "click <name> | type <name> <text> | pick <name> <index|text> | tap <name> | "
+    public const string Commands = "click <name> | type <name> <text> | pick <name> <index|text> | tap <name> [x,y] | draw <name> x,y x,y … [| x,y …] | "
         + "answer <text|yes|no|cancel> | file <path>[;<path>] (or `file` to cancel) | back | show | quit";
 
     private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(250), MaxWait = TimeSpan.FromSeconds(10);
@@ -90,6 +90,7 @@ public sealed partial class Host
         application.SetMauiContext(_context);
         Application.Handler = application;
         Window = (Window)((IApplication)Application).CreateWindow(new ActivationState(_context));
+        if (!Tablet) HostEssentials.InstallFolderPicker(this, Window.Page);
         var handler = new WindowStandIn();
         handler.SetMauiContext(_context);
         Window.Handler = handler;
@@ -127,7 +128,7 @@ public sealed partial class Host
                 "quit" => "bye",
                 "answer" or "file" => Answer(line.Trim()[verb.Length..].Trim().Trim('"'), verb == "file"),
                 "back" => Ui.Invoke(Back),
-                "click" or "type" or "pick" or "tap" => Ui.Invoke(() => Act(verb, target, rest)),
+                "click" or "type" or "pick" or "tap" or "draw" => Ui.Invoke(() => Act(verb, target, rest)),
                 _ => $"unknown command '{verb}'; commands: {Commands}",
             };
             if (verb == "quit") return message + Environment.NewLine;

@@ -3,6 +3,7 @@
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
+using LANBEVIA.App.Services;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Devices;
@@ -153,6 +154,19 @@ internal static class HostEssentials
             var paths = await host.AskPathAsync($"pick a file: {options?.PickerTitle} {types}".TrimEnd());
             return paths is null ? [] : paths.Split(';').Select(path => new FileResult(Path.GetFullPath(path))).ToList();
         }
+    }
+
+    /// <summary>The PC's folder dialog (the WinUI shell dialog, left out of this build): the page's folder picker asks the console (`file <folder>`).</summary>
+    public static void InstallFolderPicker(Host host, object? page)
+    {
+        foreach (var field in page?.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(field => field.FieldType == typeof(IFolderPickerService)) ?? [])
+            field.SetValue(page, new HostFolderPicker(host));
+    }
+
+    private sealed class HostFolderPicker(Host host) : IFolderPickerService
+    {
+        public Task<string?> PickFolderAsync(string? initialFolder, CancellationToken cancellationToken = default) =>
+            host.AskPathAsync($"pick a folder (now {initialFolder})");
     }
 
     private sealed class HostAppInfo(Host host) : IAppInfo

@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
 
 namespace LANBEVIA.Host;
 
@@ -128,6 +129,7 @@ public sealed partial class Host
             case ItemsView items: extra = $" ({Items(items).Count} items)"; show = true; break;
         }
         if (element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) { extra += " (tap)"; show = true; }
+        if (FlyoutBase.GetContextFlyout(element) is MenuFlyout menu) { extra += " (menu: " + string.Join(" | ", MenuItems(menu).Select(item => item.Text)) + ")"; show = true; }
         if (!show) return null;
         if (element is VisualElement { IsEnabled: false }) extra += " [disabled]";
         _shown.Add((name, text, element));
@@ -143,6 +145,7 @@ public sealed partial class Host
         var matches = _shown.Where(shown => shown.Name == target).ToList();
         if (matches.Count == 0) matches = _shown.Where(shown => string.Equals(shown.Name, target, StringComparison.OrdinalIgnoreCase)).ToList();
         if (matches.Count == 0) matches = _shown.Where(shown => string.Equals(shown.Text?.Trim(), target, StringComparison.OrdinalIgnoreCase)).ToList();
+        if (matches.Count == 0) matches = _shown.Where(shown => shown.Element.GetType().Name == target).ToList();
         return nth < matches.Count ? matches[nth].Element : throw new ArgumentException($"no control '{target}' on screen");
     }
 
@@ -157,7 +160,8 @@ public sealed partial class Host
             case ("click", CheckBox check): check.IsChecked = !check.IsChecked; break;
             case ("click", Switch toggle): toggle.IsToggled = !toggle.IsToggled; break;
             case ("click", RadioButton radio): radio.IsChecked = true; break;
-            case ("click" or "tap", View view) when Tap(view): break;
+            case ("click" or "tap", View view) when Tap(view, value.Length > 0 ? ParsePoint(value) : null): break;
+            case ("draw", IGraphicsView graphics): Draw(graphics, value); break;
             case ("type", InputView input): input.Text = value; break;
             case ("type", DatePicker date): date.Date = DateTime.Parse(value); break;
             case ("type", TimePicker time): time.Time = TimeSpan.Parse(value); break;
@@ -168,6 +172,10 @@ public sealed partial class Host
                 picker.SelectedIndex = index;
                 break;
             case ("pick", ItemsView items): return Pick(items, target, value);
+            case ("pick", View view) when FlyoutBase.GetContextFlyout(view) is MenuFlyout menu:
+                if (MenuItems(menu).FirstOrDefault(item => string.Equals(item.Text, value, StringComparison.OrdinalIgnoreCase)) is not { } chosen) return $"'{target}' has no menu item '{value}'";
+                ((IMenuItemController)chosen).Activate();
+                break;
             default: return $"can't {verb} '{target}' ({element.GetType().Name})";
         }
         return null;
@@ -184,20 +192,43 @@ public sealed partial class Host
             if (!multiple.SelectedItems.Remove(item)) multiple.SelectedItems.Add(item);
         }
         else if (items is SelectableItemsView { SelectionMode: SelectionMode.Single } single) single.SelectedItem = item;
-        else if (ItemView(items, item) is not { } view || !Descendants(view).Any(Tap))
+        else if (ItemView(items, item) is not { } view || !Descendants(view).Any(child => Tap(child)))
             return $"items of '{target}' can't be selected";
         return null;
     }
 
     private static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
-    /// <summary>Sends the view's tap gestures the way a touch would (TapGestureRecognizer.SendTapped is internal).</summary>
-    private static bool Tap(View view)
+    /// <summary>Sends the view's tap gestures the way a touch would (TapGestureRecognizer.SendTapped is internal),
+    /// at a point of the view when given (`tap <name> x,y`); a view not laid out yet takes its requested size.</summary>
+    private static bool Tap(View view, Point? at = null)
     {
         var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
-        foreach (var tap in taps) SendTapped.Invoke(tap, [view, null]);
+        if (at is not null && view.Width <= 0)
+            view.Frame = new Rect(0, 0, view.WidthRequest > 0 ? view.WidthRequest : 1000, view.HeightRequest > 0 ? view.HeightRequest : 1000);
+        foreach (var tap in taps) SendTapped.Invoke(tap, [view, at is null ? null : (Func<IElement?, Point?>)(_ => at)]);
         return taps.Count > 0;
     }
+
+    private static Point ParsePoint(string text) =>
+        text.Split(',') is [var x, var y] ? new Point(double.Parse(x), double.Parse(y)) : throw new ArgumentException($"'{text}' is not x,y");
+
+    /// <summary>Draws strokes on a GraphicsView as a finger would (`draw <name> x,y x,y … | x,y …`, one stroke per `|`).</summary>
+    private static void Draw(IGraphicsView view, string strokes)
+    {
+        foreach (var stroke in strokes.Split('|', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var points = stroke.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(ParsePoint).Select(p => new PointF((float)p.X, (float)p.Y)).ToArray();
+            if (points.Length == 0) continue;
+            view.StartInteraction([points[0]]);
+            foreach (var point in points.Skip(1)) view.DragInteraction([point]);
+            view.EndInteraction([points[^1]], true);
+        }
+    }
+
+    /// <summary>The items of a context menu (right-click on the PC, long press on a tablet), submenus flattened; `pick <name> <item>` clicks one.</summary>
+    private static IEnumerable<MenuItem> MenuItems(IEnumerable<IMenuElement> menu) =>
+        menu.SelectMany(item => item is MenuFlyoutSubItem sub ? MenuItems(sub) : item is MenuItem { IsEnabled: true } plain and not MenuFlyoutSeparator ? [plain] : Enumerable.Empty<MenuItem>());
 
     private static IEnumerable<View> Descendants(Element element) =>
         (element is View view ? [view] : Enumerable.Empty<View>())

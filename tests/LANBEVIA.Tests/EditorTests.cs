@@ -70,9 +70,56 @@ public sealed class EditorTests
 
         await editor.RotatePdfPageAsync(document.WorkingCopyPath, 1, 90);
         await editor.AddBlankPdfPageAsync(document.WorkingCopyPath);
+        await editor.RotateAllPdfPagesAsync(document.WorkingCopyPath, 90);
+        await editor.AddPdfFooterAsync(document.WorkingCopyPath, " Checked by ward 3 ");
 
-        using var saved = PdfReader.Open(document.WorkingCopyPath, PdfDocumentOpenMode.Import);
-        Assert.Equal(2, saved.PageCount);
-        Assert.Equal(90, saved.Pages[0].Rotate);
+        using (var saved = PdfReader.Open(document.WorkingCopyPath, PdfDocumentOpenMode.Import))
+        {
+            Assert.Equal(2, saved.PageCount);
+            Assert.Equal([180, 90], saved.Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(page => page.Rotate));
+        }
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(document.WorkingCopyPath);
+        Assert.All(pdf.GetPages(), page => Assert.Contains("Checked by ward 3", page.Text));
+    }
+
+    [Fact]
+    public async Task CsvCellEditIsSavedAsThePageSavesItsGrid()
+    {
+        using var workspace = new TestWorkspace();
+        var path = Path.Combine(workspace.Root, "stock.csv");
+        await File.WriteAllTextAsync(path, "Item,Count\nPen,1\n");
+        var editor = new HybridDocumentEditorService();
+
+        var model = await editor.LoadAsync(path);
+        Assert.Equal(HybridDocumentEditKind.Csv, model.Kind);
+        // The page saves its whole entry grid; a comma in a value must survive the round trip.
+        var grid = model.ExcelRows.Select(row => row.ToArray()).ToArray();
+        grid[1][1] = "7, boxed";
+        await editor.SaveCsvAsync(path, grid);
+
+        var reloaded = (await editor.LoadAsync(path)).ExcelRows;
+        Assert.Equal(["Item", "Count"], reloaded[0].Take(2));
+        Assert.Equal(["Pen", "7, boxed"], reloaded[1].Take(2));
+    }
+
+    [Fact]
+    public async Task CancelledUnsavedChoiceKeepsTheFileAndTheDrafts()
+    {
+        using var workspace = new TestWorkspace();
+        var editor = new HybridDocumentEditorService();
+        var docx = ImportTests.CreateDocx(Path.Combine(workspace.Root, "plan.docx"), "First", "Second");
+        var xlsx = CreateXlsx(Path.Combine(workspace.Root, "stock.xlsx"));
+        var before = (await File.ReadAllBytesAsync(docx), await File.ReadAllBytesAsync(xlsx));
+
+        var word = new WordEditorSession((await editor.LoadAsync(docx)).WordWindow!);
+        word.Stage(new WordRunEdit(word.Window.Blocks[0].Id, 0, "Changed"));
+        var excel = new ExcelEditorSession((await editor.LoadAsync(xlsx)).ExcelWindow!);
+        excel.Stage(new ExcelCellEdit("B2", "42", ExcelCellEditKind.Literal));
+
+        Assert.False(await word.NavigateAsync(editor, 1, WordUnsavedChoice.Cancel));
+        Assert.False(await excel.NavigateAsync(editor, excel.Window.Sheet.RelationshipId, ExcelWindowRange.At("C3"), ExcelUnsavedChoice.Cancel));
+        Assert.True(word.IsDirty && excel.IsDirty);
+        Assert.Equal(before.Item1, await File.ReadAllBytesAsync(docx));
+        Assert.Equal(before.Item2, await File.ReadAllBytesAsync(xlsx));
     }
 }

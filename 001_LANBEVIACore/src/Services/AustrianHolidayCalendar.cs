@@ -28,7 +28,7 @@ public static class AustrianHolidayCalendar
             .GroupBy(holiday => DateOnly.FromDateTime(holiday.Key))
             .ToFrozenDictionary(
                 group => group.Key,
-                group => (IReadOnlyList<string>)Array.AsReadOnly(group.Select(holiday => holiday.Value).Distinct().ToArray())));
+                group => (IReadOnlyList<string>)Array.AsReadOnly(group.SelectMany(holiday => holiday.Value).Distinct().ToArray())));
     }
 
     public static bool IsPublicHoliday(DateOnly date) => Holidays(date.Year).ContainsKey(date);

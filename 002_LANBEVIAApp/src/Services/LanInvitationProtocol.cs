@@ -30,7 +30,7 @@ public sealed record LanInvitationRequest
     /// </summary>
     [System.Text.Json.Serialization.JsonRequired] public int Version { get; init; } = LanInvitationProtocol.Version;
     [System.Text.Json.Serialization.JsonRequired] public string Command { get; init; } = "";
-    public string CodeCommitment { get; init; } = "";
+    public string? CodeCommitment { get; init; }
     public LanPairingInvitationHello? Hello { get; init; }
     public LanPairingInvitationProof? Proof { get; init; }
     public LanInvitationStatusHello? StatusHello { get; init; }

@@ -30,7 +30,12 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
             if (command == "invitation-proof-recover")
                 return await RecoverInvitationProofAsync(request.ProofRecovery!, actualPin, remoteIp, token).ConfigureAwait(false);
             if (command == "invitation-cancel-hello")
-                return InvitationResponse(command) with { CancelChallenge = await InvitationApprovalTickets.BeginCancellationAsync(request.CancelHello!, actualPin, remoteIp, token).ConfigureAwait(false) };
+            {
+                // The challenge is made before the response is stamped, so the server time never
+                // precedes the challenge's start (the tablet bounds its expiry by that time).
+                var cancelChallenge = await InvitationApprovalTickets.BeginCancellationAsync(request.CancelHello!, actualPin, remoteIp, token).ConfigureAwait(false);
+                return InvitationResponse(command) with { CancelChallenge = cancelChallenge };
+            }
             if (command == "invitation-cancel-proof")
             {
                 // Cancellation is verified, the pending record dropped, and the ack finalized
@@ -42,7 +47,10 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
                 return InvitationResponse(command) with { CancelAck = await InvitationApprovalTickets.FinalizeCancellationAsync(authorization, token, owner).ConfigureAwait(false) };
             }
             if (command == "invitation-status-hello")
-                return InvitationResponse(command) with { StatusChallenge = await InvitationApprovalTickets.BeginAsync(request.StatusHello!, actualPin, remoteIp, token).ConfigureAwait(false) };
+            {
+                var statusChallenge = await InvitationApprovalTickets.BeginAsync(request.StatusHello!, actualPin, remoteIp, token).ConfigureAwait(false);
+                return InvitationResponse(command) with { StatusChallenge = statusChallenge };
+            }
             if (command == "invitation-status-proof")
             {
                 var result = await InvitationApprovalTickets.ConsumeAsync(request.StatusProof!, actualPin, remoteIp, IsInvitationIdentityStillApproved, () => PairingCode, token).ConfigureAwait(false);
