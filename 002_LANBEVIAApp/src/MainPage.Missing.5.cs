@@ -375,6 +375,7 @@ public partial class MainPage
     private async Task<GuidedPairingOutcome> RunGuidedPairingAsync(GuidedPairingHostHooks hooks, int language, bool light,
         bool worksite, CancellationToken token)
     {
+        _lanSync.EnsureGuidedPairingDeviceIdentity(token);
         await using var flow = await GuidedPairingProductionFlow.StartAsync(_lanSync, hooks,
             ct => InvokeGuidedUiAsync(() => ChooseGuidedPcAsync(language, light, worksite, ct, _ => { })),
             (targets, ct) => InvokeGuidedUiAsync(() =>

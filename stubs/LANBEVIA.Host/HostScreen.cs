@@ -127,6 +127,7 @@ public sealed partial class Host
             case TimePicker time: text = $"{time.Time}"; show = true; break;
             case Slider slider: text = $"{slider.Value}"; show = true; break;
             case ItemsView items: extra = $" ({Items(items).Count} items)"; show = true; break;
+            case ZXing.Net.Maui.Controls.CameraBarcodeReaderView: show = true; break;
         }
         if (element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) { extra += " (tap)"; show = true; }
         if (FlyoutBase.GetContextFlyout(element) is MenuFlyout menu) { extra += " (menu: " + string.Join(" | ", MenuItems(menu).Select(item => item.Text)) + ")"; show = true; }
@@ -163,6 +164,7 @@ public sealed partial class Host
             case ("click" or "tap", View view) when Tap(view, value.Length > 0 ? ParsePoint(value) : null): break;
             case ("draw", IGraphicsView graphics): Draw(graphics, value); break;
             case ("type", InputView input): input.Text = value; break;
+            case ("type", ZXing.Net.Maui.Controls.CameraBarcodeReaderView reader): reader.Scan(value); break;
             case ("type", DatePicker date): date.Date = DateTime.Parse(value); break;
             case ("type", TimePicker time): time.Time = TimeSpan.Parse(value); break;
             case ("type", Slider slider): slider.Value = double.Parse(value); break;

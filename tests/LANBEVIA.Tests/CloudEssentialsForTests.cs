@@ -31,6 +31,11 @@ internal static class CloudEssentialsForTests
 
     public static string Install() => Installed.Value;
 
+    /// <summary>Empties the app's isolated settings store, which the whole test run shares, so no setting carries into another test.</summary>
+    public static void ClearAppPreferences() =>
+        ((IPreferences)typeof(LANBEVIA.App.Services.AppSettingsService).Assembly.GetType("LANBEVIA.App.Services.ApplicationPreferences")!
+            .GetProperty("Default")!.GetValue(null)!).Clear();
+
     private static void Hook(Type holder, string method, object implementation) =>
         holder.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, [implementation]);
 

@@ -13,11 +13,13 @@ public sealed class OpsJobsTests
         var root = Directory.CreateTempSubdirectory("lanbevia-ops-").FullName;
         Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
         Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(root, "data"));
+        CloudEssentialsForTests.ClearAppPreferences();
         var host = Host.Host.Start(MauiProgram.CreateMauiApp, root, tablet: false, TextWriter.Null);
         try { return run(host); }
         finally
         {
             host.Stop();
+            CloudEssentialsForTests.ClearAppPreferences();
             Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
             Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", null);
         }

@@ -16,7 +16,8 @@ public sealed class PcSigningJobsTests
         var pdf = workspace.CreatePdf("contract.pdf", pages: 2);
         Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
         Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(workspace.Root, "app"));
-        var host = Host.Host.Start(MauiProgram.CreateMauiApp, Path.Combine(workspace.Root, "hub"), tablet: false, TextWriter.Null);
+        CloudEssentialsForTests.ClearAppPreferences();
+        var host = Host.Host.Start(MauiProgram.CreateMauiApp, Directory.CreateTempSubdirectory("lanbevia-signing-").FullName, tablet: false, TextWriter.Null);
         try
         {
             host.Execute("back");
@@ -67,7 +68,8 @@ public sealed class PcSigningJobsTests
         while (AustrianHolidayCalendar.IsPublicHoliday(DateOnly.FromDateTime(monday))) monday = monday.AddDays(7);
         Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
         Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(workspace.Root, "app"));
-        var host = Host.Host.Start(MauiProgram.CreateMauiApp, Path.Combine(workspace.Root, "hub"), tablet: false, TextWriter.Null);
+        CloudEssentialsForTests.ClearAppPreferences();
+        var host = Host.Host.Start(MauiProgram.CreateMauiApp, Directory.CreateTempSubdirectory("lanbevia-signing-").FullName, tablet: false, TextWriter.Null);
         try
         {
             host.Execute("back");

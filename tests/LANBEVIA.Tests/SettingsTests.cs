@@ -11,9 +11,11 @@ namespace LANBEVIA.Tests;
 /// setup rules.
 /// </summary>
 [Collection("Essentials")]
-public sealed class SettingsTests
+public sealed class SettingsTests : IDisposable
 {
     public SettingsTests() => CloudEssentialsForTests.Install();
+
+    public void Dispose() => CloudEssentialsForTests.ClearAppPreferences();
 
     [Fact]
     public void AdminPinRefusesAWrongPinAndAPinShorterThanFour()

@@ -13,6 +13,7 @@ public sealed class StartTests
         var root = Directory.CreateTempSubdirectory("lanbevia-start-").FullName;
         Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
         Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(root, "data"));
+        CloudEssentialsForTests.ClearAppPreferences();
         var host = Host.Host.Start(MauiProgram.CreateMauiApp, root, tablet: false, TextWriter.Null);
         try
         {

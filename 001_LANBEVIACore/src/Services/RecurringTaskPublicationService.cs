@@ -343,9 +343,9 @@ public sealed class RecurringTaskPublicationService(JsonDocumentStore store)
                 WorkflowExceptions = [], Status = DocumentStatus.ReadyToSign,
                 UpdatedAt = DateTimeOffset.UtcNow
             };
-            // The copy's unsigned path is set to its own working file, which is written from the
-            // source's unsigned PDF below.
-            copy = copy with { UnsignedCopyPath = copy.WorkingCopyPath };
+            // The copy's unsigned path is the ".template" file beside its own working file; both
+            // are written from the source's unsigned PDF below.
+            copy = copy with { UnsignedCopyPath = copy.WorkingCopyPath + ".template" };
             var definitionCopies = definitions.Select(item => item with
             {
                 Id = RecurringTaskPolicy.StableId(
@@ -411,6 +411,9 @@ public sealed class RecurringTaskPublicationService(JsonDocumentStore store)
                         source.UnsignedCopyPath);
                     await transaction.WriteAtomicallyAsync(
                         copySource, plan.Document.WorkingCopyPath, token);
+                    copySource.Position = 0;
+                    await transaction.WriteAtomicallyAsync(
+                        copySource, plan.Document.UnsignedCopyPath, token);
                     // The document record is saved inside the asset transaction, after the PDF
                     // copy is written, so the new record is stored together with its working copy.
                     await owned.SaveAsync(refreshed with

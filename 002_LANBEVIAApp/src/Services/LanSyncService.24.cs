@@ -116,8 +116,8 @@ public sealed partial class LanSyncService
         var stageRoot = Path.Combine(_store.Paths.RootFolder, "guided-stage", Guid.NewGuid().ToString("N"));
         ProtectGuidedDirectory(stageRoot);
         var stagePreferences = new IsolatedTestPreferences();
-        stagePreferences.Set(DeviceIdPreferenceKey, DeviceId);
-        stagePreferences.Set("garrilin.lan.device.key", DeviceKey);
+        stagePreferences.Set(DeviceIdPreferenceKey, _lanPreferences.Get(DeviceIdPreferenceKey, ""));
+        stagePreferences.Set("garrilin.lan.device.key", _lanPreferences.Get("garrilin.lan.device.key", ""));
         var stage = new LanSyncService(new JsonDocumentStore(new LANBEVIAPathPolicy(stageRoot), _reservationProtector),
             stagePreferences, false, _registryClock, (_, _, _) => Task.FromResult<LanDiscoveryResult?>(null));
         lock (_peerRouteGate)

@@ -427,6 +427,9 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
         async Task<LanGuidedReadinessEvidence> prepareCoreAsync()
         {
             LanGuidedApprovedPeer peer = lease.Peer;
+            // The staged publication is promoted into local storage first (once per attempt), so
+            // the primary readiness below reads the promoted document.
+            if (lease.Promotion is null) await ReadGuidedPrimaryEvidenceAsync(lease, binding, token).ConfigureAwait(false);
             await ReverifyGuidedPeerAsync(peer, token).ConfigureAwait(false);
             await PublishReadinessReceiptsAsync(token).ConfigureAwait(false);
             DocumentAssetTransaction.Ownership ownership =
