@@ -243,6 +243,7 @@ public partial class MainPage : ContentPage
         _officePreparation=CreateReviewedOfficePreparation();
         _wordSigning=new WordSigningDocumentService(new JsonDocumentStore(paths,localDataProtector),_officePreparation);
         _recurringWeeks=new RecurringWeekLifecycle(new JsonDocumentStore(paths,localDataProtector));
+        _recurringTasks=new RecurringTaskWorkflowService(new JsonDocumentStore(paths,localDataProtector));
         _draftStore=new SigningDraftStore(Path.Combine(paths.RootFolder,"signing-drafts"),localDataProtector);
         _editorGuidesEnabled=ApplicationPreferences.Default.Get(EditorGuidesPreferenceKey,true);
         Documents=new ObservableCollection<DocumentListItem>();

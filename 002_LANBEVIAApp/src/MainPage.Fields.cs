@@ -45,6 +45,7 @@ public partial class MainPage
     private readonly OfficeDocumentPreparationService _officePreparation;
     private readonly WordSigningDocumentService _wordSigning;
     private readonly RecurringWeekLifecycle _recurringWeeks;
+    private readonly RecurringTaskWorkflowService _recurringTasks;
     private readonly SigningDraftStore _draftStore;
     private readonly CoalescingStatusRefresh _cloudStatusRefresh;
 

@@ -25,8 +25,9 @@ public partial class MainPage
             // A Word document on Windows is prepared as PDF first; its fields are placed again.
             if (await PrepareSelectedWordForSigningAsync()) return;
             await WaitForFieldSavesAsync();
+            var task = _recurringSigningTask;
             if (!await EnsureSigningProtocolAsync(document) || !await ConfirmTabletSigningConditionsAsync()
-                || !await ValidateLocalSigningFilesAsync(document))
+                || (task is null && !await ValidateLocalSigningFilesAsync(document)))
                 return;
             var selected = SelectedArea()
                 ?? document.Areas.FirstOrDefault(area => area.Id == PreferredAreaIdForDocument(document));
@@ -38,7 +39,7 @@ public partial class MainPage
             var area = PreferredSignatureAreaForSigning(selected) ?? selected;
             if (!CanStartLegacyRecurringSigning(document, area)) return;
 
-            var revision = await DocumentSigningRevision.CreateAsync(document);
+            var revision = task?.WeekKey.TemplateRevision ?? await DocumentSigningRevision.CreateAsync(document);
             var draft = await _draftStore.ReadAsync(document.Id, revision);
             var name = await ChooseSignerNameAsync(draft?.Confirmation.SignerName);
             if (string.IsNullOrWhiteSpace(name)) return;
@@ -55,7 +56,7 @@ public partial class MainPage
             {
                 AreaId = area.Id,
                 SignerName = name.Trim(),
-                DateText = date,
+                DateText = task is null ? date : "",
                 DeviceId = _lanSync.LocalDeviceId,
                 DeviceName = DeviceInfo.Name,
                 ExpectedDocumentRevision = revision
@@ -96,6 +97,15 @@ public partial class MainPage
                 CheckedAreaIds = review.CheckedAreaIds,
                 ConfirmedAt = DateTimeOffset.UtcNow
             };
+            if (task is not null)
+            {
+                await Task.Run(() => _recurringTasks.CaptureForDeliveryAsync(task.OccurrenceId, confirmation));
+                await _draftStore.DeleteAsync(document.Id);
+                _activeSigningDraft = null;
+                await FlushWhenOnlineAsync(keepStatusMessage: true, showSendErrors: false);
+                await PresentSavedRecurringTaskAsync(task);
+                return;
+            }
             var signed = await Task.Run(() => _workflow.ConfirmSignatureAsync(document.Id, confirmation));
             await _draftStore.DeleteAsync(document.Id);
             _activeSigningDraft = null;

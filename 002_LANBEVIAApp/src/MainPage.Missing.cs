@@ -262,7 +262,7 @@ public partial class MainPage
         try
         {
             var sent = 0;
-            if (includeLan && !_lanSync.IsHub && _lanSync.HasPeerAddress)
+            if (includeLan && (_lanSync.IsHub || _lanSync.HasPeerAddress))
                 sent = await _sync.FlushPendingAsync(token);
             if (WorkingCloudSyncEnabled && _cloudSync.IsConfigured)
                 await _cloudSync.UploadManifestAsync();

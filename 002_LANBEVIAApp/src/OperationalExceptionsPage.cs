@@ -46,7 +46,7 @@ public sealed class OperationalExceptionsPage : ContentPage { private readonly O
  /// Only the first appearance loads. Disappearing cancels the scope for good, so the page cannot be
  /// reused. The back button is consumed after cancelling.
  /// </summary>
- public Task DrainAsync()=>_scope.DrainAsync();protected override async void OnAppearing(){base.OnAppearing();if(_started)return;_started=true;await ForUiAsync(()=>RefreshAsync());}protected override void OnDisappearing(){Cancel();base.OnDisappearing();}protected override bool OnBackButtonPressed(){Cancel();return true;}
+ public Task DrainAsync()=>_scope.DrainAsync();protected override async void OnAppearing(){base.OnAppearing();if(_started)return;_started=true;await ForUiAsync(()=>RefreshAsync());}protected override void OnDisappearing(){if(!Navigation.ModalStack.Contains(this))Cancel();base.OnDisappearing();}protected override bool OnBackButtonPressed(){Cancel();return true;}
  /// <summary>
  /// Cancel and drain always run, even when show throws or the token fires, so no load or action
  /// outlives the page. Close runs only if show completed.

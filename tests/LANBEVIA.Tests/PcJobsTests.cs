@@ -83,6 +83,25 @@ public sealed class PcJobsTests
         finally { Stop(host); }
     }
 
+    /// <summary>Job 28: Open on a readiness row shows the readiness fixes over the exceptions page, which stays usable and closes.</summary>
+    [Fact]
+    public void ExceptionOpenShowsReadinessAndThePageStaysUsable()
+    {
+        using var workspace = new TestWorkspace();
+        var host = Start(workspace);
+        try
+        {
+            Import(host, workspace.CreatePdf("contract.pdf"), "All 1");
+            host.Execute("click TopSettingsButton");
+            host.Execute("click SettingsSectionOperations");
+            Assert.Contains("ExceptionOpen", Wait(host, "click DesktopSettingsCommand@0", "ExceptionOpen"));
+            Assert.Contains("InfoListPage \"Readiness\"", Wait(host, "click ExceptionOpen", "InfoListPage"));
+            Assert.DoesNotContain("ExceptionsRefresh [disabled]", Wait(host, "back", "ExceptionsRefresh\n"));
+            Assert.Contains("SettingsPage", Wait(host, "click ExceptionsClose", "SettingsPage"));
+        }
+        finally { Stop(host); }
+    }
+
     private static Host.Host Start(TestWorkspace workspace)
     {
         Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");

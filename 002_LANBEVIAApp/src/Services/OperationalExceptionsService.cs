@@ -108,7 +108,7 @@ public sealed class OperationalExceptionsService
         // of fixed length.
         void AddReadinessRow(Guid documentId, string title, string detail) =>
             AddRow("readiness:" + documentId + ":" + Hash(title),
-                new OperationalExceptionTarget(OperationalExceptionKind.WorkflowRule, documentId,
+                new OperationalExceptionTarget(OperationalExceptionKind.Readiness, documentId,
                     null, null, "", "", "", title, null, ""),
                 detail, false, new { title, detail });
 
