@@ -34,6 +34,22 @@ public sealed class SupportPackageTests
         Assert.Contains("System.IO.IOException", await reader.ReadToEndAsync());
     }
 
+    [Fact]
+    public async Task SelfTestPassesOnAHubWithAnOutputFolder()
+    {
+        CloudEssentialsForTests.Install();
+        using var workspace = new TestWorkspace();
+        await workspace.Workflow.SetSignedRootFolderAsync(Path.Combine(workspace.Root, "output"));
+        var lan = new LanSyncService(workspace.Store, new MemoryCloudPreferences(), isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
+        var cloud = new CloudSyncService(workspace.Store, new HttpClient(), new MemoryCloudPreferences(), DropboxApiEndpoints.Default);
+        var selfTest = new GarriLinSelfTestService(new GarriLinHealthService(workspace.Store, lan, cloud, new AppSettingsService()),
+            new SyncDiagnosticsService(workspace.Store), cloud, lan, new SignedDocumentVerificationService());
+
+        var report = await selfTest.RunAsync();
+
+        Assert.True(report.Passed, string.Join("; ", report.Items.Where(item => !item.Passed).Select(item => item.ToString())));
+    }
+
     private sealed class AlwaysOnline : INetworkStatus
     {
         public bool IsOnline => true;
