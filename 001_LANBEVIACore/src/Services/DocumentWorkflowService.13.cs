@@ -29,38 +29,7 @@ public sealed partial class DocumentWorkflowService
             {
                 throw new StoreConflictException("Replacement publication identity changed.");
             }
-            string oldRevision = await PublishedRevisionAsync(planned, old, ct);
-            string newRevision = await PublishedRevisionAsync(planned, replacement, ct);
-            var queued = (planned.PublishedDocumentReplacements ?? Array.Empty<PublishedDocumentReplacement>())
-                .SingleOrDefault(item => item.OldDocumentId == oldId);
-            // At most one history entry per old document. A retry with identical ids and revisions
-            // returns the data unchanged, so repeated calls append nothing; a different revision
-            // for the same old document is a conflict.
-            if (queued is not null)
-            {
-                if (queued.NewDocumentId != newId ||
-                    queued.OldTemplateRevision != oldRevision ||
-                    queued.NewTemplateRevision != newRevision)
-                    throw new StoreConflictException("Replacement history already contains another revision.");
-                return planned;
-            }
-            var history = new PublishedDocumentReplacement
-            {
-                OldDocumentId = oldId,
-                NewDocumentId = newId,
-                OldTemplateRevision = oldRevision,
-                NewTemplateRevision = newRevision,
-                Reason = "Published replacement",
-                RecordedAt = DateTimeOffset.UtcNow
-            };
-            // The history only grows: the existing entries are copied and the new one is appended
-            // at the end.
-            return planned with
-            {
-                PublishedDocumentReplacements = new AppendOnlyList<PublishedDocumentReplacement>(
-                    (planned.PublishedDocumentReplacements ?? Array.Empty<PublishedDocumentReplacement>())
-                    .Append(history).ToArray())
-            };
+            return await AddReplacementHistoryToPlanAsync(planned, oldId, newId, ct);
         }, token);
         // Attach runs after the mutation has been stored, on a fresh load, so it sees the recorded
         // history rather than the planned snapshot.
@@ -82,6 +51,9 @@ public sealed partial class DocumentWorkflowService
         string newRevision = await PublishedRevisionAsync(plan, RequirePublishedIdentity(plan, newId), token);
         var queued = (plan.PublishedDocumentReplacements ?? Array.Empty<PublishedDocumentReplacement>())
             .SingleOrDefault(item => item.OldDocumentId == oldId);
+        // At most one history entry per old document. A retry with identical ids and revisions
+        // returns the data unchanged, so repeated calls append nothing; a different revision
+        // for the same old document is a conflict.
         if (queued is not null)
         {
             if (queued.NewDocumentId != newId ||
@@ -99,6 +71,8 @@ public sealed partial class DocumentWorkflowService
             Reason = "Published replacement",
             RecordedAt = DateTimeOffset.UtcNow
         };
+        // The history only grows: the existing entries are copied and the new one is appended
+        // at the end.
         return plan with
         {
             PublishedDocumentReplacements = new AppendOnlyList<PublishedDocumentReplacement>(
