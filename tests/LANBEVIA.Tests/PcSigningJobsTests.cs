@@ -14,18 +14,9 @@ public sealed class PcSigningJobsTests
     {
         using var workspace = new TestWorkspace();
         var pdf = workspace.CreatePdf("contract.pdf", pages: 2);
-        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
-        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(workspace.Root, "app"));
-        CloudEssentialsForTests.ClearAppPreferences();
-        var host = Host.Host.Start(MauiProgram.CreateMauiApp, Directory.CreateTempSubdirectory("lanbevia-signing-").FullName, tablet: false, TextWriter.Null);
+        var host = StartWithImportedPdf(workspace, pdf);
         try
         {
-            host.Execute("back");
-            host.Execute("click TopImportButton");
-            host.Execute("file " + pdf);
-            host.Execute("answer 0");
-            host.Execute("pick list 0");
-            Assert.Contains("AbsoluteLayout (tap)", Wait(host, "click save", "AbsoluteLayout (tap)"));
             host.Execute("click CommandSignatureButton");
             Assert.Contains("Area saved", host.Execute("tap AbsoluteLayout@1 300,600"));
             host.Execute("click Fields");
@@ -49,12 +40,7 @@ public sealed class PcSigningJobsTests
             Assert.Equal(3, output.NumberOfPages);
             Assert.Contains("Anna Berger", output.GetPage(3).Text);
         }
-        finally
-        {
-            host.Stop();
-            Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
-            Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", null);
-        }
+        finally { Stop(host); }
     }
 
     /// <summary>Job 12: the calendar (Mondays, holidays out) → a Monday signature box → publish for the current department → the week grid.</summary>
@@ -66,18 +52,9 @@ public sealed class PcSigningJobsTests
         var today = DateTime.Today;
         var monday = today.AddDays(((int)DayOfWeek.Monday - (int)today.DayOfWeek + 7) % 7);
         while (AustrianHolidayCalendar.IsPublicHoliday(DateOnly.FromDateTime(monday))) monday = monday.AddDays(7);
-        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
-        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(workspace.Root, "app"));
-        CloudEssentialsForTests.ClearAppPreferences();
-        var host = Host.Host.Start(MauiProgram.CreateMauiApp, Directory.CreateTempSubdirectory("lanbevia-signing-").FullName, tablet: false, TextWriter.Null);
+        var host = StartWithImportedPdf(workspace, pdf);
         try
         {
-            host.Execute("back");
-            host.Execute("click TopImportButton");
-            host.Execute("file " + pdf);
-            host.Execute("answer 0");
-            host.Execute("pick list 0");
-            Assert.Contains("AbsoluteLayout (tap)", Wait(host, "click save", "AbsoluteLayout (tap)"));
 
             Assert.Contains("RecurringCalendarPage", host.Execute("click NavRecurringButton"));
             foreach (var day in new[] { 2, 3, 4, 0 }) host.Execute($"click CalendarWeekday{day}");
@@ -93,15 +70,37 @@ public sealed class PcSigningJobsTests
             Assert.Contains("RecurringWeekRows (1 items)", grid);
             Assert.Contains("RecurringCell", grid);
         }
-        finally
-        {
-            host.Stop();
-            Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
-            Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", null);
-        }
+        finally { Stop(host); }
     }
 
     /// <summary>Runs a command, then shows the screen again until it holds the text (background work settles).</summary>
+    /// <summary>The PC start (setup wizard closed) with the PDF imported into the first department.</summary>
+    private static Host.Host StartWithImportedPdf(TestWorkspace workspace, string pdf)
+    {
+        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
+        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(workspace.Root, "app"));
+        CloudEssentialsForTests.ClearAppPreferences();
+        var host = Host.Host.Start(MauiProgram.CreateMauiApp, Directory.CreateTempSubdirectory("lanbevia-signing-").FullName, tablet: false, TextWriter.Null);
+        try
+        {
+            host.Execute("back");
+            host.Execute("click TopImportButton");
+            host.Execute("file " + pdf);
+            host.Execute("answer 0");
+            host.Execute("pick list 0");
+            Assert.Contains("AbsoluteLayout (tap)", Wait(host, "click save", "AbsoluteLayout (tap)"));
+            return host;
+        }
+        catch { Stop(host); throw; }
+    }
+
+    private static void Stop(Host.Host host)
+    {
+        host.Stop();
+        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
+        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", null);
+    }
+
     private static string Wait(Host.Host host, string command, string text)
     {
         var screen = host.Execute(command);
