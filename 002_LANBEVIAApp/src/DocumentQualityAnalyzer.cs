@@ -96,7 +96,6 @@ public static class DocumentQualityAnalyzer
     private static (double Width, double Height) MinimumSize(SignatureAreaKind kind) => kind switch
     {
         SignatureAreaKind.Signature => (0.14, 0.045),
-        // SignatureAreaKind has no DrawingBox or Choice kind here; they took (0.10, 0.035) and the default.
         // SignatureAreaKind.DrawingBox => (0.10, 0.035),
         // SignatureAreaKind.Choice => (0.08, 0.03),
         SignatureAreaKind.Done => (0.035, 0.03),

@@ -371,8 +371,7 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
             TextColor = TextColor
         };
         var watermarkButton = Button("Watermark", false);
-        // The watermark shares the font size field, but its fallback is 48 instead of 11. That
-        // fallback only applies when the field is blank or unreadable.
+        // The watermark takes no size from the font size field: the service scales it to the page width.
         watermarkButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.AddPdfWatermarkAsync(_document.WorkingCopyPath, specialTextEditor.Text ?? ""), "Watermark added.");
         var footerButton = Button("Footer", false);
         footerButton.Clicked += async (_, _) => await RunPdfMutationAsync(() => _editor.AddPdfFooterAsync(_document.WorkingCopyPath, specialTextEditor.Text ?? ""), "Footer added.");

@@ -299,8 +299,7 @@ public partial class MainPage : ContentPage
         {
             try
             {
-                // The third argument is the inverse of newCode, so "New code" asks for a fresh
-                // invitation and a reload with an id asks to reuse the one given.
+                // Every load issues a fresh invitation, whether "New code" or a reload asked for it.
                 invitation = await _lanSync.IssueInvitationAsync();
                 // The raw code is kept on the copy button, and the label shows it split after four
                 // characters, e.g. "ABCD1234" becomes "ABCD 1234". A code shorter than four

@@ -43,8 +43,8 @@ public sealed class OperationalExceptionsPage : ContentPage { private readonly O
  private void SetEnabled(){_refresh.IsEnabled=!_busy&&!_scope.IsCancelled;_rows.IsEnabled=!_busy&&!_scope.IsCancelled;}
  public void Cancel(){_scope.Cancel();_closed.TrySetResult();SetEnabled();}
  /// <summary>
- /// Only the first appearance loads. Disappearing cancels the scope for good, so the page cannot be
- /// reused. The back button is consumed after cancelling.
+ /// Only the first appearance loads. Disappearing cancels the scope for good unless the page is still on the
+ /// modal stack (another page was pushed over it). The back button is consumed after cancelling.
  /// </summary>
  public Task DrainAsync()=>_scope.DrainAsync();protected override async void OnAppearing(){base.OnAppearing();if(_started)return;_started=true;await ForUiAsync(()=>RefreshAsync());}protected override void OnDisappearing(){if(!Navigation.ModalStack.Contains(this))Cancel();base.OnDisappearing();}protected override bool OnBackButtonPressed(){Cancel();return true;}
  /// <summary>

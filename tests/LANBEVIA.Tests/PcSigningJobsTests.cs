@@ -73,7 +73,6 @@ public sealed class PcSigningJobsTests
         finally { Stop(host); }
     }
 
-    /// <summary>Runs a command, then shows the screen again until it holds the text (background work settles).</summary>
     /// <summary>The PC start (setup wizard closed) with the PDF imported into the first department.</summary>
     private static Host.Host StartWithImportedPdf(TestWorkspace workspace, string pdf)
     {

@@ -347,8 +347,9 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
         return json.RootElement.GetProperty("startPageToken").GetString();
     }
 
-    // Repeat of the Drive change check; ReadDriveHistoryAsync uses CheckForProviderChangesAsync (.13).
-#if LEGACY_REPEAT
+    // The Drive change check of a checkpoint with ManifestId and Commit, which DriveHistoryCheckpoint doesn't
+    // hold: kept out of the build (see README); ReadDriveHistoryAsync uses CheckForProviderChangesAsync (.13).
+#if FOREIGN_FRAGMENT
     private async Task<string?> TryGetUnchangedDriveCursorAsync(DriveHistoryCheckpoint checkpoint, CancellationToken cancellationToken) {
         await RefreshGoogleAccessTokenIfNeededAsync(cancellationToken);
         var query = System.Web.HttpUtility.ParseQueryString(string.Empty);
