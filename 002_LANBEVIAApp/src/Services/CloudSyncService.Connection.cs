@@ -12,8 +12,7 @@ using LANBEVIA.Core.Sync;
 
 namespace LANBEVIA.App.Services;
 
-// The part of CloudSyncService the other partial files call: construction, connection state,
-// the sync transport, OAuth token exchange and refresh, paths and small helpers.
+// Construction, connection state, the sync transport, OAuth token exchange and refresh, paths and small helpers.
 public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSyncTransport
 {
     private const string GoogleTokenUri = "https://oauth2.googleapis.com/token";

@@ -10,7 +10,7 @@ using Microsoft.Maui.Networking;
 
 namespace LANBEVIA.App;
 
-// Members the rest of MainPage calls: localisation, refresh, editor sync and the transfer passes.
+// Localisation, refresh, editor sync and the transfer passes.
 public partial class MainPage
 {
     /// <summary>

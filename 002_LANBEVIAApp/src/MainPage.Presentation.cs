@@ -11,7 +11,7 @@ using Microsoft.Maui.Layouts;
 
 namespace LANBEVIA.App;
 
-// Desktop and tablet presentation helpers and the field-editor helpers the editor code calls.
+// Desktop and tablet presentation helpers and the field-editor helpers.
 public partial class MainPage
 {
     /// <summary>
