@@ -383,6 +383,17 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
             {
                 _discoveryClient ??= CreateDiscoveryClient(discoveryPort);
                 var request = await _discoveryClient.ReceiveAsync(cancellationToken);
+                // The nearby-PC picker's binary probe is answered from another port to the
+                // requester's discovery port, where the picker listens.
+                if (NearbyPcDiscovery.Request.TryDecode(request.Buffer, out var probe))
+                {
+                    var addresses = LocalEndpoints(_listeningPort).Select(endpoint => IPAddress.Parse(ParseEndpoint(endpoint).Host)).Take(8).ToArray();
+                    using var sender = NearbyPcUdpAddressing.CreateBroadcastSender();
+                    if (new NearbyPcDiscovery.Response(probe.Nonce, DeviceId, DeviceName, LanSecurity.Fingerprint(ServerCertificate),
+                        AppVersionDisplay.Version, _listeningPort, addresses).TryEncode(out var answer))
+                        await sender.SendToAsync(answer, new IPEndPoint(request.RemoteEndPoint.Address, NearbyPcDiscovery.Port), cancellationToken);
+                    continue;
+                }
                 // Anything other than the exact probe text is ignored without a reply.
                 if (!string.Equals(Encoding.UTF8.GetString(request.Buffer), DiscoveryProbe, StringComparison.Ordinal))
                     continue;

@@ -74,6 +74,14 @@ public static class NearbyPcDiscovery
             datagram = [.. Magic, Version, RequestKind, .. Nonce.ToByteArray()];
             return true;
         }
+
+        /// <summary>Reads a probe as <see cref="TryEncode"/> writes it; anything else yields false.</summary>
+        public static bool TryDecode(byte[] datagram, out Request request)
+        {
+            request = datagram is { Length: 22 } && datagram.AsSpan(0, 4).SequenceEqual(Magic) && datagram[4] == Version
+                && datagram[5] == RequestKind ? new Request(new Guid(datagram.AsSpan(6))) : null;
+            return request is not null;
+        }
     }
 
     public sealed record Response(Guid Nonce, string HubId, string DisplayName, string CertificateFingerprint,
