@@ -233,11 +233,11 @@ public partial class MainPage
     private async Task JumpToPreviewPageAsync(int pageNumber)
     {
         PageEntry.Text = Math.Max(1, pageNumber).ToString();
-        UpdateAreaPageSummary();
         if (_previewScrollView is not null && _pageLayers.TryGetValue(pageNumber, out var layer))
         {
             await _previewScrollView.ScrollToAsync(layer, ScrollToPosition.Start, true);
         }
+        UpdateAreaPageSummary();
     }
 
     private async Task AdjustSelectedAreasAsync(Func<SignatureArea, SignatureArea> transform)

@@ -1,13 +1,14 @@
 // Stand-in for the MAUI platform host (WinUI on the PC, Android on tablets), which doesn't exist here.
 // It plays the platform's part and no more: starts the MauiApp, creates the window through the
 // application, gives window and pages handlers with a MauiContext (so alerts, prompts and action sheets
-// reach it), makes the page appear, and is the screen: it prints the current page's visible controls
-// and takes typed commands that act on them as a user would.
+// reach it), lays the pages out at the window's size, makes the page appear, and is the screen: it
+// prints the current page's visible controls and takes typed commands that act on them as a user would.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Hosting;
 
@@ -16,7 +17,7 @@ namespace LANBEVIA.Host;
 public sealed partial class Host
 {
     public const string Commands = "click <name> | type <name> <text> | pick <name> <index|text> | tap <name> [x,y] | draw <name> x,y x,y … [| x,y …] | "
-        + "answer <text|yes|no|cancel> | file <path>[;<path>] (or `file` to cancel) | back | show | quit";
+        + "scan <image> | answer <text|yes|no|cancel> | file <path>[;<path>] (or `file` to cancel) | back | show | quit";
 
     private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(250), MaxWait = TimeSpan.FromSeconds(10);
     private readonly List<Question> _questions = new();
@@ -94,6 +95,7 @@ public sealed partial class Host
         var handler = new WindowStandIn();
         handler.SetMauiContext(_context);
         Window.Handler = handler;
+        ((IWindow)Window).FrameChanged(new Rect(Point.Zero, WindowSize));
         ((IWindow)Window).Created();
         ((IWindow)Window).Activated();
         AttachPages();
@@ -128,7 +130,7 @@ public sealed partial class Host
                 "quit" => "bye",
                 "answer" or "file" => Answer(line.Trim()[verb.Length..].Trim().Trim('"'), verb == "file"),
                 "back" => Ui.Invoke(Back),
-                "click" or "type" or "pick" or "tap" or "draw" => Ui.Invoke(() => Act(verb, target, rest)),
+                "click" or "type" or "pick" or "tap" or "draw" or "scan" => Ui.Invoke(() => Act(verb, target, rest)),
                 _ => $"unknown command '{verb}'; commands: {Commands}",
             };
             if (verb == "quit") return message + Environment.NewLine;
@@ -183,7 +185,7 @@ public sealed partial class Host
 
     private static Page Inner(Page page) => Child(page) is { } child ? Inner(child) : page;
 
-    /// <summary>Gives every shown page a handler and sends appearing to the current one, as the platform does.</summary>
+    /// <summary>Gives every shown page a handler, lays it out and sends appearing to the current one, as the platform does.</summary>
     private void AttachPages()
     {
         if (TopPage is not { } top) return;
@@ -191,9 +193,8 @@ public sealed partial class Host
             for (Page? shown = page; shown is not null; shown = Child(shown))
                 if (shown.Handler is null)
                 {
-                    var handler = new PageStandIn();
-                    handler.SetMauiContext(_context);
-                    shown.Handler = handler;
+                    AttachHandlers(shown);
+                    RequestLayout();
                 }
         Inner(top).SendAppearing();
     }
@@ -218,11 +219,6 @@ public sealed partial class Host
     private sealed class WindowStandIn() : ElementHandler<IWindow, object>(new PropertyMapper<IWindow>())
     {
         protected override object CreatePlatformElement() => new object();
-    }
-
-    private sealed class PageStandIn() : ViewHandler<IView, object>(new PropertyMapper<IView>())
-    {
-        protected override object CreatePlatformView() => new object();
     }
 
     /// <summary>The app's services plus the platform's answers for alerts, action sheets and prompts (MAUI 10 keyed services).</summary>

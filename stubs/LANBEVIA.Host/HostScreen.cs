@@ -1,6 +1,7 @@
 // Stand-in for the MAUI platform host (WinUI on the PC, Android on tablets): its screen and its user.
 // Prints the current page's visible controls as text (name = x:Name/StyleId, AutomationId, or the
-// page's field holding the control) and acts on them as a user would (click, type, pick, tap).
+// page's field holding the control) and acts on them as a user would (click, type, pick, tap, scan a
+// shown QR code).
 using System.Collections;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -109,6 +110,7 @@ public sealed partial class Host
         {
             case Button button: text = button.Text; show = true; break;
             case ImageButton: show = true; break;
+            case Image { Source: not null, Width: > 0 } image: extra = $" {image.Width:0}x{image.Height:0}"; show = true; break;
             case Label label: text = label.Text ?? label.FormattedText?.ToString(); show |= !string.IsNullOrEmpty(text); break;
             case InputView input:
                 text = input.Text ?? "";
@@ -165,6 +167,7 @@ public sealed partial class Host
             case ("draw", IGraphicsView graphics): Draw(graphics, value); break;
             case ("type", InputView input): input.Text = value; break;
             case ("type", ZXing.Net.Maui.Controls.CameraBarcodeReaderView reader): reader.Scan(value); break;
+            case ("scan", Image { Source: { } source }): return "scanned: " + ReadQr(source);
             case ("type", DatePicker date): date.Date = DateTime.Parse(value); break;
             case ("type", TimePicker time): time.Time = TimeSpan.Parse(value); break;
             case ("type", Slider slider): slider.Value = double.Parse(value); break;
@@ -210,6 +213,21 @@ public sealed partial class Host
             view.Frame = new Rect(0, 0, view.WidthRequest > 0 ? view.WidthRequest : 1000, view.HeightRequest > 0 ? view.HeightRequest : 1000);
         foreach (var tap in taps) SendTapped.Invoke(tap, [view, at is null ? null : (Func<IElement?, Point?>)(_ => at)]);
         return taps.Count > 0;
+    }
+
+    /// <summary>Reads the QR code of a shown image (`scan <name>`), as a phone camera held to the screen would, with ZXing.Net as the app uses.</summary>
+    private static string ReadQr(ImageSource source)
+    {
+        using var stream = source switch
+        {
+            StreamImageSource image => image.Stream(CancellationToken.None).GetAwaiter().GetResult(),
+            FileImageSource file => File.OpenRead(file.File),
+            _ => throw new ArgumentException($"can't read a {source.GetType().Name}"),
+        };
+        using var bitmap = SkiaSharp.SKBitmap.Decode(stream);
+        using var gray = bitmap.Copy(SkiaSharp.SKColorType.Gray8);
+        var luminance = new ZXing.RGBLuminanceSource(gray.Bytes, gray.Width, gray.Height, ZXing.RGBLuminanceSource.BitmapFormat.Gray8);
+        return new ZXing.BarcodeReaderGeneric().Decode(luminance)?.Text ?? throw new ArgumentException("no QR code in the image");
     }
 
     private static Point ParsePoint(string text) =>
