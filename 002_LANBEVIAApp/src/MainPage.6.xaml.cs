@@ -180,7 +180,7 @@ public partial class MainPage : ContentPage
             if (!await VerifyAdminPinAsync())
             {
                 // Reset on a failed PIN so the next attempt can open the dialog; on success the
-                // flag stays set after the dialog is shown.
+                // flag stays set while the dialog is open, and the dialog clears it when it leaves.
                 _pairingInvitationOpen = false;
                 return;
             }
@@ -617,9 +617,9 @@ public partial class MainPage : ContentPage
         close.Margin = new Thickness(24, 8, 24, 24); close.HorizontalOptions = LayoutOptions.End;
         pageLayout.Add(close, 0, 1);
         page.Content = pageLayout;
-        // Disappearing covers every way the page leaves, not only the Close button, and detaches
-        // the hub event so it no longer refreshes a page that is gone.
-        page.Disappearing += (_, _) => { closed = true; timer.Stop(); _lanSync.InvitationApprovalRequested -= pendingHandler; };
+        // Disappearing covers every way the page leaves, not only the Close button, detaches the
+        // hub event so it no longer refreshes a page that is gone, and lets the dialog open again.
+        page.Disappearing += (_, _) => { closed = true; timer.Stop(); _pairingInvitationOpen = false; _lanSync.InvitationApprovalRequested -= pendingHandler; };
         try
         {
             await Navigation.PushModalAsync(page);

@@ -81,6 +81,8 @@ public partial class MainPage
             _lanSync.AcceptReservationReviewAsync, _ => VerifyAdminPinAsync(), (int)_language, _appSettings.LightModeEnabled);
         await Navigation.PushModalAsync(page);
         await page.RefreshAsync();
+        await page.Completion;
+        if (Navigation.ModalStack.LastOrDefault() == page) await Navigation.PopModalAsync();
     }
 
     /// <summary>
@@ -346,12 +348,16 @@ public partial class MainPage
         if (_guidedPairingOpen || GuidedPairingBlocksBackgroundResume) return null;
         var lifetime = _guidedPairingLifetime = new CancellationTokenSource();
         var completion = new TaskCompletionSource<GuidedPairingOutcome>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // "Scan invitation QR" reads the QR before any PC is known; the attempt hands that credential
+        // to the pairing page's QR step once, instead of asking for a second scan.
+        var qrAttempt = _guidedPairingQrAttempt = new GuidedPairingQrAttempt();
+        _guidedPairingScanFirst = async token => await ScanGuidedInvitationOwnedAsync(null!, token);
         var hooks = new GuidedPairingHostHooks(
             token => GuidedPairingNormalFlowPause.AcquireAsync(_automaticSyncCycle, _syncGate, _sync, _lanSync,
                 owned => PauseGuidedHostBackgroundCoreAsync(owned, false),
                 (owned, ct) => _cloudSync.RunExclusiveAsync(cloudToken => _draftStore.RunExclusiveAsync(owned, cloudToken), ct),
                 token),
-            ScanGuidedInvitationOwnedAsync,
+            async (pc, token) => (await qrAttempt.ReadAsync(pc, async scanToken => await ScanGuidedInvitationOwnedAsync(pc, scanToken), token))!,
             CancelAndDrainGuidedInvitationOwnedAsync);
         _guidedPairingOpen = true;
         try
@@ -363,6 +369,8 @@ public partial class MainPage
         finally
         {
             _guidedPairingOpen = false;
+            _guidedPairingScanFirst = null;
+            if (ReferenceEquals(_guidedPairingQrAttempt, qrAttempt)) _guidedPairingQrAttempt = null;
             if (ReferenceEquals(_guidedPairingLifetime, lifetime)) _guidedPairingLifetime = null;
             lifetime.Dispose();
         }
@@ -385,6 +393,8 @@ public partial class MainPage
             }),
             token);
         var page = new GuidedPairingPage(flow.Callbacks, DeviceInfo.Name, language, light, worksite);
+        var qrAttempt = _guidedPairingQrAttempt;
+        page.Session.Changed += snapshot => qrAttempt?.Observe(page.Session, snapshot);
         var outcome = await InvokeGuidedUiAsync(() =>
             ShowGuidedChildPageAsync(page, page.Completion, () => _ = page.CancelAsync(), token));
         if (outcome is not null) await flow.CommitAsync(outcome, token);
