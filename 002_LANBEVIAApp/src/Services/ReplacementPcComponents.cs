@@ -33,13 +33,13 @@ namespace LANBEVIA.App.Services; public sealed class ReplacementPcProtectedIdent
     ReplacementPcProtectedIdentityPreferences owner=Host(paths,protector,existingPreferences);
     bool folderExisted=Directory.Exists(owner._folder);
     Directory.CreateDirectory(owner._folder);
-    using FileStream mutation=await ReplacementPcIdentityMutationLease.AcquireAsync(paths,false,token);
     FileStream gate=await owner.LockAsync(token);
     try
     {
       // A marker or store already present means an earlier adoption ran; it is opened and
-      // validated, never rewritten.
+      // validated, never rewritten, so it needs no mutation lease (a retired profile refuses one).
       if(File.Exists(owner.Marker)||File.Exists(owner.PreferencesFile)){await owner.ReadLockedAsync(token);return owner;}
+      using FileStream mutation=await ReplacementPcIdentityMutationLease.AcquireAsync(paths,false,token);
       // A folder without marker or store is treated as an interrupted adoption and left alone
       // rather than overwritten.
       if(folderExisted)throw new IOException("Existing or incomplete protected identity profile will not be reinitialized.");
