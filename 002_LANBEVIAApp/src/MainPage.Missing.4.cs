@@ -219,8 +219,15 @@ public partial class MainPage
     {
         if (!_lanSync.IsHub) return;
         InitializeReplacementPc(context.Protector);
+        preservedProfileLocator ??= context.PreservedProfileLocator;
+        // The restart runs this executable again once the server has drained, then this process quits.
+        launcher ??= new ReplacementPcDestinationProfileLauncher(preservedProfileLocator, context.ProfileProtectorFactory,
+            Environment.ProcessPath ?? "", _ => _replacementPcFacade!.StopServerAndDrainAsync(),
+            () => MainThread.InvokeOnMainThreadAsync(() => Application.Current?.Quit()));
         ConfigureReplacementPcUi(runSafeOperation ?? RunReplacementPcHostMaintenanceAsync, launcher,
-            preservedProfileLocator ?? context.PreservedProfileLocator);
+            preservedProfileLocator);
+        // A start into a prepared profile continues with that profile.
+        if (context.Selection is not null) _replacementPcSession!.BindSelectedStartup(context);
     }
 
     /// <summary>

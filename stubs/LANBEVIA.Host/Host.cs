@@ -51,8 +51,12 @@ public sealed partial class Host
     {
         var index = Array.IndexOf(args, "--data-root");
         var dataRoot = index >= 0 && index + 1 < args.Length ? args[index + 1]
+            : Environment.GetEnvironmentVariable("LANBEVIA_HOST_DATA_ROOT") is { Length: > 0 } restarted ? restarted
             : Environment.GetEnvironmentVariable("GARRILIN_APPDATA_ROOT") is { Length: > 0 } root ? Path.GetDirectoryName(Path.GetFullPath(root))!
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LANBEVIA.Host", args.Contains("--tablet") ? "tablet" : "hub");
+        // When the app restarts itself (Environment.ProcessPath with its own arguments), the new process
+        // keeps this data root, as the platform keeps the user's profile.
+        Environment.SetEnvironmentVariable("LANBEVIA_HOST_DATA_ROOT", Path.GetFullPath(dataRoot));
         var host = Start(createMauiApp, dataRoot, args.Contains("--tablet"), Console.Out);
         host.QuitRequested = () => Task.Run(() => { host.Print("the app quit"); host.Stop(); Environment.Exit(0); });
         Console.WriteLine("commands: " + Commands);
