@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Reflection;
 using LANBEVIA.App.Services;
 using LANBEVIA.Core.Services;
@@ -10,8 +11,9 @@ namespace LANBEVIA.Tests;
 /// <summary>
 /// Job 26: the old hub and the new PC each run as MauiProgram builds a hub (LanSyncService with the
 /// real MauiLocalDataProtector); the new PC prepares a destination profile and writes its ticket, the
-/// old hub retires and exports a password package, and the new PC, restarted into the profile the way
-/// ReplacementPcStartupContext resolves it, inspects, imports and activates it.
+/// old hub retires and exports a password package and still starts as retired, and the new PC,
+/// restarted into the profile with the launcher's arguments as ReplacementPcStartupContext resolves
+/// them, inspects, imports and activates it and serves the old hub's tablet.
 /// </summary>
 [Collection("Essentials")]
 public sealed class ReplacementPcTests
@@ -28,7 +30,14 @@ public sealed class ReplacementPcTests
         await old.Tablet.CheckPeerAsync();
         using var newPc = new TestWorkspace();
         await using var newHub = new LanSyncService(newPc.Store, isHubOverride: true, protector: SecureStorageForTests.Protector());
-        var prepare = Session(newHub, newPc.Store);
+        var facade = newHub.CreateReplacementPcFacade();
+        ProcessStartInfo? restart = null;
+        var exited = false;
+        var profiles = new ReplacementPcDestinationProfileService(newPc.Store.Paths);
+        // The restart as MainPage joins it; the platform's process start and exit are recorded.
+        var prepare = new ReplacementPcSettingsSession(facade, profiles, ReplacementPcDestinationProfileProtection.Create,
+            new ReplacementPcDestinationProfileLauncher(profiles, ReplacementPcDestinationProfileProtection.Create, Environment.ProcessPath!,
+                _ => facade.StopServerAndDrainAsync(), () => { exited = true; return Task.CompletedTask; }, info => (restart = info) is not null));
         await prepare.PrepareAsync(Path.Combine(newPc.Root, "output"));
         var ticket = Path.Combine(newPc.Root, "ticket.json");
         await prepare.SaveTicketAsync(ticket);
@@ -38,12 +47,13 @@ public sealed class ReplacementPcTests
         var package = Path.Combine(old.HubSpace.Root, "handover.bin");
         await retire.RetireAndExportAsync(ticket, package, Password, confirmed: true);
         await Assert.ThrowsAsync<InvalidOperationException>(() => new ReplacementPcHubGate(old.HubSpace.Store.Paths).AcquireHubRuntimeLeaseAsync());
+        await using (var retired = new LanSyncService(old.HubSpace.Store, isHubOverride: true, protector: SecureStorageForTests.Protector()))
+            Assert.Equal(ReplacementPcHubState.Retired, (await Session(retired, old.HubSpace.Store).ReadStatusAsync()).State);
 
-        var profile = prepare.PreparedProfile!;
-        using var startup = await ReplacementPcStartupContext.ResolveAsync(
-            ["--replacement-profile", profile.Location.ProfileId.ToString("N"), "--replacement-destination",
-             profile.Destination.InstallationId.ToString("N"), "--replacement-preserved-root", profile.Location.PreservedWorkspaceRoot],
-            profile.Location.PreservedWorkspaceRoot, ReplacementPcDestinationProfileProtection.Create, SecureStorageForTests.Protector);
+        await prepare.RestartAsync(confirmed: true);
+        Assert.True(exited);
+        using var startup = await ReplacementPcStartupContext.ResolveAsync([.. restart!.ArgumentList],
+            newPc.Store.Paths.RootFolder, ReplacementPcDestinationProfileProtection.Create, SecureStorageForTests.Protector);
         var store = new JsonDocumentStore(startup.Paths, startup.Protector);
         await using var replacement = new LanSyncService(store, startup.IdentityPreferences, isHubOverride: true, protector: startup.Protector);
         var import = Session(replacement, store);
@@ -56,6 +66,10 @@ public sealed class ReplacementPcTests
         Assert.Equal("Berger GmbH", (await store.LoadAsync()).CompanyName);
         Assert.Equal(hubId, replacement.LocalDeviceId);
         Assert.Contains(replacement.ApprovedDevices, device => device.DeviceId == old.Tablet.DeviceId);
+        Assert.False(replacement.OnlineReservationsEnabled);
+        await replacement.StartServerAsync();
+        old.Tablet.PeerAddress = "127.0.0.1:" + replacement.PrimaryEndpoint().Split(':')[^1];
+        await old.Tablet.PullFromPeerAsync();
     }
 
     private static ReplacementPcSettingsSession Session(LanSyncService hub, JsonDocumentStore store) =>

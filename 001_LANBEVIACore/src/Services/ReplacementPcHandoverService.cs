@@ -260,7 +260,7 @@ public sealed class ReplacementPcHandoverService
             // imported policy blocks the destination instead of reading as disabled.
             var policy = await policyBoundary.ReadAsync(token);
             var desired = new ReplacementPcOperationalPolicy(manifest.Policy.OnlineReservationsEnabled);
-            if (policy != desired && !await policyBoundary.CompareExchangeAsync(policy, desired, token))
+            if (!await policyBoundary.CompareExchangeAsync(policy, desired, token))
                 throw new InvalidOperationException("Reservation policy changed during import. Retry the import.");
             var evidence = Evidence(manifest, archived);
             var databaseHash = await FileHashAsync(_store.Paths.DatabasePath, token);
