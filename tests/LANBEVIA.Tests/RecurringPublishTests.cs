@@ -1,4 +1,5 @@
 using LANBEVIA.Core.Models;
+using LANBEVIA.Core.Publications;
 using LANBEVIA.Core.Services;
 
 namespace LANBEVIA.Tests;
@@ -14,6 +15,37 @@ public sealed class RecurringPublishTests
     {
         using var workspace = new TestWorkspace();
         await workspace.Workflow.SetSignedRootFolderAsync(Path.Combine(workspace.Root, "output"));
+        var (key, copy) = await PublishTodayAsync(workspace, 1);
+        Assert.True((await new LocalSigningPreflight().VerifyForSigningAsync(copy)).IsReady);
+
+        var submission = await CaptureAsync(workspace, key, copy);
+        await new RecurringPcDeliveryService(workspace.Store).ReceiveAsync(submission, "pc");
+        await new RecurringWeekLifecycle(workspace.Store).CloseWeekAsync(key);
+
+        var data = await workspace.Store.LoadAsync();
+        Assert.Equal(RecurringTaskResolution.Closed, data.RecurringTaskOccurrences.Single(item => item.Id == submission.OccurrenceId).Resolution);
+        Assert.True(File.Exists(data.RecurringWeekOutputs.Single(item => item.Key == key).Path));
+    }
+
+    /// <summary>
+    /// Job 12: "Prepare week" on a released document in its own department publishes a private draft
+    /// that replaces it; the live replacement is work (tablet tasks) and its task signs.
+    /// </summary>
+    [Fact]
+    public async Task PreparedWeekInTheOwnDepartmentSignsOnTheLiveReplacement()
+    {
+        using var workspace = new TestWorkspace();
+        var (key, replacement) = await PublishTodayAsync(workspace, 0);
+        var data = await workspace.Store.LoadAsync();
+        Assert.Contains(data.Documents, item => item.SupersededByDocumentId == replacement.Id);
+        Assert.True(PublishedDocumentWithdrawalPolicy.CanStartNewWork(data, replacement));
+
+        Assert.Equal(key.TemplateRevision, (await CaptureAsync(workspace, key, replacement)).TemplateRevision);
+    }
+
+    /// <summary>Departments Finance and Kitchen, a document with fields in Finance, today's plan published for one of them.</summary>
+    private static async Task<(RecurringWeekKey Key, LANBEVIADocument Document)> PublishTodayAsync(TestWorkspace workspace, int department)
+    {
         var departments = await workspace.Workflow.CreateDepartmentsAsync(0, ["Finance", "Kitchen"]);
         var document = await workspace.ImportWithFieldsAsync("Finance");
         var today = DateOnly.FromDateTime(DateTime.Today);
@@ -27,26 +59,22 @@ public sealed class RecurringPublishTests
                 [(int)today.DayOfWeek] = prepared.Document.Areas.Select(area => area.Id).ToArray()
             }
         };
-        var key = (await workspace.Workflow.PublishRecurringTaskPlanAsync(prepared.Document.Id, [departments[1]],
+        var key = (await workspace.Workflow.PublishRecurringTaskPlanAsync(prepared.Document.Id, [departments[department]],
             schedule, [definition], CalendarSchedulePolicy.FirstDate(schedule), true)).Single();
         await new RecurringWeekLifecycle(workspace.Store).EnsureScheduledWeeksAsync(today);
         var data = await workspace.Store.LoadAsync();
-        var copy = data.Documents.Single(item => item.RecurrenceSeriesId == key.SeriesId && item.RecurrenceDepartmentId == key.DepartmentId);
-        Assert.True((await new LocalSigningPreflight().VerifyForSigningAsync(copy)).IsReady);
+        return (key, data.Documents.Single(item => item.RecurrenceSeriesId == key.SeriesId && item.RecurrenceDepartmentId == key.DepartmentId));
+    }
 
-        // The hub records its own capture the way LanSyncService.PushRecurringAsync does.
-        var occurrence = data.RecurringTaskOccurrences.Single(item => item.WeekKey == key);
-        var submission = await new RecurringTaskWorkflowService(workspace.Store).CaptureForDeliveryAsync(occurrence.Id, new SignatureConfirmation
+    /// <summary>The hub records its own capture of the week's task the way LanSyncService.PushRecurringAsync does.</summary>
+    private static async Task<RecurringTaskSubmission> CaptureAsync(TestWorkspace workspace, RecurringWeekKey key, LANBEVIADocument document)
+    {
+        var occurrence = (await workspace.Store.LoadAsync()).RecurringTaskOccurrences.Single(item => item.WeekKey == key);
+        return await new RecurringTaskWorkflowService(workspace.Store).CaptureForDeliveryAsync(occurrence.Id, new SignatureConfirmation
         {
-            AreaId = copy.Areas.Single(area => area.Kind == SignatureAreaKind.Signature).Id, SignerName = "Anna Berger",
+            AreaId = document.Areas.Single(area => area.Kind == SignatureAreaKind.Signature).Id, SignerName = "Anna Berger",
             SignatureImageBase64 = TestWorkspace.SignatureInk(), ConfirmedAt = DateTimeOffset.Now, DeviceId = "pc",
             ExpectedDocumentRevision = key.TemplateRevision, CheckedAreaIds = []
         });
-        await new RecurringPcDeliveryService(workspace.Store).ReceiveAsync(submission, "pc");
-        await new RecurringWeekLifecycle(workspace.Store).CloseWeekAsync(key);
-
-        data = await workspace.Store.LoadAsync();
-        Assert.Equal(RecurringTaskResolution.Closed, data.RecurringTaskOccurrences.Single(item => item.Id == occurrence.Id).Resolution);
-        Assert.True(File.Exists(data.RecurringWeekOutputs.Single(item => item.Key == key).Path));
     }
 }

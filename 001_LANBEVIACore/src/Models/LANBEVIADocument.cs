@@ -54,6 +54,7 @@ public sealed record LANBEVIADocument
     /// </summary>
     public Guid RecurrenceSeriesId { get; init; } = Guid.Empty;
     public Guid RecurrenceTemplateDocumentId { get; init; } = Guid.Empty;
+    public Guid RecurrenceSourceDocumentId { get; init; } = Guid.Empty;
     public int RecurrenceDepartmentId { get; init; }
     public string RecurrenceTemplateRevision { get; init; } = string.Empty;
     public RecurringWeekKey RecurringOutputWeek { get; init; }

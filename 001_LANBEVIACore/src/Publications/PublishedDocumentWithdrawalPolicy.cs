@@ -67,9 +67,10 @@ public static class PublishedDocumentWithdrawalPolicy
                 .Any(record => ids.Contains(record.DocumentId)) ||
             (data.PublishedDocumentReplacements ?? [])
                 .Any(record => ids.Contains(record.OldDocumentId)) ||
-            // A stray copy that kept the withdrawn correlation is never work.
+            // A stray copy that kept the withdrawn correlation is never work; a replaced row is
+            // retired, the live replacement it points at is not.
             data.Documents.Any(document =>
-                ids.Contains(document.DraftSourceDocumentId ?? Guid.Empty) ||
-                ids.Contains(document.SupersededByDocumentId ?? Guid.Empty));
+                ids.Contains(document.RecurrenceSourceDocumentId) ||
+                (ids.Contains(document.Id) && document.SupersededByDocumentId.HasValue));
     }
 }
