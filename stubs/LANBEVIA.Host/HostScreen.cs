@@ -67,7 +67,12 @@ public sealed partial class Host
             }
     }
 
-    private static List<object> Items(ItemsView items) => (items.ItemsSource as IEnumerable)?.Cast<object>().ToList() ?? [];
+    /// <summary>The shown rows; a grouped list shows each group's header row followed by its items.</summary>
+    private static List<object> Items(ItemsView items) => items is GroupableItemsView { IsGrouped: true }
+        ? Sources(items).SelectMany(group => (group as IEnumerable)?.Cast<object>().Prepend(group) ?? [group]).ToList()
+        : Sources(items).ToList();
+
+    private static IEnumerable<object> Sources(ItemsView items) => (items.ItemsSource as IEnumerable)?.Cast<object>() ?? [];
 
     /// <summary>Builds an item's view from the template, as the platform's list does for each shown row.</summary>
     private View? ItemView(ItemsView items, object? item)
@@ -75,7 +80,8 @@ public sealed partial class Host
         if (item is null) return null;
         var views = _itemViews.GetOrCreateValue(items);
         if (views.TryGetValue(item, out var view)) return view;
-        var template = items.ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, items) : items.ItemTemplate;
+        var template = items is GroupableItemsView { IsGrouped: true } grouped && Sources(items).Contains(item) ? grouped.GroupHeaderTemplate
+            : items.ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, items) : items.ItemTemplate;
         view = template?.CreateContent() as View;
         if (view is not null)
         {
