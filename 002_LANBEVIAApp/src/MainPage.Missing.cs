@@ -143,6 +143,7 @@ public partial class MainPage
         await _workspaceRefresh.RunAsync(async () =>
         {
             _data = await _workflow.LoadAsync();
+            await CheckOutputFolderReadinessAsync();
             _ = ObserveSettingsHistoryAsync();
             ApplySectorNamesFromData();
             ConfigureSectorPanel();
@@ -490,10 +491,13 @@ public partial class MainPage
     }
 
     /// <summary>
-    /// Copies department names received with the workspace into the local name preferences.
+    /// Copies department names received with the workspace into the local name preferences; a
+    /// department the workspace names nothing reads its default name.
     /// </summary>
     private void ApplySectorNamesFromData()
     {
+        foreach (var index in DepartmentIndices().Where(index => string.IsNullOrWhiteSpace(_data.SectorNames.GetValueOrDefault(index))))
+            ApplicationPreferences.Default.Remove(SectorPreferencePrefix + index);
         foreach (var (index, name) in _data.SectorNames)
         {
             if (string.IsNullOrWhiteSpace(name)) continue;

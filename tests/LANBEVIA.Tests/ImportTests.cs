@@ -7,10 +7,12 @@ namespace LANBEVIA.Tests;
 
 public sealed class ImportTests
 {
+    /// <summary>An A4 Word document (LibreOffice gives its page 595.303937 × 841.889764 points).</summary>
     internal static string CreateDocx(string path, params string[] paragraphs)
     {
         using var document = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
-        document.AddMainDocumentPart().Document = new Document(new Body(paragraphs.Select(text => new Paragraph(new Run(new Text(text))))));
+        document.AddMainDocumentPart().Document = new Document(new Body(paragraphs.Select(text => new Paragraph(new Run(new Text(text))))
+            .Append<DocumentFormat.OpenXml.OpenXmlElement>(new SectionProperties(new PageSize { Width = 11906, Height = 16838 }))));
         return path;
     }
 

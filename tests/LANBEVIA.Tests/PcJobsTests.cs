@@ -5,7 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Jobs 4 and 6 through MainPage's own handlers on the platform stand-in (PC start).</summary>
+/// <summary>Jobs 4, 6, 21 and 28 through MainPage's own handlers on the platform stand-in (PC start).</summary>
 [Collection("Essentials")]
 public sealed class PcJobsTests
 {
@@ -83,6 +83,71 @@ public sealed class PcJobsTests
         finally { Stop(host); }
     }
 
+    /// <summary>Job 6: a released document stays ready after an output folder is chosen and after a restart.</summary>
+    [Fact]
+    public async Task ReleasedDocumentStaysReadyAfterAFolderChoiceAndARestart()
+    {
+        using var workspace = new TestWorkspace();
+        var output = Directory.CreateDirectory(Path.Combine(workspace.Root, "output")).FullName;
+        var host = Start(workspace);
+        try
+        {
+            Import(host, workspace.CreatePdf("contract.pdf"), "All 1");
+            host.Execute("click CommandSignatureButton");
+            host.Execute("tap AbsoluteLayout@1 300,600");
+            host.Execute("click CommandCheckButton");
+            host.Execute("tap AbsoluteLayout@1 300,400");
+            Assert.Contains("FilterReadyButton \"Ready 1\"", Wait(host, "click SendToDevices", "Document released"));
+            host.Execute("click TopSettingsButton");
+            host.Execute("click \"Choose folder\"");
+            host.Execute("file " + output);
+            Assert.Contains("FilterReadyButton \"Ready 1\"", host.Execute("click Done"));
+        }
+        finally { Stop(host); }
+        // The program's process ends on a restart: its services let go of the hub's runtime lease.
+        await host.MauiApp.DisposeAsync();
+        host = Start(workspace, host.DataRoot);
+        try { Assert.Contains("FilterReadyButton \"Ready 1\"", Wait(host, "show", "FilterReadyButton \"Ready 1\"")); }
+        finally { Stop(host); }
+    }
+
+    /// <summary>Job 21: back up, rename departments, restore with the password: each department shows the name the backup holds.</summary>
+    [Fact]
+    public void RestoreGivesEveryDepartmentTheNameTheBackupHolds()
+    {
+        using var workspace = new TestWorkspace();
+        var host = Start(workspace);
+        try
+        {
+            host.Execute("pick 1 Rename");
+            host.Execute("answer Kitchen");
+            host.Execute("click TopSettingsButton");
+            host.Execute("click SettingsSectionAdministration");
+            host.Execute("click DesktopSettingsCommand@1");
+            host.Execute("type BackupPassword correct horse 42");
+            host.Execute("type BackupPasswordRepeat correct horse 42");
+            Assert.Contains("Backup created", Wait(host, "click BackupPasswordConfirm", "Backup created"));
+            host.Execute("answer ok");
+            host.Execute("click Done");
+            host.Execute("pick 1 Rename");
+            host.Execute("answer Bakery");
+            host.Execute("pick 2 Rename");
+            Assert.Contains("Entry 2 \"Office\"", host.Execute("answer Office"));
+
+            host.Execute("click TopSettingsButton");
+            host.Execute("click SettingsSectionAdministration");
+            host.Execute("click DesktopSettingsCommand@2");
+            host.Execute("file " + Directory.GetFiles(Path.Combine(workspace.Root, "app"), "GarriLin-backup-*.zip", SearchOption.AllDirectories).Single());
+            host.Execute("answer yes");
+            host.Execute("type BackupPassword correct horse 42");
+            Wait(host, "click BackupPasswordConfirm", "Ready.");
+            var screen = Wait(host, "click Done", "Backup restored.");
+            Assert.Contains("Entry 1 \"Kitchen\"", screen);
+            Assert.Contains("Entry 2 \"Department 2\"", screen);
+        }
+        finally { Stop(host); }
+    }
+
     /// <summary>Job 28: Open on a readiness row shows the readiness fixes over the exceptions page, which stays usable and closes.</summary>
     [Fact]
     public void ExceptionOpenShowsReadinessAndThePageStaysUsable()
@@ -102,13 +167,14 @@ public sealed class PcJobsTests
         finally { Stop(host); }
     }
 
-    private static Host.Host Start(TestWorkspace workspace)
+    /// <summary>The PC start with the setup wizard closed; given the root of an earlier run, a restart of it.</summary>
+    private static Host.Host Start(TestWorkspace workspace, string? root = null)
     {
         Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
         Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(workspace.Root, "app"));
-        CloudEssentialsForTests.ClearAppPreferences();
+        if (root is null) CloudEssentialsForTests.ClearAppPreferences();
         // The hub root outlives the workspace: the stand-in's Preferences stay pointed at it after the test.
-        var host = Host.Host.Start(MauiProgram.CreateMauiApp, Directory.CreateTempSubdirectory("lanbevia-pcjobs-").FullName, tablet: false, TextWriter.Null);
+        var host = Host.Host.Start(MauiProgram.CreateMauiApp, root ?? Directory.CreateTempSubdirectory("lanbevia-pcjobs-").FullName, tablet: false, TextWriter.Null);
         host.Execute("back");
         return host;
     }

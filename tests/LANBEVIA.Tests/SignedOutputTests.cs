@@ -72,11 +72,7 @@ public sealed class SignedOutputTests
         using var workspace = new TestWorkspace();
         await workspace.Workflow.SetSignedRootFolderAsync(Path.Combine(workspace.Root, "output"));
         var signed = await SignAsync(workspace);
-        var data = await workspace.Store.LoadAsync();
-        var item = data.SyncQueue.Single(queued => queued.Id == signed.LastSignedQueueItemId);
-        await using var hub = new LanSyncService(workspace.Store, isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
-        var receipt = await hub.PushWithReceiptAsync(signed, item);
-        var root = workspace.Store.Paths.GetSignedRootFolder(data.SignedRootFolder);
+        var (root, receipt) = await SaveOnHubAsync(workspace, signed);
 
         var session = await SavedPdfComparisonSession.OpenAsync(signed, root, receipt);
         Assert.Equal((1, 2), (session.PageCount, session.SavedPageCount));
@@ -94,9 +90,33 @@ public sealed class SignedOutputTests
         Assert.Equal("Changed", changed.Kind);
     }
 
-    private static async Task<LANBEVIADocument> SignAsync(TestWorkspace workspace)
+    /// <summary>Job 11: a LibreOffice A4 page (boxes of 595.303937…) is compared with its signed copy, which holds the boxes to three decimals.</summary>
+    [Fact]
+    public async Task SavedPdfOfAWordDocumentIsComparedWithItsOriginal()
     {
-        var document = await workspace.ImportWithFieldsAsync();
+        CloudEssentialsForTests.Install();
+        using var workspace = new TestWorkspace();
+        await workspace.Workflow.SetSignedRootFolderAsync(Path.Combine(workspace.Root, "output"));
+        var (imported, _) = await ImportTests.ImportWordAsync(workspace, "Cleaning plan for ward 3");
+        var signed = await SignAsync(workspace, await workspace.AddFieldsAsync(imported));
+        var (root, receipt) = await SaveOnHubAsync(workspace, signed);
+
+        var session = await SavedPdfComparisonSession.OpenAsync(signed, root, receipt);
+        Assert.Equal((1, 2), (session.PageCount, session.SavedPageCount));
+    }
+
+    /// <summary>The hub files the signed copy and gives its receipt, as "Compare saved PDF" reads it.</summary>
+    private static async Task<(string Root, SyncDeliveryReceipt Receipt)> SaveOnHubAsync(TestWorkspace workspace, LANBEVIADocument signed)
+    {
+        var data = await workspace.Store.LoadAsync();
+        var item = data.SyncQueue.Single(queued => queued.Id == signed.LastSignedQueueItemId);
+        await using var hub = new LanSyncService(workspace.Store, isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
+        return (workspace.Store.Paths.GetSignedRootFolder(data.SignedRootFolder), await hub.PushWithReceiptAsync(signed, item));
+    }
+
+    private static async Task<LANBEVIADocument> SignAsync(TestWorkspace workspace, LANBEVIADocument? document = null)
+    {
+        document ??= await workspace.ImportWithFieldsAsync();
         var signature = document.Areas.Single(area => area.Kind == SignatureAreaKind.Signature);
         return await workspace.Workflow.ConfirmSignatureAsync(document.Id, new SignatureConfirmation
         {

@@ -54,8 +54,11 @@ public sealed class TestWorkspace : IDisposable
     }
 
     public async Task<LANBEVIADocument> ImportWithFieldsAsync(string department = "Finance")
+        => await AddFieldsAsync(await Workflow.ImportDocumentAsync(CreatePdf(), department));
+
+    /// <summary>A signature and a date field on page 1 of an imported document.</summary>
+    public async Task<LANBEVIADocument> AddFieldsAsync(LANBEVIADocument document)
     {
-        var document = await Workflow.ImportDocumentAsync(CreatePdf(), department);
         await Workflow.AddOrUpdateAreasAsync(document.Id,
         [
             new SignatureArea { Kind = SignatureAreaKind.Signature, PageNumber = 1, X = 0.1, Y = 0.7, Width = 0.35, Height = 0.1 },

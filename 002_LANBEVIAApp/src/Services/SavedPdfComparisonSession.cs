@@ -176,11 +176,11 @@ public sealed class SavedPdfComparisonSession
             {
                 token.ThrowIfCancellationRequested();
                 var source = original.GetPage(number); var savedPage = saved.GetPage(number);
-                // Rotation, size within .01 points, crop box and media box must match page by
-                // page.
+                // Rotation, size, crop box and media box must match page by page, each within .01
+                // points: the signed copy writes its boxes to three decimals.
                 if (source.Rotation.Value != savedPage.Rotation.Value
                     || Math.Abs(source.Width - savedPage.Width) > .01 || Math.Abs(source.Height - savedPage.Height) > .01
-                    || source.CropBox.Bounds != savedPage.CropBox.Bounds || source.MediaBox.Bounds != savedPage.MediaBox.Bounds)
+                    || !Near(source.CropBox.Bounds, savedPage.CropBox.Bounds) || !Near(source.MediaBox.Bounds, savedPage.MediaBox.Bounds))
                     throw new SavedPdfComparisonException("Geometry");
             }
         }
@@ -191,6 +191,9 @@ public sealed class SavedPdfComparisonSession
             throw new SavedPdfComparisonException("Read", ex);
         }
     }
+    private static bool Near(UglyToad.PdfPig.Core.PdfRectangle a, UglyToad.PdfPig.Core.PdfRectangle b)
+        => Math.Abs(a.Left - b.Left) <= .01 && Math.Abs(a.Bottom - b.Bottom) <= .01
+            && Math.Abs(a.Right - b.Right) <= .01 && Math.Abs(a.Top - b.Top) <= .01;
     private static string VerifyRoot(string chosenRoot, string savedPath)
     {
         if (string.IsNullOrWhiteSpace(chosenRoot) || !Path.IsPathFullyQualified(chosenRoot))
