@@ -12,6 +12,7 @@ public sealed class BackupServiceTests
     {
         CloudEssentialsForTests.Install();
         using var workspace = new TestWorkspace();
+        await workspace.Workflow.SetCompanyNameAsync("Berger GmbH");
         var document = await workspace.ImportWithFieldsAsync();
         var backups = new BackupService(workspace.Store, NoOpLocalDataProtector.Instance);
 
@@ -20,12 +21,16 @@ public sealed class BackupServiceTests
         Assert.True(BackupService.RequiresPassword(backup));
 
         var data = await workspace.Store.LoadAsync();
-        await workspace.Store.SaveAsync(data with { Documents = [] });
+        await workspace.Store.SaveAsync(data with { Documents = [], CompanyName = "Changed" });
         await Assert.ThrowsAnyAsync<Exception>(() => backups.RestoreAsync(backup, password: "wrong password"));
-        Assert.Empty((await workspace.Store.LoadAsync()).Documents);
+        var kept = await workspace.Store.LoadAsync();
+        Assert.Empty(kept.Documents);
+        Assert.Equal("Changed", kept.CompanyName);
 
         await backups.RestoreAsync(backup, password: "correct horse 42");
-        Assert.Contains((await workspace.Store.LoadAsync()).Documents, item => item.Id == document.Id);
+        var restored = await workspace.Store.LoadAsync();
+        Assert.Equal("Berger GmbH", restored.CompanyName);
+        Assert.True(File.Exists(restored.Documents.Single(item => item.Id == document.Id).WorkingCopyPath));
         // Each restore first wrote a safety copy of the workspace it replaced.
         Assert.NotEmpty(Directory.GetFiles(backups.BackupFolder, "GarriLin-recovery-safety-*.zip"));
     }

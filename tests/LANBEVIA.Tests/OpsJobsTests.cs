@@ -1,35 +1,18 @@
-using System.Text.RegularExpressions;
-using LANBEVIA.App;
 using LANBEVIA.App.Services;
+using static LANBEVIA.Tests.TestWorkspace;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Jobs 24 and 25 through the program's own pages on the platform stand-in.</summary>
+/// <summary>Jobs 1, 24 and 25 through the program's own pages on the platform stand-in.</summary>
 [Collection("Essentials")]
 public sealed class OpsJobsTests
 {
-    private static T WithHub<T>(Func<Host.Host, T> run)
+    private static void WithHub(Action<Host.Host> run)
     {
-        var root = Directory.CreateTempSubdirectory("lanbevia-ops-").FullName;
-        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
-        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(root, "data"));
-        CloudEssentialsForTests.ClearAppPreferences();
-        var host = Host.Host.Start(MauiProgram.CreateMauiApp, root, tablet: false, TextWriter.Null);
-        try { return run(host); }
-        finally
-        {
-            host.Stop();
-            CloudEssentialsForTests.ClearAppPreferences();
-            Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
-            Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", null);
-        }
-    }
-
-    /// <summary>Shows the screen until it holds the text (a page may open after a worker-thread step).</summary>
-    private static string Until(Host.Host host, string screen, string text)
-    {
-        for (var i = 0; i < 20 && !screen.Contains(text); i++) { Thread.Sleep(500); screen = host.Show(); }
-        return screen;
+        using var workspace = new TestWorkspace();
+        var host = workspace.StartHost();
+        try { run(host); }
+        finally { StopHost(host); }
     }
 
     /// <summary>The status label (OK or Pending) shown in front of a wizard step's text.</summary>
@@ -64,9 +47,10 @@ public sealed class OpsJobsTests
         // The output folder and the signed sample are still pending, so finishing stays disabled.
         Assert.Contains("Finish setup\" [disabled]", screen);
 
+        // Closed, the wizard leaves the main page with its documents and departments.
         screen = host.Execute("click back");
         Assert.Contains("DocumentsView", screen);
-        return 0;
+        Assert.Contains("SectorEntriesStack", screen);
     });
 
     [Fact]
@@ -77,8 +61,8 @@ public sealed class OpsJobsTests
         Assert.Contains("DocumentsTitleLabel \"Dokumentumok\"", host.Execute("pick LanguagePicker 2"));
         Assert.Contains("DocumentsTitleLabel \"Documents\"", host.Execute("pick LanguagePicker 0"));
 
-        // The settings store is shared by the tests of this process: start from a known PIN.
-        new AppSettingsService().SetAdminPin("4711");
+        // The settings store is shared by the tests of this process: start from a known PIN (kept trimmed).
+        new AppSettingsService().SetAdminPin(" 4711 ");
         host.Execute("click TopSettingsButton");
         for (var i = 0; i < 20 && host.Pending is null; i++) Thread.Sleep(500);
         Assert.Contains("PIN", host.Pending);
@@ -86,7 +70,7 @@ public sealed class OpsJobsTests
 
         host.Execute("click TopSettingsButton");
         for (var i = 0; i < 20 && host.Pending is null; i++) Thread.Sleep(500);
-        var screen = Until(host, host.Execute("answer 4711"), "SettingsPage");
+        var screen = Wait(host, "answer 4711", "SettingsPage");
         Assert.Contains("SettingsPage", screen);
 
         // A new PIN shorter than four characters is refused with an alert; 4711 still opens settings.
@@ -96,6 +80,5 @@ public sealed class OpsJobsTests
         Assert.Contains("Admin PIN must have at least 4", screen);
         host.Execute("answer ok");
         Assert.True(new AppSettingsService().VerifyAdminPin("4711"));
-        return 0;
     });
 }

@@ -1,7 +1,9 @@
+using System.Globalization;
 using LANBEVIA.App;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
+using static LANBEVIA.Tests.TestWorkspace;
 
 namespace LANBEVIA.Tests;
 
@@ -39,7 +41,7 @@ public sealed class PcJobsTests
             host.Execute("click \"...\"");
             Assert.Contains("MultiDocumentEditorPage", host.Execute("answer Pack"));
         }
-        finally { Stop(host); }
+        finally { StopHost(host); }
     }
 
     /// <summary>Job 6: output folder through the folder picker, logo and company name in the settings; signing files into that folder.</summary>
@@ -77,10 +79,19 @@ public sealed class PcJobsTests
             {
                 AreaId = signature.Id, SignerName = "Anna Berger", SignatureImageBase64 = TestWorkspace.SignatureInk(), DateText = "14.12.2026"
             });
-            Assert.StartsWith(output, signed.SignedCopyPath);
+            // Filed under <output>/LANBEVIA/<department>/<year>/<month>.
+            var signedAt = signed.SignedAt!.Value;
+            Assert.Equal(Path.Combine(output, "LANBEVIA", "Department 1", signedAt.ToString("yyyy", CultureInfo.InvariantCulture), signedAt.ToString("MM MMMM", CultureInfo.InvariantCulture)),
+                Path.GetDirectoryName(signed.SignedCopyPath));
             Assert.True(File.Exists(signed.SignedCopyPath));
+
+            // An empty logo and a company name past 120 characters are refused; the stored ones stay.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => workflow.SetLogoAsync("empty.png", []));
+            await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => workflow.SetCompanyNameAsync(new string('x', 121)));
+            var kept = await workflow.LoadAsync();
+            Assert.Equal(("logo.png", "Acme Foods"), (kept.LogoFileName, kept.CompanyName));
         }
-        finally { Stop(host); }
+        finally { StopHost(host); }
     }
 
     /// <summary>Job 6: a released document stays ready after an output folder is chosen and after a restart.</summary>
@@ -103,12 +114,12 @@ public sealed class PcJobsTests
             host.Execute("file " + output);
             Assert.Contains("FilterReadyButton \"Ready 1\"", host.Execute("click Done"));
         }
-        finally { Stop(host); }
+        finally { StopHost(host); }
         // The program's process ends on a restart: its services let go of the hub's runtime lease.
         await host.MauiApp.DisposeAsync();
         host = Start(workspace, host.DataRoot);
         try { Assert.Contains("FilterReadyButton \"Ready 1\"", Wait(host, "show", "FilterReadyButton \"Ready 1\"")); }
-        finally { Stop(host); }
+        finally { StopHost(host); }
     }
 
     /// <summary>Job 21: back up, rename departments, restore with the password: each department shows the name the backup holds.</summary>
@@ -145,7 +156,7 @@ public sealed class PcJobsTests
             Assert.Contains("Entry 1 \"Kitchen\"", screen);
             Assert.Contains("Entry 2 \"Department 2\"", screen);
         }
-        finally { Stop(host); }
+        finally { StopHost(host); }
     }
 
     /// <summary>Job 28: Open on a readiness row shows the readiness fixes over the exceptions page, which stays usable and closes.</summary>
@@ -164,26 +175,15 @@ public sealed class PcJobsTests
             Assert.DoesNotContain("ExceptionsRefresh [disabled]", Wait(host, "back", "ExceptionsRefresh\n"));
             Assert.Contains("SettingsPage", Wait(host, "click ExceptionsClose", "SettingsPage"));
         }
-        finally { Stop(host); }
+        finally { StopHost(host); }
     }
 
     /// <summary>The PC start with the setup wizard closed; given the root of an earlier run, a restart of it.</summary>
     private static Host.Host Start(TestWorkspace workspace, string? root = null)
     {
-        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
-        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(workspace.Root, "app"));
-        if (root is null) CloudEssentialsForTests.ClearAppPreferences();
-        // The hub root outlives the workspace: the stand-in's Preferences stay pointed at it after the test.
-        var host = Host.Host.Start(MauiProgram.CreateMauiApp, root ?? Directory.CreateTempSubdirectory("lanbevia-pcjobs-").FullName, tablet: false, TextWriter.Null);
+        var host = workspace.StartHost(hostRoot: root);
         host.Execute("back");
         return host;
-    }
-
-    private static void Stop(Host.Host host)
-    {
-        host.Stop();
-        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
-        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", null);
     }
 
     /// <summary>The import button → file picker → one department (Department 1) → save.</summary>
@@ -195,16 +195,5 @@ public sealed class PcJobsTests
         host.Execute("click \"01  Department 1\"");
         host.Execute("tap \"Department 1@1\"");
         Assert.Contains(expected, Wait(host, "click save", expected));
-    }
-
-    private static string Wait(Host.Host host, string command, string text)
-    {
-        var screen = host.Execute(command);
-        for (var i = 0; i < 20 && !screen.Contains(text); i++)
-        {
-            Thread.Sleep(500);
-            screen = host.Show();
-        }
-        return screen;
     }
 }

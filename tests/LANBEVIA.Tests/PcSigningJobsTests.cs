@@ -1,6 +1,8 @@
-using LANBEVIA.App;
+using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
+using Microsoft.Extensions.DependencyInjection;
 using UglyToad.PdfPig;
+using static LANBEVIA.Tests.TestWorkspace;
 
 namespace LANBEVIA.Tests;
 
@@ -10,7 +12,7 @@ public sealed class PcSigningJobsTests
 {
     /// <summary>Job 9: import, place a signature field, sign button → name → date → drawn ink → review → signed PDF with audit page.</summary>
     [Fact]
-    public void SignButtonFilesTheSignedPdfWithAuditPage()
+    public async Task SignButtonFilesTheSignedPdfWithAuditPage()
     {
         using var workspace = new TestWorkspace();
         var pdf = workspace.CreatePdf("contract.pdf", pages: 2);
@@ -39,8 +41,10 @@ public sealed class PcSigningJobsTests
             using var output = PdfDocument.Open(signed);
             Assert.Equal(3, output.NumberOfPages);
             Assert.Contains("Anna Berger", output.GetPage(3).Text);
+            var data = await host.MauiApp.Services.GetRequiredService<DocumentWorkflowService>().LoadAsync();
+            Assert.Contains(data.Documents, document => document.Status == DocumentStatus.Signed && document.SignedCopyPath == signed);
         }
-        finally { Stop(host); }
+        finally { StopHost(host); }
     }
 
     /// <summary>Job 12: the calendar (Mondays, holidays out) → a Monday signature box → publish for the current department → the week grid.</summary>
@@ -70,16 +74,13 @@ public sealed class PcSigningJobsTests
             Assert.Contains("RecurringWeekRows (1 items)", grid);
             Assert.Contains("RecurringCell", grid);
         }
-        finally { Stop(host); }
+        finally { StopHost(host); }
     }
 
     /// <summary>The PC start (setup wizard closed) with the PDF imported into the first department.</summary>
     private static Host.Host StartWithImportedPdf(TestWorkspace workspace, string pdf)
     {
-        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
-        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(workspace.Root, "app"));
-        CloudEssentialsForTests.ClearAppPreferences();
-        var host = Host.Host.Start(MauiProgram.CreateMauiApp, Directory.CreateTempSubdirectory("lanbevia-signing-").FullName, tablet: false, TextWriter.Null);
+        var host = workspace.StartHost();
         try
         {
             host.Execute("back");
@@ -90,24 +91,6 @@ public sealed class PcSigningJobsTests
             Assert.Contains("AbsoluteLayout (tap)", Wait(host, "click save", "AbsoluteLayout (tap)"));
             return host;
         }
-        catch { Stop(host); throw; }
-    }
-
-    private static void Stop(Host.Host host)
-    {
-        host.Stop();
-        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
-        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", null);
-    }
-
-    private static string Wait(Host.Host host, string command, string text)
-    {
-        var screen = host.Execute(command);
-        for (var i = 0; i < 20 && !screen.Contains(text); i++)
-        {
-            Thread.Sleep(500);
-            screen = host.Show();
-        }
-        return screen;
+        catch { StopHost(host); throw; }
     }
 }

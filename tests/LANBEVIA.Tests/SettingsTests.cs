@@ -6,7 +6,7 @@ using LANBEVIA.Core.Storage;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Jobs 24 and 25: admin PIN, field templates and the customer configuration file through the
+/// Jobs 24 and 25: field templates and the customer configuration file through the
 /// App's settings services as MauiProgram registers them (over MAUI Preferences), and the first-run
 /// setup rules.
 /// </summary>
@@ -16,19 +16,6 @@ public sealed class SettingsTests : IDisposable
     public SettingsTests() => CloudEssentialsForTests.Install();
 
     public void Dispose() => CloudEssentialsForTests.ClearAppPreferences();
-
-    [Fact]
-    public void AdminPinRefusesAWrongPinAndAPinShorterThanFour()
-    {
-        var settings = new AppSettingsService();
-        settings.SetAdminPin(" 4711 ");
-
-        Assert.True(settings.HasAdminPin);
-        Assert.False(settings.VerifyAdminPin("0000"));
-        Assert.True(settings.VerifyAdminPin("4711"));
-        Assert.Throws<InvalidOperationException>(() => settings.SetAdminPin(" 12 "));
-        Assert.True(settings.VerifyAdminPin("4711"));
-    }
 
     [Fact]
     public async Task FieldTemplateSavedFromOneDocumentIsAppliedToTheNextImport()
@@ -106,18 +93,12 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void FirstRunSetupIsRequiredOnAnEmptyPcAndBlocksSigningExceptTheSample()
+    public void FirstRunSetupIsRequiredOnAnEmptyPcAndFinishesOnItsRequiredSteps()
     {
-        var sample = Guid.NewGuid();
         Assert.True(FirstRunSetupPolicy.RequiresSetup(null, setupComplete: false, hasExistingDocuments: false));
         Assert.False(FirstRunSetupPolicy.RequiresSetup(null, setupComplete: false, hasExistingDocuments: true));
         Assert.True(FirstRunSetupPolicy.RequiresSetup(true, setupComplete: false, hasExistingDocuments: true));
         Assert.False(FirstRunSetupPolicy.RequiresSetup(true, setupComplete: true, hasExistingDocuments: false));
-
-        Assert.False(FirstRunSetupPolicy.CanSign(true, true, false, Guid.NewGuid(), sample));
-        Assert.True(FirstRunSetupPolicy.CanSign(true, true, false, sample, sample));
-        Assert.False(FirstRunSetupPolicy.CanSign(true, true, false, Guid.Empty, Guid.Empty));
-        Assert.True(FirstRunSetupPolicy.CanSign(false, true, false, Guid.NewGuid(), sample));
 
         // The wizard's Finish needs steps 1, 2, 4, 5 and 7; the others are optional.
         Assert.True(SetupWizardReadiness.RequiredStepsReady(new Dictionary<int, bool> { [1] = true, [2] = true, [4] = true, [5] = true, [7] = true }));

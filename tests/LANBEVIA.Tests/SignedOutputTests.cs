@@ -1,4 +1,3 @@
-using System.Globalization;
 using LANBEVIA.App.Services;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
@@ -7,37 +6,13 @@ using LANBEVIA.Core.Storage;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Job 6 (output folder, logo, company) and job 11 (signed output: search, open, verify, compare),
+/// Job 11 (signed output: search, open, verify, compare),
 /// through the services MainPage uses: SignedDocumentSearchOpenService over the store, the
 /// SignedDocumentVerificationService singleton, and the hub's receipt for SavedPdfComparisonSession.
 /// </summary>
 [Collection("Essentials")]
 public sealed class SignedOutputTests
 {
-    [Fact]
-    public async Task OutputFolderLogoAndCompanyAreStoredAndSigningFilesIntoTheDepartmentFolder()
-    {
-        using var workspace = new TestWorkspace();
-        var output = Path.Combine(workspace.Root, "output");
-        await workspace.Workflow.SetSignedRootFolderAsync(output);
-        await workspace.Workflow.SetLogoAsync("C:/pictures/logo.png", [1, 2, 3]);
-        await workspace.Workflow.SetCompanyNameAsync("  Garri Foods  ");
-
-        var signed = await SignAsync(workspace);
-
-        var data = await workspace.Store.LoadAsync();
-        Assert.Equal(("logo.png", "AQID", "Garri Foods"), (data.LogoFileName, data.LogoImageBase64, data.CompanyName));
-        var signedAt = signed.SignedAt!.Value;
-        Assert.Equal(Path.Combine(output, "LANBEVIA", "Finance", signedAt.ToString("yyyy", CultureInfo.InvariantCulture), signedAt.ToString("MM MMMM", CultureInfo.InvariantCulture)),
-            Path.GetDirectoryName(signed.SignedCopyPath));
-        Assert.True(File.Exists(signed.SignedCopyPath));
-
-        await Assert.ThrowsAsync<InvalidOperationException>(() => workspace.Workflow.SetLogoAsync("empty.png", []));
-        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => workspace.Workflow.SetCompanyNameAsync(new string('x', 121)));
-        var kept = await workspace.Store.LoadAsync();
-        Assert.Equal(("AQID", "Garri Foods"), (kept.LogoImageBase64, kept.CompanyName));
-    }
-
     [Fact]
     public async Task SignedDocumentIsFoundByNameAndDateVerifiedAndAChangedByteIsRefused()
     {

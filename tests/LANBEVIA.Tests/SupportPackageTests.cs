@@ -6,7 +6,7 @@ using LANBEVIA.Core.Sync;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Job 23: the support package zips the summary, the audit log and the crash log.</summary>
+/// <summary>Job 23: the crash log records a failure; the support package zips the summary, the audit log and the crash log.</summary>
 [Collection("Essentials")]
 public sealed class SupportPackageTests
 {
@@ -17,7 +17,9 @@ public sealed class SupportPackageTests
         using var workspace = new TestWorkspace();
         await CloudTestDocuments.SignedPdfAsync(workspace);
         var crashLog = new CrashLogService(workspace.Store.Paths);
-        await crashLog.RecordAsync(new IOException("Disk full"));
+        // A caught failure is appended to <root>/audit/crash-errors.log with its type and stack.
+        try { throw new IOException("Disk full"); }
+        catch (IOException error) { await crashLog.RecordAsync(error); }
         // The services as MauiProgram registers them, with their preference stores passed in.
         var lan = new LanSyncService(workspace.Store, new MemoryCloudPreferences(), isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
         var cloud = new CloudSyncService(workspace.Store, new HttpClient(), new MemoryCloudPreferences(), DropboxApiEndpoints.Default);
@@ -31,7 +33,9 @@ public sealed class SupportPackageTests
         Assert.Contains(names, name => name.Contains("audit", StringComparison.OrdinalIgnoreCase));
         var crash = zip.Entries.Single(entry => entry.FullName.Contains("crash", StringComparison.OrdinalIgnoreCase));
         using var reader = new StreamReader(crash.Open());
-        Assert.Contains("System.IO.IOException", await reader.ReadToEndAsync());
+        var text = await reader.ReadToEndAsync();
+        Assert.Contains("System.IO.IOException", text);
+        Assert.Contains(nameof(SupportPackageHoldsSummaryAuditAndCrashLog), text);
     }
 
     [Fact]

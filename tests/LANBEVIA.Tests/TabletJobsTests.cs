@@ -1,6 +1,6 @@
-using LANBEVIA.App;
 using LANBEVIA.App.Services;
 using LANBEVIA.Core.Storage;
+using static LANBEVIA.Tests.TestWorkspace;
 
 namespace LANBEVIA.Tests;
 
@@ -13,10 +13,7 @@ public sealed class TabletJobsTests
     public async Task TabletModeOpensADepartmentDocumentShowsTheOperatorAndGoesBack()
     {
         using var hubSpace = new TestWorkspace();
-        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
-        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(hubSpace.Root, "tablet-data"));
-        CloudEssentialsForTests.ClearAppPreferences();
-        var host = Host.Host.Start(MauiProgram.CreateMauiApp, Path.Combine(hubSpace.Root, "tablet"), tablet: true, TextWriter.Null);
+        var host = hubSpace.StartHost(tablet: true);
         var hub = new LanSyncService(hubSpace.Store, isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
         try
         {
@@ -29,7 +26,7 @@ public sealed class TabletJobsTests
             host.Execute("click \"Pair tablet\"");
             host.Execute("click \"Manual LAN entry\"");
             host.Execute("answer 127.0.0.1:" + port);
-            Wait(host, "answer " + hub.ManualPairingCode, () => host.Pending?.Contains("Approve the tablet") == true);
+            Wait(host, "answer " + hub.ManualPairingCode, _ => host.Pending?.Contains("Approve the tablet") == true);
             host.Execute("answer ok");
             hub.ApproveDevice(Assert.Single(hub.ApprovedDevices).DeviceId);
             host.Execute("back");
@@ -51,10 +48,8 @@ public sealed class TabletJobsTests
         }
         finally
         {
-            host.Stop();
+            StopHost(host);
             await hub.DisposeAsync();
-            Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
-            Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", null);
         }
     }
 
@@ -72,17 +67,4 @@ public sealed class TabletJobsTests
 
         Assert.Empty(pair.Hub.ApprovedDevices);
     }
-
-    private static string Wait(Host.Host host, string command, Func<string, bool> done)
-    {
-        var screen = host.Execute(command);
-        for (var i = 0; i < 30 && !done(screen); i++)
-        {
-            Thread.Sleep(500);
-            screen = host.Show();
-        }
-        return screen;
-    }
-
-    private static string Wait(Host.Host host, string command, Func<bool> done) => Wait(host, command, _ => done());
 }

@@ -1,3 +1,4 @@
+using LANBEVIA.App;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
 using LANBEVIA.Core.Storage;
@@ -66,6 +67,40 @@ public sealed class TestWorkspace : IDisposable
         ]);
         return (await Store.LoadAsync()).Documents.Single(item => item.Id == document.Id);
     }
+
+    /// <summary>
+    /// The program on the platform stand-in with isolated settings (app data under this workspace). The host
+    /// root outlives the workspace: the stand-in's Preferences stay pointed at it after the test. Given the
+    /// root of an earlier run, the start is a restart of it, with its preferences kept.
+    /// </summary>
+    public Host.Host StartHost(bool tablet = false, string? hostRoot = null)
+    {
+        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
+        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(Root, "app"));
+        if (hostRoot is null) CloudEssentialsForTests.ClearAppPreferences();
+        return Host.Host.Start(MauiProgram.CreateMauiApp, hostRoot ?? Directory.CreateTempSubdirectory("lanbevia-host-").FullName, tablet, TextWriter.Null);
+    }
+
+    public static void StopHost(Host.Host host)
+    {
+        host.Stop();
+        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
+        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", null);
+    }
+
+    /// <summary>Runs a command, then shows the screen again until it is done (background work settles).</summary>
+    public static string Wait(Host.Host host, string command, Func<string, bool> done)
+    {
+        var screen = host.Execute(command);
+        for (var i = 0; i < 30 && !done(screen); i++)
+        {
+            Thread.Sleep(500);
+            screen = host.Show();
+        }
+        return screen;
+    }
+
+    public static string Wait(Host.Host host, string command, string text) => Wait(host, command, screen => screen.Contains(text));
 
     public void Dispose()
     {

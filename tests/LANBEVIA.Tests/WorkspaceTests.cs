@@ -7,26 +7,6 @@ namespace LANBEVIA.Tests;
 public sealed class WorkspaceTests
 {
     [Fact]
-    public async Task BackupRestoresTheWorkspaceAndRefusesAWrongPassword()
-    {
-        using var workspace = new TestWorkspace();
-        await workspace.Workflow.SetCompanyNameAsync("Berger GmbH");
-        var document = await workspace.ImportWithFieldsAsync();
-        var archive = new WorkspaceBackupArchive(workspace.Store, NoOpLocalDataProtector.Instance);
-        var backup = Path.Combine(workspace.Root, "backup.zip");
-        await archive.CreateAsync(backup, "correct horse");
-
-        await workspace.Workflow.SetCompanyNameAsync("Changed");
-        await Assert.ThrowsAnyAsync<Exception>(() => archive.RestoreAsync(backup, "wrong password"));
-        Assert.Equal("Changed", (await workspace.Store.LoadAsync()).CompanyName);
-
-        await archive.RestoreAsync(backup, "correct horse");
-        var restored = await workspace.Store.LoadAsync();
-        Assert.Equal("Berger GmbH", restored.CompanyName);
-        Assert.True(File.Exists(restored.Documents.Single(item => item.Id == document.Id).WorkingCopyPath));
-    }
-
-    [Fact]
     public async Task SettingsHistoryRestoresAnEarlierCompanyName()
     {
         using var workspace = new TestWorkspace();
