@@ -6,8 +6,8 @@ namespace LANBEVIA.Tests;
 /// <summary>
 /// Job 16 (guided pairing): the hub issues an invitation; the tablet, given its QR text, runs the
 /// guided session over GuidedPairingProductionFlow as MainPage does; the hub approves the pending
-/// request, the tablet commits the route and pulls. Both sides hold a real protector, which the
-/// invitation backend requires.
+/// request, the tablet commits the route and pulls a document of a department under its default
+/// name. Both sides hold a real protector, which the invitation backend requires.
 /// </summary>
 [Collection("Essentials")]
 public sealed class GuidedPairingTests
@@ -16,8 +16,7 @@ public sealed class GuidedPairingTests
     public async Task InvitationQrApprovedByHubPairsTheTablet()
     {
         await using var guided = await GuidedPair.StartAsync();
-        await guided.Pair.HubSpace.Workflow.SetSectorNameAsync(1, "Finance");
-        var published = await guided.Pair.HubSpace.ImportWithFieldsAsync("Finance");
+        var published = await guided.Pair.HubSpace.ImportWithFieldsAsync("Department 1");
         var invitation = await guided.Pair.Hub.IssueInvitationAsync();
         var qr = LanInvitationQr.Encode(guided.Pc.Endpoint, invitation);
         LanPairingPendingApproval? announced = null;

@@ -70,23 +70,24 @@ public sealed class LanSyncTests
         Assert.True(File.Exists(hubCopy.SignedCopyPath));
     }
 
+    /// <summary>Departments under their default names, chosen from the hub's device-department list as MainPage offers it.</summary>
     [Fact]
     public async Task DeviceDepartmentAccessLimitsWhatTheTabletPulls()
     {
         await using var pair = await LanPair.StartAsync();
-        await pair.HubSpace.Workflow.SetSectorNameAsync(1, "Finance");
-        await pair.HubSpace.Workflow.SetSectorNameAsync(2, "Kitchen");
-        var finance = await pair.HubSpace.ImportWithFieldsAsync("Finance");
-        await pair.HubSpace.ImportWithFieldsAsync("Kitchen");
+        var first = await pair.HubSpace.ImportWithFieldsAsync("Department 1");
+        await pair.HubSpace.ImportWithFieldsAsync("Department 2");
         pair.Tablet.ApplyPairingPayload(pair.LoopbackPayload());
         await pair.Tablet.CheckPeerAsync();
         var access = await pair.Hub.GetDeviceDepartmentAccessAsync(pair.Tablet.DeviceId);
+        var choice = LanDeviceDepartmentAccessPolicy.CreateChoices(await pair.HubSpace.Store.LoadAsync())
+            .Single(item => item.Name == "Department 1");
 
-        await pair.Hub.SetDeviceDepartmentAccessAsync(pair.Tablet.DeviceId, false, [1], access.Revision);
+        await pair.Hub.SetDeviceDepartmentAccessAsync(pair.Tablet.DeviceId, false, [choice.DepartmentId], access.Revision);
         await pair.Tablet.PullFromPeerAsync();
 
         var pulled = Assert.Single((await pair.TabletSpace.Store.LoadAsync()).Documents);
-        Assert.Equal(finance.Id, pulled.Id);
+        Assert.Equal(first.Id, pulled.Id);
     }
 
     /// <summary>

@@ -80,8 +80,16 @@ public static class LanDeviceDepartmentAccessPolicy
             throw new InvalidDataException("Invalid device department access.");
     }
 
+    /// <summary>A saved department or one of the fifty predefined ones, unless deleted.</summary>
     public static bool Exists(LANBEVIADataSet data, int departmentId) =>
-        departmentId > 0 && data.SectorNames.ContainsKey(departmentId) && !data.DeletedSectorIds.Contains(departmentId);
+        departmentId > 0 && (data.SectorNames.ContainsKey(departmentId) || departmentId <= PredefinedCount) &&
+        !data.DeletedSectorIds.Contains(departmentId);
+
+    private const int PredefinedCount = 50;
+
+    /// <summary>The saved name, or "Department N" for a predefined department that was never renamed.</summary>
+    private static string Name(LANBEVIADataSet data, int departmentId) =>
+        data.SectorNames.GetValueOrDefault(departmentId, $"Department {departmentId}");
 
     /// <summary>A department is allowed when it, or one of its parents, is assigned.</summary>
     public static bool CanAccessDepartment(LanDeviceDepartmentAccess access, LANBEVIADataSet data, int departmentId)
@@ -95,28 +103,28 @@ public static class LanDeviceDepartmentAccessPolicy
 
     /// <summary>
     /// An explicit recurrence department wins; otherwise the sector name must name exactly one
-    /// department.
+    /// department, a predefined one under its default name included.
     /// </summary>
     public static int? ResolveDepartmentId(LANBEVIADataSet data, LANBEVIADocument document)
     {
         if (document.RecurrenceDepartmentId > 0) return document.RecurrenceDepartmentId;
-        var matches = data.SectorNames.Where(pair => pair.Key > 0 &&
-                string.Equals(pair.Value, document.Sector, StringComparison.OrdinalIgnoreCase))
-            .Select(pair => pair.Key).Take(2).ToArray();
+        var matches = data.SectorNames.Keys.Concat(Enumerable.Range(1, PredefinedCount).Where(id => Exists(data, id)))
+            .Distinct().Where(id => id > 0 && DepartmentDisplay.NamesEqual(Name(data, id), document.Sector))
+            .Take(2).ToArray();
         return matches.Length == 1 ? matches[0] : null;
     }
 
     /// <summary>Existing departments in tree order, each with its depth below its top-level parent.</summary>
     public static IReadOnlyList<LanDepartmentAccessChoice> CreateChoices(LANBEVIADataSet data)
     {
-        var ids = data.SectorNames.Keys.Where(id => Exists(data, id)).ToHashSet();
+        var ids = data.SectorNames.Keys.Concat(Enumerable.Range(1, PredefinedCount)).Where(id => Exists(data, id)).ToHashSet();
         var result = new List<LanDepartmentAccessChoice>();
         void Add(int parent, int depth)
         {
             foreach (var id in ids.Where(id => data.SectorParents.GetValueOrDefault(id) == parent).Order())
             {
                 if (result.Any(choice => choice.DepartmentId == id)) continue;
-                result.Add(new LanDepartmentAccessChoice(id, data.SectorNames[id], depth));
+                result.Add(new LanDepartmentAccessChoice(id, Name(data, id), depth));
                 Add(id, depth + 1);
             }
         }
@@ -124,7 +132,7 @@ public static class LanDeviceDepartmentAccessPolicy
         // Departments whose parent no longer exists are still offered at the top level.
         foreach (var id in ids.Order().Where(id => result.All(choice => choice.DepartmentId != id)))
         {
-            result.Add(new LanDepartmentAccessChoice(id, data.SectorNames[id], 0));
+            result.Add(new LanDepartmentAccessChoice(id, Name(data, id), 0));
             Add(id, 1);
         }
         return result;
