@@ -19,6 +19,7 @@ public partial class MainPage
     {
         if (_signingInProgress || _restoringBackup || !EnsureDocumentSelected()) return;
         _signingInProgress = true;
+        (Guid Occurrence, Guid Area, TaskReservationCapture Claim)? reservation = null;
         try
         {
             var document = _selectedDocument!;
@@ -38,6 +39,20 @@ public partial class MainPage
             }
             var area = PreferredSignatureAreaForSigning(selected) ?? selected;
             if (!CanStartLegacyRecurringSigning(document, area)) return;
+            // A recurring task's field is reserved on the PC for this pass, so no other tablet
+            // signs it meanwhile; without the PC the capture goes ahead offline.
+            if (task is not null)
+            {
+                try
+                {
+                    if (await _lanSync.ReserveRecurringFieldAsync(task.OccurrenceId, area.Id) is { } claim)
+                        reservation = (task.OccurrenceId, area.Id, claim);
+                }
+                catch (TaskReservationConnectionException offline)
+                {
+                    MessageLabel.Text = offline.Message;
+                }
+            }
 
             var revision = task?.WeekKey.TemplateRevision ?? await DocumentSigningRevision.CreateAsync(document);
             var draft = await _draftStore.ReadAsync(document.Id, revision);
@@ -99,7 +114,10 @@ public partial class MainPage
             };
             if (task is not null)
             {
-                await Task.Run(() => _recurringTasks.CaptureForDeliveryAsync(task.OccurrenceId, confirmation));
+                var claimed = confirmation with { ReservationClaim = reservation?.Claim };
+                await Task.Run(() => _recurringTasks.CaptureForDeliveryAsync(task.OccurrenceId, claimed));
+                // The signed field keeps its lease until the PC has reviewed the capture.
+                reservation = null;
                 await _draftStore.DeleteAsync(document.Id);
                 _activeSigningDraft = null;
                 await FlushWhenOnlineAsync(keepStatusMessage: true, showSendErrors: false);
@@ -122,6 +140,19 @@ public partial class MainPage
         }
         finally
         {
+            // Leaving the pass without signing hands the field back.
+            if (reservation is { } held)
+            {
+                try
+                {
+                    await _lanSync.ReleaseRecurringReservationAsync(held.Occurrence, held.Area, held.Claim);
+                }
+                catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException
+                    or System.Security.Authentication.AuthenticationException or OperationCanceledException)
+                {
+                    // The lease runs out on the PC by itself.
+                }
+            }
             _signingInProgress = false;
             UpdateSignedDocumentCommand();
         }

@@ -67,7 +67,12 @@ public sealed partial class Host
             }
     }
 
-    private static List<object> Items(ItemsView items) => (items.ItemsSource as IEnumerable)?.Cast<object>().ToList() ?? [];
+    /// <summary>The list's rows; a grouped list shows the items of each group, as the platform's list does under its group headers.</summary>
+    private static List<object> Items(ItemsView items)
+    {
+        var list = (items.ItemsSource as IEnumerable)?.Cast<object>().ToList() ?? [];
+        return items is GroupableItemsView { IsGrouped: true } ? list.OfType<IEnumerable>().SelectMany(group => group.Cast<object>()).ToList() : list;
+    }
 
     /// <summary>Builds an item's view from the template, as the platform's list does for each shown row.</summary>
     private View? ItemView(ItemsView items, object? item)

@@ -13,26 +13,14 @@ public sealed class TabletJobsTests
     public async Task TabletModeOpensADepartmentDocumentShowsTheOperatorAndGoesBack()
     {
         using var hubSpace = new TestWorkspace();
-        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
-        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(hubSpace.Root, "tablet-data"));
-        CloudEssentialsForTests.ClearAppPreferences();
-        var host = Host.Host.Start(MauiProgram.CreateMauiApp, Path.Combine(hubSpace.Root, "tablet"), tablet: true, TextWriter.Null);
+        var host = StartTablet(hubSpace);
         var hub = new LanSyncService(hubSpace.Store, isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
         try
         {
             await hub.StartServerAsync();
             await hubSpace.Workflow.SetSectorNameAsync(1, "Finance");
             await hubSpace.ImportWithFieldsAsync("Finance");
-            var port = hub.PrimaryEndpoint().Split(':')[^1];
-
-            host.Execute("click MobileSettingsButton");
-            host.Execute("click \"Pair tablet\"");
-            host.Execute("click \"Manual LAN entry\"");
-            host.Execute("answer 127.0.0.1:" + port);
-            Wait(host, "answer " + hub.ManualPairingCode, () => host.Pending?.Contains("Approve the tablet") == true);
-            host.Execute("answer ok");
-            hub.ApproveDevice(Assert.Single(hub.ApprovedDevices).DeviceId);
-            host.Execute("back");
+            PairByAddressAndCode(host, hub);
 
             var tiles = Wait(host, "click MobileRefreshButton", screen => screen.Contains("1 document ready"));
             Assert.Contains("MobileDepartmentsView", tiles);
@@ -51,10 +39,8 @@ public sealed class TabletJobsTests
         }
         finally
         {
-            host.Stop();
+            StopTablet(host);
             await hub.DisposeAsync();
-            Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
-            Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", null);
         }
     }
 
@@ -73,7 +59,37 @@ public sealed class TabletJobsTests
         Assert.Empty(pair.Hub.ApprovedDevices);
     }
 
-    private static string Wait(Host.Host host, string command, Func<string, bool> done)
+    /// <summary>The tablet start (isolated test mode, its data in the given workspace).</summary>
+    internal static Host.Host StartTablet(TestWorkspace space)
+    {
+        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", "1");
+        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", Path.Combine(space.Root, "tablet-data"));
+        CloudEssentialsForTests.ClearAppPreferences();
+        // The host root outlives the workspace: the stand-in's Preferences and SecureStorage stay pointed at it after the test.
+        return Host.Host.Start(MauiProgram.CreateMauiApp, Directory.CreateTempSubdirectory("lanbevia-tablet-").FullName, tablet: true, TextWriter.Null);
+    }
+
+    internal static void StopTablet(Host.Host host)
+    {
+        host.Stop();
+        Environment.SetEnvironmentVariable("GARRILIN_ISOLATED_TEST", null);
+        Environment.SetEnvironmentVariable("GARRILIN_APPDATA_ROOT", null);
+    }
+
+    /// <summary>Settings → Pair tablet → Manual LAN entry with the hub's loopback address and code; the hub approves the tablet.</summary>
+    internal static void PairByAddressAndCode(Host.Host host, LanSyncService hub)
+    {
+        host.Execute("click MobileSettingsButton");
+        host.Execute("click \"Pair tablet\"");
+        host.Execute("click \"Manual LAN entry\"");
+        host.Execute("answer 127.0.0.1:" + hub.PrimaryEndpoint().Split(':')[^1]);
+        Wait(host, "answer " + hub.ManualPairingCode, () => host.Pending?.Contains("Approve the tablet") == true);
+        host.Execute("answer ok");
+        hub.ApproveDevice(Assert.Single(hub.ApprovedDevices).DeviceId);
+        host.Execute("back");
+    }
+
+    internal static string Wait(Host.Host host, string command, Func<string, bool> done)
     {
         var screen = host.Execute(command);
         for (var i = 0; i < 30 && !done(screen); i++)
