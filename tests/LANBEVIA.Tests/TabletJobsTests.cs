@@ -20,16 +20,7 @@ public sealed class TabletJobsTests
             await hub.StartServerAsync();
             await hubSpace.Workflow.SetSectorNameAsync(1, "Finance");
             await hubSpace.ImportWithFieldsAsync("Finance");
-            var port = hub.PrimaryEndpoint().Split(':')[^1];
-
-            host.Execute("click MobileSettingsButton");
-            host.Execute("click \"Pair tablet\"");
-            host.Execute("click \"Manual LAN entry\"");
-            host.Execute("answer 127.0.0.1:" + port);
-            Wait(host, "answer " + hub.ManualPairingCode, _ => host.Pending?.Contains("Approve the tablet") == true);
-            host.Execute("answer ok");
-            hub.ApproveDevice(Assert.Single(hub.ApprovedDevices).DeviceId);
-            host.Execute("back");
+            PairByAddressAndCode(host, hub);
 
             var tiles = Wait(host, "click MobileRefreshButton", screen => screen.Contains("1 document ready"));
             Assert.Contains("MobileDepartmentsView", tiles);
@@ -66,5 +57,18 @@ public sealed class TabletJobsTests
         pair.Hub.RemoveDevice(pair.Tablet.DeviceId);
 
         Assert.Empty(pair.Hub.ApprovedDevices);
+    }
+
+    /// <summary>Settings → Pair tablet → Manual LAN entry with the hub's loopback address and code; the hub approves the tablet.</summary>
+    internal static void PairByAddressAndCode(Host.Host host, LanSyncService hub)
+    {
+        host.Execute("click MobileSettingsButton");
+        host.Execute("click \"Pair tablet\"");
+        host.Execute("click \"Manual LAN entry\"");
+        host.Execute("answer 127.0.0.1:" + hub.PrimaryEndpoint().Split(':')[^1]);
+        Wait(host, "answer " + hub.ManualPairingCode, _ => host.Pending?.Contains("Approve the tablet") == true);
+        host.Execute("answer ok");
+        hub.ApproveDevice(Assert.Single(hub.ApprovedDevices).DeviceId);
+        host.Execute("back");
     }
 }
