@@ -82,10 +82,10 @@ public static class LanDeviceDepartmentAccessPolicy
 
     /// <summary>A saved department or one of the fifty predefined ones, unless deleted.</summary>
     public static bool Exists(LANBEVIADataSet data, int departmentId) =>
-        departmentId > 0 && (data.SectorNames.ContainsKey(departmentId) || departmentId <= PredefinedCount) &&
+        departmentId > 0 && (data.SectorNames.ContainsKey(departmentId) || departmentId <= SectorOptionCount) &&
         !data.DeletedSectorIds.Contains(departmentId);
 
-    private const int PredefinedCount = 50;
+    private const int SectorOptionCount = 50;
 
     /// <summary>The saved name, or "Department N" for a predefined department that was never renamed.</summary>
     private static string Name(LANBEVIADataSet data, int departmentId) =>
@@ -108,7 +108,7 @@ public static class LanDeviceDepartmentAccessPolicy
     public static int? ResolveDepartmentId(LANBEVIADataSet data, LANBEVIADocument document)
     {
         if (document.RecurrenceDepartmentId > 0) return document.RecurrenceDepartmentId;
-        var matches = data.SectorNames.Keys.Concat(Enumerable.Range(1, PredefinedCount).Where(id => Exists(data, id)))
+        var matches = data.SectorNames.Keys.Concat(Enumerable.Range(1, SectorOptionCount).Where(id => Exists(data, id)))
             .Distinct().Where(id => id > 0 && DepartmentDisplay.NamesEqual(Name(data, id), document.Sector))
             .Take(2).ToArray();
         return matches.Length == 1 ? matches[0] : null;
@@ -117,7 +117,7 @@ public static class LanDeviceDepartmentAccessPolicy
     /// <summary>Existing departments in tree order, each with its depth below its top-level parent.</summary>
     public static IReadOnlyList<LanDepartmentAccessChoice> CreateChoices(LANBEVIADataSet data)
     {
-        var ids = data.SectorNames.Keys.Concat(Enumerable.Range(1, PredefinedCount)).Where(id => Exists(data, id)).ToHashSet();
+        var ids = data.SectorNames.Keys.Concat(Enumerable.Range(1, SectorOptionCount)).Where(id => Exists(data, id)).ToHashSet();
         var result = new List<LanDepartmentAccessChoice>();
         void Add(int parent, int depth)
         {
