@@ -287,17 +287,18 @@ public partial class MainPage
 
     /// <summary>
     /// Applies a remembered scroll position once the preview has laid out, and only while the user
-    /// has not scrolled it yet.
+    /// has not scrolled it yet; the page label then reads the page shown.
     /// </summary>
-    private static void PositionPreview(ScrollView scrollView, double scrollX, double scrollY)
+    private async void PositionPreview(ScrollView scrollView, double scrollX, double scrollY)
     {
         if (scrollX <= 0 && scrollY <= 0 || scrollView.Width <= 0 || scrollView.ContentSize.Height <= 0
             || scrollView.ScrollX != 0 || scrollView.ScrollY != 0)
             return;
-        _ = scrollView.ScrollToAsync(
+        await scrollView.ScrollToAsync(
             Math.Min(scrollX, Math.Max(0, scrollView.ContentSize.Width - scrollView.Width)),
             Math.Min(scrollY, Math.Max(0, scrollView.ContentSize.Height - scrollView.Height)),
             false);
+        UpdateAreaPageSummary();
     }
 
     private void AttachPreviewWheel(ScrollView scrollView)

@@ -428,6 +428,8 @@ public partial class MainPage
     /// Automatic LAN step: the tablet sends its queue and pulls from its PC; the PC files incoming
     /// signed work into the output folder and keeps the recurring weeks current.
     /// </summary>
+    private long _refreshedReceivedRevision;
+
     private async Task RunAutomaticLanSyncAsync(CancellationToken token)
     {
         if (_lanSync.IsHub)
@@ -437,7 +439,13 @@ public partial class MainPage
             int delivered;
             try { delivered = await _workflow.EnsureSignedDocumentsInOutputFolderAsync(token); }
             finally { _outputDeliveryRunning = false; }
-            if (delivered > 0) await RefreshAsync(_selectedDocument?.Id, false);
+            // Work the server received from tablets since the last refresh shows without leaving the page.
+            var received = _lanSync.ReceivedDocumentRevision;
+            if (delivered > 0 || received != _refreshedReceivedRevision)
+            {
+                _refreshedReceivedRevision = received;
+                await RefreshAsync(_selectedDocument?.Id, false);
+            }
             return;
         }
         if (!_networkStatus.IsOnline || !_lanSync.HasPeerAddress) return;

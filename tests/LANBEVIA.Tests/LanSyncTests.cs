@@ -70,6 +70,68 @@ public sealed class LanSyncTests
         Assert.True(File.Exists(hubCopy.SignedCopyPath));
     }
 
+    /// <summary>Captures made offline on the tablet meet the hub's changes: each is refused with the PC's own message and files nothing.</summary>
+    [Fact]
+    public async Task HubRefusesCapturesOnAWithdrawnChangedOrSignedDocument()
+    {
+        await using var pair = await LanPair.StartAsync();
+        var withdrawn = await pair.HubSpace.ImportWithFieldsAsync();
+        var changed = await pair.HubSpace.ImportWithFieldsAsync();
+        var signedOnPc = await pair.HubSpace.ImportWithFieldsAsync();
+        pair.Tablet.ApplyPairingPayload(pair.LoopbackPayload());
+        await pair.Tablet.PullFromPeerAsync();
+        var captures = new List<(LANBEVIADocument Document, SyncQueueItem Item)>();
+        foreach (var document in new[] { withdrawn, changed, signedOnPc })
+        {
+            // The tablet's signing records the revision it opened, as OnSignClicked does.
+            var opened = (await pair.TabletSpace.Store.LoadAsync()).Documents.Single(row => row.Id == document.Id);
+            var signed = await pair.TabletSpace.Workflow.ConfirmSignatureAsync(document.Id,
+                Capture(document) with { ExpectedDocumentRevision = await DocumentSigningRevision.CreateAsync(opened) });
+            captures.Add((signed, (await pair.TabletSpace.Store.LoadAsync()).SyncQueue.Single(queued => queued.DocumentId == document.Id)));
+        }
+        await pair.HubSpace.Workflow.SetTabletReleaseApprovedAsync(withdrawn.Id, true);
+        await pair.HubSpace.Workflow.WithdrawPublishedDocumentAsync(withdrawn.Id, (await pair.HubSpace.Workflow.GetPublishedTemplateRevisionAsync(withdrawn.Id))!, "Outdated form", CancellationToken.None);
+        await pair.HubSpace.Workflow.AddOrUpdateAreasAsync(changed.Id, [new SignatureArea { Kind = SignatureAreaKind.Signature, PageNumber = 1, X = 0.1, Y = 0.85, Width = 0.35, Height = 0.1 }]);
+        await pair.HubSpace.Workflow.ConfirmSignatureAsync(signedOnPc.Id, Capture(signedOnPc));
+        var before = await pair.HubSpace.Store.LoadAsync();
+
+        var messages = new List<string>();
+        foreach (var (document, item) in captures)
+            messages.Add((await Assert.ThrowsAsync<IOException>(() => pair.Tablet.PushWithReceiptAsync(document, item))).Message);
+
+        Assert.StartsWith("This published template was withdrawn or replaced.", messages[0]);
+        Assert.Equal("The document changed. Open the current version before signing.", messages[1]);
+        Assert.Equal("This field is already signed.", messages[2]);
+        var after = await pair.HubSpace.Store.LoadAsync();
+        Assert.All(captures, capture => Assert.Equal(
+            before.Documents.Single(row => row.Id == capture.Document.Id).Confirmations.Count,
+            after.Documents.Single(row => row.Id == capture.Document.Id).Confirmations.Count));
+        Assert.Empty(after.DeliveryReceipts);
+    }
+
+    /// <summary>A tablet's "Cannot complete" report reaches the hub's Exceptions list.</summary>
+    [Fact]
+    public async Task TabletWorkflowReportShowsOnTheHubsExceptions()
+    {
+        await using var pair = await LanPair.StartAsync();
+        var published = await pair.HubSpace.ImportWithFieldsAsync();
+        pair.Tablet.ApplyPairingPayload(pair.LoopbackPayload());
+        await pair.Tablet.PullFromPeerAsync();
+        var reported = await pair.TabletSpace.Workflow.ReportExceptionAsync(published.Id, "Anna Berger", "Machine is down", new DateOnly(2026, 12, 14));
+        var item = (await pair.TabletSpace.Store.LoadAsync()).SyncQueue.Single(queued => queued.Operation == "workflow-exception");
+
+        await pair.Tablet.PushAsync(reported, item);
+
+        var rows = new OperationalExceptionsService().Project(new OperationalExceptionsInput(await pair.HubSpace.Store.LoadAsync()));
+        Assert.Contains(rows, row => row.Target.DocumentId == published.Id && row.Detail.Contains("Machine is down"));
+    }
+
+    private static SignatureConfirmation Capture(LANBEVIADocument document) => new()
+    {
+        AreaId = document.Areas.First(area => area.Kind == SignatureAreaKind.Signature).Id, SignerName = "Anna Berger",
+        SignatureImageBase64 = TestWorkspace.SignatureInk(), DateText = "14.12.2026"
+    };
+
     /// <summary>Departments under their default names, chosen from the hub's device-department list as MainPage offers it.</summary>
     [Fact]
     public async Task DeviceDepartmentAccessLimitsWhatTheTabletPulls()

@@ -179,6 +179,23 @@ public sealed class PcJobsTests
     }
 
     /// <summary>The PC start with the setup wizard closed; given the root of an earlier run, a restart of it.</summary>
+    /// <summary>Job 10: from page 3, Fit Width and Fit Height keep the page shown, and the label reads it.</summary>
+    [Fact]
+    public void FitKeepsThePageShownAndItsLabel()
+    {
+        using var workspace = new TestWorkspace();
+        var host = Start(workspace);
+        try
+        {
+            Import(host, workspace.CreatePdf("four.pdf", pages: 4), "All 1");
+            host.Execute("click \"Fields\"");
+            Wait(host, "click \"Page 3 (0)\"", "\"Page 3 / 4\"");
+            Assert.Contains("\"Page 3 / 4\"", Wait(host, "click FitWidthButton", "Image 942x"));
+            Assert.Contains("\"Page 3 / 4\"", Wait(host, "click FitHeightButton", "Image 472x"));
+        }
+        finally { StopHost(host); }
+    }
+
     private static Host.Host Start(TestWorkspace workspace, string? root = null)
     {
         var host = workspace.StartHost(hostRoot: root);

@@ -165,27 +165,9 @@ public sealed partial class DocumentWorkflowService
         }
 
         var document = documents[index];
-        var area = document.Areas.FirstOrDefault(candidate => candidate.Id == confirmation.AreaId)
-            ?? throw new InvalidOperationException("Signature area not found.");
-        // Withdrawn or replaced templates, signing-step order and, for step layouts, the revision
-        // are checked here; a retry of a saved confirmation id is not signed a second time.
-        if ((await SigningStepCommitGuard.RequireOrdinaryAsync(data, document, confirmation, cancellationToken)).IsRetry)
+        if (await RequireSignableAsync(data, document, confirmation, cancellationToken))
         {
             return document;
-        }
-
-        if (document.Confirmations.Any(existing => SignatureFieldCoverage.Covers(document, existing, area.Id)))
-        {
-            throw new InvalidOperationException("This field is already signed.");
-        }
-
-        // A signer who saw another revision of the document or its layout must open it again.
-        // Legacy captures carry no revision.
-        if (!SigningStepPolicy.RequiresCapability(document) &&
-            !string.IsNullOrWhiteSpace(confirmation.ExpectedDocumentRevision) &&
-            !string.Equals(confirmation.ExpectedDocumentRevision, await DocumentSigningRevision.CreateAsync(document, cancellationToken), StringComparison.Ordinal))
-        {
-            throw new StoreConflictException("The document changed. Open the current version before signing.");
         }
 
         confirmation = DocumentStatementPolicy.CaptureSnapshot(data, confirmation);
@@ -252,6 +234,37 @@ public sealed partial class DocumentWorkflowService
         CreateNextRecurringDocumentIfNeeded(documents, queue, signed, signedPath, signedAt, advance);
         await _store.SaveAsync(data with { Documents = documents, SyncQueue = queue }, cancellationToken);
         return signed;
+    }
+
+    /// <summary>
+    /// Checks a new confirmation against the stored row; true means it is an exact retry of a
+    /// saved confirmation, which is not signed a second time.
+    /// </summary>
+    public static async Task<bool> RequireSignableAsync(LANBEVIADataSet data, LANBEVIADocument document, SignatureConfirmation confirmation, CancellationToken cancellationToken)
+    {
+        var area = document.Areas.FirstOrDefault(candidate => candidate.Id == confirmation.AreaId)
+            ?? throw new InvalidOperationException("Signature area not found.");
+        // Withdrawn or replaced templates, signing-step order and, for step layouts, the revision
+        // are checked here.
+        if ((await SigningStepCommitGuard.RequireOrdinaryAsync(data, document, confirmation, cancellationToken)).IsRetry)
+        {
+            return true;
+        }
+
+        if (document.Confirmations.Any(existing => SignatureFieldCoverage.Covers(document, existing, area.Id)))
+        {
+            throw new InvalidOperationException("This field is already signed.");
+        }
+
+        // A signer who saw another revision of the document or its layout must open it again.
+        // Legacy captures carry no revision.
+        if (!SigningStepPolicy.RequiresCapability(document) &&
+            !string.IsNullOrWhiteSpace(confirmation.ExpectedDocumentRevision) &&
+            !string.Equals(confirmation.ExpectedDocumentRevision, await DocumentSigningRevision.CreateAsync(document, cancellationToken), StringComparison.Ordinal))
+        {
+            throw new StoreConflictException("The document changed. Open the current version before signing.");
+        }
+        return false;
     }
 
     public async Task CreateStampedPreviewAsync(LANBEVIADocument document, string previewPath, SignatureConfirmation sample, CancellationToken cancellationToken = default)

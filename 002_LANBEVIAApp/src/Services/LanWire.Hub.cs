@@ -179,22 +179,41 @@ public sealed partial class LanSyncService
     /// <summary>
     /// Files a signed document sent by a tablet into the PC output folder and answers with a PC
     /// receipt for its queue item. A queue item already received is answered from its receipt.
+    /// Workflow reports and orders update the hub's row.
     /// </summary>
     private async Task<LanSyncResponse> ReceivePushCoreAsync(LanSyncRequest request, JsonDocumentStore store,
         DocumentAssetTransaction.Ownership ownership, CancellationToken token)
     {
         var document = request.Document ?? throw new InvalidDataException("The signed document is missing.");
         var item = request.QueueItem ?? throw new InvalidDataException("The sync item is missing.");
-        if (item.DocumentId != document.Id || item.Operation != "signed")
+        if (item.DocumentId != document.Id || item.Operation is not ("signed" or "workflow-exception" or "workflow-exception-resolved" or "workflow-order"))
             throw new InvalidDataException("Unsupported LAN push.");
         var data = await store.LoadAsync(token);
         var existing = data.Documents.SingleOrDefault(candidate => candidate.Id == document.Id);
         await RequireDepartmentAccessAsync(request, data, existing ?? document, ownership, token);
+        var stored = existing ?? throw new InvalidOperationException("Document not found.");
+        if (item.Operation != "signed")
+        {
+            // A workflow report or order takes only those lists from the tablet's row.
+            await store.SaveAsync(data with { Documents = data.Documents.Select(row => row.Id == stored.Id
+                ? stored with { WorkflowExceptions = document.WorkflowExceptions, WorkflowOrder = document.WorkflowOrder } : row).ToArray() }, token);
+            Interlocked.Increment(ref _receivedDocumentRevision);
+            _workspaceChanges?.Pulse();
+            return new LanSyncResponse { Success = true, Receipt = new SyncDeliveryReceipt { DocumentId = item.DocumentId, QueueItemId = item.Id,
+                PayloadHash = item.PayloadHash, SizeBytes = item.PayloadSizeBytes, Destination = "PC" } };
+        }
         var known = data.DeliveryReceipts.FirstOrDefault(receipt => IsPcReceiptForRequest(receipt, request));
         if (known?.OutputSavedAt is not null)
         {
             DeliveryReceiptPolicy.Verify(known, item);
             return new LanSyncResponse { Success = true, Receipt = known };
+        }
+        // Each confirmation the tablet adds passes the PC's own signing checks against the hub's
+        // row before anything is filed.
+        foreach (var confirmation in document.Confirmations.Where(added => stored.Confirmations.All(saved => saved.Id != added.Id)))
+        {
+            await DocumentWorkflowService.RequireSignableAsync(data, stored, confirmation, token);
+            stored = stored with { Confirmations = stored.Confirmations.Append(confirmation).ToArray() };
         }
         var payload = request.TrustedUploadPaths?.TryGetValue(LanUploadAssetRole.Payload, out var payloadPath) == true
             ? await File.ReadAllBytesAsync(payloadPath, token)
