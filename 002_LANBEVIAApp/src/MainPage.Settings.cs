@@ -424,12 +424,12 @@ public partial class MainPage
         ConfirmGuidedQrPcAsync(candidate, (int)_language, _appSettings.LightModeEnabled,
             SigningComfort.Read().WorksiteTouch, token);
 
+    private long _refreshedReceivedRevision;
+
     /// <summary>
     /// Automatic LAN step: the tablet sends its queue and pulls from its PC; the PC files incoming
     /// signed work into the output folder and keeps the recurring weeks current.
     /// </summary>
-    private long _refreshedReceivedRevision;
-
     private async Task RunAutomaticLanSyncAsync(CancellationToken token)
     {
         if (_lanSync.IsHub)

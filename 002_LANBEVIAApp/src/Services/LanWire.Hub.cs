@@ -191,6 +191,12 @@ public sealed partial class LanSyncService
         var data = await store.LoadAsync(token);
         var existing = data.Documents.SingleOrDefault(candidate => candidate.Id == document.Id);
         await RequireDepartmentAccessAsync(request, data, existing ?? document, ownership, token);
+        var known = data.DeliveryReceipts.FirstOrDefault(receipt => IsPcReceiptForRequest(receipt, request));
+        if (known?.OutputSavedAt is not null)
+        {
+            DeliveryReceiptPolicy.Verify(known, item);
+            return new LanSyncResponse { Success = true, Receipt = known };
+        }
         var stored = existing ?? throw new InvalidOperationException("Document not found.");
         if (item.Operation != "signed")
         {
@@ -201,12 +207,6 @@ public sealed partial class LanSyncService
             _workspaceChanges?.Pulse();
             return new LanSyncResponse { Success = true, Receipt = new SyncDeliveryReceipt { DocumentId = item.DocumentId, QueueItemId = item.Id,
                 PayloadHash = item.PayloadHash, SizeBytes = item.PayloadSizeBytes, Destination = "PC" } };
-        }
-        var known = data.DeliveryReceipts.FirstOrDefault(receipt => IsPcReceiptForRequest(receipt, request));
-        if (known?.OutputSavedAt is not null)
-        {
-            DeliveryReceiptPolicy.Verify(known, item);
-            return new LanSyncResponse { Success = true, Receipt = known };
         }
         // Each confirmation the tablet adds passes the PC's own signing checks against the hub's
         // row before anything is filed.
