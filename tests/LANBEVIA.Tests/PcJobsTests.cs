@@ -178,7 +178,6 @@ public sealed class PcJobsTests
         finally { StopHost(host); }
     }
 
-    /// <summary>The PC start with the setup wizard closed; given the root of an earlier run, a restart of it.</summary>
     /// <summary>Job 10: from page 3, Fit Width and Fit Height keep the page shown, and the label reads it.</summary>
     [Fact]
     public void FitKeepsThePageShownAndItsLabel()
@@ -196,6 +195,7 @@ public sealed class PcJobsTests
         finally { StopHost(host); }
     }
 
+    /// <summary>The PC start with the setup wizard closed; given the root of an earlier run, a restart of it.</summary>
     private static Host.Host Start(TestWorkspace workspace, string? root = null)
     {
         var host = workspace.StartHost(hostRoot: root);
