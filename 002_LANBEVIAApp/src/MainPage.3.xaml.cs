@@ -340,6 +340,7 @@ public partial class MainPage : ContentPage
         MoveInterfaceView(DocumentListFocusButton, commands, 0); SetInterfaceIcon(DocumentListFocusButton, "focus", true);
         MoveInterfaceView(TopOpenSignedButton, commands, 0); SetInterfaceIcon(TopOpenSignedButton, "folder_check", true);
         MoveInterfaceView(TopEditButton, commands, 0); SetInterfaceIcon(TopEditButton, "pen_line", true);
+        MoveInterfaceView(TopWorkflowButton, commands, 0); SetInterfaceIcon(TopWorkflowButton, "layers", true);
         commands.Children.Insert(1, workspaceButton);
         _interfaceSend = InterfaceButton("tablet", "", async (_, _) =>
         {

@@ -109,9 +109,9 @@ public sealed class LanSyncTests
         Assert.Empty(after.DeliveryReceipts);
     }
 
-    /// <summary>A tablet's "Cannot complete" report reaches the hub's Exceptions list.</summary>
+    /// <summary>A tablet's "Cannot complete" report reaches the hub's Exceptions list; a later report from a tablet that has not pulled the hub's resolution leaves it resolved.</summary>
     [Fact]
-    public async Task TabletWorkflowReportShowsOnTheHubsExceptions()
+    public async Task TabletWorkflowReportShowsOnTheHubsExceptionsAndAStaleOneKeepsItsResolution()
     {
         await using var pair = await LanPair.StartAsync();
         var published = await pair.HubSpace.ImportWithFieldsAsync();
@@ -124,6 +124,33 @@ public sealed class LanSyncTests
 
         var rows = new OperationalExceptionsService().Project(new OperationalExceptionsInput(await pair.HubSpace.Store.LoadAsync()));
         Assert.Contains(rows, row => row.Target.DocumentId == published.Id && row.Detail.Contains("Machine is down"));
+
+        await pair.HubSpace.Workflow.ResolveExceptionAsync(published.Id, "Sara Supervisor");
+        var stale = await pair.TabletSpace.Workflow.ReportExceptionAsync(published.Id, "Ben Meyer", "Belt is torn", new DateOnly(2026, 12, 14));
+        await pair.Tablet.PushAsync(stale, (await pair.TabletSpace.Store.LoadAsync()).SyncQueue.Last(queued => queued.Operation == "workflow-exception"));
+
+        var exceptions = (await pair.HubSpace.Store.LoadAsync()).Documents.Single(row => row.Id == published.Id).WorkflowExceptions;
+        Assert.Equal(["Sara Supervisor", ""], exceptions.Select(exception => exception.ResolvedBy));
+    }
+
+    /// <summary>A conflict resolved on the tablet is not archived again while the hub keeps the same version of its document.</summary>
+    [Fact]
+    public async Task ResolvedConflictIsNotArchivedAgainForTheSameRemoteVersion()
+    {
+        await using var pair = await LanPair.StartAsync();
+        var published = await pair.HubSpace.ImportWithFieldsAsync();
+        pair.Tablet.ApplyPairingPayload(pair.LoopbackPayload());
+        await pair.Tablet.PullFromPeerAsync();
+        await pair.TabletSpace.Workflow.ConfirmSignatureAsync(published.Id, Capture(published));
+        await pair.HubSpace.Workflow.AddOrUpdateAreasAsync(published.Id, [new SignatureArea { Kind = SignatureAreaKind.Signature, PageNumber = 1, X = 0.1, Y = 0.85, Width = 0.35, Height = 0.1 }]);
+        await pair.Tablet.PullFromPeerAsync();
+        var conflict = Assert.Single((await pair.TabletSpace.Store.LoadAsync()).SyncConflicts);
+
+        await pair.TabletSpace.Workflow.ResolveConflictAsync(conflict.Id, "Keep Windows");
+        await pair.HubSpace.ImportWithFieldsAsync(); // the catalog changes, this document does not
+        await pair.Tablet.PullFromPeerAsync();
+
+        Assert.Equal("Keep Windows", Assert.Single((await pair.TabletSpace.Store.LoadAsync()).SyncConflicts).Resolution);
     }
 
     private static SignatureConfirmation Capture(LANBEVIADocument document) => new()

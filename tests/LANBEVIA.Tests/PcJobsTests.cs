@@ -178,6 +178,30 @@ public sealed class PcJobsTests
         finally { StopHost(host); }
     }
 
+    /// <summary>Job 28: the header's Workflow button opens the selected document's sheet, where the PC resolves a reported exception.</summary>
+    [Fact]
+    public void WorkflowSheetResolvesAReportedException()
+    {
+        using var workspace = new TestWorkspace();
+        var host = Start(workspace);
+        try
+        {
+            Import(host, workspace.CreatePdf("contract.pdf"), "All 1");
+            host.Execute("click TopWorkflowButton");
+            host.Execute("answer Selected document");
+            host.Execute("click \"Cannot complete\"");
+            host.Execute("answer Anna Berger");
+            Wait(host, "answer Machine is down", "MainPage");
+            host.Execute("click TopWorkflowButton");
+            Assert.Contains("Exception open", Wait(host, "answer Selected document", "InfoListPage"));
+            host.Execute("click \"Resolve exception\"");
+            Wait(host, "answer Sara Supervisor", "MainPage");
+            host.Execute("click TopWorkflowButton");
+            Assert.Contains("Exception resolved", Wait(host, "answer Selected document", "InfoListPage"));
+        }
+        finally { StopHost(host); }
+    }
+
     /// <summary>Job 10: from page 3, Fit Width and Fit Height keep the page shown, and the label reads it.</summary>
     [Fact]
     public void FitKeepsThePageShownAndItsLabel()

@@ -75,9 +75,9 @@ internal static class SyncConflictArchive
         string source, Func<string, Task> downloadRemote, IReadOnlyCollection<SyncConflict> existing, string scope,
         CancellationToken cancellationToken, bool allowSignedProtection = false)
     {
-        // The same remote version of the same document is archived once.
+        // The same remote version of the same document is archived once, whatever its resolution.
         var known = existing.FirstOrDefault(conflict => conflict.DocumentId == local.Id && conflict.Source == source &&
-            conflict.Resolution == "Pending" && conflict.RemoteUpdatedAt == remote.UpdatedAt && File.Exists(conflict.RemoteSnapshotPath));
+            conflict.RemoteUpdatedAt == remote.UpdatedAt && File.Exists(conflict.RemoteSnapshotPath));
         if (known is not null) return known;
         var id = Guid.NewGuid();
         var folder = Path.Combine(root, "sync-conflicts", id.ToString("N"));

@@ -202,7 +202,7 @@ public sealed partial class LanSyncService
         {
             // A workflow report or order takes only those lists from the tablet's row.
             await store.SaveAsync(data with { Documents = data.Documents.Select(row => row.Id == stored.Id
-                ? stored with { WorkflowExceptions = document.WorkflowExceptions, WorkflowOrder = document.WorkflowOrder } : row).ToArray() }, token);
+                ? stored with { WorkflowExceptions = MergeWorkflowExceptions(stored, document), WorkflowOrder = document.WorkflowOrder } : row).ToArray() }, token);
             Interlocked.Increment(ref _receivedDocumentRevision);
             _workspaceChanges?.Pulse();
             return new LanSyncResponse { Success = true, Receipt = new SyncDeliveryReceipt { DocumentId = item.DocumentId, QueueItemId = item.Id,
@@ -234,7 +234,8 @@ public sealed partial class LanSyncService
         {
             WorkingCopyPath = existing?.WorkingCopyPath ?? "", UnsignedCopyPath = existing?.UnsignedCopyPath ?? "",
             SignedCopyPath = signedPath, OutputDeliveryPending = false, LastSignedQueueItemId = item.Id,
-            SignedPayloadHash = item.PayloadHash, SignedPayloadSizeBytes = item.PayloadSizeBytes
+            SignedPayloadHash = item.PayloadHash, SignedPayloadSizeBytes = item.PayloadSizeBytes,
+            WorkflowExceptions = MergeWorkflowExceptions(stored, document)
         };
         await store.SaveAsync(data with
         {
@@ -245,6 +246,11 @@ public sealed partial class LanSyncService
         _workspaceChanges?.Pulse();
         return new LanSyncResponse { Success = true, Receipt = receipt };
     }
+
+    /// <summary>An exception the hub holds resolved stays resolved; the tablet's new ones are added.</summary>
+    private static WorkflowException[] MergeWorkflowExceptions(LANBEVIADocument hub, LANBEVIADocument tablet) =>
+        hub.WorkflowExceptions.Select(held => held.ResolvedAt is null ? tablet.WorkflowExceptions.FirstOrDefault(sent => sent.Id == held.Id) ?? held : held)
+            .Concat(tablet.WorkflowExceptions.Where(sent => hub.WorkflowExceptions.All(held => held.Id != sent.Id))).ToArray();
 
     // ----- Tablet push -----
 
