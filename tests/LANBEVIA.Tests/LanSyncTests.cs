@@ -91,7 +91,7 @@ public sealed class LanSyncTests
         }
         await pair.HubSpace.Workflow.SetTabletReleaseApprovedAsync(withdrawn.Id, true);
         await pair.HubSpace.Workflow.WithdrawPublishedDocumentAsync(withdrawn.Id, (await pair.HubSpace.Workflow.GetPublishedTemplateRevisionAsync(withdrawn.Id))!, "Outdated form", CancellationToken.None);
-        await pair.HubSpace.Workflow.AddOrUpdateAreasAsync(changed.Id, [new SignatureArea { Kind = SignatureAreaKind.Signature, PageNumber = 1, X = 0.1, Y = 0.85, Width = 0.35, Height = 0.1 }]);
+        await pair.HubSpace.Workflow.AddOrUpdateAreasAsync(changed.Id, SecondSignature);
         await pair.HubSpace.Workflow.ConfirmSignatureAsync(signedOnPc.Id, Capture(signedOnPc));
         var before = await pair.HubSpace.Store.LoadAsync();
 
@@ -142,7 +142,7 @@ public sealed class LanSyncTests
         pair.Tablet.ApplyPairingPayload(pair.LoopbackPayload());
         await pair.Tablet.PullFromPeerAsync();
         await pair.TabletSpace.Workflow.ConfirmSignatureAsync(published.Id, Capture(published));
-        await pair.HubSpace.Workflow.AddOrUpdateAreasAsync(published.Id, [new SignatureArea { Kind = SignatureAreaKind.Signature, PageNumber = 1, X = 0.1, Y = 0.85, Width = 0.35, Height = 0.1 }]);
+        await pair.HubSpace.Workflow.AddOrUpdateAreasAsync(published.Id, SecondSignature);
         await pair.Tablet.PullFromPeerAsync();
         var conflict = Assert.Single((await pair.TabletSpace.Store.LoadAsync()).SyncConflicts);
 
@@ -152,6 +152,10 @@ public sealed class LanSyncTests
 
         Assert.Equal("Keep Windows", Assert.Single((await pair.TabletSpace.Store.LoadAsync()).SyncConflicts).Resolution);
     }
+
+    /// <summary>A signature field the hub adds to a published document, changing its layout.</summary>
+    private static SignatureArea[] SecondSignature =>
+        [new SignatureArea { Kind = SignatureAreaKind.Signature, PageNumber = 1, X = 0.1, Y = 0.85, Width = 0.35, Height = 0.1 }];
 
     private static SignatureConfirmation Capture(LANBEVIADocument document) => new()
     {
