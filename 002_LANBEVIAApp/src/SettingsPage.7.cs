@@ -62,7 +62,7 @@ public sealed partial class SettingsPage : ContentPage
         Row(DiagnosticsText(text), CreateButton(text.Open, diagnostics), null);
         // The advanced view is handed to a new page on each press, using the current theme at
         // press time.
-        Row(Txt("Advanced", "Erweitert", "Speciális"), CreateButton(text.Open, async () => await Navigation.PushAsync(new InfoListPage(Txt("Advanced", "Erweitert", "Speciális"), advanced, lightTheme: _interfaceIsLight))), null);
+        Row(Txt("Advanced", "Erweitert", "Speciális"), CreateButton(text.Open, async () => await Navigation.PushModalAsync(new InfoListPage(Txt("Advanced", "Erweitert", "Speciális"), advanced, lightTheme: _interfaceIsLight))), null);
 
         Grid footer = new()
         {

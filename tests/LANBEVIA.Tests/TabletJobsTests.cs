@@ -44,6 +44,23 @@ public sealed class TabletJobsTests
         }
     }
 
+    /// <summary>Tablet settings: the Advanced row opens the full settings surface as a page of its own.</summary>
+    [Fact]
+    public void TabletSettingsAdvancedOpensTheFullSettings()
+    {
+        using var workspace = new TestWorkspace();
+        var host = workspace.StartHost(tablet: true);
+        try
+        {
+            host.Execute("click MobileSettingsButton");
+            Assert.Contains("Button SettingsSectionOperations \"Operations\"", host.Execute("click Open@1"));
+        }
+        finally
+        {
+            StopHost(host);
+        }
+    }
+
     /// <summary>Job 14: the hub renames and removes a paired tablet.</summary>
     [Fact]
     public async Task HubRenamesAndRemovesAPairedTablet()
