@@ -69,13 +69,13 @@ public sealed class AuditLogService
     public async Task<AuditLogSummary> CreateSummaryAsync(int count = 1000, CancellationToken cancellationToken = default)
     {
         var entries = await ReadRecentAsync(count, cancellationToken);
-        // Grouping is case-sensitive but the dictionary is case-insensitive, so names differing
-        // only in case throw on duplicate keys.
+        // Grouping and the dictionary are both case-insensitive, so names differing only in case
+        // are counted together.
         var byDepartment = entries
-            .GroupBy(entry => string.IsNullOrWhiteSpace(entry.Department) ? "Unassigned" : entry.Department)
+            .GroupBy(entry => string.IsNullOrWhiteSpace(entry.Department) ? "Unassigned" : entry.Department, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase);
         var bySigner = entries
-            .GroupBy(entry => string.IsNullOrWhiteSpace(entry.SignerName) ? "Unknown" : entry.SignerName)
+            .GroupBy(entry => string.IsNullOrWhiteSpace(entry.SignerName) ? "Unknown" : entry.SignerName, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase);
         // MinValue marks an empty log, and also any entry without a valid signedAt.
         var lastSignedAt = entries.Select(entry => entry.SignedAt).DefaultIfEmpty(DateTimeOffset.MinValue).Max();
