@@ -432,10 +432,11 @@ public sealed partial class DocumentWorkflowService
                 continue;
             var folder = _store.Paths.GetSignedFolder(data.SignedRootFolder, document, signedAt);
             var path = CreateSignedPath(folder, document, signedAt, null);
-            // The signed copy already sits at its computed destination, so nothing is copied. Only
-            // a pending-delivery flag left over from earlier is cleared, and that clearing counts
-            // as a change.
-            if (string.Equals(document.SignedCopyPath, path, StringComparison.OrdinalIgnoreCase) && File.Exists(path))
+            // The signed copy already sits at its computed destination, or at a unique sibling beside
+            // a different file there, so nothing is copied. Only a pending-delivery flag left over
+            // from earlier is cleared, and that clearing counts as a change.
+            if ((string.Equals(document.SignedCopyPath, path, StringComparison.OrdinalIgnoreCase) ||
+                 IsDeliveredSibling(document.SignedCopyPath, path)) && File.Exists(path))
             {
                 if (document.OutputDeliveryPending)
                 {
@@ -454,12 +455,27 @@ public sealed partial class DocumentWorkflowService
             var destination = File.Exists(path) && !FilesHaveSameContent(document.SignedCopyPath, path) ? UniquePath(path) : path;
             OutputDestinationCheck.CopyAtomically(document.SignedCopyPath, destination);
             // The record now points at the delivered file, so a later run finds it at its computed
-            // path and takes the early branch above.
+            // path, or beside it, and takes the early branch above.
             documents[index] = document with { SignedCopyPath = destination, OutputDeliveryPending = false };
             changed++;
         }
         if (changed == 0) return 0;
         await _store.SaveAsync(data with { Documents = documents }, cancellationToken);
         return changed;
+    }
+
+    // The sibling is the name-N copy that UniquePath gives when a different file holds the name.
+    private static bool IsDeliveredSibling(string signedCopyPath, string path)
+    {
+        var name = Path.GetFileNameWithoutExtension(signedCopyPath);
+        var expected = Path.GetFileNameWithoutExtension(path);
+        return string.Equals(
+                Path.GetDirectoryName(Path.GetFullPath(signedCopyPath)),
+                Path.GetDirectoryName(Path.GetFullPath(path)),
+                StringComparison.OrdinalIgnoreCase) &&
+            string.Equals(Path.GetExtension(signedCopyPath), Path.GetExtension(path), StringComparison.OrdinalIgnoreCase) &&
+            name.StartsWith(expected + "-", StringComparison.OrdinalIgnoreCase) &&
+            int.TryParse(name[(expected.Length + 1)..], out var suffix) && suffix > 0 &&
+            !FilesHaveSameContent(signedCopyPath, path);
     }
 }
