@@ -149,7 +149,7 @@ public sealed class OfflineSyncOrchestrator
         // When a batch carries fresh work, all Failed items wait for a later flush, whatever their
         // backoff says.
         var publishFreshBatch = batchTransport is not null &&
-            queue.Any(item => item.State is SyncState.Pending or SyncState.Failed);
+            queue.Any(item => item.State == SyncState.Pending);
         if (batchTransport is not null)
             await batchTransport.BeginBatchAsync(cancellationToken);
 
@@ -404,6 +404,9 @@ public sealed class OfflineSyncOrchestrator
 
     public async Task<int> RetryFailedAsync(CancellationToken cancellationToken = default)
     {
+        await _flushGate.WaitAsync(cancellationToken);
+        try
+        {
         var data = await _store.LoadAsync(cancellationToken);
         var changed = 0;
         var queue = data.SyncQueue.Select(item =>
@@ -422,6 +425,11 @@ public sealed class OfflineSyncOrchestrator
         if (changed > 0)
             await _store.SaveAsync(data with { SyncQueue = queue }, cancellationToken);
         return changed;
+        }
+        finally
+        {
+            _flushGate.Release();
+        }
     }
 
     public async Task<int> PruneSyncedAsync(CancellationToken cancellationToken = default)
