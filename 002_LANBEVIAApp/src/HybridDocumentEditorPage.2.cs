@@ -224,10 +224,11 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
 
     private static int ParseInt(string value, int fallback) => int.TryParse(value, out var result) ? result : fallback;
     /// <summary>
-    /// Parsing uses the invariant culture with NumberStyles.Number, so "1,234.5" becomes 1234.5 on
-    /// any device locale. ParseInt, by contrast, follows the current culture.
+    /// Parsing first tries the current culture without group separators, so "1,5" becomes 1.5 on a
+    /// device whose decimal separator is a comma. Otherwise the invariant culture with
+    /// NumberStyles.Number applies, so "1,234.5" becomes 1234.5. ParseInt follows the current culture.
     /// </summary>
-    private static double ParseDouble(string value, double fallback) => double.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var result) ? result : fallback;
+    private static double ParseDouble(string value, double fallback) => double.TryParse(value, NumberStyles.Float, CultureInfo.CurrentCulture, out var result) || double.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result) ? result : fallback;
 
     static string ColumnName(int index)
     {
