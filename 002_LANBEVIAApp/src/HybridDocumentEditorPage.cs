@@ -75,7 +75,17 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
         closeButton.Clicked += async (_, _) => await CloseAsync();
 
         var refreshButton = Button("Refresh preview", false);
-        refreshButton.Clicked += async (_, _) => await LoadPreviewAsync(true);
+        refreshButton.Clicked += async (_, _) =>
+        {
+            try
+            {
+                await LoadPreviewAsync(true);
+            }
+            catch (Exception ex)
+            {
+                await ShowEditorErrorAsync("Document editor", ex);
+            }
+        };
 
         var titleStack = new VerticalStackLayout
         {
