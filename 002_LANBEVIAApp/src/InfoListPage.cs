@@ -40,14 +40,14 @@ public sealed partial class InfoListPage : ContentPage
         foreach (var action in actions ?? Array.Empty<InfoListAction>())
         {
             var button = CreateButton(action.Text, action.Primary);
-            // Unlike the desktop path, this handler does not disable the button or catch
-            // exceptions, so a thrown action escapes the event handler.
-            button.Clicked += async (_, _) => await action.Action();
+            // Like the desktop path, this handler disables the button while the action runs and
+            // reports a thrown exception instead of letting it escape the event handler.
+            button.Clicked += async (_, _) => await RunGuardedAsync(button, action.Action);
             buttons.Children.Add(button);
         }
         var closeButton = CreateButton(closeText, true);
         // A null close callback pops the modal page. This path matches the desktop fallback.
-        closeButton.Clicked += async (_, _) => { if (close != null) await close(); else await Navigation.PopModalAsync(); };
+        closeButton.Clicked += async (_, _) => await RunGuardedAsync(closeButton, () => close != null ? close() : Navigation.PopModalAsync());
         stack.Children.Add(buttons);
 
         var footer = new Grid
@@ -82,6 +82,14 @@ public sealed partial class InfoListPage : ContentPage
         if (content.Parent is ScrollView previous) previous.Content = null;
         Content = new ScrollView { Content = content };
         SettingsPage.ApplyInterfaceTheme(content, lightTheme);
+    }
+    private async Task RunGuardedAsync(Button command, Func<Task> action)
+    {
+        if (!command.IsEnabled) return;
+        command.IsEnabled = false;
+        try { await action(); }
+        catch (Exception exception) { await DisplayAlert("Error", AppServices.FriendlyErrorMessageService.Translate(exception), "OK"); }
+        finally { command.IsEnabled = true; }
     }
     private static Microsoft.Maui.Controls.View CreateHeader(string title, string subtitle)
     {
