@@ -109,7 +109,7 @@ public partial class MainPage : ContentPage
         if (DeviceInfo.Platform != DevicePlatform.Android)
             await RunStartupTransfersAsync(async token =>
             {
-                if (!await HasPendingLocalSyncAsync(token)) await FlushWhenOnlineAsync(false, true, token);
+                if (await HasPendingLocalSyncAsync(token)) await FlushWhenOnlineAsync(false, true, token);
             });
         if (!_workspaceWindowActive) return;
         await CheckForUpdatesOnStartupAsync();
