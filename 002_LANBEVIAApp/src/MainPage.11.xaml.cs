@@ -350,12 +350,24 @@ public partial class MainPage
             BorderColor = MauiGraphics.Color.FromArgb("#C9D3E1"),
             BorderWidth = 1
         };
-        // These two handlers have no try/catch. An exception from the dashboard or diagnostics
-        // page is not routed to `ShowErrorAsync`.
+        // These two handlers route an exception from the dashboard or diagnostics page to
+        // `ShowErrorAsync`, and disable their button while the modal closes.
         statusButton.Clicked += async (_, _) =>
         {
-            await Navigation.PopModalAsync();
-            await OpenSyncDashboardAsync();
+            statusButton.IsEnabled = false;
+            try
+            {
+                await Navigation.PopModalAsync();
+                await OpenSyncDashboardAsync();
+            }
+            catch (Exception error)
+            {
+                await ShowErrorAsync(error);
+            }
+            finally
+            {
+                statusButton.IsEnabled = true;
+            }
         };
 
         var diagnosticsButton = new Button
@@ -369,8 +381,20 @@ public partial class MainPage
         };
         diagnosticsButton.Clicked += async (_, _) =>
         {
-            await Navigation.PopModalAsync();
-            await OpenDiagnosticsAsync();
+            diagnosticsButton.IsEnabled = false;
+            try
+            {
+                await Navigation.PopModalAsync();
+                await OpenDiagnosticsAsync();
+            }
+            catch (Exception error)
+            {
+                await ShowErrorAsync(error);
+            }
+            finally
+            {
+                diagnosticsButton.IsEnabled = true;
+            }
         };
 
         var kioskButton = new Button
@@ -618,7 +642,7 @@ public partial class MainPage
             googleDriveStatusLabel.Text = GoogleDriveStatusText();
             googleDriveStatusLabel.TextColor = IsGoogleDriveConnectedForUi() ? MauiGraphics.Color.FromArgb("#136F38") : MauiGraphics.Color.FromArgb("#B42318");
             disconnectGoogleDriveButton!.Text = DisconnectGoogleDriveButtonText();
-            disconnectGoogleDriveButton.IsVisible = IsGoogleDriveConnectedForUi();
+            disconnectGoogleDriveButton.IsVisible = _lanSync.IsHub && IsGoogleDriveConnectedForUi();
             diagnosticsButton.Text = NavDiagnosticsText();
             statusButton.Text = _language switch { AppLanguage.German => "Sync-Status", AppLanguage.Hungarian => "Szinkronizálás állapota", _ => "Sync status" };
             kioskButton.Text = _language switch { AppLanguage.German => "Kioskmodus: " + (_appSettings.KioskModeEnabled ? "Ein" : "Aus"), AppLanguage.Hungarian => "Kioszk mód: " + (_appSettings.KioskModeEnabled ? "Be" : "Ki"), _ => "Kiosk mode: " + (_appSettings.KioskModeEnabled ? "On" : "Off") };
@@ -633,7 +657,7 @@ public partial class MainPage
         };
         // Runs once before the page is shown. This replaces the hard-coded English texts ("Sync
         // status", "Diagnostics", the kiosk label) with the current language. It also sets the
-        // Google Drive disconnect button's visibility from the connection state alone.
+        // Google Drive disconnect button's visibility from the hub role and connection state.
         refreshSettingsLabels();
         // These visibility rules are applied after the first relabel and are never reapplied by
         // it. Each cloud control keeps the visibility set here for as long as the page is open.
@@ -641,9 +665,8 @@ public partial class MainPage
         dropboxButton.IsVisible = WorkingCloudSyncEnabled;
         dropboxStatusLabel.IsVisible = WorkingCloudSyncEnabled;
         googleDriveButton.IsVisible = _lanSync.IsHub;
-        // Must come after the `refreshSettingsLabels()` call above, because that call sets the
-        // same property from the connection state only. Here the button also requires this device
-        // to be the hub, so it stays hidden on non-hub devices even when Drive reports connected.
+        // Matches the rule in the `refreshSettingsLabels()` call above: the button requires this
+        // device to be the hub, so it stays hidden on non-hub devices even when Drive reports connected.
         disconnectGoogleDriveButton!.IsVisible = _lanSync.IsHub && IsGoogleDriveConnectedForUi();
         // Both close buttons only close the modal. Any change already made stays applied.
         closeButton.Clicked += async (_, _) => await Navigation.PopModalAsync();
