@@ -348,9 +348,8 @@ public partial class MainPage : ContentPage
             }
             recurringInstanceId = occurrence.Id;
             _recurringOccurrenceId = occurrence.Id;
-            // The "Started signing" event is added to the in-memory data and then the data is
-            // reloaded from the repository. The reload drops this event unless it was persisted
-            // elsewhere.
+            // The "Started signing" event is added to the in-memory data, which is saved and then
+            // reloaded from the repository.
             _data.SigningEvents.Add(new SigningEvent
             {
                 OccurrenceId = occurrence.Id,
@@ -359,10 +358,11 @@ public partial class MainPage : ContentPage
                 OccurredAtUtc = DateTimeOffset.UtcNow,
                 DeviceId = _data.Devices.FirstOrDefault()?.Id ?? Guid.Empty
             });
+            await _repository.SaveDataAsync(_data);
             _data = await _repository.LoadDataAsync();
             // The task is looked up again after the reload and can become null when no occurrence
             // matches. Later code branches on that null as if no recurring task were active.
-            _recurringSigningTask = RecurringTaskPresentations(_selectedDocument is null ? _data.RecurringTaskOccurrences : _data.RecurringTaskOccurrences.Where(item => !item.IsDeleted && item.DocumentId == _selectedDocument.Id && item.Id == recurringInstanceId.Value)).FirstOrDefault();
+            _recurringSigningTask = RecurringTaskPresentations(_selectedDocument is null ? _data.RecurringTaskOccurrences.Where(item => !item.IsDeleted && item.Id == recurringInstanceId.Value) : _data.RecurringTaskOccurrences.Where(item => !item.IsDeleted && item.DocumentId == _selectedDocument.Id && item.Id == recurringInstanceId.Value)).FirstOrDefault();
             RefreshMerkzetten();
         }
         // A final checklist that is still open blocks signing only when the stamp would land on
@@ -400,7 +400,7 @@ public partial class MainPage : ContentPage
             };
             var hasTargetSignature = (_selectedDocument?.Confirmations ?? [])
                 .Any(capture => SignatureFieldCoverage.Covers(_selectedDocument!, capture, stampArea.Id));
-            var result = LANBEVIA.Core.Services.PagePlacementRenderer.Render(encoded, _selectedDocument?.Sector ?? LANBEVIA.Core.Services.SignatureFailsafeCatalogue.MaximumSignature.WidthPoints, LANBEVIA.Core.Services.SignatureFailsafeCatalogue.MaximumSignature.HeightPoints, _language, signature, 1, selectedArea.Id, !hasTargetSignature);
+            var result = LANBEVIA.Core.Services.PagePlacementRenderer.Render(encoded, LANBEVIA.Core.Services.SignatureFailsafeCatalogue.MaximumSignature.WidthPoints, LANBEVIA.Core.Services.SignatureFailsafeCatalogue.MaximumSignature.HeightPoints, _language, signature, 1, selectedArea.Id, !hasTargetSignature);
             // The draft confirmation takes the newest step timestamp as its signing time, or the
             // start of this pass when there are none.
             _activeSigningDraft.ConfirmationId = confirmationId;
@@ -464,10 +464,9 @@ public partial class MainPage : ContentPage
             var stepAction = _activeSigningDraft?.Components
                 .FirstOrDefault(component => component.AreaId == stampArea.Id && component.ComponentType == SignatureAreaKind.Condition)
                 ?.Parameters["missing_action"] ?? "";
-            // The missing-field prompt runs when the condition component asks for it, or, for a
-            // recurring task with a failed evaluation, when fields are missing. The null check on
-            // the evaluation comes later, after MissingFields has already been read.
-            bool missingField = string.Equals(stepAction, "missing_field", StringComparison.OrdinalIgnoreCase) || _recurringSigningTask is not null && evaluation is not null && evaluation.MissingFields.Count > 0;
+            // The missing-field prompt runs when the condition component asks for it, or for a
+            // recurring task, and only when an evaluation reports at least one missing field.
+            bool missingField = (string.Equals(stepAction, "missing_field", StringComparison.OrdinalIgnoreCase) || _recurringSigningTask is not null) && evaluation is not null && evaluation.MissingFields.Count > 0;
             string? missingFieldValue = null;
             string? missingFieldLabel = null;
             string[] suggestedDocuments = [];
@@ -490,7 +489,8 @@ public partial class MainPage : ContentPage
                 SetRequiredFieldValue(missingIndex, normalizedValue);
                 _data = await _repository.LoadDataAsync();
                 // First() throws if the occurrence is gone after the reload.
-                _recurringSigningTask = RecurringTaskPresentations(_data.RecurringTaskOccurrences.Where(item => !item.IsDeleted && item.Id == recurringInstanceId!.Value)).First();
+                if (_recurringSigningTask is not null)
+                    _recurringSigningTask = RecurringTaskPresentations(_data.RecurringTaskOccurrences.Where(item => !item.IsDeleted && item.Id == recurringInstanceId!.Value)).First();
                 evaluation = _workflow.EvaluateTextConditions(documentText, checklistItems ?? []);
                 conditionsMet = evaluation.IsMet;
                 // Met criteria are written to the draft only when there are some, so an empty
@@ -580,11 +580,11 @@ public partial class MainPage : ContentPage
             var draft = _activeSigningDraft;
             if (draft is null)
             {
-                draft = await SigningDraftStore.CreateAsync(_data, _selectedDocument!.Id, _data.Workers.First(worker => worker.Id == _data.User.CurrentWorkerId).Id, "tablet", LocalAddress(), restoredInk is not null, new[] { stampArea.Id });
+                draft = await SigningDraftStore.CreateAsync(_data, _selectedDocument?.Id ?? recurringInstanceId!.Value, _data.Workers.First(worker => worker.Id == _data.User.CurrentWorkerId).Id, "tablet", LocalAddress(), restoredInk is not null, new[] { stampArea.Id });
                 await draft.PatchAsync(state =>
                 {
                     state.ScriptedChecks = state.ScriptedChecks
-                        .Select(item => item.Value with { Checked = true })
+                        .Select(item => KeyValuePair.Create(item.Key, item.Value with { Checked = true }))
                         .ToDictionary(item => item.Key, item => item.Value, StringComparer.Ordinal);
                 });
             }
@@ -761,9 +761,12 @@ public partial class MainPage : ContentPage
                 if (transformView is not null)
                     transformView.IsRunning = false;
             }
-            // Inserts the new document before the entry with the same id instead of replacing it.
-            // FindIndex returns -1 when there is no match, and Insert then throws.
-            _data.LANBEVIADocuments.Insert(_data.LANBEVIADocuments.FindIndex(entry => entry.Id == completedOutputSource.Id), completedOutputSource);
+            // Replaces the entry with the same id, or appends the document when there is no match.
+            var completedOutputIndex = _data.LANBEVIADocuments.FindIndex(entry => entry.Id == completedOutputSource.Id);
+            if (completedOutputIndex >= 0)
+                _data.LANBEVIADocuments[completedOutputIndex] = completedOutputSource;
+            else
+                _data.LANBEVIADocuments.Add(completedOutputSource);
             _selectedDocument = completedOutputSource;
             var hasRemainingAreas = completedOutputSource.Areas.Any(area => !completedOutputSource.Confirmations.Any(confirmation => SignatureFieldCoverage.Covers(completedOutputSource, confirmation, area.Id)));
             await _repository.SaveDataAsync(_data);
