@@ -138,7 +138,7 @@ public partial class MainPage
                 payload.ErrorMessage
             }
             .FirstOrDefault(value => false);
-        var approved = payload.Success;
+        var approved = payload.Success && request != null;
         var approvalName = useTabletProfile
             ? PendingTabletAdministratorName()
             : _userProfile.FullName;
