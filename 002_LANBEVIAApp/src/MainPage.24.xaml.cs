@@ -386,7 +386,7 @@ public partial class MainPage : ContentPage
                     AbsoluteLayout.SetLayoutBounds(areaBorder, new Microsoft.Maui.Graphics.Rect(_pendingMovedArea.X, _pendingMovedArea.Y, _pendingMovedArea.Width, _pendingMovedArea.Height));
                     break;
                 case GestureStatus.Completed:
-                    SuppressPreviewTapDuringDrag();
+                    SuppressPreviewTapBriefly();
                     if (_pendingMovedArea is not null)
                     {
                         // The undo snapshot is pushed before the save, so undo goes back to the
