@@ -175,9 +175,10 @@ public partial class MainPage : ContentPage
             var maintenance = _guidedHostMaintenanceTask;
             if (maintenance is not null)
             {
-                _guidedHostMaintenanceCancellation?.Cancel();
+                var maintenanceCancellation = _guidedHostMaintenanceCancellation;
+                maintenanceCancellation?.Cancel();
                 try { await maintenance; }
-                catch (OperationCanceledException) when (_guidedHostMaintenanceCancellation?.IsCancellationRequested == true) { }
+                catch (OperationCanceledException) when (maintenanceCancellation?.IsCancellationRequested == true) { }
             }
             // A pause still held after maintenance ends means nobody released it, so suspension is
             // treated as failed.
