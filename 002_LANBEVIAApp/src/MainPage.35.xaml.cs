@@ -61,12 +61,13 @@ public partial class MainPage
             while (hDevice != IntPtr.Zero)
             {
                 uint size = 0;
-                if (GetRawInputDeviceInfo(hDevice, rimDeviceInfo, IntPtr.Zero, ref size) && size > 0)
+                GetRawInputDeviceInfo(hDevice, rimDeviceInfo, IntPtr.Zero, ref size);
+                if (size > 0)
                 {
                     var info = Marshal.AllocHGlobal((int)size * 2);
                     try
                     {
-                        Marshal.WriteInt32(info, (int)size * 2);
+                        Marshal.WriteInt32(info, (int)size);
                         if (GetRawInputDeviceInfo(hDevice, rimDeviceInfo, info, ref size))
                         {
                             var digitizerDevice = Marshal.PtrToStructure<HidDeviceInfoNative>(info);
@@ -127,6 +128,8 @@ public partial class MainPage
         [StructLayout(LayoutKind.Sequential)]
         private struct HidDeviceInfoNative
         {
+            public uint cbSize;
+            public uint dwType;
             public uint dwVendorId;
             public uint dwProduct;
             public uint dwVersionNumber;
