@@ -227,14 +227,18 @@ public partial class MainPage
         // Cancellation can fire on any thread, so the pop is marshalled to the main thread; the
         // registration is disposed in the finally block so a late cancel cannot pop pages after
         // this method returns.
-        CancellationTokenRegistration registration = token.Register(() => _ = MainThread.InvokeOnMainThreadAsync(
-            async () => await PopToCurrentAsync(cancelled.Task, existing)));
+        CancellationTokenRegistration registration = token.Register(() =>
+        {
+            cancelled.TrySetResult();
+            _ = MainThread.InvokeOnMainThreadAsync(
+                async () => await PopToCurrentAsync(cancelled.Task, existing));
+        });
         try
         {
             token.ThrowIfCancellationRequested();
             Task<NearbyPcSelection?> discovery = SelectNearbyPcAsync();
-            // The cancelled task is never completed by the code shown, so in practice discovery
-            // alone ends this wait unless something else completes it.
+            // The cancelled task is completed by the cancellation registration, so either
+            // discovery or a cancel ends this wait.
             Task winner = await Task.WhenAny(discovery, cancelled.Task);
             if (ReferenceEquals(winner, cancelled.Task))
             {
