@@ -185,7 +185,7 @@ public partial class MainPage : ContentPage
             // Set before waiting on the gate so observations starting now back out instead of
             // queueing behind the modal page.
             Volatile.Write(ref _settingsHistoryModalActive, true);
-            await _settingsHistoryObservationGate.WaitAsync().ConfigureAwait(false);
+            await _settingsHistoryObservationGate.WaitAsync().ConfigureAwait(true);
             try
             {
                 await SettingsHistoryPage.ShowAsync(_settingsHistory,
