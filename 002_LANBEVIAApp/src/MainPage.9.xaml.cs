@@ -67,7 +67,10 @@ public partial class MainPage : ContentPage
             async void RequestScroll(object? sender, ScrollToRequestedEventArgs args)
             {
                 await Task.Delay(30);
-                Cancel(scroll, EventArgs.Empty);
+                if (ReferenceEquals(_signingFieldFocusCancellation, cancellation))
+                {
+                    Cancel(scroll, EventArgs.Empty);
+                }
             }
 
             scroll.ScrollToRequested += RequestScroll;
