@@ -320,7 +320,14 @@ public partial class MainPage : ContentPage
         // Committing cancels any pending delayed save and writes the current text immediately,
         // avoiding a second write of the same or older text.
         _sectorHeaderSaveCts?.Cancel();
-        await SaveSectorHeaderTextAsync(SectorHeaderEntry.Text ?? string.Empty);
+        try
+        {
+            await SaveSectorHeaderTextAsync(SectorHeaderEntry.Text ?? string.Empty);
+        }
+        catch (Exception exception)
+        {
+            await ShowErrorAsync(exception);
+        }
     }
 
     private async Task SaveSectorHeaderAfterDelayAsync(string text, CancellationToken cancellationToken)
