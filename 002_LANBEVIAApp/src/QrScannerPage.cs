@@ -112,8 +112,17 @@ public sealed class QrScannerPage : ContentPage, IGuidedPairingQrScannerOwner
         _reader.IsDetecting = false;
         // Leaving the page by other means, such as back navigation, still completes the task with
         // null so awaiting callers do not hang.
+        // A page pushed on top only covers the scanner; it stays open and resumes detection later.
         if (_completed) return;
+        if (Navigation.ModalStack.Contains(this) && Navigation.ModalStack.LastOrDefault() != this) return;
         _completed = true;
         _completion.TrySetResult(null);
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        if (!_completed)
+            _reader.IsDetecting = true;
     }
 }
