@@ -93,8 +93,8 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
             // cursor.
             cancellationToken.ThrowIfCancellationRequested();
             // A null page or a null change list makes this comparison true, so it aborts like a
-            // real change. Removed entries and entries without a file id never abort.
-            if (page?.Changes?.Any(change => !change.Removed &&
+            // real change. Entries without a file id never abort.
+            if (page?.Changes?.Any(change =>
                     change.FileId is { } changedId &&
                     tracked.Contains(changedId)) != false)
                 return null;
