@@ -85,15 +85,17 @@ public sealed class CustomerConfigService
             _lanSync.PeerAddress = payload.LanPeerAddress;
         }
 
-        _lanSync.PairingCode = payload.LanPairingCode;
+        _lanSync.PairingCode = payload.SecretsRemoved ? _lanSync.PairingCode : payload.LanPairingCode;
         // Cloud values are applied only while working cloud is enabled; otherwise the device keeps
         // its current endpoint, token, provider and app key.
         if (AppSyncRoutingPolicy.WorkingCloudEnabled)
         {
             _cloudSync.Endpoint = payload.CloudEndpoint;
-            // A payload exported without secrets has a null token, so this import clears any token
+            // A payload exported without secrets has a null token, so this import keeps any token
             // the device already held.
-            _cloudSync.AccessToken = payload.CloudAccessToken ?? "";
+            _cloudSync.AccessToken = payload.SecretsRemoved
+                ? _cloudSync.AccessToken
+                : payload.CloudAccessToken ?? "";
             _settings.CloudProvider = payload.CloudProvider;
             _settings.DropboxAppKey = payload.DropboxAppKey ?? "";
         }
@@ -143,10 +145,12 @@ public sealed class CustomerConfigService
             // no fallback to CompanyName.
             CompanyName = payload.CompanyName ?? current.CompanyName,
             // Untrusted import values still get the normal validation.
-            SigningConfirmationText = DocumentStatementPolicy.ValidateSetting(
-                payload.SigningConfirmationText),
-            CheckboxConfirmationText = DocumentStatementPolicy.ValidateSetting(
-                payload.CheckboxConfirmationText),
+            SigningConfirmationText = payload.SigningConfirmationText is null
+                ? current.SigningConfirmationText
+                : DocumentStatementPolicy.ValidateSetting(payload.SigningConfirmationText),
+            CheckboxConfirmationText = payload.CheckboxConfirmationText is null
+                ? current.CheckboxConfirmationText
+                : DocumentStatementPolicy.ValidateSetting(payload.CheckboxConfirmationText),
             // `??`: files exported by older builds carry no visibility,
             // color, parent, icon, or deletion data. Keep the existing value
             // instead; names/templates are still restored from them.
