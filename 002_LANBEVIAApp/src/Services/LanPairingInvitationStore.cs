@@ -405,11 +405,12 @@ public sealed partial class LanPairingInvitationStore
     private static void Validate(Registry registry)
     {
         // Count caps mirror the creation limits: 16 invitations × 4 challenges each, and at most
-        // 64 peers plus the "global" and "windows-create" rate rows.
+        // 64 peers from each of two overlapping global windows plus the "global" and
+        // "windows-create" rate rows.
         if (registry.Version != 1 || registry.ObservedAt.Offset != TimeSpan.Zero
             || registry.Invitations == null || registry.Challenges == null || registry.Pending == null || registry.Rates == null
             || registry.Invitations.Count > MaximumActiveInvitations || registry.Challenges.Count > MaximumActiveInvitations * 4
-            || registry.Pending.Count > MaximumPendingApprovals || registry.Rates.Count > MaximumRequestsPerMinute + 2
+            || registry.Pending.Count > MaximumPendingApprovals || registry.Rates.Count > MaximumRequestsPerMinute * 2 + 2
             || registry.Invitations.Any(row => row == null) || registry.Challenges.Any(row => row == null)
             || registry.Pending.Any(row => row == null) || registry.Rates.Any(row => row == null)
             || registry.Invitations.Select(row => row.Id).Distinct().Count() != registry.Invitations.Count
@@ -495,6 +496,7 @@ public sealed partial class LanPairingInvitationStore
             throw new CryptographicException("Invitation protection failed or exceeded its bound.");
         var temporary = Path.Combine(_folder, "state-" + Guid.NewGuid().ToString("N") + ".tmp");
         WorkspaceBackupArchive.RejectReparseAncestors(temporary);
+        var createdMarker = false;
         try
         {
             // The marker is written durably before the first state file, so a crash can never
@@ -502,6 +504,7 @@ public sealed partial class LanPairingInvitationStore
             if (!Exists(_marker))
             {
                 await using var marker = new FileStream(_marker, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.WriteThrough);
+                createdMarker = true;
                 await marker.WriteAsync(new byte[] { 1 }, token).ConfigureAwait(false);
                 marker.Flush(true);
             }
@@ -518,6 +521,11 @@ public sealed partial class LanPairingInvitationStore
             // state.bin, so a reader sees either the old file or the new one in full, never part
             // of one.
             File.Move(temporary, _path, true);
+        }
+        catch
+        {
+            if (createdMarker && !Exists(_path)) File.Delete(_marker);
+            throw;
         }
         finally { if (Exists(temporary)) File.Delete(temporary); }
     }
