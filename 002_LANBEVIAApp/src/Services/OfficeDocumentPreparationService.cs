@@ -54,11 +54,11 @@ public sealed class OfficeDocumentPreparationService(string? rendererPath = null
             }
             await Task.Run(() => ValidateWordPackage(prepared.SourcePath), cancellationToken);
             var sourceEvidence = await Task.Run(() => WordPreparationQualityInspector.InspectSource(prepared.SourcePath, WordPreparationQualityInspector.ReadAvailableFonts(renderer), cancellationToken), cancellationToken);
-            var profile = root;
-            Directory.CreateDirectory(profile);
+            var profile = Path.Combine(root, "profile");
+            Directory.CreateDirectory(Path.Combine(profile, "user"));
             // The renderer reads this file from its user installation at startup, so it must be
             // written before RenderAsync runs to take effect.
-            await File.WriteAllTextAsync(Path.Combine(profile, "registrymodifications.xcu"), ProfileSettings, cancellationToken);
+            await File.WriteAllTextAsync(Path.Combine(profile, "user", "registrymodifications.xcu"), ProfileSettings, cancellationToken);
             // Conversions run one at a time across all instances because the gate is static.
             await ConversionGate.WaitAsync(cancellationToken);
             try { await RenderAsync(renderer, profile, prepared, cancellationToken); }
