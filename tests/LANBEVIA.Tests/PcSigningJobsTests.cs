@@ -61,7 +61,7 @@ public sealed class PcSigningJobsTests
         {
 
             Assert.Contains("RecurringCalendarPage", host.Execute("click NavRecurringButton"));
-            foreach (var day in new[] { 2, 3, 4, 0 }) host.Execute($"click CalendarWeekday{day}");
+            foreach (var day in new[] { 2, 3, 4, 5 }) host.Execute($"click CalendarWeekday{day}");
             host.Execute($"type CalendarStart {monday:yyyy-MM-dd}");
             Assert.Contains("RecurringPlaceSignature", host.Execute("click CalendarSave"));
             host.Execute("click RecurringPlaceSignature");

@@ -55,10 +55,10 @@ public sealed class RecurringCalendarSelection
     public string Language { get; }
     public CalendarScheduleKind Kind { get; set; } = CalendarScheduleKind.Weekdays;
     /// <summary>
-    /// One bit per DayOfWeek, Sunday being bit 0, so the default 31 is Sunday through Thursday and
+    /// One bit per DayOfWeek, Sunday being bit 0, so the default 62 is Monday through Friday and
     /// 127 is every day.
     /// </summary>
-    public int WeekdayMask { get; set; } = 31;
+    public int WeekdayMask { get; set; } = 62;
     public DateOnly? StartDate { get; set; }
     public DateOnly EndDate { get; set; }
     public bool HasEndDate { get; set; }
