@@ -199,9 +199,10 @@ public sealed class SavedPdfComparisonSession
         if (string.IsNullOrWhiteSpace(chosenRoot) || !Path.IsPathFullyQualified(chosenRoot))
             throw new SavedPdfComparisonException("Root");
         // Trailing separators are trimmed so the prefix test adds exactly one. "C:\out\" then acts
-        // like "C:\out", and "C:\outx\a.pdf" is rejected.
-        var root = Path.GetFullPath(chosenRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        if (!savedPath.StartsWith(root + Path.DirectorySeparatorChar, PathComparison)) throw new SavedPdfComparisonException("Root");
+        // like "C:\out", and "C:\outx\a.pdf" is rejected. A drive or filesystem root keeps its separator.
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(chosenRoot));
+        var prefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
+        if (!savedPath.StartsWith(prefix, PathComparison)) throw new SavedPdfComparisonException("Root");
         // An IOException from the ancestor checks is reported as "Root".
         try { WorkspaceBackupArchive.RejectReparseAncestors(root); WorkspaceBackupArchive.RejectReparseAncestors(savedPath); }
         catch (IOException ex) { throw new SavedPdfComparisonException("Root", ex); }
