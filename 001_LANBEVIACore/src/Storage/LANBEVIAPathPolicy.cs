@@ -89,9 +89,9 @@ public sealed class LANBEVIAPathPolicy
 
     public string GetDepartmentArchiveRoot(string? signedRootFolder)
     {
-        // Trailing separators are removed first, otherwise GetFileName would return an empty
-        // string and "LANBEVIA" would be appended a second time.
-        var root = GetSignedRootFolder(signedRootFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        // A trailing separator is removed first, otherwise GetFileName would return an empty
+        // string and "LANBEVIA" would be appended a second time. A drive or filesystem root keeps it.
+        var root = Path.TrimEndingDirectorySeparator(GetSignedRootFolder(signedRootFolder));
         return string.Equals(Path.GetFileName(root), "LANBEVIA", StringComparison.OrdinalIgnoreCase)
             ? root
             : Path.Combine(root, "LANBEVIA");
