@@ -40,6 +40,24 @@ public sealed class SignedOutputTests
         Assert.False((await new SignedDocumentVerificationService().VerifyAsync(signed)).Passed);
     }
 
+    /// <summary>A different file at the new output folder's name gets the signed copy beside it, once.</summary>
+    [Fact]
+    public async Task SignedCopyDeliveredBesideADifferentFileIsNotCopiedAgain()
+    {
+        using var workspace = new TestWorkspace();
+        await workspace.Workflow.SetSignedRootFolderAsync(Path.Combine(workspace.Root, "output"));
+        var signed = await SignAsync(workspace);
+        await workspace.Workflow.SetSignedRootFolderAsync(Path.Combine(workspace.Root, "moved"));
+        var taken = await workspace.Workflow.PreviewSignedOutputPathAsync(signed.Id, signed.SignedAt);
+        var folder = Directory.CreateDirectory(Path.GetDirectoryName(taken)!).FullName;
+        await File.WriteAllTextAsync(taken, "another file");
+
+        Assert.Equal(1, await workspace.Workflow.EnsureSignedDocumentsInOutputFolderAsync());
+        Assert.Equal(0, await workspace.Workflow.EnsureSignedDocumentsInOutputFolderAsync());
+        Assert.Equal(2, Directory.GetFiles(folder).Length);
+        Assert.EndsWith("-1.pdf", (await workspace.Store.LoadAsync()).Documents.Single().SignedCopyPath);
+    }
+
     [Fact]
     public async Task SavedPdfIsComparedWithTheOriginalUntilItChanges()
     {
