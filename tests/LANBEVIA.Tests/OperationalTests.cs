@@ -51,6 +51,26 @@ public sealed class OperationalTests
     }
 
     [Fact]
+    public async Task FailedDeliveryIsSentAgainOnceItsBackoffHasPassed()
+    {
+        using var workspace = new TestWorkspace();
+        var signed = await CloudTestDocuments.SignedPdfAsync(workspace);
+        // The delivery failed an hour ago, longer than its backoff; nothing else is pending.
+        var data = await workspace.Store.LoadAsync();
+        await workspace.Store.SaveAsync(data with { SyncQueue = data.SyncQueue.Select(item => item with
+        {
+            State = SyncState.Failed, Attempts = 1, LastError = "PC was not reachable.", UpdatedAt = DateTimeOffset.UtcNow.AddHours(-1)
+        }).ToArray() });
+        // The PC's automatic sync, with the sync services as MauiProgram registers them.
+        await using var lan = new LanSyncService(workspace.Store, new MemoryCloudPreferences(), isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
+        var cloud = new CloudSyncService(workspace.Store, new HttpClient(), new MemoryCloudPreferences(), DropboxApiEndpoints.Default);
+        var sync = new OfflineSyncOrchestrator(workspace.Store, new AlwaysOnline(), new CustomerSyncTransport(lan, cloud));
+
+        Assert.NotEqual(0, await sync.FlushPendingAsync());
+        Assert.Equal(SyncState.Synced, (await workspace.Store.LoadAsync()).SyncQueue.Single(item => item.Id == signed.LastSignedQueueItemId).State);
+    }
+
+    [Fact]
     public async Task WorkflowExceptionIsListedWithoutRetryUntilASupervisorResolvesIt()
     {
         using var workspace = new TestWorkspace();
