@@ -57,13 +57,17 @@ public sealed class SettingsTests : IDisposable
 
         settings.AppearanceMode = "Light";
         templates.ReplaceTemplates([]);
-        await Config(second, settings, templates).ImportAsync(path);
+        // The importing PC keeps the pairing code its tablets were paired with.
+        await using var secondLan = Lan(second);
+        var pairingCode = secondLan.PairingCode;
+        await Config(second, settings, templates, secondLan).ImportAsync(path);
 
         var imported = await second.Store.LoadAsync();
         Assert.Equal("Berger GmbH", imported.CompanyName);
         Assert.Equal("Kitchen", imported.SectorNames[2]);
         Assert.Equal("Dark", settings.AppearanceMode);
         Assert.Contains(templates.LoadTemplates(), template => template.Name == "Round trip");
+        Assert.Equal(pairingCode, secondLan.PairingCode);
     }
 
     [Fact]
@@ -106,9 +110,12 @@ public sealed class SettingsTests : IDisposable
     }
 
     /// <summary>The customer config service as MauiProgram builds it, over the workspace's store.</summary>
-    private static CustomerConfigService Config(TestWorkspace workspace, AppSettingsService settings, TemplateService templates) => new(
+    private static CustomerConfigService Config(TestWorkspace workspace, AppSettingsService settings, TemplateService templates, LanSyncService? lan = null) => new(
         workspace.Store,
-        new LanSyncService(workspace.Store, new MemoryCloudPreferences(), isHubOverride: true, protector: NoOpLocalDataProtector.Instance),
+        lan ?? Lan(workspace),
         new CloudSyncService(workspace.Store, new HttpClient(), new MemoryCloudPreferences(), DropboxApiEndpoints.Default),
         settings, templates);
+
+    private static LanSyncService Lan(TestWorkspace workspace) =>
+        new(workspace.Store, new MemoryCloudPreferences(), isHubOverride: true, protector: NoOpLocalDataProtector.Instance);
 }
