@@ -75,6 +75,9 @@ public sealed class SignedOutputTests
         Assert.NotEqual(frame.Original.ImageBytes, frame.Saved.ImageBytes);
         var other = await Assert.ThrowsAsync<SavedPdfComparisonException>(() => SavedPdfComparisonSession.OpenAsync(signed, workspace.Root + "-elsewhere", receipt));
         Assert.Equal("Root", other.Kind);
+        // An output folder chosen at the filesystem root compares the same saved PDF.
+        var atDriveRoot = await SavedPdfComparisonSession.OpenAsync(signed, Path.GetPathRoot(signed.SignedCopyPath)!, receipt);
+        Assert.Equal(1, (await atDriveRoot.GetPageAsync(1)).PageNumber);
 
         var bytes = await File.ReadAllBytesAsync(signed.SignedCopyPath);
         bytes[^1] ^= 0x20;
