@@ -760,7 +760,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
         }
     }
 
-#if LEGACY_REPEAT // divergent repeat of ApproveAsync (LanSyncService.14.cs) over APIs that exist nowhere
+#if LEGACY_REPEAT // divergent repeat of ApproveAsync (LanSyncService.Approval.cs) over APIs that exist nowhere
     public async Task<LanApprovedDevice> ApprovePendingInvitationAsync(
         LanPairingPendingApproval expectedPending,
         string deviceName = "",

@@ -105,7 +105,7 @@ namespace LANBEVIA.App
             }
         }
 
-#if LEGACY_REPEAT // repeat of UiText; the positional record callers use is in MainPage.34.xaml.cs
+#if LEGACY_REPEAT // repeat of UiText; the positional record callers use is in MainPage.UiText.cs
         private sealed partial record UiText
         {
             /// <summary>

@@ -246,7 +246,7 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, IReceiptedSy
         }
     }
 
-    // Repeat of EnsureDropboxArchiveFolderAsync; the build keeps the fuller copy in CloudSyncService.8.cs.
+    // Repeat of EnsureDropboxArchiveFolderAsync; the build keeps the fuller copy in CloudSyncService.Contexts.cs.
 #if LEGACY_REPEAT
     private async Task EnsureDropboxArchiveFolderAsync(string path, CancellationToken token) {
         await RefreshDropboxAccessTokenIfNeededAsync(token);

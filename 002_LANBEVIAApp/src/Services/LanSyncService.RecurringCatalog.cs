@@ -90,7 +90,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
         using var source = new MemoryStream(bytes);
         await SyncedFileWriter.WriteAsync(source, PublicationAssignmentsPath, token, ownership).ConfigureAwait(false);
     }
-#if LEGACY_REPEAT // repeat of LifecycleCheckpoint; Volatile.Read needs the class in LanSyncService.11.cs
+#if LEGACY_REPEAT // repeat of LifecycleCheckpoint; Volatile.Read needs the class in LanSyncService.UploadTransport.cs
     private readonly record struct LifecycleCheckpoint(DateOnly Date, int Refresh)
     {
         /// <summary>

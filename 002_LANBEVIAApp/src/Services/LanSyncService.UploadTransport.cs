@@ -8,7 +8,7 @@ using LANBEVIA.Core.Sync;
 namespace LANBEVIA.App.Services;
 public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTransport, IRecurringSyncTransport, IAsyncDisposable
 {
-#if LEGACY_REPEAT // repeat of GuidedRecoveryCredential; the positional record is in LanSyncService.10.cs
+#if LEGACY_REPEAT // repeat of GuidedRecoveryCredential; the positional record is in LanSyncService.Types.cs
     private sealed partial record GuidedRecoveryCredential
     {
         /// <summary>

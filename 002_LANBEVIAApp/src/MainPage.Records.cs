@@ -28,7 +28,7 @@ namespace LANBEVIA.App;
 
 public partial class MainPage : ContentPage
 {
-#if LEGACY_REPEAT // repeat of CustomerChoices; callers use the copy with Resolve in MainPage.30.xaml.cs
+#if LEGACY_REPEAT // repeat of CustomerChoices; callers use the copy with Resolve in MainPage.LanguageTexts.cs
     /// <summary>
     /// Each option is a pair of two strings. Cancel is kept apart from the options.
     /// </summary>

@@ -16,7 +16,7 @@ namespace LANBEVIA.App.Services;
 
 public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTransport, IRecurringSyncTransport, IAsyncDisposable
 {
-#if LEGACY_REPEAT // repeat of CatalogCheckpoint; the full record is in LanSyncService.2.cs
+#if LEGACY_REPEAT // repeat of CatalogCheckpoint; the full record is in LanSyncService.Pairing.cs
     private sealed partial record CatalogCheckpoint;
 #endif
 
