@@ -50,7 +50,7 @@ public sealed class ConfirmationSettingsPage : ContentPage
             HeightRequest = 44,
             CornerRadius = 6
         };
-        var save2 = new Button
+        var saveButton = new Button
         {
             AutomationId = "ConfirmationSettingsSave",
             Text = Text("Save", "Speichern", "Mentés"),
@@ -61,14 +61,14 @@ public sealed class ConfirmationSettingsPage : ContentPage
             CornerRadius = 6
         };
         controls.Add(cancel);
-        controls.Add(save2);
+        controls.Add(saveButton);
         cancel.Clicked += async (_, _) =>
         {
             if (busy || closed) return;
             closed = true;
             await close();
         };
-        save2.Clicked += async (_, _) =>
+        saveButton.Clicked += async (_, _) =>
         {
             // The busy and closed flags keep a double tap, or a cancel during a save, from calling
             // save or close twice.
@@ -98,7 +98,7 @@ public sealed class ConfirmationSettingsPage : ContentPage
         var footer = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) }, ColumnSpacing = 12 };
         footer.Add(error, 0, 0);
         footer.Add(cancel, 1, 0);
-        footer.Add(save2, 2, 0);
+        footer.Add(saveButton, 2, 0);
         var root = new Grid
         {
             Padding = 24,

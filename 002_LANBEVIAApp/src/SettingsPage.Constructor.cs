@@ -418,7 +418,7 @@ public sealed partial class SettingsPage : ContentPage
                 updateSourceButton.AutomationId = "SettingsUpdateSourceButton";
                 updates.Insert(0, updateSourceButton);
             }
-            var admin2 = CreateActionSection(text.AdminTitle, admin);
+            var adminSection = CreateActionSection(text.AdminTitle, admin);
             var updatesSection = new VerticalStackLayout { Spacing = 0 };
             updatesSection.Children.Add(CreateActionSection(text.CheckUpdates, updates));
             updatesSection.Children.Add(CreatePublisherCredits());
@@ -448,7 +448,7 @@ public sealed partial class SettingsPage : ContentPage
                     (DiagnosticsText(text), "SettingsSectionSupport", supportTools),
                     (actions.L("Signing & documents", "Unterschriften und Dokumente", "Aláírás és dokumentumok"), "SettingsSectionSigning", documentSetup),
                     (actions.L("Workflow", "Arbeitsablauf", "Munkafolyamat"), "SettingsSectionOperations", workflow),
-                    (text.AdminTitle, "SettingsSectionAdministration", admin2)
+                    (text.AdminTitle, "SettingsSectionAdministration", adminSection)
                 ],
                 status,
                 actions.L("Back to documents", "Zurück zu Dokumenten", "Vissza a dokumentumokhoz"),

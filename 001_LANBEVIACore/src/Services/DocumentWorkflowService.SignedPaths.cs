@@ -604,7 +604,7 @@ public sealed partial class DocumentWorkflowService
             // Only areas that would really draw something are collected, such as a Name area with
             // a signer name. Each area id is kept once, so an area shared by several confirmations
             // is checked a single time.
-            var things = ConfirmationsToStamp(document, activeConfirmation)
+            var stampedAreas = ConfirmationsToStamp(document, activeConfirmation)
                 .SelectMany(confirmation =>
                 {
                     var area = document.Areas.FirstOrDefault(candidate => candidate.Id == confirmation.AreaId);
@@ -616,7 +616,7 @@ public sealed partial class DocumentWorkflowService
                 .ToArray();
             // If nothing visible should have been drawn, the render comparison has no evidence to
             // check, so verification fails rather than passing trivially.
-            if (things.Length == 0)
+            if (stampedAreas.Length == 0)
             {
                 return false;
             }
@@ -625,7 +625,7 @@ public sealed partial class DocumentWorkflowService
             using var after = UglyToad.PdfPig.PdfDocument.Open(afterPath, SkiaRenderingParsingOptions.Instance);
             before.AddSkiaPageFactory();
             after.AddSkiaPageFactory();
-            foreach (var pageGroup in things.GroupBy(area => area.PageNumber))
+            foreach (var pageGroup in stampedAreas.GroupBy(area => area.PageNumber))
             {
                 // Any stamped page must exist in both renders. A page number outside either
                 // document fails the check.

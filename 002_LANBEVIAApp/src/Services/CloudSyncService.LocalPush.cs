@@ -23,8 +23,8 @@ public sealed partial class CloudSyncService : IBatchSyncTransport, ISyncTranspo
             await ApplyDepartmentFoldersAsync(localDataSet, cancellationToken);
         }
         // A missing shared manifest gives no remote document, so the full upload below runs.
-        var dset = await DownloadJsonIfExistsAsync<LANBEVIADataSet>(ManifestName, cancellationToken);
-        var remoteDocument = dset?.Documents.FirstOrDefault(candidate => candidate.Id == document.Id);
+        var sharedManifest = await DownloadJsonIfExistsAsync<LANBEVIADataSet>(ManifestName, cancellationToken);
+        var remoteDocument = sharedManifest?.Documents.FirstOrDefault(candidate => candidate.Id == document.Id);
         // The remote copy counts as newer when its layout differs or any of its confirmations has
         // no equal local match.
         if (item.Operation == "signed" && remoteDocument is not null && (!DocumentSigningRevision.LayoutMatches(remoteDocument, document) || remoteDocument.Confirmations.Any(saved => !SignatureConfirmationComparer.Equals(saved, FindMatchingRevision(document, saved)))))

@@ -88,7 +88,7 @@ public static class SettingsHistoryText
         // A value with no member set reads as not scheduled.
         if (value.Schedule is not { } schedule) return Pick(language, "Not scheduled", "Nicht geplant", "Nincs ütemezve");
         string String(DateOnly date) => date.ToString("d", Culture(language));
-        var text2 = schedule.Kind == CalendarScheduleKind.ExactDates
+        var scheduleText = schedule.Kind == CalendarScheduleKind.ExactDates
             ? string.Join(", ", schedule.ExactDates.Select(String))
             : string.Join(", ", Enumerable.Range(0, 7)
                 .Where(day => (schedule.WeekdayMask & 1 << day) != 0)
@@ -96,8 +96,8 @@ public static class SettingsHistoryText
             + "\n" + (schedule.StartDate is { } start ? String(start) : "")
             + (schedule.EndDate is { } end ? " - " + String(end) : "");
         if (schedule.ExcludeAustrianPublicHolidays)
-            text2 += "\n" + Pick(language, "Austrian public holidays excluded", "Österreichische Feiertage ausgeschlossen", "Osztrák munkaszüneti napok kizárva");
-        return text2;
+            scheduleText += "\n" + Pick(language, "Austrian public holidays excluded", "Österreichische Feiertage ausgeschlossen", "Osztrák munkaszüneti napok kizárva");
+        return scheduleText;
     }
     /// <summary>
     /// Any other status gets the generic failure text.
