@@ -9,7 +9,6 @@ using LANBEVIA.App.Services;
 using LANBEVIA.App;
 using LANBEVIA.Core.Models;
 using LANBEVIA.Core.Services;
-using IRectangle = UglyToad.PdfPig.Core.PdfRectangle;
 
 namespace LANBEVIA.App;
 

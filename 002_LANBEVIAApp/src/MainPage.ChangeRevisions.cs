@@ -33,7 +33,6 @@ using LANBEVIA.Core.PdfObjects;
 using Windows.Graphics.Imaging;
 using Microsoft.UI.Xaml.Media.Imaging;
 #endif
-using DocumentInterfaceState = LANBEVIA.Core.Models.LANBEVIADocument;
 namespace LANBEVIA.App;
 
 public partial class MainPage

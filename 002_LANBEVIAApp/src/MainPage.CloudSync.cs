@@ -12,7 +12,6 @@ using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Numerics;
 using ZXing.Net.Maui;
-using QRCoderBarcodeWriter = QRCoder.QRCodeGenerator;
 using ZXingBarcodeFormat = ZXing.Net.Maui.BarcodeFormat;
 #if WINDOWS
 using Microsoft.UI;

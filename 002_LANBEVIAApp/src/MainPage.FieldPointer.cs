@@ -15,7 +15,6 @@ namespace LANBEVIA.App;
 
 public partial class MainPage
 {
-#pragma warning disable XFOUTVER002
 
     private void OnFieldDrawClicked(object sender, EventArgs e)
  
@@ -482,6 +481,5 @@ public partial class MainPage
 
     private bool UseSeparateGoogleArchive => AppSyncRoutingPolicy.SignedArchiveEnabled(_lanSync.IsHub) && _googleArchive.HasConfiguredConnectionMetadata;
 
-#pragma warning restore XFOUTVER002
 
 }
