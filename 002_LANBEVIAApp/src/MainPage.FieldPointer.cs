@@ -240,7 +240,7 @@ public partial class MainPage
         var start = Stopwatch.GetTimestamp();
         try
         {
-        var page = (AbsoluteLayout)session.Page;
+        var page = session.Page;
         void AddGuide(Microsoft.Maui.Graphics.Rect bounds)
         {
             var line = new BoxView { Color = Color.FromArgb("#608D46C6"), InputTransparent = true, ZIndex = 190 };

@@ -100,7 +100,7 @@ public sealed class RecurringCalendarPage : ContentPage
                 var checkBox = new CheckBox
                 {
                     AutomationId = "CalendarWeekday" + day,
-                    IsChecked = (selection.WeekdayMask & (1 << (int)day)) != 0,
+                    IsChecked = (selection.WeekdayMask & (1 << day)) != 0,
                     Color = Color.FromArgb("#0F5E8C")
                 };
                 SemanticProperties.SetDescription(checkBox, name);
@@ -108,8 +108,8 @@ public sealed class RecurringCalendarPage : ContentPage
                 {
                     // Set or clear only this weekday's bit, leaving the other days untouched.
                     selection.WeekdayMask = args.Value
-                        ? selection.WeekdayMask | (1 << (int)day)
-                        : selection.WeekdayMask & ~(1 << (int)day);
+                        ? selection.WeekdayMask | (1 << day)
+                        : selection.WeekdayMask & ~(1 << day);
                     RenderMonth();
                 };
                 grid.Add(new HorizontalStackLayout

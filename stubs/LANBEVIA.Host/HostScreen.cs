@@ -73,7 +73,7 @@ public sealed partial class Host
         ? Sources(items).SelectMany(group => (group as IEnumerable)?.Cast<object>().Prepend(group) ?? [group]).ToList()
         : Sources(items).ToList();
 
-    private static IEnumerable<object> Sources(ItemsView items) => (items.ItemsSource as IEnumerable)?.Cast<object>() ?? [];
+    private static IEnumerable<object> Sources(ItemsView items) => items.ItemsSource?.Cast<object>() ?? [];
 
     /// <summary>Builds an item's view from the template, as the platform's list does for each shown row.</summary>
     private View? ItemView(ItemsView items, object? item)

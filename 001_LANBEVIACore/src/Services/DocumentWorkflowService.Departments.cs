@@ -207,7 +207,7 @@ private static void StampOriginalPdfWithOverlay(
             // Only the visible part of the page gets the overlay: the CropBox if the page has one,
             // otherwise the MediaBox, clipped to the MediaBox. Example: a MediaBox of 0,0–612,792
             // and a CropBox of 36,36–576,756 give left 36, bottom 36, right 576, top 756.
-            var visibleBox = ((PdfSharp.Pdf.PdfDictionary)targetPage).Elements.ContainsKey("/CropBox")
+            var visibleBox = targetPage.Elements.ContainsKey("/CropBox")
                 ? targetPage.CropBox
                 : mediaBox;
             var left = Math.Max(visibleBox.X1, mediaBox.X1);

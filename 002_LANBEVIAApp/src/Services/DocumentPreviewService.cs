@@ -289,10 +289,10 @@ public sealed class DocumentPreviewService
             // If the PNG cannot be decoded, the page size in points is used as the rendered size
             // instead.
             var renderedWidth = bitmap?.Width > 0
-                ? (double)bitmap.Width
+                ? bitmap.Width
                 : document.GetPage(index).Width;
             var renderedHeight = bitmap?.Height > 0
-                ? (double)bitmap.Height
+                ? bitmap.Height
                 : document.GetPage(index).Height;
             // At most 5000 words per page are kept, which bounds both memory and the cache
             // estimate of 32 bytes per region.

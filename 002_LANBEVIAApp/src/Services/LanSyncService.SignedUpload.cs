@@ -114,7 +114,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                             receipt = fileReceipt;
                             await store.SaveAsync(data with
                             {
-                                DeliveryReceipts = (IReadOnlyList<SyncDeliveryReceipt>)data.DeliveryReceipts
+                                DeliveryReceipts = data.DeliveryReceipts
                                     .Where(existing => existing.QueueItemId != receipt.QueueItemId)
                                     .Append(receipt)
                                     .ToArray()
