@@ -55,13 +55,12 @@ public partial class MainPage : ContentPage
         {
             // Signature stamping failures get an explicit sign-again guide
             // in the customer-facing language.
-            var guidance = _language switch
+            return _language switch
             {
                 AppLanguage.German => "Die Unterschrift konnte nicht korrekt in das PDF geschrieben werden. Bitte erneut unterschreiben. Das Dokument wurde nicht als signiert gespeichert.",
                 AppLanguage.Hungarian => "Az aláírást nem sikerült megfelelően a PDF-be írni. Kérjük, írja alá újra. A dokumentum nem lett aláírtként mentve.",
                 _ => "The signature could not be written correctly into the PDF. Please sign again. The document was not saved as signed."
             };
-            return guidance;
         }
 
         // Anything else goes to the shared description, which gets the enum name of the language.

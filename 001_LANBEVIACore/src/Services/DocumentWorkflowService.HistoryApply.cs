@@ -303,9 +303,8 @@ public sealed partial class DocumentWorkflowService
         // A deleted id is refused even if its record is still in Documents.
         if (id == Guid.Empty || data.DeletedDocumentIds.Contains(id))
             throw new InvalidOperationException("Published document was not found.");
-        LANBEVIADocument document = data.Documents.SingleOrDefault(item => item.Id == id)
+        return data.Documents.SingleOrDefault(item => item.Id == id)
             ?? throw new InvalidOperationException("Published document was not found.");
-        return document;
     }
     private static void ValidateWithdrawalRevision(string revision)
     {

@@ -449,10 +449,9 @@ internal sealed class LanInvitationApprovalTicketStore
                 state.Cancelled.Add(identity);
             state.Tickets.RemoveAll(t=>t.Pending.PendingId==identity.Pending.PendingId);
             state.Challenges.RemoveAll(c=>c.Hello.PendingId==identity.Pending.PendingId);
-            var ack=new LanInvitationCancelAck(stored.ChallengeId,true,
+            return new LanInvitationCancelAck(stored.ChallengeId,true,
                 LanInvitationCancellationCrypto.Mac(identity.Pending.DeviceKey,
                 stored,"ack",true));
-            return ack;
         },token:token,participant:participant);
 
     static CancelledTicket MatchCancellation(State state,LanInvitationCancelHello hello,string pin)

@@ -169,12 +169,11 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                     UploadVerifiedBytes = offset
                 };
             case "upload-finalize":
-                var finalized = new LanSyncResponse { Success = true, UploadProof = await SignedUploadSessions.FinalizeAsync(
+                return new LanSyncResponse { Success = true, UploadProof = await SignedUploadSessions.FinalizeAsync(
                     request.DeviceId,
                     RequiredBinding(request),
                     request.UploadSessionId,
                     token) };
-                return finalized;
             case "upload-deliver":
                 return await CompleteSignedUploadAsync(request, token).ConfigureAwait(false);
             default:

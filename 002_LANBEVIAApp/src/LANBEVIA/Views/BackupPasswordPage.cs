@@ -34,7 +34,7 @@ public sealed class BackupPasswordPage : ContentPage
 
         Entry Field(string id, string placeholder)
         {
-            var entry = new Entry
+            return new Entry
             {
                 AutomationId = id,
                 IsPassword = true,
@@ -45,7 +45,6 @@ public sealed class BackupPasswordPage : ContentPage
                 PlaceholderColor = Color.FromArgb(light ? "#667085" : "#A0A8B3"),
                 HeightRequest = 48
             };
-            return entry;
         }
 
         _password = Field("BackupPassword", T("Password", "Passwort", "Jelszo"));
