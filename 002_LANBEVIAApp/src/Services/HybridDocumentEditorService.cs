@@ -338,7 +338,7 @@ public sealed class HybridDocumentEditorService : IWordEditorService
         CancellationToken cancellationToken = default)
     {
         return RunOwnedAsync(path, () => LoadExcelWindow(
-            path, relationshipId, range ?? new ExcelWindowRange(1, 1, MaxExcelRows, 8), cancellationToken), cancellationToken);
+            path, relationshipId, range ?? new ExcelWindowRange(1, 1, MaxExcelRows, MaxExcelColumns), cancellationToken), cancellationToken);
     }
 
     /// <summary>Applies source-addressed edits without mixing formulas and literals accidentally.</summary>

@@ -169,7 +169,7 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, IRecurring
     private readonly object _reservationGate = new();
     private readonly object _statusGate = new();
     private readonly object _uploadStoreGate = new();
-    private int _listeningPort = 54731;
+    private int _listeningPort = DefaultPort;
     private readonly SemaphoreSlim _workspaceSettingsGate = new(1, 1);
     private readonly SemaphoreSlim _workspaceResponseGate = new(1, 1);
     private readonly object _approvedDevicesGate = new();

@@ -11,7 +11,7 @@ public sealed class UdpNearbyPcDiscoveryAdapter : INearbyPcDiscoveryAdapter
     {
         // Without explicit destinations, probes go to the IPv4 limited broadcast address on a
         // fixed port.
-        _destinations = (destinations ?? new[] { new IPEndPoint(IPAddress.Broadcast, 54732) }).ToArray();
+        _destinations = (destinations ?? new[] { new IPEndPoint(IPAddress.Broadcast, NearbyPcDiscovery.Port) }).ToArray();
         // Between 1 and 16 IPv4 destinations are accepted; an empty list would never send a probe.
         if (_destinations.Length is 0 or > 16 ||
             _destinations.Any(d => d.AddressFamily != AddressFamily.InterNetwork || d.Port is < 1 or > 65535))
