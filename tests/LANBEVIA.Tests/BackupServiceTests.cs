@@ -3,7 +3,7 @@ using LANBEVIA.Core.Storage;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Job 21: BackupService as the app uses it — backups under &lt;root&gt;/backups, a safety copy before a restore.</summary>
+/// <summary>BackupService as the app uses it — backups under &lt;root&gt;/backups, a safety copy before a restore.</summary>
 [Collection("Essentials")]
 public sealed class BackupServiceTests
 {

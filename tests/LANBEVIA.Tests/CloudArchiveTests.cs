@@ -5,7 +5,7 @@ using LANBEVIA.Core.Models;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Job 20: the signed archive on the PC hub, connected with a token to the Dropbox and Google Drive
+/// The signed archive on the PC hub, connected with a token to the Dropbox and Google Drive
 /// stand-ins. The archive services are built as MauiProgram builds them (store, cloud preferences,
 /// HttpClient, hub), with the preference store passed in so it can name the stand-in's address.
 /// </summary>

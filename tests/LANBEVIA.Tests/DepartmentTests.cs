@@ -3,7 +3,7 @@ using LANBEVIA.Core.Models;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Job 3 (departments) and job 4's batch delete, through the workflow calls MainPage makes.</summary>
+/// <summary>Departments and the document list's batch delete, through the workflow calls MainPage makes.</summary>
 public sealed class DepartmentTests
 {
     [Fact]

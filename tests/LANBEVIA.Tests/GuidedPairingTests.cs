@@ -4,7 +4,7 @@ using LANBEVIA.App.Services;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Job 14 (guided pairing): the hub issues an invitation; the tablet, given its QR text, runs the
+/// Guided pairing: the hub issues an invitation; the tablet, given its QR text, runs the
 /// guided session over GuidedPairingProductionFlow as MainPage does; the hub approves the pending
 /// request, the tablet commits the route and pulls a document of a department under its default
 /// name. Both sides hold a real protector, which the invitation backend requires.

@@ -8,7 +8,7 @@ using LANBEVIA.Core.Storage;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Jobs 13–16: a PC hub and a tablet, each a LanSyncService built as MauiProgram builds it (its
+/// LAN service, pairing, sync and device department access: a PC hub and a tablet, each a LanSyncService built as MauiProgram builds it (its
 /// own data root and JsonDocumentStore, no data protector), talking TLS over the loopback address.
 /// GARRILIN_ISOLATED_TEST=1 (set for the life of each pair) makes the hub listen on loopback with a
 /// random port and keeps the LAN preferences in memory.

@@ -9,7 +9,7 @@ using LANBEVIA.App.Services;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Job 19: how a tablet finds its PC. The hub answers, on UDP 54732 (only outside the isolated test
+/// How a tablet finds its PC. The hub answers, on UDP 54732 (only outside the isolated test
 /// mode), the text probe GARRILIN_DISCOVER_V1 and the binary NearbyPcDiscovery probe of the Nearby
 /// PCs picker, whose answer goes to the picker's own port 54732.
 /// </summary>

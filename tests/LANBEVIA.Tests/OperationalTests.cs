@@ -6,7 +6,7 @@ using LANBEVIA.Core.Sync;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Job 28: the operational exceptions inbox, the sync dashboard and conflict review over a
+/// The operational exceptions inbox, the sync dashboard and conflict review over a
 /// workspace, with the sync services as MauiProgram registers them.
 /// </summary>
 [Collection("Essentials")]

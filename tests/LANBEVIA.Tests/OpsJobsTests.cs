@@ -3,7 +3,7 @@ using static LANBEVIA.Tests.TestWorkspace;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Jobs 1, 24 and 25 through the program's own pages on the platform stand-in.</summary>
+/// <summary>The start, settings and the setup wizard through the program's own pages on the platform stand-in.</summary>
 [Collection("Essentials")]
 public sealed class OpsJobsTests
 {

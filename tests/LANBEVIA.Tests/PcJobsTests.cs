@@ -7,11 +7,11 @@ using static LANBEVIA.Tests.TestWorkspace;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Jobs 4, 6, 21 and 28 through MainPage's own handlers on the platform stand-in (PC start).</summary>
+/// <summary>The document list, output folder, backup and restore, and operational exceptions through MainPage's own handlers on the platform stand-in (PC start).</summary>
 [Collection("Essentials")]
 public sealed class PcJobsTests
 {
-    /// <summary>Job 4: search, a filter of the "..." menu, the row menu (add to a department, delete) and the pack editor.</summary>
+    /// <summary>Search, a filter of the "..." menu, the row menu (add to a department, delete) and the pack editor.</summary>
     [Fact]
     public void DocumentListSearchesFiltersAndRunsTheRowMenuAndPackEditor()
     {
@@ -44,7 +44,7 @@ public sealed class PcJobsTests
         finally { StopHost(host); }
     }
 
-    /// <summary>Job 6: output folder through the folder picker, logo and company name in the settings; signing files into that folder.</summary>
+    /// <summary>Output folder through the folder picker, logo and company name in the settings; signing files into that folder.</summary>
     [Fact]
     public async Task OutputFolderLogoAndCompanyNameAreStoredAndSigningFilesIntoTheFolder()
     {
@@ -94,7 +94,7 @@ public sealed class PcJobsTests
         finally { StopHost(host); }
     }
 
-    /// <summary>Job 6: a released document stays ready after an output folder is chosen and after a restart.</summary>
+    /// <summary>A released document stays ready after an output folder is chosen and after a restart.</summary>
     [Fact]
     public async Task ReleasedDocumentStaysReadyAfterAFolderChoiceAndARestart()
     {
@@ -122,7 +122,7 @@ public sealed class PcJobsTests
         finally { StopHost(host); }
     }
 
-    /// <summary>Job 21: back up, rename departments, restore with the password: each department shows the name the backup holds.</summary>
+    /// <summary>Back up, rename departments, restore with the password: each department shows the name the backup holds.</summary>
     [Fact]
     public void RestoreGivesEveryDepartmentTheNameTheBackupHolds()
     {
@@ -159,7 +159,7 @@ public sealed class PcJobsTests
         finally { StopHost(host); }
     }
 
-    /// <summary>Job 28: Open on a readiness row shows the readiness fixes over the exceptions page, which stays usable and closes.</summary>
+    /// <summary>Open on a readiness row shows the readiness fixes over the exceptions page, which stays usable and closes.</summary>
     [Fact]
     public void ExceptionOpenShowsReadinessAndThePageStaysUsable()
     {
@@ -178,7 +178,7 @@ public sealed class PcJobsTests
         finally { StopHost(host); }
     }
 
-    /// <summary>Job 28: the header's Workflow button opens the selected document's sheet, where the PC resolves a reported exception.</summary>
+    /// <summary>The header's Workflow button opens the selected document's sheet, where the PC resolves a reported exception.</summary>
     [Fact]
     public void WorkflowSheetResolvesAReportedException()
     {
@@ -202,7 +202,7 @@ public sealed class PcJobsTests
         finally { StopHost(host); }
     }
 
-    /// <summary>Job 10: from page 3, Fit Width and Fit Height keep the page shown, and the label reads it.</summary>
+    /// <summary>From page 3, Fit Width and Fit Height keep the page shown, and the label reads it.</summary>
     [Fact]
     public void FitKeepsThePageShownAndItsLabel()
     {

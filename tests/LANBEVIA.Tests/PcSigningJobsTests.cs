@@ -6,11 +6,11 @@ using static LANBEVIA.Tests.TestWorkspace;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Jobs 9 and 12 through MainPage's own handlers on the platform stand-in (PC start).</summary>
+/// <summary>Signing and recurring weekly tasks through MainPage's own handlers on the platform stand-in (PC start).</summary>
 [Collection("Essentials")]
 public sealed class PcSigningJobsTests
 {
-    /// <summary>Job 9: import, place a signature field, sign button → name → date → drawn ink → review → signed PDF with audit page.</summary>
+    /// <summary>Import, place a signature field, sign button → name → date → drawn ink → review → signed PDF with audit page.</summary>
     [Fact]
     public async Task SignButtonFilesTheSignedPdfWithAuditPage()
     {
@@ -47,7 +47,7 @@ public sealed class PcSigningJobsTests
         finally { StopHost(host); }
     }
 
-    /// <summary>Job 12: the calendar (Mondays, holidays out) → a Monday signature box → publish for the current department → the week grid.</summary>
+    /// <summary>The calendar (Mondays, holidays out) → a Monday signature box → publish for the current department → the week grid.</summary>
     [Fact]
     public void RecurringPlanIsPublishedFromTheCalendarAndShowsInTheWeekGrid()
     {

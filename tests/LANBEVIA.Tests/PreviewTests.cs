@@ -4,7 +4,7 @@ using UglyToad.PdfPig;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Job 10: page previews through DocumentPreviewService (a MauiProgram singleton) and the stamped-output preview.</summary>
+/// <summary>Page previews through DocumentPreviewService (a MauiProgram singleton) and the stamped-output preview.</summary>
 public sealed class PreviewTests
 {
     [Fact]

@@ -7,7 +7,7 @@ namespace LANBEVIA.Tests;
 public sealed class RecurringPublishTests
 {
     /// <summary>
-    /// Job 12: a plan published for another department (as MainPage publishes it) gives a copy that
+    /// A plan published for another department (as MainPage publishes it) gives a copy that
     /// passes the signing pre-check; the day's task signed on the PC hub closes the week into its PDF.
     /// </summary>
     [Fact]
@@ -28,7 +28,7 @@ public sealed class RecurringPublishTests
     }
 
     /// <summary>
-    /// Job 12: "Prepare week" on a released document in its own department publishes a private draft
+    /// "Prepare week" on a released document in its own department publishes a private draft
     /// that replaces it; the live replacement is work (tablet tasks) and its task signs.
     /// </summary>
     [Fact]

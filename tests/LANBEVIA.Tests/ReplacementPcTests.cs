@@ -9,7 +9,7 @@ using Microsoft.Maui.Storage;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Job 26: the old hub and the new PC each run as MauiProgram builds a hub (LanSyncService with the
+/// Replacement PC handover: the old hub and the new PC each run as MauiProgram builds a hub (LanSyncService with the
 /// real MauiLocalDataProtector); the new PC prepares a destination profile and writes its ticket, the
 /// old hub retires and exports a password package and still starts as retired, and the new PC,
 /// restarted into the profile with the launcher's arguments as ReplacementPcStartupContext resolves

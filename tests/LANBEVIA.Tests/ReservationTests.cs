@@ -6,7 +6,7 @@ using LANBEVIA.Core.Storage;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Job 17: the hub (reservations turned on, which needs its real protector) holds a weekly task due
+/// Task reservations: the hub (reservations turned on, which needs its real protector) holds a weekly task due
 /// today; the tablet on the platform stand-in opens it and starts signing its field (Sign → name
 /// prompt), which reserves the field; a second paired tablet asking the hub for that field is refused
 /// until the first leaves the pass without signing.

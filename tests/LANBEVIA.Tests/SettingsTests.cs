@@ -6,7 +6,7 @@ using LANBEVIA.Core.Storage;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Jobs 24 and 25: field templates and the customer configuration file through the
+/// Settings: field templates and the customer configuration file through the
 /// App's settings services as MauiProgram registers them (over MAUI Preferences), and the first-run
 /// setup rules.
 /// </summary>

@@ -6,7 +6,7 @@ using LANBEVIA.Core.Storage;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Job 11 (signed output: search, open, verify, compare),
+/// Signed output (search, open, verify, compare),
 /// through the services MainPage uses: SignedDocumentSearchOpenService over the store, the
 /// SignedDocumentVerificationService singleton, and the hub's receipt for SavedPdfComparisonSession.
 /// </summary>
@@ -86,7 +86,7 @@ public sealed class SignedOutputTests
         Assert.Equal("Changed", changed.Kind);
     }
 
-    /// <summary>Job 11: a LibreOffice A4 page (boxes of 595.303937…) is compared with its signed copy, which holds the boxes to three decimals.</summary>
+    /// <summary>A LibreOffice A4 page (boxes of 595.303937…) is compared with its signed copy, which holds the boxes to three decimals.</summary>
     [Fact]
     public async Task SavedPdfOfAWordDocumentIsComparedWithItsOriginal()
     {

@@ -3,7 +3,7 @@ using LANBEVIA.Core.Services;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Job 8: signing steps set through UpdateSigningStepAsync (the step editor's save) and enforced by ConfirmSignatureAsync.</summary>
+/// <summary>Signing steps set through UpdateSigningStepAsync (the step editor's save) and enforced by ConfirmSignatureAsync.</summary>
 public sealed class SigningStepTests
 {
     [Fact]

@@ -2,7 +2,7 @@ using LANBEVIA.App.Services;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Job 23: CrashLogService appends a failure to &lt;root&gt;/audit/crash-errors.log.</summary>
+/// <summary>CrashLogService appends a failure to &lt;root&gt;/audit/crash-errors.log.</summary>
 public sealed class SupportCrashLogTests
 {
     [Fact]

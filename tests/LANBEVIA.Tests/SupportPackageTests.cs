@@ -6,7 +6,7 @@ using LANBEVIA.Core.Sync;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Job 23: the crash log records a failure; the support package zips the summary, the audit log and the crash log.</summary>
+/// <summary>The crash log records a failure; the support package zips the summary, the audit log and the crash log.</summary>
 [Collection("Essentials")]
 public sealed class SupportPackageTests
 {

@@ -4,11 +4,11 @@ using static LANBEVIA.Tests.TestWorkspace;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Jobs 14 and 18 on the tablet: a hub LanSyncService on loopback (isolated test mode) and the tablet through MainPage's own handlers on the platform stand-in.</summary>
+/// <summary>Pairing and tablet mode on the tablet: a hub LanSyncService on loopback (isolated test mode) and the tablet through MainPage's own handlers on the platform stand-in.</summary>
 [Collection("Essentials")]
 public sealed class TabletJobsTests
 {
-    /// <summary>Job 18: pair by address and code, sync, department tiles → a department's document → operator banner → back to departments.</summary>
+    /// <summary>Pair by address and code, sync, department tiles → a department's document → operator banner → back to departments.</summary>
     [Fact]
     public async Task TabletModeOpensADepartmentDocumentShowsTheOperatorAndGoesBack()
     {
@@ -61,7 +61,7 @@ public sealed class TabletJobsTests
         }
     }
 
-    /// <summary>Job 14: the hub renames and removes a paired tablet.</summary>
+    /// <summary>The hub renames and removes a paired tablet.</summary>
     [Fact]
     public async Task HubRenamesAndRemovesAPairedTablet()
     {

@@ -3,7 +3,7 @@ using LANBEVIA.App.Services;
 namespace LANBEVIA.Tests;
 
 /// <summary>
-/// Job 27, the portable parts: the first instance's controller, receiver lifetime and activation
+/// The Windows tray receiver, the portable parts: the first instance's controller, receiver lifetime and activation
 /// pipe joined as MainPage.AttachWindowsTrayReceiver joins them; the window/tray surface is the
 /// WinUI host's part, played here by a recorder.
 /// </summary>

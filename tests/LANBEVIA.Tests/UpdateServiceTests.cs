@@ -5,7 +5,7 @@ using LANBEVIA.CloudStandIns;
 
 namespace LANBEVIA.Tests;
 
-/// <summary>Job 22: the update check on the Local channel against the update server stand-in.</summary>
+/// <summary>The update check on the Local channel against the update server stand-in.</summary>
 [Collection("Essentials")]
 public sealed class UpdateServiceTests
 {
