@@ -8,7 +8,7 @@ namespace LANBEVIA.App;
 
 public sealed partial class HybridDocumentEditorPage : ContentPage
 {
-    private sealed partial class fj
+    private sealed partial class PdfToolScope
     {
         /// <summary>
         /// Handlers are async void because UI events cannot await them, so every failure must be

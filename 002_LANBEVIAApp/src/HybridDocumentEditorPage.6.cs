@@ -11,26 +11,26 @@ namespace LANBEVIA.App;
 
 public sealed partial class HybridDocumentEditorPage : ContentPage
 {
-  private sealed partial class hd
+  private sealed partial class WordEditorScope
   {
     internal async void OnSaveClicked(object a, EventArgs b)
     {
-      await eai.RunWordActionAsync(eai.SaveWordSessionAsync);
+      await page.RunWordActionAsync(page.SaveWordSessionAsync);
     }
     internal async void OnReloadClicked(object a, EventArgs b)
     {
-      await eai.RunWordActionAsync(ReloadAsync);
+      await page.RunWordActionAsync(ReloadAsync);
     }
     internal async Task ReloadAsync()
     {
-      await session.ReloadAsync(eai._wordEditor);
-      eai.RebuildWordEditor();
-      eai._statusLabel.Text = eai.WordText("Ready.");
+      await session.ReloadAsync(page._wordEditor);
+      page.RebuildWordEditor();
+      page._statusLabel.Text = page.WordText("Ready.");
     }
     internal async Task NavigateAsync(int number)
     {
-      WordUnsavedChoice choice = await eai.WordUnsavedChoiceAsync();
-      await eai.NavigateWordAsync(number, choice);
+      WordUnsavedChoice choice = await page.WordUnsavedChoiceAsync();
+      await page.NavigateWordAsync(number, choice);
       // Shows the window start the session settled on, which may differ from the requested number.
       start.Text = session.Window.Start.ToString(CultureInfo.InvariantCulture);
     }
@@ -38,16 +38,16 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
   private sealed class WordNavigationHandler
   {
     public long target;
-    public hd scope;
+    public WordEditorScope scope;
     internal async void OnClicked(object a, EventArgs b)
     {
-      await scope.eai.RunWordActionAsync(() => scope.NavigateAsync((int)target));
+      await scope.page.RunWordActionAsync(() => scope.NavigateAsync((int)target));
     }
   }
   private sealed class WordParagraphScope
   {
     public WordParagraphBlock block;
-    public hd scope;
+    public WordEditorScope scope;
   }
   private sealed class WordRunHandler
   {
@@ -58,25 +58,25 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
     {
       // Text changes made while a word action rebuilds the editor are not user edits and must not
       // be staged.
-      if (paragraph.scope.eai._wordBusy)
+      if (paragraph.scope.page._wordBusy)
         return;
       paragraph.scope.session.Stage(new WordRunEdit(paragraph.block.Id, run.Index, control.Text ?? ""));
-      paragraph.scope.eai._statusLabel.Text = paragraph.scope.eai.WordText(paragraph.scope.session.IsDirty ? "Unsaved changes" : "Ready.");
+      paragraph.scope.page._statusLabel.Text = paragraph.scope.page.WordText(paragraph.scope.session.IsDirty ? "Unsaved changes" : "Ready.");
     }
   }
   private sealed class WordAppendHandler
   {
     public Editor control;
-    public hd scope;
+    public WordEditorScope scope;
     internal void OnTextChanged(object a, TextChangedEventArgs b)
     {
-      if (scope.eai._wordBusy)
+      if (scope.page._wordBusy)
         return;
       scope.session.StageAppend(control.Text ?? "");
-      scope.eai._statusLabel.Text = scope.eai.WordText("Unsaved changes");
+      scope.page._statusLabel.Text = scope.page.WordText("Unsaved changes");
     }
   }
-  private sealed partial class hq
+  private sealed partial class ExcelEditorScope
   {
     public HybridDocumentEditorPage page;
     public ExcelEditorSession session;
@@ -92,13 +92,13 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
     public Dictionary<string, Entry> entries;
     internal async void OnGoClicked(object a, EventArgs b)
     {
-      await page.RunExcelActionAsync(() => ecr(window.Sheet.RelationshipId, ExcelWindowRange.At(startEntry.Text ?? "")));
+      await page.RunExcelActionAsync(() => NavigateAsync(window.Sheet.RelationshipId, ExcelWindowRange.At(startEntry.Text ?? "")));
     }
     internal async Task ChangeSheetAsync()
     {
       try
       {
-        await ecr(window.Sheets[sheetPicker.SelectedIndex].RelationshipId, window.Range);
+        await NavigateAsync(window.Sheets[sheetPicker.SelectedIndex].RelationshipId, window.Range);
       }
       finally
       {
@@ -114,7 +114,7 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
       ToolTipProperties.SetText(button, page.ExcelText(tooltip));
       button.Clicked += async delegate
       {
-        await page.RunExcelActionAsync(() => ecr(window.Sheet.RelationshipId, window.Range.Move(rows, columns)));
+        await page.RunExcelActionAsync(() => NavigateAsync(window.Sheet.RelationshipId, window.Range.Move(rows, columns)));
       };
       // A move that would not shift the range, such as past a sheet edge, leaves the range
       // unchanged, so the button is disabled.

@@ -17,9 +17,9 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
         /// </summary>
         private GuidedRecoveryCredential(GuidedRecoveryCredential original)
         {
-            sqc = original.sqc;
-            sqd = original.sqd;
-            sqe = original.sqe;
+            Endpoint = original.Endpoint;
+            Code = original.Code;
+            CodeCommitment = original.CodeCommitment;
         }
         /// <summary>
         /// Positional order is Endpoint, Code, CodeCommitment; a pattern or deconstruction relying
