@@ -219,6 +219,26 @@ public sealed class PcJobsTests
         finally { StopHost(host); }
     }
 
+    /// <summary>Edit opens the document editor; its working copy is then damaged on disk; Refresh preview shows the editor's error and the editor stays open.</summary>
+    [Fact]
+    public async Task EditorRefreshOfADamagedWorkingCopyShowsTheErrorAndTheEditorStays()
+    {
+        using var workspace = new TestWorkspace();
+        var host = Start(workspace);
+        try
+        {
+            Import(host, workspace.CreatePdf("contract.pdf"), "All 1");
+            Assert.Contains("HybridDocumentEditorPage", Wait(host, "click TopEditButton", "Label \"Page 1\""));
+            var workflow = host.MauiApp.Services.GetRequiredService<DocumentWorkflowService>();
+            await File.WriteAllTextAsync((await workflow.LoadAsync()).Documents.Single().WorkingCopyPath, "not a PDF");
+
+            Wait(host, "click \"Refresh preview\"", _ => host.Pending != null);
+            Assert.StartsWith("alert \"Document editor\"", host.Pending);
+            Assert.Contains("HybridDocumentEditorPage", host.Execute("answer ok"));
+        }
+        finally { StopHost(host); }
+    }
+
     /// <summary>The PC start with the setup wizard closed; given the root of an earlier run, a restart of it.</summary>
     private static Host.Host Start(TestWorkspace workspace, string? root = null)
     {
