@@ -367,32 +367,40 @@ public sealed partial class DocumentWorkflowService
                 : $"{signedAt:yyyyMMdd-HHmmss}-{baseName}{extension}"
             : Path.GetFileName(receivedFileName);
 
+        // The recorded copy is reused if it is the expected name or that name with a positive
+        // numeric suffix from UniquePath, e.g. name-2.pdf. This keeps a week's re-signs on one
+        // file.
         if (document.RecurrenceEnabled &&
             !string.IsNullOrWhiteSpace(document.SignedCopyPath) &&
-            string.Equals(
-                Path.GetDirectoryName(Path.GetFullPath(document.SignedCopyPath)),
-                Path.GetFullPath(signedFolder),
-                StringComparison.OrdinalIgnoreCase) &&
-            string.Equals(
-                Path.GetExtension(document.SignedCopyPath),
-                Path.GetExtension(fileName),
-                StringComparison.OrdinalIgnoreCase))
+            IsCopyNamedFor(document.SignedCopyPath, signedFolder, fileName, acceptExactName: true))
         {
-            var existingName = Path.GetFileNameWithoutExtension(document.SignedCopyPath);
-            var expectedName = Path.GetFileNameWithoutExtension(fileName);
-            // The recorded copy is reused if it is the expected name or that name with a positive
-            // numeric suffix from UniquePath, e.g. name-2.pdf. This keeps a week's re-signs on one
-            // file.
-            if (string.Equals(existingName, expectedName, StringComparison.OrdinalIgnoreCase) ||
-                existingName.StartsWith(expectedName + "-", StringComparison.OrdinalIgnoreCase) &&
-                int.TryParse(existingName[(expectedName.Length + 1)..], out var suffix) &&
-                suffix > 0)
-            {
-                return document.SignedCopyPath;
-            }
+            return document.SignedCopyPath;
         }
 
         return Path.Combine(signedFolder, fileName);
+    }
+
+    /// <summary>
+    /// True when the copy sits in the folder with the file name's extension and is named either
+    /// that name (when acceptExactName) or that name with a positive numeric suffix from UniquePath.
+    /// </summary>
+    private static bool IsCopyNamedFor(string copyPath, string folder, string fileName, bool acceptExactName)
+    {
+        if (!string.Equals(
+                Path.GetDirectoryName(Path.GetFullPath(copyPath)),
+                Path.GetFullPath(folder),
+                StringComparison.OrdinalIgnoreCase) ||
+            !string.Equals(
+                Path.GetExtension(copyPath),
+                Path.GetExtension(fileName),
+                StringComparison.OrdinalIgnoreCase))
+            return false;
+        var existingName = Path.GetFileNameWithoutExtension(copyPath);
+        var expectedName = Path.GetFileNameWithoutExtension(fileName);
+        return acceptExactName && string.Equals(existingName, expectedName, StringComparison.OrdinalIgnoreCase) ||
+            existingName.StartsWith(expectedName + "-", StringComparison.OrdinalIgnoreCase) &&
+            int.TryParse(existingName[(expectedName.Length + 1)..], out var suffix) &&
+            suffix > 0;
     }
 
     public static string CreateSigningWritePath(

@@ -465,17 +465,7 @@ public sealed partial class DocumentWorkflowService
     }
 
     // The sibling is the name-N copy that UniquePath gives when a different file holds the name.
-    private static bool IsDeliveredSibling(string signedCopyPath, string path)
-    {
-        var name = Path.GetFileNameWithoutExtension(signedCopyPath);
-        var expected = Path.GetFileNameWithoutExtension(path);
-        return string.Equals(
-                Path.GetDirectoryName(Path.GetFullPath(signedCopyPath)),
-                Path.GetDirectoryName(Path.GetFullPath(path)),
-                StringComparison.OrdinalIgnoreCase) &&
-            string.Equals(Path.GetExtension(signedCopyPath), Path.GetExtension(path), StringComparison.OrdinalIgnoreCase) &&
-            name.StartsWith(expected + "-", StringComparison.OrdinalIgnoreCase) &&
-            int.TryParse(name[(expected.Length + 1)..], out var suffix) && suffix > 0 &&
-            !FilesHaveSameContent(signedCopyPath, path);
-    }
+    private static bool IsDeliveredSibling(string signedCopyPath, string path) =>
+        IsCopyNamedFor(signedCopyPath, Path.GetDirectoryName(Path.GetFullPath(path))!, Path.GetFileName(path), acceptExactName: false) &&
+        !FilesHaveSameContent(signedCopyPath, path);
 }
