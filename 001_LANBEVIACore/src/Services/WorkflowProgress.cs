@@ -115,7 +115,7 @@ public static class WorkflowProgress
             receipt.DocumentId == document.Id &&
             !string.IsNullOrWhiteSpace(document.SignedPayloadHash) &&
             string.Equals(receipt.PayloadHash, document.SignedPayloadHash, StringComparison.OrdinalIgnoreCase)).ToArray();
-        if (receipts.Any(receipt => receipt.Destination == "PC"))
+        if (receipts.Any(receipt => receipt.Destination == "PC" && receipt.OutputSavedAt.HasValue))
         {
             return "OutputSaved";
         }
