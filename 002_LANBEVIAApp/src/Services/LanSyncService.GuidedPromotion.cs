@@ -93,11 +93,13 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
             }
             var definitions = week is null
                 ? Array.Empty<RecurringTaskDefinition>()
-                : week.Definitions.ToArray();
+                : week.Definitions.Where(x => data.RecurringTaskDefinitions.All(y => y.Id != x.Id)).ToArray();
             var occurrences = week is null
                 ? Array.Empty<RecurringTaskOccurrence>()
-                : staged.RecurringTaskOccurrences.Where(x => x.WeekKey == week.Key).ToArray();
+                : staged.RecurringTaskOccurrences.Where(x => x.WeekKey == week.Key
+                    && data.RecurringTaskOccurrences.All(y => y.Id != x.Id)).ToArray();
             var sectorIds = staged.SectorNames.Keys
+                .Where(x => !data.SectorNames.ContainsKey(x))
                 .Where(x => LanDeviceDepartmentAccessPolicy.ResolveDepartmentId(staged, document) is { } primary
                     && StorableSectorHierarchy.IsDescendantOf(
                         primary, x, staged.SectorParents.ToDictionary()))
@@ -166,9 +168,9 @@ public sealed partial class LanSyncService : IReceiptedSyncTransport, ISyncTrans
                     ? System.Text.Json.JsonSerializer.Serialize(week, JsonOptions)
                     : null
             };
-            // Document and week are added only when absent, while definitions, occurrences and
-            // sectors are appended. Sectors come from the staged hierarchy under the document's
-            // primary sector.
+            // Document and week are added only when absent, and definitions, occurrences and
+            // sectors only when not already stored. Sectors come from the staged hierarchy under
+            // the document's primary sector.
             var updated = data with
             {
                 Documents = week is not null
