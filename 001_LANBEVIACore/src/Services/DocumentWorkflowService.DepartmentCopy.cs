@@ -151,7 +151,7 @@ public sealed partial class DocumentWorkflowService
                 {
                     File.Delete(path);
                 }
-                catch (IOException)
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                 {
                 }
             }
