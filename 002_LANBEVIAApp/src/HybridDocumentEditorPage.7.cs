@@ -18,7 +18,7 @@ public sealed partial class HybridDocumentEditorPage : ContentPage
     {
         if (cellPicker.SelectedIndex < 0) return;
         var cell = window.Cells[cellPicker.SelectedIndex];
-        var entry = new Entry { Text = cell.Text, Keyboard = ExcelInputContract.IsNumeric(cell.Text) ? Keyboard.Numeric : Keyboard.Default };
+        var entry = new Entry { Text = cell.Text, IsReadOnly = !cell.CanEdit || cell.Formula != null, Keyboard = ExcelInputContract.IsNumeric(cell.Text) ? Keyboard.Numeric : Keyboard.Default };
         // Looks the cell up again by position so the picker follows focus, not just the initial
         // selection.
         entry.Focused += (_, _) => cellPicker.SelectedIndex = window.Cells.ToList().IndexOf(cell);
