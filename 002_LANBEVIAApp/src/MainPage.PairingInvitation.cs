@@ -404,10 +404,10 @@ public partial class MainPage : ContentPage
                             var approvedPeer = result.Peer;
                             try
                             {
-                                // A code is used only when the approval carries one and none was
-                                // generated during approval; in every other case the next check
-                                // throws.
-                                var pairingCode = result.PairingIdentityGenerated
+                                // A code is used only when the identity was generated during
+                                // approval and the approval carries one; in every other case the
+                                // next check throws.
+                                var pairingCode = !result.PairingIdentityGenerated
                                     || string.IsNullOrWhiteSpace(result.Approval.PairingIdentityCode)
                                         ? null
                                         : result.Approval.PairingIdentityCode;
