@@ -159,7 +159,7 @@ public partial class MainPage : ContentPage
                         ? $"{string.Join(" / ", recurrenceDays)}: {AreaKindLabel(area.Kind)}"
                         : AreaKindLabel(area.Kind)
                     : AreaOverlayText(area, recurrenceDays, isCompleted, isRequiredNow),
-            FontSize = recurrenceDays.Count > 0 ? 13 : DesktopInitialPreviewPages,
+            FontSize = recurrenceDays.Count > 0 ? 13 : 12,
             FontAttributes = FontAttributes.Bold,
             TextColor = isCompleted ? Microsoft.Maui.Graphics.Color.FromArgb("#136F38") : isRequiredNow && !isSelected ? Microsoft.Maui.Graphics.Color.FromArgb("#B42318") : recurrenceDays.Count > 0 && !isSelected ? Microsoft.Maui.Graphics.Color.FromArgb("#145C9E") : isSelected ? Microsoft.Maui.Graphics.Color.FromArgb("#145C9E") : Microsoft.Maui.Graphics.Color.FromArgb("#344054"),
             HorizontalTextAlignment = TextAlignment.Center,
