@@ -64,10 +64,17 @@ public sealed class LanSyncTests
 
         Assert.Equal(item.Id, receipt.QueueItemId);
         Assert.NotNull(receipt.OutputSavedAt);
-        var hubCopy = (await pair.HubSpace.Store.LoadAsync()).Documents.Single(document => document.Id == published.Id);
+        var hubData = await pair.HubSpace.Store.LoadAsync();
+        var hubCopy = hubData.Documents.Single(document => document.Id == published.Id);
         Assert.Equal(DocumentStatus.Signed, hubCopy.Status);
         Assert.StartsWith(output, hubCopy.SignedCopyPath);
         Assert.True(File.Exists(hubCopy.SignedCopyPath));
+        Assert.Equal("OutputSaved", WorkflowProgress.DeliveryStage(hubCopy, hubData));
+        // A receipt whose output is not saved yet shows the stage before it.
+        Assert.Equal("PcReceived", WorkflowProgress.DeliveryStage(hubCopy, hubData with
+        {
+            DeliveryReceipts = [.. hubData.DeliveryReceipts.Select(stored => stored with { OutputSavedAt = null })]
+        }));
     }
 
     /// <summary>Captures made offline on the tablet meet the hub's changes: each is refused with the PC's own message and files nothing.</summary>
