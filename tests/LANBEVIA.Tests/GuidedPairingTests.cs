@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using LANBEVIA.App.Services;
+using LANBEVIA.Core.Models;
 
 namespace LANBEVIA.Tests;
 
@@ -16,7 +17,23 @@ public sealed class GuidedPairingTests
     public async Task InvitationQrApprovedByHubPairsTheTablet()
     {
         await using var guided = await GuidedPair.StartAsync();
-        var published = await guided.Pair.HubSpace.ImportWithFieldsAsync("Department 1");
+        await PairsAndPullsAsync(guided, await guided.Pair.HubSpace.ImportWithFieldsAsync("Department 1"));
+    }
+
+    /// <summary>The document's department is a created one that the tablet's store already holds under the same id.</summary>
+    [Fact]
+    public async Task GuidedPairingPromotesADocumentWhoseDepartmentTheTabletAlreadyHolds()
+    {
+        await using var guided = await GuidedPair.StartAsync();
+        var finance = (await guided.Pair.HubSpace.Workflow.CreateDepartmentsAsync(0, ["Finance"]))[0];
+        Assert.Equal([finance], await guided.Pair.TabletSpace.Workflow.CreateDepartmentsAsync(0, ["Finance"]));
+        await PairsAndPullsAsync(guided, await guided.Pair.HubSpace.ImportWithFieldsAsync("Finance"));
+        Assert.Equal("Finance", (await guided.Pair.TabletSpace.Store.LoadAsync()).SectorNames[finance]);
+    }
+
+    /// <summary>The invitation's QR scanned, the hub's approval awaited, the route committed and the published document pulled.</summary>
+    private static async Task PairsAndPullsAsync(GuidedPair guided, LANBEVIADocument published)
+    {
         var invitation = await guided.Pair.Hub.IssueInvitationAsync();
         var qr = LanInvitationQr.Encode(guided.Pc.Endpoint, invitation);
         LanPairingPendingApproval? announced = null;
