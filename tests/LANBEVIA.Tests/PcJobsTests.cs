@@ -239,6 +239,29 @@ public sealed class PcJobsTests
         finally { StopHost(host); }
     }
 
+    /// <summary>A settings search matching rows of two sections shows the sections, and each one's rows, one below another.</summary>
+    [Fact]
+    public void SettingsSearchShowsTheMatchingSectionsAndRowsOneBelowAnother()
+    {
+        using var workspace = new TestWorkspace();
+        var host = Start(workspace);
+        try
+        {
+            host.Execute("click TopSettingsButton");
+            host.Execute("click Button@6"); // the header's search button (an icon, no text)
+            Assert.Contains("Label \"Administration\"", host.Execute("type SettingsSearch backup"));
+            var sections = host.Ui.Invoke(() =>
+            {
+                var scroll = host.Window.Navigation.ModalStack[^1].GetVisualTreeDescendants().OfType<ScrollView>().Single(view => view.AutomationId == "SettingsContentScroll");
+                return ((Layout)scroll.Content).Cast<View>().Select(section => (section.Frame.Y, Rows: ((Layout)((Grid)section).Children[1]).Cast<View>().Select(row => row.Frame.Y).ToList())).ToList();
+            });
+            Assert.Equal(2, sections.Count);
+            Assert.True(sections[0].Y < sections[1].Y, $"sections at y {sections[0].Y} and {sections[1].Y}");
+            Assert.All(sections, section => Assert.Equal(section.Rows.Distinct(), section.Rows));
+        }
+        finally { StopHost(host); }
+    }
+
     /// <summary>The PC start with the setup wizard closed; given the root of an earlier run, a restart of it.</summary>
     private static Host.Host Start(TestWorkspace workspace, string? root = null)
     {
